@@ -1,0 +1,18 @@
+using System.IO;
+using IXRIVIA.DownloadManager.LocalCache;
+
+public static class ILocalCacheExtensions
+{
+  /// <summary>
+  /// Opens the cached file in place with FileMode.Open, so a missing file throws rather than being
+  /// created; defaults allow both reading and writing.
+  /// </summary>
+  public static System.IO.Stream GetFileStream(
+    this IXRIVIA.DownloadManager.LocalCache.ILocalCache cache,
+    IXRIVIA.DownloadManager.LocalCache.CacheItem item,
+    FileAccess fileAccess = FileAccess.ReadWrite,
+    FileShare fileShare = FileShare.ReadWrite)
+  {
+    return (Stream) File.Open(cache.GetItemRealPath(item), FileMode.Open, fileAccess, fileShare);
+  }
+}

@@ -1,0 +1,186 @@
+using System;
+using System.IO;
+using System.IO.Pipes;
+using System.Text;
+using System.Threading.Tasks;
+using IXRIVIA.Core.RpcServer;
+
+namespace IXRIVIA.Core.RpcClient
+{
+    /// <summary>
+    /// The implementation for a <see cref="ICommunicationClient"/> that will be used over
+    /// a Windows <see cref="NamedPipeServerStream"/>.
+    /// It is the client-side API for the <see cref="RpcContext"/>
+    /// </summary>
+    public class PipeClient : ICommunicationClient, ICommunication
+    {
+        private NamedPipeClientStream _pipeClient;
+        /// <summary>
+        /// Gathers the bytes of one message across several reads, until a read reports completion.
+        /// </summary>
+        private MemoryStream _memStream = new MemoryStream();
+        /// <summary>
+        /// Connected also requires the pipe itself to report a connection, because the server can
+        /// drop without this flag being cleared.
+        /// </summary>
+        private volatile bool _Connected;
+        private readonly string _ServerId;
+
+        /// <summary>
+        /// Creates a new instance of <see cref="PipeClient"/>
+        /// </summary>
+        /// <param name="serverId">
+        /// The name of the <see cref="NamedPipeServerStream"/> to connect to
+        /// </param>
+        public PipeClient(string serverId)
+        {
+            _ServerId = serverId;
+        }
+
+        /// <inheritdoc />
+        public event EventHandler<Core.RpcClient.MessageReceivedEventArgs> MessageReceivedEvent;
+
+        /// <inheritdoc />
+        public event EventHandler<EventArgs> ServerDisconnectedEvent;
+
+
+        /// <inheritdoc />
+        public bool Connected
+        {
+            get
+            {
+                return _Connected && (_pipeClient?.IsConnected == true);
+            }
+        }
+
+        /// <inheritdoc />
+        public void Start()
+        {
+            _pipeClient = new NamedPipeClientStream(".", _ServerId, PipeDirection.InOut, PipeOptions.Asynchronous);
+            // Throws TimeoutException if the server does not accept within 5 seconds.
+            _pipeClient.Connect(5000);
+            _Connected = true;
+            BeginRead();
+
+        }
+
+        /// <summary>
+        /// Triggers the <see cref="MessageReceivedEvent"/> with the correct arguments
+        /// </summary>
+        /// <param name="message">
+        /// The message received
+        /// </param>
+        private void OnMessageReceived(string message)
+        {
+            MessageReceivedEvent?.Invoke(this, new Core.RpcClient.MessageReceivedEventArgs() { Message = message });
+        }
+
+        /// <summary>
+        /// Begins the read for the <see cref="_pipeClient"/>
+        /// </summary>
+        private void BeginRead()
+        {
+            // A new 1 MB buffer is used for each read, so the callback never shares a buffer with
+            // the next read.
+            byte[] _readBuffer = new byte[1024 * 1024 * 1]; // 1 MB
+            _pipeClient.BeginRead(_readBuffer, 0, _readBuffer.Length, (result) =>
+            {
+                int readByCount = _pipeClient.EndRead(result);
+
+                // A read of zero bytes means the server closed the pipe, which is treated as a
+                // disconnect.
+                if (readByCount > 0)
+                {
+                    _memStream.Write(_readBuffer, 0, readByCount);
+
+                    if (result.IsCompleted)
+                    {
+                        // Incoming text is decoded with the system ANSI code page, while
+                        // SendMessage encodes with UTF-8, so non-ASCII text may not round-trip.
+                        OnMessageReceived(Encoding.Default.GetString(_memStream.ToArray()));
+                        _memStream = new MemoryStream();
+                    }
+                    // Starts the next read at once so that the pipe is always being read.
+                    BeginRead();
+                    return;
+                }
+                else
+                {
+                    try { Stop(); } catch (Exception ex) { }
+                    ServerDisconnectedEvent?.Invoke(this, new EventArgs());
+                }
+            }, null);
+        }
+
+        /// <inheritdoc />
+        public void Stop()
+        {
+            try
+            {
+                // Close and Dispose run in finally even if draining throws because the pipe is
+                // already broken.
+                _pipeClient.WaitForPipeDrain();
+            }
+            finally
+            {
+                _pipeClient.Close();
+                _pipeClient.Dispose();
+                _pipeClient = null;
+                _Connected = false;
+            }
+        }
+
+        /// <inheritdoc />
+        public Task<TaskResult> SendMessage(string message)
+        {
+            var taskCompletionSource = new TaskCompletionSource<TaskResult>();
+
+            // When there is no connection, sending first connects again and then calls itself. If
+            // Start throws, the exception reaches the caller.
+            if (_Connected && _pipeClient.IsConnected)
+            {
+                var messageBytes = Encoding.UTF8.GetBytes(message);
+
+                _pipeClient.BeginWrite(messageBytes, 0, messageBytes.Length, (asyncResult) =>
+                {
+                    try
+                    {
+                        // Any exception from EndWrite or Flush faults the returned task instead of
+                        // being thrown on the callback thread.
+                        taskCompletionSource.SetResult(EndWriteCallBack(asyncResult));
+                    }
+                    catch (Exception ex)
+                    {
+                        taskCompletionSource.SetException(ex);
+                    }
+                }, null);
+            }
+            else
+            {
+                Start();
+                return SendMessage(message);
+            }
+
+            return taskCompletionSource.Task;
+        }
+
+        /// <summary>
+        /// Called when the write to the pipe has finished. Will relay events and information to the underying
+        /// <see cref="TaskCompletionSource{TResult}"/>
+        /// </summary>
+        /// <param name="asyncResult">
+        /// The result of the asynchronous operation
+        /// </param>
+        /// <returns>
+        /// A successful <see cref="TaskResult"/> once the write has been completed and flushed
+        /// </returns>
+        /// <seealso cref="SendMessage"/>
+        private TaskResult EndWriteCallBack(IAsyncResult asyncResult)
+        {
+            _pipeClient.EndWrite(asyncResult);
+            _pipeClient.Flush();
+
+            return new TaskResult { IsSuccess = true };
+        }
+    }
+}

@@ -1,0 +1,80 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using IXRIVIA.Core;
+using TelvoVio.Core;
+
+namespace TelvoVio.Helpers
+{
+    static class PluginLoader
+    {
+        /// <summary>
+        /// Cached once so every candidate type is tested against the same IRasPlugin type object.
+        /// </summary>
+        static private readonly Type IRasType = typeof(IRasPlugin);
+
+        /// <summary>
+        /// Sources are read in order: the plugins folder beside the entry assembly, then
+        /// PathResolver.RasPluginPath, then the entry assembly itself. Only the first type with a
+        /// given simple name is kept, so a later type of the same name is dropped.
+        /// </summary>
+        public static IEnumerable<Type> LoadAndEnumeratePluginTypes()
+        {
+            /// <summary>
+            /// A <see cref="HashSet{T}"/> containing the names of plugins already in the list.
+            /// Prevents loading multiple instances of the same plugin.
+            /// </summary>
+            var loadedPlugins = new HashSet<string>();
+
+            // The sequence is lazy; assemblies are only loaded while a caller enumerates it, and
+            // the name set is shared across one enumeration only.
+            return LoadAndEnumeratePluginTypesInDirectory(Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "plugins"))
+                .Concat(LoadAndEnumeratePluginTypesInDirectory(PathResolver.RasPluginPath))
+                .Concat(LoadInternalPluginTypes())
+                .Where(type =>
+                {
+                    // Dedup is by type.Name alone, not full name, so two plugins in different
+                    // namespaces with the same class name collide and only the earlier one
+                    // survives.
+                    if (!loadedPlugins.Contains(type.Name))
+                    {
+                        loadedPlugins.Add(type.Name);
+                        return true;
+                    }
+                    return false;
+                });
+        }
+
+        public static IEnumerable<Type> LoadAndEnumeratePluginTypesInDirectory(string directory)
+        {
+            // A missing directory yields nothing instead of throwing; only top-level .dll files
+            // are scanned.
+            if (Directory.Exists(directory))
+                foreach (string file in Directory.EnumerateFiles(directory, "*.dll", SearchOption.TopDirectoryOnly))
+                    foreach (var pluginType in TryLoadPluginAssembly(file))
+                        yield return pluginType;
+        }
+
+        /// <summary>
+        /// Any failure to load the file or resolve its types throws out of the enumeration and
+        /// stops all later plugins from loading.
+        /// </summary>
+        public static IEnumerable<Type> TryLoadPluginAssembly(string assemblyPath)
+        {
+            Assembly pluginAssembly = Assembly.LoadFrom(assemblyPath);
+
+            // Only concrete classes implementing IRasPlugin are returned; interfaces and abstract
+            // bases such as RasPluginBase are skipped.
+            return pluginAssembly.GetTypes().Where(type => !type.IsAbstract && type.IsClass && IRasType.IsAssignableFrom(type));
+        }
+
+        /// <summary>
+        /// Picks up plugin classes compiled into the service itself; these come last, so a
+        /// same-named external plugin takes precedence.
+        /// </summary>
+        public static IEnumerable<Type> LoadInternalPluginTypes() => 
+            Assembly.GetEntryAssembly().GetTypes().Where(type => !type.IsAbstract && type.IsClass && IRasType.IsAssignableFrom(type));
+    }
+}

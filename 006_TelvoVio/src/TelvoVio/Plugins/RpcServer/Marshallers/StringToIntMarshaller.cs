@@ -1,0 +1,12 @@
+namespace TelvoVio.Plugins.RpcServer.Marshallers
+{
+    [TypeMarshaller(typeof(int), typeof(string))]
+    public class StringToIntMarshaller : ITypeMarshaller
+    {
+        public bool TryMarshalObject(object sourceObject, out object result)
+        {
+            result = ((int)sourceObject).ToString();
+            return true;
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace IXRIVIA.IPC.Contracts.Launcher.Commands
+{
+    public interface ILauncherCommand
+    {
+        LauncherIpcCommand Command { get; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace IXRIVIA.IPC.Contracts.Launcher.Commands
+{
+    public enum LaunchIntent 
+    {
+        BootLaunch,
+        SupervisedLaunch
+    }
+}

@@ -1,0 +1,7 @@
+namespace IXRIVIA
+{
+    public abstract class NamedValueCacheKeyEventArgs
+    {
+        public string Key { get; internal set; }
+    }
+}
