@@ -20,9 +20,9 @@ public static class PipeChannelExtensions
         {
             ClientId = peer.Guid,
             CorrelationId = Guid.NewGuid(),
-            Type = PipeMessageEnvelopeType.Message,
-            Mode = MessageMode.MessageCompletionSource,
+            Type = PipeMessageEnvelopeType.Msg,
+            Mode = MessageMode.RequireAcknowledgment,
             Data = LauncherCommandCache.Instance.CommandToMessage(command),
-        }, MessageMode.MessageCompletionSource, cancellationToken);
+        }, MessageMode.RequireAcknowledgment, cancellationToken);
     }
 }

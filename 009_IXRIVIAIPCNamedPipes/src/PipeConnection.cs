@@ -198,9 +198,9 @@ namespace IXRIVIA.IPC.NamedPipes
                     // 1) we receive data larger than the buffer size, so we build up a partial frame to emit as soon as the full frame has been read
                     // 2) we receive multiple frames, so we need to emit all of them
 
-                    var chunker = new ByteArrayChunker(bytes: buffer,
-                                                       needleSize: 10,
-                                                       startIndex: 0,
+                    var chunker = new ByteArrayChunker(memory: buffer,
+                                                       delimiter: 10,
+                                                       start: 0,
                                                        length: bytesRead);
 
                     while(chunker.MoveNext())

@@ -22,5 +22,12 @@ namespace IXRIVIA.IPC.NamedPipes
         /// Gets the <see cref="PipeConnection.Guid"/> for the <see cref="PipeConnection"/> that sent the message.
         /// </summary>
         public Guid ClientId { get; private set; }
+
+        public PipeMessage(PipeMessageEnvelope envelope, Guid clientId)
+        {
+            this.envelope = envelope;
+            ClientId = clientId;
+            data = new Lazy<TMessage>(() => envelope.Data as TMessage ?? (envelope.Data as JToken)?.ToObject<TMessage>());
+        }
     }
 }
