@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Newtonsoft.Json;
 using System.Threading.Tasks;
 using System.IO;
-using IXRIVIA.DownloadManager.MimeType;
+using MimeTypes;
 using System.Net.Http;
 using IXRIVIA.DownloadManager.Extensions.Internal;
 
