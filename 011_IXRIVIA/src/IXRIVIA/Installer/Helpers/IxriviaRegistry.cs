@@ -41,6 +41,21 @@ namespace IXRIVIA.Installer.Helpers
             return (T)registryValue;
         }
 
+        /// <summary>
+        /// As GetRegistryValue, but answers defaultValue where that throws a RegistryValueException.
+        /// </summary>
+        public static T GetRegistryValueOrDefault<T>(string value, T defaultValue)
+        {
+            try
+            {
+                return GetRegistryValue<T>(value);
+            }
+            catch (RegistryValueException)
+            {
+                return defaultValue;
+            }
+        }
+
         public static void SetRegistryValue(string value, object newValue)
         {
             var key = Registry.LocalMachine.OpenSubKey(_subKey);
