@@ -21,3 +21,30 @@ int RegisterWindowMessage(const char *name)
 }
 int ChangeWindowMessageFilterEx(void *hWnd, uint32_t msg, uint32_t action, void *changeInfo) { return 1; }
 
+
+/* ---- 005 IXRIVIA.Uninstall (kernel32, advapi32, wtsapi32) ---- */
+void *GetCurrentProcess(void) { return (void *)(intptr_t)-1; }
+/* Queueing a path for deletion at the next boot: accepted (nothing is deleted here). */
+int MoveFileEx(const void *existingFileName, const void *newFileName, uint32_t flags) { return 1; }
+/* Token and privilege calls succeed and leave their out parameters zeroed. */
+int OpenProcessToken(void *process, int desiredAccess, void *token) { return 1; }
+int LookupPrivilegeValue(const char *systemName, const char *name, void *luid) { return 1; }
+int AdjustTokenPrivileges(void *token, int disableAll, void *newState, int length, void *previousState, void *returnLength) { return 1; }
+/* This stand-in never shuts the machine down: the request is refused. */
+int InitiateSystemShutdown(const char *machineName, const char *message, int timeout, int forceAppsClosed, int reboot) { return 0; }
+/* LSA: STATUS_SUCCESS with a zero policy handle; secrets are not kept. */
+uint32_t LsaOpenPolicy(void *systemName, void *objectAttributes, uint32_t desiredAccess, void **policyHandle) { if (policyHandle) *policyHandle = 0; return 0; }
+uint32_t LsaStorePrivateData(void *policyHandle, void *keyName, void *privateData) { return 0; }
+uint32_t LsaNtStatusToWinError(uint32_t status) { return status; }
+uint32_t LsaClose(void *policyHandle) { return 0; }
+int RegLoadKey(uint32_t key, const char *subKey, const char *file) { return 0; }
+int RegUnLoadKey(uint32_t key, const char *subKey) { return 0; }
+/* No service control manager here: opening it answers a null handle. */
+void *OpenSCManagerW(const void *machineName, const void *databaseName, uint32_t desiredAccess) { return 0; }
+void *OpenServiceW(void *scManager, const void *serviceName, uint32_t desiredAccess) { return 0; }
+int DeleteService(void *service) { return 0; }
+int CloseServiceHandle(void *handle) { return 1; }
+/* Terminal services: no sessions are listed. */
+int WTSEnumerateSessionsW(void *server, int reserved, int version, void **sessionInfo, int *count) { if (sessionInfo) *sessionInfo = 0; if (count) *count = 0; return 1; }
+int WTSQuerySessionInformationW(void *server, int sessionId, int infoClass, void **buffer, int *bytesReturned) { if (buffer) *buffer = 0; if (bytesReturned) *bytesReturned = 0; return 0; }
+void WTSFreeMemory(void *memory) { }

@@ -8,6 +8,7 @@ using System.Windows.Forms;
 using Microsoft.Extensions.Logging;
 
 using IXRIVIA.Uninstall.Uninstaller;
+using IXRIVIA.Installer.Helpers;
 using IXRIVIA.Uninstaller.Helpers;
 
 namespace IXRIVIA.Uninstall

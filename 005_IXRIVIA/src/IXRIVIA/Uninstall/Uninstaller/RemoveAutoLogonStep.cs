@@ -4,11 +4,11 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 
-using Native;
+using IXRIVIA.Uninstall.Helpers;
 
 using Newtonsoft.Json;
 
-using IXRIVIA.Uninstaller.Helpers;
+using IXRIVIA.Installer.Helpers;
 
 namespace IXRIVIA.Uninstall.Uninstaller
 {
@@ -54,7 +54,7 @@ namespace IXRIVIA.Uninstall.Uninstaller
                     // used for auto-login to their default value
                     foreach (var (label, action) in new(string, Action)[]
                     {
-                        ("delete 'DefaultPassword' LSA data", () => new LSAutil(@"DefaultPassword").SetSecret("")),
+                        ("delete 'DefaultPassword' LSA data", () => new LsaUtil(@"DefaultPassword").ClearSecret()),
                         ("clear 'AutoLogonSID' value", () => winlogon.SetValue(@"AutoLogonSID", "", RegistryValueKind.String)),
                         ("clear 'DefaultUserName' value", () => winlogon.SetValue(@"DefaultUserName", "", RegistryValueKind.String)),
                         ("set 'AutoAdminLogon' value to 0", () => winlogon.SetValue(@"AutoAdminLogon", 0, RegistryValueKind.DWord)),
@@ -81,7 +81,7 @@ namespace IXRIVIA.Uninstall.Uninstaller
         {
             try
             {
-                var json = Installer.Helpers.NamedValueCache.Instance.GetValue("dedicated_users");
+                var json = NamedValueCache.Instance.GetValue("dedicated_users");
                 if (string.IsNullOrEmpty(json))
                 {
                     _logger.LogInformation("no dedicated_users key found; skipping shell restoration");

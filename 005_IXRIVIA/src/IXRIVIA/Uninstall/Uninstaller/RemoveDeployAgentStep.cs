@@ -3,8 +3,9 @@ using System.Threading.Tasks;
 
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32.TaskScheduler;
+using Task = System.Threading.Tasks.Task;
 
-using IXRIVIA.Uninstaller.Helpers;
+using IXRIVIA.Installer.Helpers;
 
 namespace IXRIVIA.Uninstall.Uninstaller
 {

@@ -9,7 +9,7 @@ using IXRIVIA.Core;
 
 using IXRIVIA.Branding;
 
-using IXRIVIA.Uninstaller.Helpers;
+using IXRIVIA.Installer.Helpers;
 
 using Environment = System.Environment;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Threading.Tasks;
 
-using IXRIVIA.Uninstaller.Helpers;
+using IXRIVIA.Installer.Helpers;
 
 using Microsoft.Extensions.Logging;
 

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 
-using IXRIVIA.Uninstaller.Helpers;
+using IXRIVIA.Installer.Helpers;
 
 namespace IXRIVIA.Uninstall.Uninstaller
 {

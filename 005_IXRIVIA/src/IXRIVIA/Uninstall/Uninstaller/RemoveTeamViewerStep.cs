@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
+using IXRIVIA.Installer.Helpers;
 using IXRIVIA.Uninstaller.Helpers;
 using System;
 using System.Collections.Generic;

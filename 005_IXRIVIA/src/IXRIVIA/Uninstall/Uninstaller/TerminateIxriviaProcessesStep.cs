@@ -8,7 +8,7 @@ using Microsoft.Extensions.Logging;
 
 using Polyfills;
 
-using IXRIVIA.Uninstaller.Helpers;
+using IXRIVIA.Installer.Helpers;
 
 namespace IXRIVIA.Uninstall.Uninstaller
 {
