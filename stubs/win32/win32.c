@@ -48,3 +48,29 @@ int CloseServiceHandle(void *handle) { return 1; }
 int WTSEnumerateSessionsW(void *server, int reserved, int version, void **sessionInfo, int *count) { if (sessionInfo) *sessionInfo = 0; if (count) *count = 0; return 1; }
 int WTSQuerySessionInformationW(void *server, int sessionId, int infoClass, void **buffer, int *bytesReturned) { if (buffer) *buffer = 0; if (bytesReturned) *bytesReturned = 0; return 0; }
 void WTSFreeMemory(void *memory) { }
+
+/* ---- 006 TelvoVio, the RAS service (kernel32) ---- */
+/* This machine's clock and time zone are left alone: a request to set them is accepted and not carried out. */
+int SetSystemTime(const void *systemTime) { return 1; }
+int SetTimeZoneInformation(const void *timeZoneInformation) { return 1; }
+int SetDynamicTimeZoneInformation(const void *dynamicTimeZoneInformation) { return 1; }
+/* A process handle names no image file here: the query fails and callers go by the process name. */
+int QueryFullProcessImageName(void *process, uint32_t flags, char *exeName, uint32_t *size) { return 0; }
+int CloseHandle(void *handle) { return 1; }
+
+/* ---- 011 IXRIVIA.Installer (user32, ntdll) ---- */
+/* No other window is shown or hidden here; releasing the mouse capture succeeds. */
+int ShowWindowAsync(void *hWnd, int cmdShow) { return 0; }
+int ReleaseCapture(void) { return 1; }
+/* ProcessBasicInformation (class 0) of this process: its own and its parent's process id. */
+int32_t NtQueryInformationProcess(void *process, int infoClass, void *info, uint32_t length, uint32_t *returnLength)
+{
+    intptr_t *pbi = (intptr_t *)info;
+    if (infoClass != 0) return (int32_t)0xC0000003; /* STATUS_INVALID_INFO_CLASS */
+    if (info == 0 || length < 6 * sizeof(intptr_t)) return (int32_t)0xC0000004; /* STATUS_INFO_LENGTH_MISMATCH */
+    memset(info, 0, length);
+    pbi[4] = (intptr_t)getpid();
+    pbi[5] = (intptr_t)getppid();
+    if (returnLength) *returnLength = 6 * sizeof(intptr_t);
+    return 0;
+}
