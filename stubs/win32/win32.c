@@ -74,3 +74,21 @@ int32_t NtQueryInformationProcess(void *process, int infoClass, void *info, uint
     if (returnLength) *returnLength = 6 * sizeof(intptr_t);
     return 0;
 }
+
+/* ---- 004 IXRIVIA.Launcher (kernel32, user32, powrprof) ---- */
+/* A program started from a shell here always has its parent's terminal, so attaching succeeds. */
+int AttachConsole(int processId) { return 1; }
+int BaseFlushAppcompatCache(void) { return 1; }
+/* No top-level windows of other processes exist here: nothing is enumerated, rectangles are empty. */
+int EnumThreadWindows(uint32_t threadId, void *callback, intptr_t lParam) { return 1; }
+int GetWindowRect(void *hWnd, int32_t *rect) { if (rect) memset(rect, 0, 4 * sizeof(int32_t)); return 1; }
+int PrintWindow(void *hWnd, void *hdc, uint32_t flags) { return 1; }
+int PostMessage(void *hWnd, uint32_t msg, intptr_t wParam, intptr_t lParam) { return hWnd != 0; }
+/* One power scheme, the zero GUID; writes to it are accepted. */
+static unsigned char ix_active_power_scheme[16];
+uint32_t PowerGetActiveScheme(void *userRootPowerKey, void **activePolicyGuid) { if (activePolicyGuid) *activePolicyGuid = ix_active_power_scheme; return 0; }
+uint32_t PowerWriteACValueIndex(void *rootPowerKey, const void *scheme, const void *subgroup, const void *setting, uint32_t value) { return 0; }
+uint32_t PowerWriteDCValueIndex(void *rootPowerKey, const void *scheme, const void *subgroup, const void *setting, uint32_t value) { return 0; }
+uint32_t PowerSetActiveScheme(void *userRootPowerKey, const void *scheme) { return 0; }
+/* Memory handed out by the stand-ins is static, so freeing it does nothing. */
+void *LocalFree(void *memory) { return 0; }

@@ -383,7 +383,7 @@ namespace IXRIVIA.Launcher.State
 
         private static string GetDefaultBootLauncherPath()
         {
-            var defaultBootLauncherPath= Path.Combine(Core.PathResolver.IxriviaProgramFiles, "IXRIVIA.DigitalSignage.exe");
+            var defaultBootLauncherPath= Path.Combine(IXRIVIA.Core.PathResolver.IxriviaProgramFiles, "IXRIVIA.DigitalSignage.exe");
 
             if (!File.Exists(defaultBootLauncherPath))
             {

@@ -8,6 +8,7 @@ using Microsoft.Extensions.Logging;
 using IXRIVIA.DigitalSignage.Configuration;
 using IXRIVIA.Extensions;
 using IXRIVIA.IPC.Contracts.Launcher.Commands;
+using IXRIVIA.Launcher.Extensions;
 using IXRIVIA.Launcher.Helpers;
 using IXRIVIA.Launcher.IPC;
 
