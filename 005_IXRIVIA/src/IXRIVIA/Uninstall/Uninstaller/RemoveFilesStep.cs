@@ -152,6 +152,12 @@ namespace IXRIVIA.Uninstall.Uninstaller
 
             foreach (var desktop in desktops)
             {
+                // GetFolderPath answers "" for a desktop folder that does not exist.
+                if (!Directory.Exists(desktop))
+                {
+                    continue;
+                }
+
                 // Shortcuts are matched by the branding title as a prefix. With a title of "Foo",
                 // both "Foo.lnk" and "Foo Admin.lnk" are removed from the all-users and
                 // current-user desktops.
