@@ -1,0 +1,61 @@
+using System.Runtime.InteropServices;
+
+namespace TelvoVio.Plugins.SystemTime
+{
+    /// <summary>
+    /// The Win32 SYSTEMTIME layout, as the time zone structures and the registry's TZI value hold
+    /// it: a transition date when wYear is 0 (wDay is then the week of the month, 5 = last).
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct SYSTEMTIME
+    {
+        public ushort wYear;
+        public ushort wMonth;
+        public ushort wDayOfWeek;
+        public ushort wDay;
+        public ushort wHour;
+        public ushort wMinute;
+        public ushort wSecond;
+        public ushort wMilliseconds;
+    }
+
+    /// <summary>
+    /// The Win32 TIME_ZONE_INFORMATION structure that SetTimeZoneInformation takes. Biases are in
+    /// minutes, UTC = local time + bias.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    public struct TimeZoneInformation
+    {
+        public int Bias;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+        public string StandardName;
+        public SYSTEMTIME StandardDate;
+        public int StandardBias;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+        public string DaylightName;
+        public SYSTEMTIME DaylightDate;
+        public int DaylightBias;
+    }
+
+    /// <summary>
+    /// The Win32 DYNAMIC_TIME_ZONE_INFORMATION structure that SetDynamicTimeZoneInformation takes:
+    /// TIME_ZONE_INFORMATION followed by the registry key name of the zone.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    public struct DynamicTimeZoneInformation
+    {
+        public int Bias;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+        public string StandardName;
+        public SYSTEMTIME StandardDate;
+        public int StandardBias;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+        public string DaylightName;
+        public SYSTEMTIME DaylightDate;
+        public int DaylightBias;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+        public string TimeZoneKeyName;
+        [MarshalAs(UnmanagedType.U1)]
+        public bool DynamicDaylightTimeDisabled;
+    }
+}
