@@ -290,7 +290,7 @@ namespace IXRIVIA.Persistence.DiskQueue
                 int i = 0;
                 while (items.Count < count)
                 {
-                    if (i >= _blockSize || currentBlock.Count() <= 0) // block file exhausted, load next block
+                    if (currentBlock != _tail && i >= currentBlock.Count()) // block file exhausted, load next block
                     {
                         var nextName = (currentBlock.BlockId + 1).ToString().PadLeft(8, '0');
                         if (currentBlock != _head && currentBlock != _tail)
