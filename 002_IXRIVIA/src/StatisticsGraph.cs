@@ -267,7 +267,7 @@ namespace IXRIVIA
                     {
                         // Average returns a double, so this division keeps fractions; for example
                         // a mean of 524,288,000 bytes gives 500 MB.
-                        var mean = this._MemoryUtilizationMeasurements.Average(m => m.SystemAvailableMemory) / (1024 * 1024 /* bytes per MB */);
+                        var mean = this._MemoryUtilizationMeasurements.Average(m => (double) m.SystemAvailableMemory) / (1024 * 1024 /* bytes per MB */);
                         var average = this._MemoryUtilizationMeasurements.Last().Timestamp;
                         
                         this._MemoryUtilizationMeasurements.Clear();

@@ -10,7 +10,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading.Tasks;
 using IXRIVIA.DeviceInfo.Native;
-using IXRIVIA.Persistence.Interfaces.Services;
 
 namespace IXRIVIA.DeviceInfo
 {

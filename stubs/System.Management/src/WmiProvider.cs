@@ -192,6 +192,9 @@ namespace System.Management
             }).ToList();
         }
 
+        /// <summary>SMBIOS memory form factor codes to WMI's (SIMM 3 -> 7, DIMM 9 -> 8, SODIMM 13 -> 12, ...).</summary>
+        private static readonly ushort[] SmbiosFormFactor = { 0, 1, 0, 7, 2, 1, 3, 4, 6, 8, 9, 1, 11, 12, 13, 8, 1 };
+
         private static IEnumerable<WmiInstance> PhysicalMemory()
         {
             // SMBIOS type 17 (memory device) records, as the kernel exposes them
@@ -231,7 +234,7 @@ namespace System.Management
                 list.Add(new WmiInstance("Win32_PhysicalMemory", null,
                     "Capacity", capacity,
                     "DeviceLocator", Str(0x10),
-                    "FormFactor", (ushort) raw[0x0E],
+                    "FormFactor", raw[0x0E] < SmbiosFormFactor.Length ? SmbiosFormFactor[raw[0x0E]] : (ushort) 0,
                     "Manufacturer", Str(0x17),
                     "PartNumber", Str(0x1A),
                     "SerialNumber", Str(0x18),
