@@ -25,8 +25,8 @@ namespace IXRIVIA.Installer.Steps
             return Task.Run(() =>
             {
                 var appVersion = _entryAssembly.GetCustomAttribute<AssemblyFileVersionAttribute>().Version;
-                var payloadPath = System.IO.Path.Combine(Core.PathResolver.IxriviaProgramFiles, appVersion, "IXRIVIA.Presenter.exe");
-                var launcherPath = System.IO.Path.Combine(Core.PathResolver.IxriviaProgramFiles, "IXRIVIA.Launcher.exe");
+                var payloadPath = System.IO.Path.GetFullPath(System.IO.Path.Combine(Core.PathResolver.IxriviaProgramFiles, appVersion, "IXRIVIA.Presenter.exe"));
+                var launcherPath = System.IO.Path.GetFullPath(System.IO.Path.Combine(Core.PathResolver.IxriviaProgramFiles, "IXRIVIA.Launcher.exe"));
 
                 var launcherProc = new Process
                 {
