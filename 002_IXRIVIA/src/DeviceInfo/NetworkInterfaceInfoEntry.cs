@@ -68,11 +68,18 @@ namespace IXRIVIA.DeviceInfo
 
                 Speed = _interface.Speed;
 
-                var statistics = _interface.GetIPStatistics();
+                try
+                {
+                    var statistics = _interface.GetIPStatistics();
 
-                BytesSent = statistics.BytesSent;
+                    BytesSent = statistics.BytesSent;
 
-                BytesReceived = statistics.BytesReceived;
+                    BytesReceived = statistics.BytesReceived;
+                }
+                catch (Exception)
+                {
+                    // Counters the platform does not give keep their last values.
+                }
 
                 if (skipExtended)
                 {

@@ -39,10 +39,20 @@ namespace IXRIVIA.DeviceInfo
                 
                 _lastUpdated = DateTime.UtcNow;
                 
-                var serviceMap = ServiceController
-                    .GetServices()
-                    .Where(service => _servicesToWatch.Contains(service.ServiceName))
-                    .ToDictionary(service => service.ServiceName, service => service);
+                Dictionary<string, ServiceController> serviceMap;
+                try
+                {
+                    serviceMap = ServiceController
+                        .GetServices()
+                        .Where(service => _servicesToWatch.Contains(service.ServiceName))
+                        .ToDictionary(service => service.ServiceName, service => service);
+                }
+                catch (Exception)
+                {
+                    // No service control manager to ask: the list stays as it was (empty at first),
+                    // and the rest of the device information still refreshes.
+                    return;
+                }
                 
                 // Keeps the configured order and reports watched services that are not installed
                 // as missing. The lazy Select builds new entries on each enumeration, from the
