@@ -310,7 +310,7 @@ namespace IXRIVIA
             }));
 
             _statisticsGraph = new StatisticsGraph(new ProcessInformation<Process>(Process.GetCurrentProcess()));
-            _statisticsGraph.WatchForProcessesByName("CefSharp.BrowserSubprocess", "IXRIVIA.Launcher");
+            _statisticsGraph.WatchForProcessesByName(new[] { "CefSharp.BrowserSubprocess", "IXRIVIA.Launcher" });
             _statisticsGraph.FormClosing += StatisticsGraph_FormClosing;
 
             SetTargetTopMostFormInternal();
@@ -349,7 +349,7 @@ namespace IXRIVIA
             // send the terminate command prior to shutting down
             PipeClientManager.Instance.SendCommand(new TerminateCommand
             {
-                Intent = TerminateIntent.ShutdownOperatingSystem,
+                Intent = TerminateIntent.Signage,
                 Source = source
             });
 

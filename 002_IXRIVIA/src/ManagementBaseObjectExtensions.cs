@@ -4,7 +4,7 @@ namespace IXRIVIA
 {
     internal static class ManagementBaseObjectExtensions
     {
-        public static T GetManagementObjectEntryOrDefault<T>(this ManagementBaseObject obj, string key, T defaultValue)
+        public static T GetManagementObjectEntryOrDefault<T>(this ManagementBaseObject obj, string key, T defaultValue = default)
         {
             try
             {

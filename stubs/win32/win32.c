@@ -92,6 +92,8 @@ uint32_t PowerWriteDCValueIndex(void *rootPowerKey, const void *scheme, const vo
 uint32_t PowerSetActiveScheme(void *userRootPowerKey, const void *scheme) { return 0; }
 /* Memory handed out by the stand-ins is static, so freeing it does nothing. */
 void *LocalFree(void *memory) { return 0; }
+/* Every window here answers at once. */
+intptr_t SendMessageTimeout(void *hWnd, uint32_t msg, intptr_t wParam, intptr_t lParam, uint32_t flags, uint32_t timeout, intptr_t *result) { if (result) *result = 0; return 1; }
 
 /* ---- 002 IXRIVIA.Presenter device information and statistics (user32, wlanapi, pdh, kernel32) ---- */
 #include <stdio.h>
@@ -414,3 +416,53 @@ uint32_t PdhCloseQuery(struct ix_query *query)
     free(query);
     return 0;
 }
+
+/* ---- 002 IXRIVIA.Presenter window, power and display (kernel32, user32) ---- */
+/* The error mode and execution state are kept and the previous one answered, as Windows does. */
+static uint32_t ix_error_mode, ix_execution_state = 0x80000000u;
+uint32_t SetErrorMode(uint32_t mode) { uint32_t previous = ix_error_mode; ix_error_mode = mode; return previous; }
+uint32_t SetThreadExecutionState(uint32_t flags)
+{
+    uint32_t previous = ix_execution_state;
+    ix_execution_state = (flags & 0x80000000u) ? flags : (ix_execution_state | flags);
+    return previous;
+}
+/* This machine's time zone (TIME_ZONE_INFORMATION: bias in minutes west of UTC, names in UTF-16). */
+uint32_t GetTimeZoneInformation(uint8_t *tzi)
+{
+    time_t now = time(0);
+    struct tm local;
+    if (!tzi) return 0xFFFFFFFFu;
+    memset(tzi, 0, 172);
+    localtime_r(&now, &local);
+    tzset();
+    *(int32_t *)tzi = (int32_t)(-local.tm_gmtoff / 60);
+    ix_to_utf16(tzname[0], (uint16_t *)(tzi + 4), 32);
+    ix_to_utf16(tzname[1], (uint16_t *)(tzi + 88), 32);
+    return local.tm_isdst > 0 ? 2 : 1;
+}
+/* Global hot keys and other processes' windows are Windows-only: registration is accepted, no
+   WM_HOTKEY ever comes, no foreign window is enumerated, and ordering or focusing succeeds. */
+int RegisterHotKey(void *hWnd, int id, uint32_t modifiers, uint32_t vk) { return 1; }
+int UnregisterHotKey(void *hWnd, int id) { return 1; }
+void *GetForegroundWindow(void) { return 0; }
+int SetForegroundWindow(void *hWnd) { return hWnd != 0; }
+int SetWindowPos(void *hWnd, void *after, int x, int y, int cx, int cy, uint32_t flags) { return hWnd != 0; }
+void *GetShellWindow(void) { return 0; }
+int EnumWindows(void *callback, intptr_t lParam) { return 1; }
+int IsWindowVisible(void *hWnd) { return 0; }
+int GetWindowTextLength(void *hWnd) { return 0; }
+int GetWindowText(void *hWnd, uint16_t *text, int maxCount) { if (text && maxCount > 0) text[0] = 0; return 0; }
+uint32_t GetWindowThreadProcessId(void *hWnd, uint32_t *processId) { if (processId) *processId = (uint32_t)getpid(); return 0; }
+/* The display mode can't be changed here: the one it has is accepted, any other is a bad mode. */
+int32_t ChangeDisplaySettingsW(const uint8_t *devMode, uint32_t flags)
+{
+    char display[64];
+    int width, height, depth;
+    if (!devMode || !ix_screen(&width, &height, &depth, display, sizeof display)) return -1;
+    if (*(const uint32_t *)(devMode + 172) == (uint32_t)width && *(const uint32_t *)(devMode + 176) == (uint32_t)height
+        && *(const uint32_t *)(devMode + 168) == (uint32_t)depth && *(const uint32_t *)(devMode + 84) == 0) return 0;
+    return -2;
+}
+/* No keyboard device to inject into: the events are taken as sent. */
+uint32_t SendInput(uint32_t count, const void *inputs, int size) { return count; }

@@ -1,5 +1,5 @@
 using CefSharp;
-using DownloadManager = IXRIVIA.DownloadManager.DownloadManager;
+using IXRIVIA.DownloadManager.LocalCache;
 using IXRIVIA.Helpers;
 using System;
 using System.Threading.Tasks;
@@ -7,6 +7,7 @@ using Microsoft.Extensions.Logging;
 
 namespace IXRIVIA.CEF
 {
+	using DownloadManager = global::IXRIVIA.DownloadManager.DownloadManager;
 	/// <summary>
 	/// Singleton holding the methods that page scripts call for cache lookups, background caching,
 	/// playback records and browser actions.

@@ -38,7 +38,7 @@ namespace IXRIVIA.CEF
         
         private void InitializeVlc()
         {
-            Core.Initialize();
+            LibVLCSharp.Shared.Core.Initialize();
             _vlc = new LibVLC();
         }
 

@@ -4,7 +4,6 @@ using CefSharp;
 using Microsoft.Extensions.Logging;
 using IXRIVIA.Helpers;
 using IXRIVIA.IPC.Contracts.Launcher.Commands;
-using IXRIVIA.IPC.Contracts.Launcher.Notifications;
 using Rectangle = System.Drawing.Rectangle;
 
 namespace IXRIVIA.CEF

@@ -12,7 +12,6 @@ using IXRIVIA.DigitalSignage.Configuration;
 using IXRIVIA.DownloadManager;
 using IXRIVIA.DownloadManager.LocalCache;
 using IXRIVIA.Helpers;
-using IXRIVIA.IO;
 using IXRIVIA.Native;
 using IXRIVIA.NetProxy;
 using System;
@@ -215,12 +214,13 @@ namespace IXRIVIA.DigitalSignage
 
             _logger.LogDebug($"initializing DownloadManager; asset cache path is {PathResolver.AssetCachePath}");
             DownloadManager.DownloadManager.Instance.LocalCache = new JsonLocalCache(PathResolver.AssetCachePath, null);
+            global::IXRIVIA.DownloadManager.Downloaders.IxriviaAssetChunkedDownloader.ApiBaseUri = new Uri(_config.ApiBaseUrl);
 
             _config.StartupUrl = opts.PowerOnSelfTest ? "resource://post.html" : "resource://bootstrap.html";
             _logger.LogDebug($"browser startup URL is {_config.StartupUrl}");
 
-            Application.EnableVisualStyles();
-            Application.SetCompatibleTextRenderingDefault(false);
+            System.Windows.Forms.Application.EnableVisualStyles();
+            System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
 
             // POST should *never* touch the network configuration
             if (!opts.PowerOnSelfTest)
@@ -262,7 +262,7 @@ namespace IXRIVIA.DigitalSignage
             );
 
             _logger.LogInformation("launching presentation browser window");
-            Application.Run(new Main(opts.PowerOnSelfTest, _config.StartupUrl));
+            System.Windows.Forms.Application.Run(new Main(opts.PowerOnSelfTest, _config.StartupUrl));
 
             _logger.LogInformation("main browser window has exited; shutting down IXRIVIA.Presenter");
 

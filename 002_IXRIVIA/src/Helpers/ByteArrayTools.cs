@@ -36,7 +36,7 @@ namespace IXRIVIA.Helpers
         /// </summary>
         /// <param name="ba">The array to convert.</param>
         /// <returns>String representation of the byte[] array in hexadecimal format.</returns>
-        public static string ByteArrayToString(byte[] ba)
+        public static string ByteArrayToString(this byte[] ba)
         {
             // Produces two lowercase hex digits per byte, so { 0x0A, 0xFF } becomes "0aff"; an
             // empty array gives an empty string.

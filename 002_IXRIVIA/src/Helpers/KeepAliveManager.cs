@@ -99,7 +99,7 @@ namespace IXRIVIA.Helpers
 
                     await PipeClientManager.Instance.SendCommand(new KeepAliveCommand
                     {
-                        Source = KeepAliveSource.Presenter,
+                        Source = KeepAliveSource.WebEngine,
                         ProcessId = _process.Id,
                         SessionId = _process.SessionId,
                         DeferTimeout = DeferTimeout

@@ -33,7 +33,7 @@ namespace IXRIVIA.Helpers
                 if (_channel == null)
                 {
                     var pipeClient = new NamedPipeClient(_pipeName);
-                    await pipeClient.Open();
+                    await pipeClient.Open(default);
 
                     _channel = pipeClient.AsChannel<LauncherIpcMessage, LauncherIpcResponse>();
                 }

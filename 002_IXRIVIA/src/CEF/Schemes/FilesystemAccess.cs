@@ -34,7 +34,7 @@ namespace IXRIVIA.CEF.Schemes
                     using (var reader = new StreamReader(stream))
                     {
                         fsWhitelistJson = reader.ReadToEnd();
-                        NamedValueCache.Instance.SetValue("fs_whitelist_default", fsWhitelistJson, readOnly: true);
+                        NamedValueCache.Instance.SetValue("fs_whitelist_default", fsWhitelistJson, isPersistent: true);
                     }
                 }
                 catch (Exception)

@@ -30,7 +30,7 @@ namespace IXRIVIA.CEF.Schemes
                     using (var reader = new StreamReader(stream))
                     {
                         mimetypeMapJson = reader.ReadToEnd();
-                        NamedValueCache.Instance.SetValue("mimetype_map_default", mimetypeMapJson, readOnly: true);
+                        NamedValueCache.Instance.SetValue("mimetype_map_default", mimetypeMapJson, isPersistent: true);
                     }
                 }
                 catch (Exception)

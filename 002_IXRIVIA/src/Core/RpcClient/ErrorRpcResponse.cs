@@ -1,4 +1,3 @@
-using IXRIVIA.Core.RpcServer;
 using System;
 
 namespace IXRIVIA.Core.RpcClient

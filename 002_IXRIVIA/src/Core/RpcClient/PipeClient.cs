@@ -3,7 +3,6 @@ using System.IO;
 using System.IO.Pipes;
 using System.Text;
 using System.Threading.Tasks;
-using IXRIVIA.Core.RpcServer;
 
 namespace IXRIVIA.Core.RpcClient
 {

@@ -1,0 +1,154 @@
+// Stand-in for CefSharp's Cef, CefSettings and CefCustomScheme: Initialize keeps the settings
+// (the registered schemes the browsers load through) and, with a remote debugging port, answers
+// the DevTools HTTP endpoint on 127.0.0.1 as Chromium does.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace CefSharp
+{
+    public class CefCustomScheme
+    {
+        public string SchemeName { get; set; }
+        public string DomainName { get; set; }
+        public bool IsStandard { get; set; } = true;
+        public bool IsLocal { get; set; }
+        public bool IsSecure { get; set; } = true;
+        public bool IsCorsEnabled { get; set; } = true;
+        public bool IsCSPBypassing { get; set; }
+        public bool IsFetchEnabled { get; set; } = true;
+        public ISchemeHandlerFactory SchemeHandlerFactory { get; set; }
+    }
+
+    public class CommandLineArgDictionary : Dictionary<string, string>
+    {
+        public void Add(string key) => Add(key, "1");
+    }
+
+    public class CefSettings
+    {
+        private readonly List<CefCustomScheme> _schemes = new List<CefCustomScheme>();
+
+        public string CachePath { get; set; }
+        public LogSeverity LogSeverity { get; set; }
+        public string LogFile { get; set; }
+        public int RemoteDebuggingPort { get; set; }
+        public CommandLineArgDictionary CefCommandLineArgs { get; } = new CommandLineArgDictionary();
+        public IEnumerable<CefCustomScheme> CefCustomSchemes => _schemes;
+
+        public void RegisterScheme(CefCustomScheme scheme) => _schemes.Add(scheme);
+    }
+
+    public static class Cef
+    {
+        private static TcpListener _devTools;
+
+        public static string ChromiumVersion => "0.0.0.0 (stand-in, no Chromium)";
+        public static string CefVersion => "0.0.0 (stand-in)";
+        public static string CefSharpVersion => typeof(Cef).Assembly.GetName().Version.ToString();
+        public static string CefCommitHash => "0000000";
+        public static bool IsInitialized { get; private set; }
+        public static TaskFactory UIThreadTaskFactory { get; } = new TaskFactory();
+
+        internal static CefSettings Settings { get; private set; } = new CefSettings();
+
+        public static bool Initialize(CefSettings settings, bool performDependencyCheck = true, IBrowserProcessHandler browserProcessHandler = null)
+        {
+            if (IsInitialized)
+                return false;
+
+            Settings = settings ?? new CefSettings();
+            if (!string.IsNullOrEmpty(Settings.CachePath))
+                Directory.CreateDirectory(Settings.CachePath);
+            if (Settings.RemoteDebuggingPort > 0)
+                StartDevToolsEndpoint(Settings.RemoteDebuggingPort);
+
+            IsInitialized = true;
+            return true;
+        }
+
+        public static void Shutdown()
+        {
+            _devTools?.Stop();
+            _devTools = null;
+            IsInitialized = false;
+        }
+
+        /// <summary>The registered factory for the URL's scheme (and domain, where the scheme names one).</summary>
+        internal static CefCustomScheme FindScheme(string url)
+        {
+            var colon = url.IndexOf(':');
+            if (colon < 1)
+                return null;
+            var scheme = url.Substring(0, colon);
+            string host = null;
+            try { host = new Uri(url).Host; } catch (UriFormatException) { }
+
+            return Settings.CefCustomSchemes
+                .Where(s => string.Equals(s.SchemeName, scheme, StringComparison.OrdinalIgnoreCase))
+                .Where(s => string.IsNullOrEmpty(s.DomainName) || string.Equals(s.DomainName, host, StringComparison.OrdinalIgnoreCase))
+                .OrderBy(s => string.IsNullOrEmpty(s.DomainName))
+                .FirstOrDefault();
+        }
+
+        private static void StartDevToolsEndpoint(int port)
+        {
+            _devTools = new TcpListener(IPAddress.Loopback, port);
+            _devTools.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            _devTools.Start();
+            var listener = _devTools;
+            new Thread(() =>
+            {
+                while (true)
+                {
+                    TcpClient client;
+                    try { client = listener.AcceptTcpClient(); }
+                    catch (Exception) { return; }
+                    Task.Run(() => AnswerDevTools(client, port));
+                }
+            }) { IsBackground = true, Name = "DevToolsEndpoint" }.Start();
+        }
+
+        /// <summary>GET /json/version and /json (the list of pages), as Chromium's DevTools endpoint answers them.</summary>
+        private static void AnswerDevTools(TcpClient client, int port)
+        {
+            using (client)
+            using (var stream = client.GetStream())
+            {
+                var reader = new StreamReader(stream, Encoding.ASCII);
+                var requestLine = reader.ReadLine() ?? "";
+                while (!string.IsNullOrEmpty(reader.ReadLine())) { }
+
+                var path = requestLine.Split(' ').Skip(1).FirstOrDefault() ?? "/";
+                string status = "200 OK", body;
+                if (path.StartsWith("/json/version"))
+                    body = $"{{\"Browser\":\"Chrome/{ChromiumVersion}\",\"Protocol-Version\":\"1.3\",\"User-Agent\":\"CefSharp {CefSharpVersion}\"}}";
+                else if (path == "/json" || path.StartsWith("/json/list"))
+                    body = "[" + string.Join(",", Browsers.Select(b => $"{{\"type\":\"page\",\"url\":\"{b.Address}\",\"webSocketDebuggerUrl\":\"ws://127.0.0.1:{port}/devtools/page/{b.GetBrowser().Identifier}\"}}")) + "]";
+                else
+                {
+                    status = "404 Not Found";
+                    body = "{}";
+                }
+
+                var bytes = Encoding.UTF8.GetBytes(body);
+                var head = Encoding.ASCII.GetBytes($"HTTP/1.1 {status}\r\nContent-Type: application/json\r\nContent-Length: {bytes.Length}\r\nConnection: close\r\n\r\n");
+                stream.Write(head, 0, head.Length);
+                stream.Write(bytes, 0, bytes.Length);
+            }
+        }
+
+        internal static readonly List<WinForms.ChromiumWebBrowser> BrowserList = new List<WinForms.ChromiumWebBrowser>();
+
+        private static WinForms.ChromiumWebBrowser[] Browsers
+        {
+            get { lock (BrowserList) return BrowserList.ToArray(); }
+        }
+    }
+}
