@@ -141,9 +141,10 @@ namespace IXRIVIA.Uninstall.Tests
             };
             startInfo.EnvironmentVariables["MONO_REGISTRY_PATH"] = notADirectory;
             using var process = Process.Start(startInfo);
-            process.StandardOutput.ReadToEnd();
+            var output = process.StandardOutput.ReadToEnd();
 
             Assert.True(process.WaitForExit(60000));
+            Assert.Contains("Failed to Initialize, exiting.", output);
             Assert.Equal(-1 & 0xFF, process.ExitCode & 0xFF);
         }
     }
