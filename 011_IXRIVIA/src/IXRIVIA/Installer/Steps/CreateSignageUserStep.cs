@@ -61,6 +61,10 @@ namespace IXRIVIA.Installer.Steps
             });
         }
 
+        /// <summary>
+        /// Kept apart from Execute, so that a runtime without the account-management library fails
+        /// here, inside the step's try, and not when the step itself is compiled.
+        /// </summary>
         private static void CreateUser(string userName, string password)
         {
             Users.CreateNewUser(userName, password, new[] { "Users" });
