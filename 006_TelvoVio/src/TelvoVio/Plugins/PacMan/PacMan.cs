@@ -27,7 +27,7 @@ namespace TelvoVio.Plugins.PacMan
         public PacMan(ILogger<PacMan> logger)
         {
             _logger = logger;
-            _deployAgentPath = Path.Combine(PathResolver.IxriviaProgramFiles, "DeployAgent", "IXRIVIA.DeployAgent.exe");
+            _deployAgentPath = Path.GetFullPath(Path.Combine(PathResolver.IxriviaProgramFiles, "DeployAgent", "IXRIVIA.DeployAgent.exe"));
         }
 
         public string Name { get; } = "PacMan";
