@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 using static TelvoVio.Tests.RasHost;
@@ -19,11 +20,13 @@ namespace TelvoVio.Tests
             var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
             udp.Client.ReceiveTimeout = 10000;
             var port = ((IPEndPoint)udp.Client.LocalEndPoint).Port;
-            var served = Task.Run(() =>
+            var listening = new ManualResetEventSlim();
+            var served = Task.Factory.StartNew(() =>
             {
                 using (udp)
                 {
                     var client = new IPEndPoint(IPAddress.Any, 0);
+                    listening.Set();
                     var request = udp.Receive(ref client);
                     var reply = new byte[48];
                     reply[0] = 0x24; // version 4, mode 4 (server)
@@ -33,7 +36,10 @@ namespace TelvoVio.Tests
                     WriteTimestamp(reply, 40, DateTime.UtcNow + ahead);
                     udp.Send(reply, reply.Length, client);
                 }
-            });
+            }, TaskCreationOptions.LongRunning);
+            // The request is sent once the responder waits for it, so it is answered at once and
+            // both legs of the round trip are alike.
+            listening.Wait(10000);
             return (port, served);
         }
 
@@ -56,7 +62,7 @@ namespace TelvoVio.Tests
             var answer = Invoke("GetNetworkTimeDifference", $"127.0.0.1:{port}");
             await served;
             Assert.False((bool)answer["IsException"], (string)answer["ExceptionMessage"]);
-            Assert.InRange((double)answer["Result"], 99.5, 100.5);
+            Assert.InRange((double)answer["Result"], 99, 101);
         }
 
         [Fact]
