@@ -115,5 +115,5 @@ internal class WinFormInstallerWatcher : IInstallWatcher
     return Task.CompletedTask;
   }
 
-  public Task WaitForReady() => Task.CompletedTask;
+  public Task WaitForReady() => Task.Run(() => { SpinWait.SpinUntil(() => _wnd != null); return _wnd.WaitForReady(); });
 }
