@@ -94,9 +94,10 @@ namespace TelvoVio.Tests
         [Fact]
         public void PlatformUpdateReportsAFailedCycleInItsResult()
         {
-            // The cycle first enables the Windows Update service; there is no service control
-            // manager here (the win32 stand-in opens none), so the cycle ends there.
-            var answer = Invoke("RunPlatformUpdateService", new object[] { null });
+            // The block-list arrives as a JSON array. The cycle first enables the Windows Update
+            // service; there is no service control manager here (the win32 stand-in opens none),
+            // so the cycle ends there.
+            var answer = Invoke("RunPlatformUpdateService", new object[] { new[] { "^Feature update" } });
             Assert.False((bool)answer["IsException"], (string)answer["ExceptionMessage"]);
             var result = JObject.Parse((string)answer["Result"]);
             Assert.False((bool)result["Success"]);
