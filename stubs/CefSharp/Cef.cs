@@ -97,6 +97,19 @@ namespace CefSharp
                 .FirstOrDefault();
         }
 
+        /// <summary>
+        /// URLs of standard schemes (http, https and those registered as standard) in their canonical form, with
+        /// dot segments resolved and unsafe characters escaped, as Chromium parses them.
+        /// </summary>
+        internal static string Canonicalize(string url)
+        {
+            var colon = url.IndexOf(':');
+            var scheme = colon > 0 ? url.Substring(0, colon) : "";
+            var standard = scheme.Equals("http", StringComparison.OrdinalIgnoreCase) || scheme.Equals("https", StringComparison.OrdinalIgnoreCase)
+                || Settings.CefCustomSchemes.Any(s => s.IsStandard && string.Equals(s.SchemeName, scheme, StringComparison.OrdinalIgnoreCase));
+            return standard && Uri.TryCreate(url, UriKind.Absolute, out var uri) ? uri.AbsoluteUri : url;
+        }
+
         private static void StartDevToolsEndpoint(int port)
         {
             _devTools = new TcpListener(IPAddress.Loopback, port);

@@ -97,6 +97,7 @@ namespace CefSharp.WinForms
             try
             {
                 var frame = _browser.Frame;
+                url = Cef.Canonicalize(url);
                 var request = new Request { Url = url, Method = "GET" };
                 LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs(_browser, true));
 
@@ -355,40 +356,6 @@ namespace CefSharp.WinForms
         }
     }
 
-    internal class Request : IRequest
-    {
-        public string Url { get; set; }
-        public string Method { get; set; } = "GET";
-        public NameValueCollection Headers { get; set; } = new NameValueCollection();
-        public IPostData PostData { get; set; }
-
-        public string GetHeaderByName(string name) => Headers[name];
-
-        public void SetHeaderByName(string name, string value, bool overwrite)
-        {
-            if (overwrite || Headers[name] == null)
-                Headers[name] = value;
-        }
-
-        public void InitializePostData() => PostData = new PostData();
-    }
-
-    internal class PostData : IPostData
-    {
-        public IList<IPostDataElement> Elements { get; } = new List<IPostDataElement>();
-
-        public bool AddData(byte[] bytes)
-        {
-            Elements.Add(new PostDataElement { Bytes = bytes });
-            return true;
-        }
-    }
-
-    internal class PostDataElement : IPostDataElement
-    {
-        public byte[] Bytes { get; set; }
-    }
-
     internal class Response : IResponse
     {
         public string MimeType { get; set; }
@@ -433,6 +400,40 @@ namespace CefSharp.WinForms
 
 namespace CefSharp
 {
+    public class Request : IRequest
+    {
+        public string Url { get; set; }
+        public string Method { get; set; } = "GET";
+        public NameValueCollection Headers { get; set; } = new NameValueCollection();
+        public IPostData PostData { get; set; }
+
+        public string GetHeaderByName(string name) => Headers[name];
+
+        public void SetHeaderByName(string name, string value, bool overwrite)
+        {
+            if (overwrite || Headers[name] == null)
+                Headers[name] = value;
+        }
+
+        public void InitializePostData() => PostData = new PostData();
+    }
+
+    public class PostData : IPostData
+    {
+        public IList<IPostDataElement> Elements { get; } = new List<IPostDataElement>();
+
+        public bool AddData(byte[] bytes)
+        {
+            Elements.Add(new PostDataElement { Bytes = bytes });
+            return true;
+        }
+    }
+
+    public class PostDataElement : IPostDataElement
+    {
+        public byte[] Bytes { get; set; }
+    }
+
     public class JavascriptObjectRepository : IJavascriptObjectRepository
     {
         private readonly Dictionary<string, object> _objects = new Dictionary<string, object>();
