@@ -10,7 +10,7 @@ namespace IXRIVIA.Launcher.CLI
         [Option('i', "intent", Required = false, Default = LaunchIntent.SupervisedLaunch, HelpText = "BootLaunch or SupervisedLaunch")]
         public LaunchIntent Intent { get; set; }
 
-        [Option('v', "version", Required = false, Default = null, HelpText = "the signage version to launch; the effective version when absent")]
+        [Option('v', "signage-version", Required = false, Default = null, HelpText = "the signage version to launch; the effective version when absent")]
         public System.Version Version { get; set; }
 
         [Option('s', "session-id", Required = false, Default = null, HelpText = "forward the launch to the launcher of this session")]

@@ -15,9 +15,10 @@ namespace IXRIVIA.Launcher.IPC
     internal class LauncherIpcServer
     {
         /// <summary>
-        /// One name per launcher process, handed to the signage and written to the pid file.
+        /// The pipe of the latest server, handed to the signage and written to the pid file; each
+        /// server gets a name of its own.
         /// </summary>
-        public static string SupervisorPipeName { get; } = $"IXRIVIA.Launcher-{Process.GetCurrentProcess().Id}-{Guid.NewGuid():N}";
+        public static string SupervisorPipeName { get; private set; }
 
         public static event EventHandler<ILauncherCommand> OnCommandReceived;
 
@@ -27,6 +28,7 @@ namespace IXRIVIA.Launcher.IPC
         public LauncherIpcServer(ILoggerFactory loggerFactory)
         {
             _logger = loggerFactory.CreateLogger<LauncherIpcServer>();
+            SupervisorPipeName = $"IXRIVIA.Launcher-{Process.GetCurrentProcess().Id}-{Guid.NewGuid():N}";
             _channel = new NamedPipeServer(SupervisorPipeName, loggerFactory).AsChannel<LauncherIpcMessage, LauncherIpcResponse>();
             _channel.OnMessageReceived += Channel_OnMessageReceived;
         }

@@ -103,7 +103,7 @@ namespace IXRIVIA.Launcher.State.Routines
                             return new LaunchSignageRoutine(_loggerFactory, _versionToLaunch);
                         }
 
-                        if (!_processToSupervise.Responding)
+                        if (!_processToSupervise.IsResponding())
                         {
                             _logger.LogWarning($"supervised process {_processName} (process id={_processId}, session id={_processSessionId}) has become unresponsive; will terminate and restart");
                             PersistentKillProcess(_logger, _processToSupervise);
