@@ -36,6 +36,12 @@ internal static class Harness
         {
             root = Path.Combine(Path.GetTempPath(), "ixrivia-launcher-tests-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("IXRIVIA_TEST_STORE", root);
+            EventHandler removeRoot = (sender, args) =>
+            {
+                try { Directory.Delete(root, true); } catch (Exception) { }
+            };
+            AppDomain.CurrentDomain.DomainUnload += removeRoot;
+            AppDomain.CurrentDomain.ProcessExit += removeRoot;
         }
 
         typeof(PathResolver).GetProperty(nameof(PathResolver.RootStoragePath)).SetValue(null, root);

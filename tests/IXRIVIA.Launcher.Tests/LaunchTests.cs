@@ -50,7 +50,8 @@ public class LaunchTests
             }
         };
 
-        var launcher = new Thread(() => Assert.Equal(0, Harness.Launcher("launch", "--signage-version", "5.0.0.0"))) { IsBackground = true };
+        var exitCode = -1;
+        var launcher = new Thread(() => exitCode = Harness.Launcher("launch", "--signage-version", "5.0.0.0")) { IsBackground = true };
         launcher.Start();
         try
         {
@@ -80,6 +81,7 @@ public class LaunchTests
             client.Open().Wait();
             client.SendMessage(new TerminateCommand { Intent = TerminateIntent.Signage, Source = "Signage" }).Wait(5000);
             Assert.True(launcher.Join(TimeSpan.FromSeconds(30)), "the launcher did not end");
+            Assert.Equal(0, exitCode);
             Assert.False(File.Exists(pidFile.Path));
         }
         finally
