@@ -15,7 +15,6 @@ using IXRIVIA.DeviceInfo;
 using IXRIVIA.DownloadManager.LocalCache;
 using IXRIVIA.Helpers;
 using Microsoft.Extensions.Logging;
-using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -131,40 +130,31 @@ public class DeviceInfoTests
     }
 
     [Fact]
-    public async Task TeamViewerIdOfTheTreeIsCopiedToTheNamedValueCache()
+    public void TeamViewerIdOfTheTreeIsCopiedToTheNamedValueCache()
     {
         using (new Keep("teamviewer_device_alias", "remote_support_device_id"))
-        using (var machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
         {
-            try
-            {
-                using (var key = machine.CreateSubKey(@"SOFTWARE\TeamViewer"))
-                {
-                    key.SetValue("ClientID", 987654321, RegistryValueKind.DWord);
-                }
-                var root = new DeviceRootInfoEntry();
-                await root.Update();
-                // read back from its file by the handler
-                NamedValueCache.Instance.SetValue("teamviewer_device_alias", "player-7");
+            // the tree as the TeamViewer collector fills it (HKLM\SOFTWARE\TeamViewer is shared
+            // with other test runs, so it is not written here)
+            var root = new DeviceRootInfoEntry();
+            typeof(RmmCollectionInfoEntry).GetField("_rmmTools", BindingFlags.NonPublic | BindingFlags.Instance)
+                .SetValue(root.Rmm, new List<RmmInfoEntry> { new RmmInfoEntry("TeamViewer", "987654321"), new RmmInfoEntry("TeamViewer", "987654321") });
+            // read back from its file by the handler
+            NamedValueCache.Instance.SetValue("teamviewer_device_alias", "player-7");
 
-                // the handler as the program wires it (with the logger its Main makes), raised as the
-                // device information raises it
-                var program = typeof(IXRIVIA.DigitalSignage.Configuration.RuntimeConfiguration).Assembly.GetType("IXRIVIA.DigitalSignage.Program");
-                var logger = program.GetField("_logger", BindingFlags.NonPublic | BindingFlags.Static);
-                if (logger.GetValue(null) == null)
-                {
-                    logger.SetValue(null, LogManager.Factory.CreateLogger(program.FullName));
-                }
-                program.GetMethod("WireDeviceInfoUpdateHandler", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
-                var complete = (Delegate) typeof(IXRIVIA.CEF.DeviceInfo).GetField("OnDeviceInfoUpdateComplete", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-                complete.DynamicInvoke(root);
-
-                Assert.Equal("987654321", NamedValueCache.Instance.GetValue("remote_support_device_id"));
-            }
-            finally
+            // the handler as the program wires it (with the logger its Main makes), raised as the
+            // device information raises it
+            var program = typeof(IXRIVIA.DigitalSignage.Configuration.RuntimeConfiguration).Assembly.GetType("IXRIVIA.DigitalSignage.Program");
+            var logger = program.GetField("_logger", BindingFlags.NonPublic | BindingFlags.Static);
+            if (logger.GetValue(null) == null)
             {
-                machine.DeleteSubKeyTree(@"SOFTWARE\TeamViewer", false);
+                logger.SetValue(null, LogManager.Factory.CreateLogger(program.FullName));
             }
+            program.GetMethod("WireDeviceInfoUpdateHandler", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            var complete = (Delegate) typeof(IXRIVIA.CEF.DeviceInfo).GetField("OnDeviceInfoUpdateComplete", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            complete.DynamicInvoke(root);
+
+            Assert.Equal("987654321", NamedValueCache.Instance.GetValue("remote_support_device_id"));
         }
     }
 
@@ -215,30 +205,36 @@ public class DeviceInfoTests
     {
         var folder = Path.Combine(_store.Folder, "assets-purge");
         var cache = new JsonLocalCache(folder);
-        IXRIVIA.DownloadManager.DownloadManager.Instance.LocalCache = cache;
         Cache(cache, "stale", DateTime.UtcNow.AddDays(-30).AddHours(-1));
         Cache(cache, "recent", DateTime.UtcNow.AddDays(-30).AddHours(1));
         var broken = Directory.CreateDirectory(Path.Combine(folder, "no-manifest")).FullName;
 
-        AssetCacheManager.Instance.StartManager();
+        var previous = IXRIVIA.DownloadManager.DownloadManager.Instance.LocalCache;
+        IXRIVIA.DownloadManager.DownloadManager.Instance.LocalCache = cache;
         using (new Keep("player_uuid"))
         try
         {
-            Assert.True(DeviceInfoStore.WaitFor(() => !cache.GetItems().Any(item => item.Id == "stale") && !Directory.Exists(broken), 10));
+            // one pass of the manager's routine, which the program runs at its start and then
+            // every 20 to 28 hours: clean, then report
+            Invoke("CleanCache");
+            Assert.DoesNotContain(cache.GetItems(), item => item.Id == "stale");
+            Assert.False(Directory.Exists(broken));
             Assert.Contains(cache.GetItems(), item => item.Id == "recent");
 
-            // the report follows after a random wait of up to an hour: sent here at once
             NamedValueCache.Instance.SetValue("player_uuid", "player-cache", false);
-            ((Task) typeof(AssetCacheManager).GetMethod("SendPlayerCacheDetailsToApi", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(AssetCacheManager.Instance, null)).Wait();
+            Invoke("SendPlayerCacheDetailsToApi");
             var form = (JObject) JObject.Parse(File.ReadAllText(_store.Posted("cache/player-cache")))["form"];
             Assert.Equal(new DriveInfo("/").TotalSize.ToString(), (string) form["total_bytes"]);
         }
         finally
         {
-            AssetCacheManager.Instance.StopManager();
+            IXRIVIA.DownloadManager.DownloadManager.Instance.LocalCache = previous;
         }
     }
+
+    private static void Invoke(string assetCacheManagerMethod) =>
+        ((Task) typeof(AssetCacheManager).GetMethod(assetCacheManagerMethod, BindingFlags.NonPublic | BindingFlags.Instance)
+            .Invoke(AssetCacheManager.Instance, null)).Wait();
 
     private class Capture : ILoggerProvider, ILogger
     {
