@@ -20,6 +20,7 @@ namespace CefSharp.WinForms
         private static int _browserIds;
         private static readonly HttpClient _http = new HttpClient();
         private readonly StubBrowser _browser;
+        private readonly ScriptHost _scripts;
         private readonly SemaphoreSlim _navigation = new SemaphoreSlim(1, 1);
         private readonly string _initialAddress;
         private string _status = "";
@@ -33,6 +34,7 @@ namespace CefSharp.WinForms
             _initialAddress = address;
             Address = address;
             _browser = new StubBrowser(this, Interlocked.Increment(ref _browserIds));
+            _scripts = new ScriptHost(this);
             JavascriptObjectRepository = new JavascriptObjectRepository();
             lock (Cef.BrowserList) Cef.BrowserList.Add(this);
         }
@@ -83,9 +85,24 @@ namespace CefSharp.WinForms
             if (disposing)
             {
                 _browser.IsDisposed = true;
+                _scripts.Dispose();
                 lock (Cef.BrowserList) Cef.BrowserList.Remove(this);
             }
             base.Dispose(disposing);
+        }
+
+        internal Task<JavascriptResponse> EvaluateScriptAsync(string script, string scriptUrl) => _scripts.Evaluate(script, scriptUrl);
+
+        private string FetchScript(IFrame frame, string url)
+        {
+            var result = Fetch(frame, new Request { Url = Cef.Canonicalize(url), Method = "GET" }, false);
+            return result.ErrorCode == CefErrorCode.None && result.StatusCode < 400 ? Text(result.Body) : null;
+        }
+
+        private static string Text(byte[] body)
+        {
+            using (var reader = new StreamReader(new MemoryStream(body), System.Text.Encoding.UTF8, true))
+                return reader.ReadToEnd();
         }
 
         internal void RaiseConsoleMessage(LogSeverity level, string message, string source, int line)
@@ -116,6 +133,8 @@ namespace CefSharp.WinForms
                 if (result.ErrorCode == CefErrorCode.None)
                 {
                     _status = $"{result.StatusCode} {result.StatusText}";
+                    if (string.Equals(result.MimeType, "text/html", StringComparison.OrdinalIgnoreCase))
+                        _scripts.LoadPage(url, Text(result.Body), src => FetchScript(frame, src)).Wait(TimeSpan.FromSeconds(30));
                     FrameLoadEnd?.Invoke(this, new FrameLoadEndEventArgs(_browser, frame, url, result.StatusCode));
                 }
                 else
@@ -345,11 +364,10 @@ namespace CefSharp.WinForms
         public IBrowser Browser => _browser;
 
         public Task<JavascriptResponse> EvaluateScriptAsync(string script, string scriptUrl = "about:blank", int startLine = 1, TimeSpan? timeout = null, bool useImmediatelyInvokedFuncExpression = false)
-            => Task.FromResult(new JavascriptResponse { Success = false, Message = "no script engine" });
+            => _browser.Control.EvaluateScriptAsync(useImmediatelyInvokedFuncExpression ? "(function() { " + script + " })();" : script, scriptUrl);
 
         public void ExecuteJavaScriptAsync(string code, string scriptUrl = "about:blank", int startLine = 1)
-        {
-        }
+            => _browser.Control.EvaluateScriptAsync(code, scriptUrl);
 
         public void Dispose()
         {
