@@ -147,7 +147,7 @@ var clearInterval = clearTimeout;
             }
             catch (JavaScriptException ex)
             {
-                Console(LogSeverity.Error, "Uncaught " + ex.Message, source, ex.Location.Start.Line);
+                Console(LogSeverity.Error, "Uncaught " + Describe(ex), source, ex.Location.Start.Line);
             }
             catch (Exception ex) when (ex is JintException || ex is Acornima.ParseErrorException)
             {
@@ -191,7 +191,7 @@ var clearInterval = clearTimeout;
                         if (!repeat)
                             RemoveTimer(id);
                         try { _engine.Invoke(callback); }
-                        catch (JavaScriptException ex) { Console(LogSeverity.Error, "Uncaught " + ex.Message, _url, ex.Location.Start.Line); }
+                        catch (JavaScriptException ex) { Console(LogSeverity.Error, "Uncaught " + Describe(ex), _url, ex.Location.Start.Line); }
                     });
                 }
                 catch (InvalidOperationException) { }
@@ -222,6 +222,13 @@ var clearInterval = clearTimeout;
                     timer.Dispose();
                 _timers.Clear();
             }
+        }
+
+        /// <summary>What was thrown, as Chromium's console shows it (for an Error: its name and message).</summary>
+        private static string Describe(JavaScriptException ex)
+        {
+            try { return Jint.Runtime.TypeConverter.ToString(ex.Error); }
+            catch (Exception) { return ex.Message; }
         }
 
         private static string FirstGroup(Match match)
