@@ -112,9 +112,13 @@ public class DeviceInfoTests
     [Fact]
     public async Task TreeHasEveryBranch_DisksLeadThroughPartitionsToTheRootVolume()
     {
-        var root = new DeviceRootInfoEntry();
-        await root.Update();
-        var tree = (Dictionary<string, object>) root.Serialize();
+        // as a page asks for it, once the background refresh has filled the tree
+        await IXRIVIA.CEF.DeviceInfo.Instance.WaitForFirstUpdateComplete();
+        var callback = new IXRIVIA.Presenter.Tests.RecordingCallback();
+        IXRIVIA.CEF.DeviceInfo.Instance.GetDeviceInfoAsync(callback);
+        var answer = await callback.Called;
+        Assert.Single(answer);
+        var tree = (Dictionary<string, object>) answer[0];
 
         Assert.Equal(new[] { "operatingSystem", "services", "network", "display", "computer", "cpus", "memory", "disks", "serialNumbers", "rmm" },
             tree.Keys.ToArray());
