@@ -30,6 +30,8 @@ namespace CefSharp
     {
         public static IBrowserHost GetBrowserHost(this IWebBrowser browser) => browser.GetBrowser()?.GetHost();
         public static IFrame GetMainFrame(this IWebBrowser browser) => browser.GetBrowser()?.MainFrame;
+        public static Task<JavascriptResponse> EvaluateScriptAsync(this IWebBrowser browser, string script, TimeSpan? timeout = null) => browser.GetMainFrame().EvaluateScriptAsync(script, timeout: timeout);
+        public static void ExecuteScriptAsync(this IWebBrowser browser, string script) => browser.GetMainFrame().ExecuteJavaScriptAsync(script);
     }
 
     public interface IBrowser : IDisposable
