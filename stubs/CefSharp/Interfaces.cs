@@ -120,27 +120,19 @@ namespace CefSharp
     {
         bool IsDisposed { get; }
         void Continue(bool allow);
-        void Cancel();
     }
 
     public interface IAuthCallback : IDisposable
     {
-        bool IsDisposed { get; }
         void Continue(string username, string password);
-        void Cancel();
     }
 
     public interface ISelectClientCertificateCallback : IDisposable
     {
-        bool IsDisposed { get; }
-        void Select(X509Certificate2 selectedCert);
     }
 
     public interface IRunContextMenuCallback : IDisposable
     {
-        bool IsDisposed { get; }
-        void Continue(CefMenuCommand commandId, CefEventFlags eventFlags);
-        void Cancel();
     }
 
     public interface IResourceHandler : IDisposable
@@ -201,13 +193,10 @@ namespace CefSharp
 
     public interface IContextMenuParams
     {
-        int XCoord { get; }
-        int YCoord { get; }
     }
 
     public interface IMenuModel
     {
-        int Count { get; }
         bool Clear();
     }
 
