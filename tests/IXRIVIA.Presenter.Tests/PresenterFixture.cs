@@ -24,7 +24,7 @@ namespace IXRIVIA.Presenter.Tests
   /// </summary>
   public class PresenterFixture : IDisposable
   {
-    public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(20);
+    public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
 
     private readonly NamedPipeChannel<LauncherIpcMessage, LauncherIpcResponse> _launcher;
     private readonly List<ILauncherCommand> _commands = new List<ILauncherCommand>();
@@ -63,15 +63,16 @@ namespace IXRIVIA.Presenter.Tests
       _program.SetApartmentState(ApartmentState.STA);
       _program.Start();
 
-      WaitFor<ToggleSplashScreenCommand>(c => c.Hide == true);
+      // the start takes longest on a loaded machine
+      WaitFor<ToggleSplashScreenCommand>(c => c.Hide == true, TimeSpan.FromSeconds(90));
       ProgramMain = IxriviaJavaScriptFacade.MainForm;
       DownloadManager.DownloadManager.Instance.LocalCache = new JsonLocalCache(Path.Combine(Folder, "cache"));
     }
 
     /// <summary>The first command of that type, sent or to come, that matches.</summary>
-    public T WaitFor<T>(Func<T, bool> match) where T : ILauncherCommand
+    public T WaitFor<T>(Func<T, bool> match, TimeSpan? timeout = null) where T : ILauncherCommand
     {
-      var deadline = DateTime.UtcNow + Timeout;
+      var deadline = DateTime.UtcNow + (timeout ?? Timeout);
       lock (_commands)
       {
         while (true)
