@@ -178,7 +178,17 @@ namespace CefSharp.WinForms
                 }
 
                 if (handler != null)
-                    result.Body = RunHandler(handler, request, response, result);
+                {
+                    try
+                    {
+                        result.Body = RunHandler(handler, request, response, result);
+                    }
+                    catch (Exception)
+                    {
+                        // a handler that throws fails the request, as the browser would
+                        result.ErrorCode = CefErrorCode.Failed;
+                    }
+                }
                 else if (disableDefaultHandling)
                     result.ErrorCode = CefErrorCode.Aborted;
                 else if (request.Url.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || request.Url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
@@ -282,9 +292,11 @@ namespace CefSharp.WinForms
                     return answer.Content.ReadAsByteArrayAsync().GetAwaiter().GetResult();
                 }
             }
-            catch (Exception ex) when (ex is HttpRequestException || ex is UriFormatException || ex is InvalidOperationException)
+            catch (Exception ex)
             {
-                result.ErrorCode = ex is HttpRequestException ? CefErrorCode.ConnectionRefused : CefErrorCode.InvalidUrl;
+                result.ErrorCode = ex is HttpRequestException ? CefErrorCode.ConnectionRefused
+                    : ex is UriFormatException || ex is InvalidOperationException ? CefErrorCode.InvalidUrl
+                    : CefErrorCode.Failed;
                 return null;
             }
         }
