@@ -101,7 +101,7 @@ namespace IXRIVIA.Presenter.Tests
       }
 
       using (var page = Load(@"
-        var id = IXRIVIA.Vlc.CreateVlcControl('file://" + media + @"', 0, 0, 32, 16);
+        var id = IXRIVIA.Vlc.CreateVlcControl('file://" + media + @"', 0, 0, 32, 16, null, null, null, false);
         var playing = false;
         IXRIVIA.Vlc.RegisterVlcControlListener(id, function (event) {
           if (event.type !== 'Playing' || playing) return;
@@ -110,7 +110,8 @@ namespace IXRIVIA.Presenter.Tests
           IXRIVIA.Vlc.SetControlVolumeAsync(id, 30, function () {
             IXRIVIA.Vlc.DestroyVlcControlAsync(id, function () { console.log('destroyed ' + IXRIVIA.Vlc.DoesVlcControlExist(id)); });
           });
-        });"))
+        });
+        IXRIVIA.Vlc.PlayVlcControlAsync(id);"))
       {
         Assert.Matches("^playing [0-9]+ true$", page.Next());
         Assert.Equal("destroyed false", page.Next());

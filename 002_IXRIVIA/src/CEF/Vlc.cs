@@ -231,6 +231,10 @@ namespace IXRIVIA.CEF
                         _logger.LogInformation($"{nameof(CreateVlcControl)}[{VlcControlId}] auto playing media (autoPlay=true)");
                         mediaPlayer.Play(media);
                     }
+                    else
+                    {
+                        mediaPlayer.Media = media;
+                    }
                     
                     // The Media is disposed here whether or not it was played, so Play and Resume
                     // later restart the media already loaded into the player rather than this
