@@ -79,5 +79,28 @@ namespace IXRIVIA.Uninstall.Helpers
             LsaStorePrivateData(handle, ref this._secretName, ref empty);
             LsaClose(handle);
         }
+
+        /// <summary>
+        /// Stores the value as the named secret (the installer's auto-logon "DefaultPassword");
+        /// throws when it cannot be stored.
+        /// </summary>
+        public void SetSecret(string value)
+        {
+            LSA_UNICODE_STRING data = new() { Buffer = Marshal.StringToHGlobalUni(value), Length = (ushort)(value.Length * sizeof(char)), MaximumLength = (ushort)((value.Length + 1) * sizeof(char)) };
+            IntPtr handle = this.OpenPolicy();
+            try
+            {
+                uint ret = LsaNtStatusToWinError(LsaStorePrivateData(handle, ref this._secretName, ref data));
+                if (ret != 0)
+                {
+                    throw new Exception($"LsaStorePrivateData failed: {ret}");
+                }
+            }
+            finally
+            {
+                LsaClose(handle);
+                Marshal.FreeHGlobal(data.Buffer);
+            }
+        }
     }
 }

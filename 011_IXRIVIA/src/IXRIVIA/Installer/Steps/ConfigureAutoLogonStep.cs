@@ -50,7 +50,7 @@ namespace IXRIVIA.Installer.Steps
                     progressCallback(33);
 
                     _logger.LogInformation("storing auto-logon password as LSA secret 'DefaultPassword'");
-                    new global::Native.LSAutil("DefaultPassword").SetSecret(password);
+                    new IXRIVIA.Uninstall.Helpers.LsaUtil("DefaultPassword").SetSecret(password);
 
                     progressCallback(66);
 
