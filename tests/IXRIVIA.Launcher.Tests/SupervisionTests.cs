@@ -83,7 +83,8 @@ public class SupervisionTests : IDisposable
     {
         await _routine.Abort(AbortIntent.Idle);
 
-        Assert.True(_routine.RunningTask.IsCompleted);
+        // Abort returns once OnRun has ended; the task that wraps it completes a moment later
+        Assert.Same(_routine.RunningTask, await Task.WhenAny(_routine.RunningTask, Task.Delay(5000)));
         Assert.Null(_routine.RunningTask.Result);
         Assert.True(_routine.IsAborted);
         Assert.False(_signage.HasExited);
