@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using SYSTEMTIME = TelvoVio.Plugins.SystemTime.SystemTimeProvider.SYSTEMTIME;
 
 namespace TelvoVio.Plugins.SystemTime
 {
@@ -8,7 +9,7 @@ namespace TelvoVio.Plugins.SystemTime
     /// endian): Bias, StandardBias, DaylightBias (int32 minutes), then StandardDate and
     /// DaylightDate (SYSTEMTIME, eight uint16 each).
     /// </summary>
-    public class RegistryTimeZoneInformation
+    internal class RegistryTimeZoneInformation
     {
         public int Bias { get; }
         public int StandardBias { get; }

@@ -46,7 +46,7 @@ namespace TelvoVio.Plugins.SystemTime
         /// Field order and ushort widths follow the Win32 SYSTEMTIME layout that SetSystemTime
         /// reads; reordering or resizing a field would garble the time passed in.
         /// </summary>
-        private struct SYSTEMTIME
+        internal struct SYSTEMTIME
         {
             public ushort wYear;
             public ushort wMonth;

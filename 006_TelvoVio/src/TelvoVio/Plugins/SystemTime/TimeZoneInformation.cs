@@ -1,30 +1,14 @@
 using System.Runtime.InteropServices;
+using SYSTEMTIME = TelvoVio.Plugins.SystemTime.SystemTimeProvider.SYSTEMTIME;
 
 namespace TelvoVio.Plugins.SystemTime
 {
-    /// <summary>
-    /// The Win32 SYSTEMTIME layout, as the time zone structures and the registry's TZI value hold
-    /// it: a transition date when wYear is 0 (wDay is then the week of the month, 5 = last).
-    /// </summary>
-    [StructLayout(LayoutKind.Sequential)]
-    public struct SYSTEMTIME
-    {
-        public ushort wYear;
-        public ushort wMonth;
-        public ushort wDayOfWeek;
-        public ushort wDay;
-        public ushort wHour;
-        public ushort wMinute;
-        public ushort wSecond;
-        public ushort wMilliseconds;
-    }
-
     /// <summary>
     /// The Win32 TIME_ZONE_INFORMATION structure that SetTimeZoneInformation takes. Biases are in
     /// minutes, UTC = local time + bias.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    public struct TimeZoneInformation
+    internal struct TimeZoneInformation
     {
         public int Bias;
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
@@ -42,7 +26,7 @@ namespace TelvoVio.Plugins.SystemTime
     /// TIME_ZONE_INFORMATION followed by the registry key name of the zone.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    public struct DynamicTimeZoneInformation
+    internal struct DynamicTimeZoneInformation
     {
         public int Bias;
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]

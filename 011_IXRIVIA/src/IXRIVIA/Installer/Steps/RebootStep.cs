@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Logging;
 using IXRIVIA.Installer.CLI;
 using IXRIVIA.Installer.Installer;
+using IXRIVIA.Uninstall;
 using System;
 using System.Threading.Tasks;
 using System.Windows.Forms;
