@@ -2,16 +2,18 @@
  * Stand-in for the Windows DLL functions that the programs P/Invoke (user32, kernel32, advapi32,
  * ntdll, wlanapi, ...). Mono maps each Windows DLL name to libixwin32.so through the dllmap of the
  * assembly that imports it; Windows keeps its real DLLs. Each function does the plain thing that lets
- * the caller go on: success, zeroed or this machine's values in its out parameters.
+ * the caller go on: success, zeroed or this machine's values in its out parameters. Window messages
+ * that a job waits for (global hot keys, WM_COPYDATA between processes) travel on the X display: see
+ * the section at the end.
  */
 #include <stdint.h>
 #include <string.h>
 #include <unistd.h>
+#include <X11/Xlib.h>
+#include <X11/Xatom.h>
+#include <X11/keysym.h>
 
-/* ---- 008 IXRIVIA.IPC.Contracts (user32) ---- */
-/* No other process's window can be found here, so WM_COPYDATA messages are not delivered. */
-void *FindWindow(const void *className, const void *windowName) { return 0; }
-intptr_t SendMessage(void *hWnd, uint32_t msg, intptr_t wParam, intptr_t lParam) { return 0; }
+/* ---- 008 IXRIVIA.IPC.Contracts (user32): FindWindow, SendMessage, ChangeWindowMessageFilterEx at the end ---- */
 /* Registered message ids lie in 0xC000..0xFFFF; the same name always gives the same id. */
 int RegisterWindowMessage(const char *name)
 {
@@ -19,7 +21,6 @@ int RegisterWindowMessage(const char *name)
     while (name && *name) hash = hash * 33 + (unsigned char)*name++;
     return 0xC000 + (int)(hash % 0x4000);
 }
-int ChangeWindowMessageFilterEx(void *hWnd, uint32_t msg, uint32_t action, void *changeInfo) { return 1; }
 
 
 /* ---- 005 IXRIVIA.Uninstall (kernel32, advapi32, wtsapi32) ---- */
@@ -98,7 +99,6 @@ intptr_t SendMessageTimeout(void *hWnd, uint32_t msg, intptr_t wParam, intptr_t 
 /* ---- 002 IXRIVIA.Presenter device information and statistics (user32, wlanapi, pdh, kernel32) ---- */
 #include <stdio.h>
 #include <stdlib.h>
-#include <dlfcn.h>
 #include <time.h>
 
 /* UTF-16 text (as Mono marshals Unicode strings) to and from ASCII. */
@@ -115,30 +115,18 @@ static void ix_to_utf16(const char *src, uint16_t *dst, size_t count)
     dst[i] = 0;
 }
 
-/* The X display this process runs on, read through libX11 when it is there; no display, no adapter. */
+/* The X display this process runs on; no display, no adapter. */
 static int ix_screen(int *width, int *height, int *depth, char *name, size_t nameSize)
 {
-    void *x11 = dlopen("libX11.so.6", RTLD_LAZY);
-    void *(*openDisplay)(const char *);
-    int (*defaultScreen)(void *), (*displayWidth)(void *, int), (*displayHeight)(void *, int), (*defaultDepth)(void *, int), (*closeDisplay)(void *);
-    void *display;
+    Display *display = XOpenDisplay(0);
     int screen;
-    if (!x11) return 0;
-    openDisplay = dlsym(x11, "XOpenDisplay");
-    defaultScreen = dlsym(x11, "XDefaultScreen");
-    displayWidth = dlsym(x11, "XDisplayWidth");
-    displayHeight = dlsym(x11, "XDisplayHeight");
-    defaultDepth = dlsym(x11, "XDefaultDepth");
-    closeDisplay = dlsym(x11, "XCloseDisplay");
-    if (!openDisplay || !defaultScreen || !displayWidth || !displayHeight || !defaultDepth || !closeDisplay) return 0;
-    display = openDisplay(0);
     if (!display) return 0;
-    screen = defaultScreen(display);
-    *width = displayWidth(display, screen);
-    *height = displayHeight(display, screen);
-    *depth = defaultDepth(display, screen);
+    screen = DefaultScreen(display);
+    *width = DisplayWidth(display, screen);
+    *height = DisplayHeight(display, screen);
+    *depth = DefaultDepth(display, screen);
     snprintf(name, nameSize, "%s", getenv("DISPLAY") ? getenv("DISPLAY") : ":0");
-    closeDisplay(display);
+    XCloseDisplay(display);
     return 1;
 }
 
@@ -441,10 +429,8 @@ uint32_t GetTimeZoneInformation(uint8_t *tzi)
     ix_to_utf16(tzname[1], (uint16_t *)(tzi + 88), 32);
     return local.tm_isdst > 0 ? 2 : 1;
 }
-/* Global hot keys and other processes' windows are Windows-only: registration is accepted, no
-   WM_HOTKEY ever comes, no foreign window is enumerated, and ordering or focusing succeeds. */
-int RegisterHotKey(void *hWnd, int id, uint32_t modifiers, uint32_t vk) { return 1; }
-int UnregisterHotKey(void *hWnd, int id) { return 1; }
+/* Global hot keys (RegisterHotKey, UnregisterHotKey) are at the end. Other processes' windows are not
+   enumerated here, and ordering or focusing succeeds. */
 void *GetForegroundWindow(void) { return 0; }
 int SetForegroundWindow(void *hWnd) { return hWnd != 0; }
 int SetWindowPos(void *hWnd, void *after, int x, int y, int cx, int cy, uint32_t flags) { return hWnd != 0; }
@@ -466,3 +452,305 @@ int32_t ChangeDisplaySettingsW(const uint8_t *devMode, uint32_t flags)
 }
 /* No keyboard device to inject into: the events are taken as sent. */
 uint32_t SendInput(uint32_t count, const void *inputs, int size) { return count; }
+
+/* ---- Window messages on the X display (user32): global hot keys and WM_COPYDATA between processes ----
+   Mono's WinForms on X11 takes a ClientMessage of type _SWF_PostMessageAtom, whose 32-bit data are
+   (hwnd, msg, wParam, lParam), as a message posted to that window and hands it to its WndProc. A form's
+   Handle is an X window, a child of the top-level window that carries its title (WM_NAME). Each thread
+   of the stand-in talks to the display through a connection of its own. */
+#include <errno.h>
+#include <poll.h>
+#include <pthread.h>
+#include <stddef.h>
+#include <sys/mman.h>
+#include <sys/socket.h>
+#include <sys/un.h>
+
+#define IX_WM_COPYDATA 0x004A
+#define IX_WM_HOTKEY 0x0312
+
+/* The connection this thread uses; X errors on it (a window gone meanwhile) are noted, not fatal. */
+static __thread Display *ix_own;
+static __thread int ix_failed;
+static int (*ix_previous_error_handler)(Display *, XErrorEvent *);
+static pthread_once_t ix_error_handler_once = PTHREAD_ONCE_INIT;
+
+static int ix_error(Display *display, XErrorEvent *error)
+{
+    if (display == ix_own) { ix_failed = 1; return 0; }
+    return ix_previous_error_handler ? ix_previous_error_handler(display, error) : 0;
+}
+static void ix_install_error_handler(void) { ix_previous_error_handler = XSetErrorHandler(ix_error); }
+
+static Display *ix_open(void)
+{
+    pthread_once(&ix_error_handler_once, ix_install_error_handler);
+    ix_failed = 0;
+    return ix_own = XOpenDisplay(0);
+}
+static void ix_close(void) { if (ix_own) XCloseDisplay(ix_own); ix_own = 0; }
+
+/* Posts a message to a WinForms window of any process on the display. */
+static void ix_post(Display *display, Window window, long msg, long wParam, long lParam)
+{
+    XEvent event;
+    memset(&event, 0, sizeof event);
+    event.xclient.type = ClientMessage;
+    event.xclient.window = window;
+    event.xclient.message_type = XInternAtom(display, "_SWF_PostMessageAtom", False);
+    event.xclient.format = 32;
+    event.xclient.data.l[0] = (long)window;
+    event.xclient.data.l[1] = msg;
+    event.xclient.data.l[2] = wParam;
+    event.xclient.data.l[3] = lParam;
+    XSendEvent(display, window, False, 0, &event);
+    XFlush(display);
+}
+
+/* The first window, depth first from window, that match accepts. */
+static Window ix_walk(Display *display, Window window, int (*match)(Display *, Window, void *), void *arg)
+{
+    Window root, parent, *children = 0, found = 0;
+    unsigned int count, i;
+    if (match(display, window, arg)) return window;
+    if (!XQueryTree(display, window, &root, &parent, &children, &count)) return 0;
+    for (i = 0; i < count && !found; i++) found = ix_walk(display, children[i], match, arg);
+    if (children) XFree(children);
+    return found;
+}
+
+static int ix_has_title(Display *display, Window window, void *title)
+{
+    char *name = 0;
+    int same = XFetchName(display, window, &name) && name && strcmp(name, title) == 0;
+    if (name) XFree(name);
+    return same;
+}
+
+/* The window whose title is windowName; the class name is not looked at. */
+void *FindWindow(const char *className, const char *windowName)
+{
+    Display *display = ix_open();
+    Window found = display && windowName ? ix_walk(display, DefaultRootWindow(display), ix_has_title, (void *)windowName) : 0;
+    ix_close();
+    return (void *)found;
+}
+
+/* A window that takes WM_COPYDATA from other processes carries, in this property, the name of the
+   socket on which its process receives the data. */
+struct ix_copydata { intptr_t dwData; uint32_t cbData; void *lpData; };
+struct ix_copydata_header { int64_t wParam, dwData; int32_t cbData; };
+
+static int ix_socket_address(struct sockaddr_un *address, const char *name)
+{
+    memset(address, 0, sizeof *address);
+    address->sun_family = AF_UNIX;
+    snprintf(address->sun_path + 1, sizeof address->sun_path - 1, "%s", name); /* abstract name */
+    return (int)(offsetof(struct sockaddr_un, sun_path) + 1 + strlen(name));
+}
+
+static int ix_has_receiver(Display *display, Window window, void *name)
+{
+    Atom type;
+    int format, found = 0;
+    unsigned long count, after;
+    unsigned char *value = 0;
+    if (XGetWindowProperty(display, window, XInternAtom(display, "_IXWIN32_COPYDATA", False), 0, 32, False, XA_STRING,
+                           &type, &format, &count, &after, &value) == Success && value && type == XA_STRING && format == 8)
+    {
+        snprintf(name, 108, "%.*s", (int)count, (char *)value);
+        found = 1;
+    }
+    if (value) XFree(value);
+    return found;
+}
+
+static int ix_read_all(int fd, void *buffer, size_t size)
+{
+    ssize_t n;
+    for (; size > 0; size -= (size_t)n, buffer = (char *)buffer + n)
+        if ((n = recv(fd, buffer, size, 0)) <= 0) return 0;
+    return 1;
+}
+
+/* WM_COPYDATA to a window of this or another process: the COPYDATASTRUCT and its bytes go to the
+   receiving process, which posts the message to its window. A window that takes none ignores it. */
+intptr_t SendMessage(void *hWnd, uint32_t msg, intptr_t wParam, intptr_t lParam)
+{
+    const struct ix_copydata *data = (const struct ix_copydata *)lParam;
+    struct ix_copydata_header header;
+    struct sockaddr_un address;
+    char name[108];
+    int fd = -1, sent = 0;
+    Display *display;
+    Window receiver;
+    if (msg != IX_WM_COPYDATA || !data || !(display = ix_open())) { ix_close(); errno = 0; return 0; }
+    if (!(receiver = ix_walk(display, (Window)hWnd, ix_has_receiver, name)))
+        sent = !ix_failed; /* a window that takes no WM_COPYDATA ignores it; a window that is gone fails */
+    else if ((fd = socket(AF_UNIX, SOCK_STREAM, 0)) >= 0 && connect(fd, (struct sockaddr *)&address, ix_socket_address(&address, name)) == 0)
+    {
+        header.wParam = wParam;
+        header.dwData = data->dwData;
+        header.cbData = (int32_t)data->cbData;
+        /* the receiver answers once it has posted the message */
+        sent = send(fd, &header, sizeof header, MSG_NOSIGNAL) == (ssize_t)sizeof header
+            && send(fd, data->lpData, data->cbData, MSG_NOSIGNAL) == (ssize_t)data->cbData
+            && ix_read_all(fd, &header.cbData, sizeof header.cbData);
+    }
+    if (fd >= 0) close(fd);
+    ix_close();
+    if (sent) errno = 0; else if (errno == 0) errno = EPIPE;
+    return 0;
+}
+
+struct ix_receiver { int fd; Window window; };
+
+static void *ix_receive_copydata(void *arg)
+{
+    struct ix_receiver *receiver = arg;
+    struct ix_copydata_header header;
+    struct ix_copydata *copy;
+    Display *display = ix_open();
+    int client;
+    while (display)
+    {
+        if ((client = accept(receiver->fd, 0, 0)) < 0)
+        {
+            if (errno == EINTR) continue;
+            break;
+        }
+        if (ix_read_all(client, &header, sizeof header) && header.cbData >= 0)
+        {
+            /* Below 2^31, since the 32-bit message data carry the pointer; the window reads it whenever
+               its message loop gets to the message, so the block stays. */
+            copy = mmap(0, sizeof *copy + (size_t)header.cbData, PROT_READ | PROT_WRITE, MAP_PRIVATE | MAP_ANONYMOUS
+#ifdef MAP_32BIT
+                        | MAP_32BIT
+#endif
+                        , -1, 0);
+            if (copy != MAP_FAILED && ix_read_all(client, copy + 1, (size_t)header.cbData))
+            {
+                copy->dwData = (intptr_t)header.dwData;
+                copy->cbData = (uint32_t)header.cbData;
+                copy->lpData = copy + 1;
+                ix_post(display, receiver->window, IX_WM_COPYDATA, (long)header.wParam, (long)(intptr_t)copy);
+                send(client, &header.cbData, sizeof header.cbData, MSG_NOSIGNAL);
+            }
+        }
+        close(client);
+    }
+    ix_close();
+    return 0;
+}
+
+/* Letting WM_COPYDATA through to a window is where its process starts to receive it from others. */
+int ChangeWindowMessageFilterEx(void *hWnd, uint32_t msg, uint32_t action, void *changeInfo)
+{
+    struct ix_receiver *receiver;
+    struct sockaddr_un address;
+    char name[108];
+    pthread_t thread;
+    Display *display;
+    if (msg == IX_WM_COPYDATA && action == 1 && (receiver = calloc(1, sizeof *receiver)))
+    {
+        snprintf(name, sizeof name, "ixwin32-copydata-%d-%lx", (int)getpid(), (unsigned long)(uintptr_t)hWnd);
+        receiver->window = (Window)hWnd;
+        receiver->fd = socket(AF_UNIX, SOCK_STREAM, 0);
+        if (receiver->fd >= 0 && bind(receiver->fd, (struct sockaddr *)&address, ix_socket_address(&address, name)) == 0
+            && listen(receiver->fd, 8) == 0 && (display = ix_open()))
+        {
+            XChangeProperty(display, receiver->window, XInternAtom(display, "_IXWIN32_COPYDATA", False), XA_STRING, 8,
+                            PropModeReplace, (unsigned char *)name, (int)strlen(name));
+            XSync(display, False);
+            ix_close();
+            if (pthread_create(&thread, 0, ix_receive_copydata, receiver) == 0) { pthread_detach(thread); receiver = 0; }
+        }
+        if (receiver && receiver->fd >= 0) close(receiver->fd); /* already receiving, or no display */
+        free(receiver);
+    }
+    errno = 0;
+    return 1;
+}
+
+/* A global hot key: its own connection grabs the key on the root window; a thread posts WM_HOTKEY
+   (wParam the id, lParam the modifiers and the virtual key) on each press, until it is woken to end. */
+struct ix_hotkey { Window window; int id; uint32_t modifiers, vk; KeyCode keycode; Display *display; int wake[2]; struct ix_hotkey *next; };
+static struct ix_hotkey *ix_hotkeys;
+static pthread_mutex_t ix_hotkeys_lock = PTHREAD_MUTEX_INITIALIZER;
+
+static KeySym ix_keysym(uint32_t vk)
+{
+    if (vk >= 'A' && vk <= 'Z') return XK_a + (vk - 'A');
+    if (vk >= '0' && vk <= '9') return XK_0 + (vk - '0');
+    if (vk >= 0x70 && vk <= 0x87) return XK_F1 + (vk - 0x70); /* VK_F1..VK_F24 */
+    return NoSymbol;
+}
+
+static void *ix_hotkey_thread(void *arg)
+{
+    struct ix_hotkey *hotkey = arg;
+    struct pollfd fds[2] = { { ConnectionNumber(hotkey->display), POLLIN, 0 }, { hotkey->wake[0], POLLIN, 0 } };
+    XEvent event;
+    ix_own = hotkey->display;
+    for (;;)
+    {
+        while (XPending(hotkey->display))
+        {
+            XNextEvent(hotkey->display, &event);
+            if (event.type == KeyPress && event.xkey.keycode == hotkey->keycode)
+                ix_post(hotkey->display, hotkey->window, IX_WM_HOTKEY, hotkey->id, (long)((hotkey->modifiers & 0xF) | (hotkey->vk << 16)));
+        }
+        if ((poll(fds, 2, -1) < 0 && errno != EINTR) || fds[1].revents) break;
+    }
+    ix_close(); /* ends the grab */
+    close(hotkey->wake[0]);
+    close(hotkey->wake[1]);
+    free(hotkey);
+    return 0;
+}
+
+int RegisterHotKey(void *hWnd, int id, uint32_t modifiers, uint32_t vk)
+{
+    static const unsigned int locks[] = { 0, LockMask, Mod2Mask, LockMask | Mod2Mask }; /* caps and num lock on or off */
+    unsigned int mask = ((modifiers & 1) ? Mod1Mask : 0) | ((modifiers & 2) ? ControlMask : 0) | ((modifiers & 4) ? ShiftMask : 0) | ((modifiers & 8) ? Mod4Mask : 0);
+    struct ix_hotkey *hotkey = calloc(1, sizeof *hotkey);
+    pthread_t thread;
+    size_t i;
+    if (!hotkey) return 0;
+    hotkey->window = (Window)hWnd;
+    hotkey->id = id;
+    hotkey->modifiers = modifiers;
+    hotkey->vk = vk;
+    if ((hotkey->display = ix_open()) && (hotkey->keycode = XKeysymToKeycode(hotkey->display, ix_keysym(vk))) && pipe(hotkey->wake) == 0)
+    {
+        for (i = 0; i < sizeof locks / sizeof locks[0]; i++)
+            XGrabKey(hotkey->display, hotkey->keycode, mask | locks[i], DefaultRootWindow(hotkey->display), False, GrabModeAsync, GrabModeAsync);
+        XSync(hotkey->display, False);
+        ix_own = 0; /* the thread takes the connection over */
+        if (!ix_failed && pthread_create(&thread, 0, ix_hotkey_thread, hotkey) == 0)
+        {
+            pthread_detach(thread);
+            pthread_mutex_lock(&ix_hotkeys_lock);
+            hotkey->next = ix_hotkeys;
+            ix_hotkeys = hotkey;
+            pthread_mutex_unlock(&ix_hotkeys_lock);
+            return 1;
+        }
+        ix_own = hotkey->display; /* another client holds the key, or no thread */
+        close(hotkey->wake[0]);
+        close(hotkey->wake[1]);
+    }
+    ix_close();
+    free(hotkey);
+    return 0;
+}
+
+int UnregisterHotKey(void *hWnd, int id)
+{
+    struct ix_hotkey **at, *found = 0;
+    pthread_mutex_lock(&ix_hotkeys_lock);
+    for (at = &ix_hotkeys; *at; at = &(*at)->next)
+        if ((*at)->window == (Window)hWnd && (*at)->id == id) { found = *at; *at = found->next; break; }
+    pthread_mutex_unlock(&ix_hotkeys_lock);
+    return found && write(found->wake[1], "", 1) == 1;
+}

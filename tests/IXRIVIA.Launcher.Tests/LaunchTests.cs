@@ -30,7 +30,7 @@ public class LaunchTests
     /// launch (the launcher's state machine lives once in a process, so this one test follows a
     /// launcher from start to end): it starts the signage with the supervisor pipe, restarts it
     /// when it exits, takes a second launch and a terminate forwarded from other invocations, and
-    /// ends on a terminate from the signage.
+    /// ends on the terminate that the signage sends back.
     /// </summary>
     [Fact]
     public void LaunchSupervisesTheSignageAndTakesForwardedCommands()
@@ -70,17 +70,13 @@ public class LaunchTests
             Assert.Equal(2, keepAlivePids.Count);
             Assert.Equal(2, File.ReadAllLines(argsFile).Length);
 
-            // terminate both forwards a terminate command (the launcher then messages the
-            // Presenter's window, which only Windows has).
+            // terminate both forwards a terminate command; the launcher hands it to the signage's
+            // window, and the signage's terminate then ends the launcher, as "both" asks.
             Assert.Equal(0, Harness.Launcher("terminate", "both"));
-            Assert.Contains(received, c => c is TerminateCommand t && t.Source == "CLI" && t.Intent == TerminateIntent.Both);
-            Assert.True(StateManager.Instance.EndOnTerminate);
-
-            // The signage's own terminate ends the launcher, as it asked for with "both".
-            var client = new NamedPipeClient(pidFile.Metadata["PipeName"]) { ConnectTimeout = TimeSpan.FromSeconds(5) }.AsChannel<LauncherIpcMessage, LauncherIpcResponse>();
-            client.Open().Wait();
-            client.SendMessage(new TerminateCommand { Intent = TerminateIntent.Signage, Source = "Signage" }).Wait(5000);
             Assert.True(launcher.Join(TimeSpan.FromSeconds(30)), "the launcher did not end");
+            Assert.Contains(received, c => c is TerminateCommand t && t.Source == "CLI" && t.Intent == TerminateIntent.Both);
+            Assert.Contains(received, c => c is TerminateCommand t && t.Source == "CliForwarded" && t.Intent == TerminateIntent.Signage);
+            Assert.True(StateManager.Instance.EndOnTerminate);
             Assert.Equal(0, exitCode);
             Assert.False(File.Exists(pidFile.Path));
         }

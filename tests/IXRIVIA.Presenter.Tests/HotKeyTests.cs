@@ -1,0 +1,54 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using IXRIVIA.Helpers;
+using Helpers;
+using Xunit;
+
+namespace IXRIVIA.Presenter.Tests
+{
+  /// <summary>A global hot key pressed on the display, as a user presses it, reaches the Presenter's hot key event.</summary>
+  [Collection("Presenter")]
+  public class HotKeyTests
+  {
+    [DllImport("libX11.so.6")] private static extern IntPtr XOpenDisplay(IntPtr name);
+    [DllImport("libX11.so.6")] private static extern int XCloseDisplay(IntPtr display);
+    [DllImport("libX11.so.6")] private static extern byte XKeysymToKeycode(IntPtr display, IntPtr keysym);
+    [DllImport("libXtst.so.6")] private static extern int XTestFakeKeyEvent(IntPtr display, uint keycode, bool isPress, IntPtr delay);
+
+    /// <summary>Presses the keys (X key symbols) in order and releases them, through the X test extension.</summary>
+    private static void Press(params int[] keysyms)
+    {
+      var display = XOpenDisplay(IntPtr.Zero);
+      foreach (var keysym in keysyms)
+        XTestFakeKeyEvent(display, XKeysymToKeycode(display, (IntPtr)keysym), true, IntPtr.Zero);
+      Array.Reverse(keysyms);
+      foreach (var keysym in keysyms)
+        XTestFakeKeyEvent(display, XKeysymToKeycode(display, (IntPtr)keysym), false, IntPtr.Zero);
+      XCloseDisplay(display);
+    }
+
+    [Fact]
+    public void RegisteredHotKeyPressedOnTheDisplayRaisesTheEvent()
+    {
+      // a combination the kiosk window leaves alone, so only this test acts on it
+      var pressed = new TaskCompletionSource<HotKeyEventArgs>();
+      EventHandler<HotKeyEventArgs> handler = (s, e) => pressed.TrySetResult(e);
+      HotKeyManager.HotKeyPressed += handler;
+      var id = HotKeyManager.Instance.RegisterHotKey(Keys.K, KeyModifiers.Control | KeyModifiers.Alt);
+      try
+      {
+        Press(0xffe3, 0xffe9, 'k'); // Control_L, Alt_L, k
+        Assert.True(pressed.Task.Wait(PresenterFixture.Timeout), "no hot key event");
+        Assert.Equal(Keys.K, pressed.Task.Result.Key);
+        Assert.Equal(KeyModifiers.Control | KeyModifiers.Alt, pressed.Task.Result.Modifiers);
+      }
+      finally
+      {
+        HotKeyManager.HotKeyPressed -= handler;
+        HotKeyManager.Instance.UnregisterHotKey(id);
+      }
+    }
+  }
+}
