@@ -636,6 +636,7 @@ static void *ix_receive_copydata(void *arg)
                 ix_post(display, receiver->window, IX_WM_COPYDATA, (long)header.wParam, (long)(intptr_t)copy);
                 send(client, &header.cbData, sizeof header.cbData, MSG_NOSIGNAL);
             }
+            else if (copy != MAP_FAILED) munmap(copy, sizeof *copy + (size_t)header.cbData);
         }
         close(client);
     }
