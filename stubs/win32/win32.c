@@ -673,8 +673,9 @@ int ChangeWindowMessageFilterEx(void *hWnd, uint32_t msg, uint32_t action, void 
     return 1;
 }
 
-/* A global hot key: its own connection grabs the key on the root window; a thread posts WM_HOTKEY
-   (wParam the id, lParam the modifiers and the virtual key) on each press, until it is woken to end. */
+/* A global hot key: its own connection grabs the key on the root window, freezing the keyboard; a thread
+   ends that grab at each press and posts WM_HOTKEY (wParam the id, lParam the modifiers and the virtual key),
+   until it is woken to end. */
 struct ix_hotkey { Window window; int id; uint32_t modifiers, vk; KeyCode keycode; Display *display; int wake[2]; struct ix_hotkey *next; };
 static struct ix_hotkey *ix_hotkeys;
 static pthread_mutex_t ix_hotkeys_lock = PTHREAD_MUTEX_INITIALIZER;
@@ -698,7 +699,10 @@ static void *ix_hotkey_thread(void *arg)
         while (XPending(hotkey->display))
         {
             XNextEvent(hotkey->display, &event);
-            if (event.type == KeyPress && event.xkey.keycode == hotkey->keycode)
+            if (event.type != KeyPress) continue;
+            XUngrabKeyboard(hotkey->display, event.xkey.time); /* thaws the keyboard: the modifier releases reach the focused window */
+            XFlush(hotkey->display);
+            if (event.xkey.keycode == hotkey->keycode)
                 ix_post(hotkey->display, hotkey->window, IX_WM_HOTKEY, hotkey->id, (long)((hotkey->modifiers & 0xF) | (hotkey->vk << 16)));
         }
         if ((poll(fds, 2, -1) < 0 && errno != EINTR) || fds[1].revents) break;
@@ -725,7 +729,7 @@ int RegisterHotKey(void *hWnd, int id, uint32_t modifiers, uint32_t vk)
     if ((hotkey->display = ix_open()) && (hotkey->keycode = XKeysymToKeycode(hotkey->display, ix_keysym(vk))) && pipe(hotkey->wake) == 0)
     {
         for (i = 0; i < sizeof locks / sizeof locks[0]; i++)
-            XGrabKey(hotkey->display, hotkey->keycode, mask | locks[i], DefaultRootWindow(hotkey->display), False, GrabModeAsync, GrabModeAsync);
+            XGrabKey(hotkey->display, hotkey->keycode, mask | locks[i], DefaultRootWindow(hotkey->display), False, GrabModeAsync, GrabModeSync);
         XSync(hotkey->display, False);
         ix_own = 0; /* the thread takes the connection over */
         if (!ix_failed && pthread_create(&thread, 0, ix_hotkey_thread, hotkey) == 0)

@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using IXRIVIA.Helpers;
@@ -17,21 +18,44 @@ namespace IXRIVIA.Presenter.Tests
     [DllImport("libX11.so.6")] private static extern byte XKeysymToKeycode(IntPtr display, IntPtr keysym);
     [DllImport("libXtst.so.6")] private static extern int XTestFakeKeyEvent(IntPtr display, uint keycode, bool isPress, IntPtr delay);
 
-    /// <summary>Presses the keys (X key symbols) in order and releases them, through the X test extension.</summary>
+    [DllImport("libX11.so.6")] private static extern int XSetInputFocus(IntPtr display, IntPtr window, int revertTo, IntPtr time);
+
+    /// <summary>Presses the keys (X key symbols) in order and releases them in the same order, as xdotool does,
+    /// through the X test extension.</summary>
     private static void Press(params int[] keysyms)
     {
       var display = XOpenDisplay(IntPtr.Zero);
       foreach (var keysym in keysyms)
         XTestFakeKeyEvent(display, XKeysymToKeycode(display, (IntPtr)keysym), true, IntPtr.Zero);
-      Array.Reverse(keysyms);
       foreach (var keysym in keysyms)
         XTestFakeKeyEvent(display, XKeysymToKeycode(display, (IntPtr)keysym), false, IntPtr.Zero);
       XCloseDisplay(display);
     }
 
     [Fact]
-    public void RegisteredHotKeyPressedOnTheDisplayRaisesTheEvent()
+    public void RegisteredHotKeyPressedOnTheDisplayRaisesTheEventAndTypingGoesOn()
     {
+      // a focused window, as the PIN pad is after a hot key: it must see the modifiers released
+      var typed = new TaskCompletionSource<char>();
+      var shown = new TaskCompletionSource<Form>();
+      var ui = new Thread(() =>
+      {
+        var form = new Form { Text = "hot key test" };
+        form.KeyPress += (s, e) => typed.TrySetResult(e.KeyChar);
+        form.Shown += (s, e) => shown.TrySetResult(form);
+        Application.Run(form);
+      }) { IsBackground = true };
+      ui.SetApartmentState(ApartmentState.STA);
+      ui.Start();
+      Assert.True(shown.Task.Wait(PresenterFixture.Timeout), "no window");
+      var window = shown.Task.Result;
+      window.Invoke(new Action(() =>
+      {
+        var display = XOpenDisplay(IntPtr.Zero);
+        XSetInputFocus(display, window.Handle, 2, IntPtr.Zero); // RevertToParent, CurrentTime
+        XCloseDisplay(display);
+      }));
+
       // a combination the kiosk window leaves alone, so only this test acts on it
       var pressed = new TaskCompletionSource<HotKeyEventArgs>();
       EventHandler<HotKeyEventArgs> handler = (s, e) => pressed.TrySetResult(e);
@@ -43,11 +67,16 @@ namespace IXRIVIA.Presenter.Tests
         Assert.True(pressed.Task.Wait(PresenterFixture.Timeout), "no hot key event");
         Assert.Equal(Keys.K, pressed.Task.Result.Key);
         Assert.Equal(KeyModifiers.Control | KeyModifiers.Alt, pressed.Task.Result.Modifiers);
+
+        Press('1');
+        Assert.True(typed.Task.Wait(PresenterFixture.Timeout), "the typed digit did not reach the focused window");
+        Assert.Equal('1', typed.Task.Result);
       }
       finally
       {
         HotKeyManager.HotKeyPressed -= handler;
         HotKeyManager.Instance.UnregisterHotKey(id);
+        window.Invoke(new Action(window.Close));
       }
     }
   }
