@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
@@ -18,6 +19,7 @@ namespace IXRIVIA.Presenter.Tests
     [DllImport("libX11.so.6")] private static extern byte XKeysymToKeycode(IntPtr display, IntPtr keysym);
     [DllImport("libXtst.so.6")] private static extern int XTestFakeKeyEvent(IntPtr display, uint keycode, bool isPress, IntPtr delay);
 
+    [DllImport("libX11.so.6")] private static extern int XGetInputFocus(IntPtr display, out IntPtr window, out int revertTo);
     [DllImport("libX11.so.6")] private static extern int XSetInputFocus(IntPtr display, IntPtr window, int revertTo, IntPtr time);
 
     /// <summary>Presses the keys (X key symbols) in order and releases them in the same order, as xdotool does,
@@ -36,12 +38,12 @@ namespace IXRIVIA.Presenter.Tests
     public void RegisteredHotKeyPressedOnTheDisplayRaisesTheEventAndTypingGoesOn()
     {
       // a focused window, as the PIN pad is after a hot key: it must see the modifiers released
-      var typed = new TaskCompletionSource<char>();
+      var typed = new BlockingCollection<char>();
       var shown = new TaskCompletionSource<Form>();
       var ui = new Thread(() =>
       {
         var form = new Form { Text = "hot key test" };
-        form.KeyPress += (s, e) => typed.TrySetResult(e.KeyChar);
+        form.KeyPress += (s, e) => typed.Add(e.KeyChar);
         form.Shown += (s, e) => shown.TrySetResult(form);
         Application.Run(form);
       }) { IsBackground = true };
@@ -49,12 +51,19 @@ namespace IXRIVIA.Presenter.Tests
       ui.Start();
       Assert.True(shown.Task.Wait(PresenterFixture.Timeout), "no window");
       var window = shown.Task.Result;
-      window.Invoke(new Action(() =>
+      var handle = (IntPtr)window.Invoke(new Func<IntPtr>(() => window.Handle));
+      var display = XOpenDisplay(IntPtr.Zero);
+      var deadline = DateTime.UtcNow + PresenterFixture.Timeout;
+      IntPtr focused;
+      do
       {
-        var display = XOpenDisplay(IntPtr.Zero);
-        XSetInputFocus(display, window.Handle, 2, IntPtr.Zero); // RevertToParent, CurrentTime
-        XCloseDisplay(display);
-      }));
+        XSetInputFocus(display, handle, 2, IntPtr.Zero); // RevertToParent, CurrentTime
+        Thread.Sleep(100);
+        XGetInputFocus(display, out focused, out _);
+      } while (focused != handle && DateTime.UtcNow < deadline);
+      XCloseDisplay(display);
+      Press('2'); // the window takes typing
+      Assert.True(typed.TryTake(out var digit, PresenterFixture.Timeout) && digit == '2', "the window takes no typing");
 
       // a combination the kiosk window leaves alone, so only this test acts on it
       var pressed = new TaskCompletionSource<HotKeyEventArgs>();
@@ -69,8 +78,8 @@ namespace IXRIVIA.Presenter.Tests
         Assert.Equal(KeyModifiers.Control | KeyModifiers.Alt, pressed.Task.Result.Modifiers);
 
         Press('1');
-        Assert.True(typed.Task.Wait(PresenterFixture.Timeout), "the typed digit did not reach the focused window");
-        Assert.Equal('1', typed.Task.Result);
+        Assert.True(typed.TryTake(out digit, PresenterFixture.Timeout), "the typed digit did not reach the focused window");
+        Assert.Equal('1', digit);
       }
       finally
       {
