@@ -699,11 +699,11 @@ static void *ix_hotkey_thread(void *arg)
         while (XPending(hotkey->display))
         {
             XNextEvent(hotkey->display, &event);
-            if (event.type != KeyPress) continue;
-            XUngrabKeyboard(hotkey->display, event.xkey.time); /* thaws the keyboard: the modifier releases reach the focused window */
-            XFlush(hotkey->display);
-            if (event.xkey.keycode == hotkey->keycode)
+            if (event.type == KeyPress && event.xkey.keycode == hotkey->keycode)
+            {
+                XUngrabKeyboard(hotkey->display, event.xkey.time); /* thaws the keyboard: the modifier releases reach the focused window */
                 ix_post(hotkey->display, hotkey->window, IX_WM_HOTKEY, hotkey->id, (long)((hotkey->modifiers & 0xF) | (hotkey->vk << 16)));
+            }
         }
         if ((poll(fds, 2, -1) < 0 && errno != EINTR) || fds[1].revents) break;
     }
