@@ -56,7 +56,8 @@ namespace IXRIVIA.Core
             }
         }
 
-        private static volatile bool _Protected = false;
+        [ThreadStatic]
+        private static bool _Protected;
 
         private static PackageManager _Instance = new PackageManager();
 
@@ -126,16 +127,10 @@ namespace IXRIVIA.Core
         /// <exception cref="System.InvalidOperationException"/>
         public T DoProtectedWork<T>(int timeout, string resourceName, Func<T> work, Action onFail)
         {
-            // for reentrant protected work, return without waiting for lock
+            // for reentrant protected work on this thread, return without waiting for lock
             if (_Protected)
             {
-                try
-                {
-                    return work();
-                }
-                catch (Exception e)
-                {
-                }
+                return work();
             }
 
             // variables for mutex creation
@@ -170,15 +165,8 @@ namespace IXRIVIA.Core
                         lockSignaled = true;
                     }
 
-                    try
-                    {
-                        _Protected = true;
-                        return work();
-                    }
-                    catch (Exception e)
-                    {
-                        return default(T);
-                    }
+                    _Protected = true;
+                    return work();
                 }
                 finally
                 {

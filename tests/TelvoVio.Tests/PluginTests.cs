@@ -50,6 +50,11 @@ namespace TelvoVio.Tests
             Assert.True(WaitFor(() => !(bool)running.GetValue(null)));
             Assert.False((bool)Invoke("RunSignageUpdateService")["IsException"]);
             Assert.True(WaitFor(() => Recorded().Contains(" update --log-to-file --log-rotate-maximum-age=-1w")), Recorded());
+
+            // Without the purge switch the downloaded package is kept.
+            Assert.True(WaitFor(() => !(bool)running.GetValue(null)));
+            Assert.False((bool)Invoke("RedeployPackage", "chan", "player-1", "guid-2", "2.0.0.0", false)["IsException"]);
+            Assert.True(WaitFor(() => Recorded().Contains("--package-guid=guid-2 --package-version=2.0.0.0 --redeploy" + Environment.NewLine)), Recorded());
         }
 
         [Fact]
@@ -101,6 +106,10 @@ namespace TelvoVio.Tests
             Assert.False((bool)answer["IsException"], (string)answer["ExceptionMessage"]);
             var result = JObject.Parse((string)answer["Result"]);
             Assert.False((bool)result["Success"]);
+            Assert.StartsWith("[ExternalException]: failed to open the service manager", (string)result["Messages"].Single());
+
+            // The failed start ends the cycle, so the next request fails the same way.
+            result = JObject.Parse((string)Invoke("RunPlatformUpdateService", new object[] { null })["Result"]);
             Assert.StartsWith("[ExternalException]: failed to open the service manager", (string)result["Messages"].Single());
         }
 

@@ -186,8 +186,8 @@ namespace IXRIVIA
                         if (_cache.ContainsKey(keyName))
                         {
                             var prevVal = _cache[keyName];
-                            // ReloadKey already raises the watcher's event, so a watcher for this
-                            // key receives the change twice: once there and once below.
+                            // ReloadKey raises the watcher's event; only the instance event is
+                            // raised below.
                             ReloadKey(keyName);
                             var newVal = _cache[keyName];
                             if (prevVal != newVal)
@@ -199,8 +199,6 @@ namespace IXRIVIA
                                     NewValue = newVal,
                                 };
                                 OnKeyChanged?.Invoke(sender, args);
-                                if (_watchers.ContainsKey(keyName))
-                                    _watchers[keyName].RaiseChangedEvent(sender, args);
                             }
                         }
                         else
@@ -212,8 +210,6 @@ namespace IXRIVIA
                                 NewValue = _cache[keyName],
                             };
                             OnKeyCreated?.Invoke(sender, args);
-                            if (_watchers.ContainsKey(keyName))
-                                _watchers[keyName].RaiseCreatedEvent(sender, args);
                         }
                     }
                 }
@@ -293,8 +289,6 @@ namespace IXRIVIA
                                     NewValue = newValue,
                                 };
                                 OnKeyChanged?.Invoke(sender, args);
-                                if (_watchers.ContainsKey(keyName))
-                                    _watchers[keyName].RaiseChangedEvent(sender, args);
                             }
                         }
                         else
@@ -306,8 +300,6 @@ namespace IXRIVIA
                                 NewValue = _cache[keyName],
                             };
                             OnKeyCreated?.Invoke(sender, args);
-                            if (_watchers.ContainsKey(keyName))
-                                _watchers[keyName].RaiseCreatedEvent(sender, args);
                         }
                     }
                 }
@@ -345,8 +337,6 @@ namespace IXRIVIA
                                     NewValue = newValue,
                                 };
                                 OnKeyChanged?.Invoke(sender, args);
-                                if (_watchers.ContainsKey(keyName))
-                                    _watchers[keyName].RaiseChangedEvent(sender, args);
                             }
                         }
                         else
@@ -359,8 +349,6 @@ namespace IXRIVIA
                                 NewValue = _cache[keyName],
                             };
                             OnKeyChanged?.Invoke(sender, args);
-                            if (_watchers.ContainsKey(keyName))
-                                _watchers[keyName].RaiseChangedEvent(sender, args);
                         }
                     }
                 }
@@ -415,20 +403,25 @@ namespace IXRIVIA
                     // The memory value is updated before the file write, so an in-memory value
                     // stays set even if the disk write fails.
                     _cache.Add(name, value);
-                    watcher?.RaiseCreatedEvent(this, new KeyCreatedEventArgs()
+                    var args = new KeyCreatedEventArgs()
                     {
                         Key = name,
                         NewValue = value,
-                    });
+                    };
+                    // The file event that follows finds the value cached and raises nothing.
+                    OnKeyCreated?.Invoke(this, args);
+                    watcher?.RaiseCreatedEvent(this, args);
                 }
                 else
                 {
-                    watcher?.RaiseChangedEvent(this, new KeyChangedEventArgs()
+                    var args = new KeyChangedEventArgs()
                     {
                         Key = name,
                         OldValue = _cache[name],
                         NewValue = value,
-                    });
+                    };
+                    OnKeyChanged?.Invoke(this, args);
+                    watcher?.RaiseChangedEvent(this, args);
                     _cache[name] = value;
                 }
 

@@ -32,7 +32,12 @@ namespace IXRIVIA.Core
         /// Built eagerly, so the manifest paths below are set before any instance member can run.
         /// </summary>
         static readonly PackageManager _Instance = new PackageManager();
-        static volatile bool _Protected = false;
+
+        /// <summary>
+        /// Per thread: only the thread that holds the mutex may skip it for nested calls.
+        /// </summary>
+        [ThreadStatic]
+        static bool _Protected;
 
         /// <summary>
         /// Singleton instance of the package manager
@@ -58,8 +63,8 @@ namespace IXRIVIA.Core
 
         public List<PackageManifestItem> GetInstalledPackages()
         {
-            // Returns null when the lock cannot be taken within the timeout, or when reading the
-            // manifest throws.
+            // Returns null when the lock cannot be taken within the timeout; an error reading the
+            // manifest is thrown.
             return DoProtectedWork(WAIT_TIMEOUT_MS, _MutexName,
 
                 () => { return PackageManifest.CreateOrOpen(_ManifestPath).Packages; },
@@ -72,19 +77,15 @@ namespace IXRIVIA.Core
         }
 
         /// <summary>
-        /// Runs work while holding the named mutex and returns its result, or default(T) on timeout
-        /// or exception. If a call is already inside protected work, work runs directly, so nested
-        /// calls do not wait on a lock held further up.
+        /// Runs work while holding the named mutex and returns its result, or default(T) on timeout;
+        /// an exception of work is thrown to the caller. If this thread is already inside protected
+        /// work, work runs directly, so nested calls do not wait on a lock held further up.
         /// </summary>
         private T DoProtectedWork<T>(int timeout, string resourceName, Func<T> work, Action onFail)
         {
             if (_Protected)
             {
-                try
-                {
-                    return work();
-                }
-                catch (Exception) { }
+                return work();
             }
 
             // Granting everyone full control lets processes under other accounts open and wait on
@@ -121,18 +122,11 @@ namespace IXRIVIA.Core
                         locked = true;
                     }
 
-                    try
-                    {
-                        // Set only after the lock is held, so nested calls inside work skip
-                        // re-acquisition.
-                        _Protected = true;
+                    // Set only after the lock is held, so nested calls inside work skip
+                    // re-acquisition.
+                    _Protected = true;
 
-                        return work();
-                    }
-                    catch (Exception)
-                    {
-                        return default(T);
-                    }
+                    return work();
                 }
                 finally
                 {

@@ -76,13 +76,13 @@ namespace IXRIVIA.Native
         public static bool ChangeServiceRecoveryOption(string serviceName, Tuple<FailureAction, FailureAction, FailureAction> actions)
         {
             var scHandle = OpenSCManager(null, null, SC_MANAGER_ALL_ACCESS);
-            if (scHandle.ToInt32() <= 0)
+            if (scHandle == IntPtr.Zero)
             {
                 return false;
             }
 
             var fHandle = OpenService(scHandle, serviceName, SERVICE_ALL_ACCESS);
-            if (fHandle.ToInt32() <= 0)
+            if (fHandle == IntPtr.Zero)
             {
                 return false;
             }
@@ -129,7 +129,7 @@ namespace IXRIVIA.Native
                 dwResetPeriod = 0x0,
                 lpCommand = null,
                 lpRebootMsg = null,
-                lpsaActions = new IntPtr(tmp.ToInt32())
+                lpsaActions = tmp
             };
 
             try

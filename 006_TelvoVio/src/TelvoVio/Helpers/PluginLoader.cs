@@ -30,7 +30,7 @@ namespace TelvoVio.Helpers
 
             // The sequence is lazy; assemblies are only loaded while a caller enumerates it, and
             // the name set is shared across one enumeration only.
-            return LoadAndEnumeratePluginTypesInDirectory(Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "plugins"))
+            foreach (var pluginType in LoadAndEnumeratePluginTypesInDirectory(Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "plugins"))
                 .Concat(LoadAndEnumeratePluginTypesInDirectory(PathResolver.RasPluginPath))
                 .Concat(LoadInternalPluginTypes())
                 .Where(type =>
@@ -44,7 +44,8 @@ namespace TelvoVio.Helpers
                         return true;
                     }
                     return false;
-                });
+                }))
+                yield return pluginType;
         }
 
         public static IEnumerable<Type> LoadAndEnumeratePluginTypesInDirectory(string directory)
@@ -58,16 +59,23 @@ namespace TelvoVio.Helpers
         }
 
         /// <summary>
-        /// Any failure to load the file or resolve its types throws out of the enumeration and
-        /// stops all later plugins from loading.
+        /// A file that fails to load or to resolve its types, such as a native or dependency dll,
+        /// yields no plugins, so later plugins still load.
         /// </summary>
         public static IEnumerable<Type> TryLoadPluginAssembly(string assemblyPath)
         {
-            Assembly pluginAssembly = Assembly.LoadFrom(assemblyPath);
+            try
+            {
+                Assembly pluginAssembly = Assembly.LoadFrom(assemblyPath);
 
-            // Only concrete classes implementing IRasPlugin are returned; interfaces and abstract
-            // bases such as RasPluginBase are skipped.
-            return pluginAssembly.GetTypes().Where(type => !type.IsAbstract && type.IsClass && IRasType.IsAssignableFrom(type));
+                // Only concrete classes implementing IRasPlugin are returned; interfaces and abstract
+                // bases such as RasPluginBase are skipped.
+                return pluginAssembly.GetTypes().Where(type => !type.IsAbstract && type.IsClass && IRasType.IsAssignableFrom(type)).ToList();
+            }
+            catch (Exception)
+            {
+                return Enumerable.Empty<Type>();
+            }
         }
 
         /// <summary>

@@ -76,11 +76,21 @@ namespace TelvoVio.Plugins.OsUpdateManager
                 // stop or disable the service partway through a cycle.
                 _updateCycleInProgress = true;
 
-                _logger.LogInformation("enabling service 'Windows Update'");
-                ServiceHelper.EnableService("Windows Update");
+                try
+                {
+                    _logger.LogInformation("enabling service 'Windows Update'");
+                    ServiceHelper.EnableService("Windows Update");
 
-                _logger.LogInformation("starting service 'Windows Update'");
-                ServiceHelper.StartService("Windows Update");
+                    _logger.LogInformation("starting service 'Windows Update'");
+                    ServiceHelper.StartService("Windows Update");
+                }
+                catch (Exception)
+                {
+                    // The caller does not end a cycle that failed to start, so the flag is
+                    // cleared here and the background loop manages the service again.
+                    _updateCycleInProgress = false;
+                    throw;
+                }
             }
         }
 

@@ -172,7 +172,8 @@ namespace TelvoVio.Plugins.PacMan
             // the caller.
             Task.Factory.StartNew(() =>
             {
-                RunDeployAgent(
+                RunDeployAgent(new[]
+                {
                     "deploy",
                     "--log-to-file",
                     "--log-rotate-maximum-age=-1w",
@@ -181,8 +182,7 @@ namespace TelvoVio.Plugins.PacMan
                     $"--package-guid={guid}",
                     $"--package-version={version}",
                     $"--redeploy",
-                    $"--purge-existing"
-                );
+                }.Concat(purgeDownloadedPackage ? new[] { $"--purge-existing" } : Array.Empty<string>()).ToArray());
             });
         }
 

@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.IO.Pipes;
 using System.Linq;
 using System.Security.AccessControl;
+using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -89,7 +90,10 @@ namespace TelvoVio.Plugins.RpcServer
                 CreatePipeSecurity = () =>
                 {
                     var ps = new PipeSecurity();
-                    ps.AddAccessRule(new PipeAccessRule("Authenticated Users", PipeAccessRights.FullControl, AccessControlType.Allow));
+                    // Clients only read and write; the service's own account keeps full control to
+                    // create the further pipe instances.
+                    ps.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow));
+                    ps.AddAccessRule(new PipeAccessRule("Authenticated Users", PipeAccessRights.ReadWrite, AccessControlType.Allow));
                     ps.AddAccessRule(new PipeAccessRule("NT AUTHORITY\\NETWORK", PipeAccessRights.FullControl, AccessControlType.Deny));
                     return ps;
                 }
