@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 using IXRIVIA.Core;
 using Xunit;
 
@@ -45,6 +47,25 @@ public class CoreTests
         PackageManager.Instance.UnregisterInstalledPackage(package);
         Assert.DoesNotContain(PackageManager.Instance.GetInstalledPackages(), p => p.Guid == package.Guid);
         Assert.Throws<InvalidOperationException>(() => PackageManager.Instance.AssertPackageInstalled(package.Guid));
+    }
+
+    [Fact]
+    public async Task PackageManager_LocksOutOtherThreadsAndLetsErrorsOut()
+    {
+        var held = new ManualResetEventSlim();
+        var release = new ManualResetEventSlim();
+        var first = Task.Run(() => PackageManager.Instance.DoProtectedWork(10000, () => { held.Set(); release.Wait(10000); }));
+        Assert.True(held.Wait(10000));
+        var second = Task.Run(() => PackageManager.Instance.DoProtectedWork(10000, () => { }));
+        Assert.NotSame(second, await Task.WhenAny(second, Task.Delay(500)));
+        release.Set();
+        await second;
+        await first;
+
+        // A nested call runs once and its error reaches the caller.
+        var runs = 0;
+        Assert.Throws<InvalidOperationException>(() => PackageManager.Instance.DoProtectedWork(10000, () => PackageManager.Instance.DoProtectedWork(10000, () => { runs++; throw new InvalidOperationException(); })));
+        Assert.Equal(1, runs);
     }
 
     [Fact]
