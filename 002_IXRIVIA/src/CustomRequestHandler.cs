@@ -26,8 +26,8 @@ namespace IXRIVIA
         {
             using (callback)
             {
-                // we are permitting certificate errors, for environments that don't have proper certificates installed
-                _logger.LogInformation($"ignoring certificate error for request URL {requestUrl}; errorCode={errorCode}, certStatus={sslInfo.CertStatus}, certThumbprint={sslInfo.X509Certificate?.Thumbprint}");
+                // certificate errors are refused; the details are logged for environments that don't have proper certificates installed
+                _logger.LogInformation($"refusing certificate error for request URL {requestUrl}; errorCode={errorCode}, certStatus={sslInfo.CertStatus}, certThumbprint={sslInfo.X509Certificate?.Thumbprint}");
 
                 if (_logger.IsEnabled(LogLevel.Debug) && sslInfo.X509Certificate != null)
                 {
@@ -44,7 +44,7 @@ namespace IXRIVIA
 
                 if (!callback.IsDisposed)
                 {
-                    callback.Continue(true);
+                    callback.Continue(false);
                 }
 
                 return true;

@@ -134,15 +134,15 @@ namespace IXRIVIA
                         }
 
                         _logger.LogWarning($"invalid source type `{source}`");
-                        return ResourceHandler.ForErrorMessage($"invalid source type `{source}`", HttpStatusCode.BadRequest);
+                        return ResourceHandler.ForErrorMessage($"invalid source type `{HttpUtility.HtmlEncode(source)}`", HttpStatusCode.BadRequest);
                     }
                     _logger.LogWarning($"invalid URL `{request.Url}` format");
-                    return ResourceHandler.ForErrorMessage($"invalid URL `{request.Url}`", HttpStatusCode.BadRequest);
+                    return ResourceHandler.ForErrorMessage($"invalid URL `{HttpUtility.HtmlEncode(request.Url)}`", HttpStatusCode.BadRequest);
                 }
                 else
                 {
                     _logger.LogWarning($"invalid URL `{request.Url}` format");
-                    return ResourceHandler.ForErrorMessage($"invalid URL `{request.Url}`", HttpStatusCode.BadRequest);
+                    return ResourceHandler.ForErrorMessage($"invalid URL `{HttpUtility.HtmlEncode(request.Url)}`", HttpStatusCode.BadRequest);
                 }
             }
             catch (Exception ex)

@@ -226,9 +226,20 @@ public class DeviceInfoTests
             Assert.Contains(cache.GetItems(), item => item.Id == "recent");
 
             NamedValueCache.Instance.SetValue("player_uuid", "player-cache", false);
-            Invoke("SendPlayerCacheDetailsToApi");
+            // a player whose culture writes decimals with a comma
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                Invoke("SendPlayerCacheDetailsToApi");
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
             var form = (JObject) JObject.Parse(File.ReadAllText(_store.Posted("cache/player-cache")))["form"];
             Assert.Equal(new DriveInfo("/").TotalSize.ToString(), (string) form["total_bytes"]);
+            Assert.InRange(double.Parse((string) form["proportion_free"], System.Globalization.CultureInfo.InvariantCulture), 0, 1);
         }
         finally
         {

@@ -1,8 +1,10 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
+using CefSharp;
 using CefSharp.WinForms;
 using IXRIVIA.NetProxy;
 using Xunit;
@@ -60,10 +62,32 @@ namespace IXRIVIA.Presenter.Tests
       }
     }
 
+    private class CertificateError : IRequestCallback, ISslInfo
+    {
+      public bool? Allowed;
+      public bool IsDisposed { get; private set; }
+      public void Continue(bool allow) => Allowed = allow;
+      public void Dispose() => IsDisposed = true;
+      public CertStatus CertStatus => CertStatus.AuthorityInvalid;
+      public X509Certificate2 X509Certificate => null;
+    }
+
+    [Fact]
+    public void BrowserKeepsItsWebSecurityAndRefusesCertificateErrors()
+    {
+      Assert.DoesNotContain("disable-web-security", Cef.Settings.CefCommandLineArgs.Keys);
+      Assert.DoesNotContain("allow-running-insecure-content", Cef.Settings.CefCommandLineArgs.Keys);
+
+      // ERR_CERT_AUTHORITY_INVALID, as a self-signed certificate gives
+      var error = new CertificateError();
+      ((IRequestHandler)new CustomRequestHandler()).OnCertificateError(null, null, (CefErrorCode)(-202), "https://127.0.0.1/", error, error);
+      Assert.False(error.Allowed);
+    }
+
     [Fact]
     public async Task TcpProxyForwardsTheRemoteDebuggingPort()
     {
-      // as Program sets it up: the same port, the proxy on every address and the debugger on loopback only
+      // the same port, the proxy on every address and the debugger on loopback only
       var port = PresenterFixture.FreePort();
       var debugger = new TcpListener(IPAddress.Loopback, port);
       debugger.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);

@@ -4,7 +4,9 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using CefSharp;
 using CefSharp.WinForms;
+using IXRIVIA.CEF.Schemes;
 using Xunit;
 
 namespace IXRIVIA.Presenter.Tests
@@ -73,6 +75,10 @@ namespace IXRIVIA.Presenter.Tests
       Assert.Equal(bytes, _fx.Fetch(Asset("image://" + url)).Body);
 
       Assert.Equal(400, _fx.Fetch(Asset("video://" + url)).StatusCode);
+      // the source type is shown as text on the error page
+      var invalid = _fx.Fetch(Asset("x<y://" + url));
+      Assert.Equal(400, invalid.StatusCode);
+      Assert.Contains("invalid source type `x&lt;y`", Encoding.UTF8.GetString(invalid.Body));
     }
 
     private static bool CachedNow(string url)
@@ -107,12 +113,28 @@ namespace IXRIVIA.Presenter.Tests
       Assert.Equal("bytes 100-999/1000", tail.Headers["Content-Range"]);
       Assert.Equal(bytes.Skip(100).ToArray(), tail.Body);
 
-      // the answer runs to the end of the file whatever end the header asks for
+      // the answer runs to the end the header asks for, or to the end of the file
       var middle = _fx.Fetch(url, range: "bytes=10-19");
       Assert.Equal("bytes 10-19/1000", middle.Headers["Content-Range"]);
-      Assert.Equal(990, middle.Body.Length);
+      Assert.Equal("10", middle.Headers["Content-Length"]);
+      Assert.Equal(bytes.Skip(10).Take(10).ToArray(), middle.Body);
+      var beyond = _fx.Fetch(url, range: "bytes=990-1999");
+      Assert.Equal("bytes 990-999/1000", beyond.Headers["Content-Range"]);
+      Assert.Equal(bytes.Skip(990).ToArray(), beyond.Body);
 
       Assert.Equal(416, _fx.Fetch(url, range: "bytes=500-100").StatusCode);
+
+      // a later, smaller output takes only what it can hold
+      using (IResourceHandler handler = new AcceptRangeResourceHandler(path))
+      {
+        handler.Open(new Request { Url = url }, out _, null);
+        var large = new MemoryStream(new byte[100], 0, 100, true);
+        Assert.True(handler.Read(large, out var first, new CefSharp.WinForms.Callback()));
+        var small = new MemoryStream(new byte[10], 0, 10, true);
+        Assert.True(handler.Read(small, out var second, new CefSharp.WinForms.Callback()));
+        Assert.Equal(10, second);
+        Assert.Equal(bytes.Skip(first).Take(10).ToArray(), small.ToArray());
+      }
     }
 
     [Fact]

@@ -86,7 +86,7 @@ namespace IXRIVIA.CEF
          {
             // The JPEG codec is looked up by its format GUID; if the system offers none, the
             // exception below reaches the calling page.
-            var encoders = ImageCodecInfo.GetImageDecoders();
+            var encoders = ImageCodecInfo.GetImageEncoders();
             ImageCodecInfo codec = null;
             foreach (var ici in encoders)
             {
@@ -142,8 +142,8 @@ namespace IXRIVIA.CEF
          int fw = IxriviaJavaScriptFacade.MainForm.Width;
          int fh = IxriviaJavaScriptFacade.MainForm.Height;
 
-         Bitmap bm = new Bitmap(fw, fh, PixelFormat.Format32bppArgb);
-         Graphics g = Graphics.FromImage(bm);
+         using Bitmap bm = new Bitmap(fw, fh, PixelFormat.Format32bppArgb);
+         using Graphics g = Graphics.FromImage(bm);
          g.CopyFromScreen(fx, fy, 0, 0, new Size(fw, fh), CopyPixelOperation.SourceCopy);
 
          string outval = SerializeBitmap(bm, out var size);
@@ -169,8 +169,8 @@ namespace IXRIVIA.CEF
          Win32Native.GetWindowRect(currentProcess.MainWindowHandle, ref rc);
          // The bitmap is sized from the requested width and height exactly, with no clamping to
          // the window bounds.
-         Bitmap bm = new Bitmap(width, height, PixelFormat.Format32bppArgb);
-         Graphics g = Graphics.FromImage(bm);
+         using Bitmap bm = new Bitmap(width, height, PixelFormat.Format32bppArgb);
+         using Graphics g = Graphics.FromImage(bm);
          g.CopyFromScreen(rc.left + left, rc.top + top, 0, 0, new Size(width, height), CopyPixelOperation.SourceCopy);
 
          string outval = SerializeBitmap(bm, out var size);

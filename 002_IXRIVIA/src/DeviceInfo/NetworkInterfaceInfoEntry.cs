@@ -27,6 +27,8 @@ namespace IXRIVIA.DeviceInfo
 
         private static readonly TimeSpan ExtendedUpdateInterval = TimeSpan.FromMinutes(15);
 
+        private DateTime _lastExtendedUpdate = DateTime.MinValue;
+
         public NetworkInterfaceInfoEntry(NetworkInterface networkInterface)
         {
             _interface = networkInterface;
@@ -56,9 +58,9 @@ namespace IXRIVIA.DeviceInfo
                     return;
                 }
 
-                // Computed before LastUpdated is overwritten. With the MinValue start the first
-                // call always runs the extended part.
-                var skipExtended = DateTime.UtcNow - LastUpdated < ExtendedUpdateInterval;
+                // Timed by its own stamp, as LastUpdated moves every minute. With the MinValue
+                // start the first call always runs the extended part.
+                var skipExtended = DateTime.UtcNow - _lastExtendedUpdate < ExtendedUpdateInterval;
                 
                 // Stamped before the slow work, so an overlapping call inside the minute returns
                 // early instead of repeating it.
@@ -85,6 +87,8 @@ namespace IXRIVIA.DeviceInfo
                 {
                     return;
                 }
+
+                _lastExtendedUpdate = LastUpdated;
 
                 var properties = _interface.GetIPProperties();
 

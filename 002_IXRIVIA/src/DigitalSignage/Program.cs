@@ -149,10 +149,7 @@ namespace IXRIVIA.DigitalSignage
                 _logger.LogWarning("Chromium remote debugging is enabled; *** WARNING: THIS IS A SECURITY RISK! ***");
 
                 settings.RemoteDebuggingPort = RuntimeConfiguration.Instance.CefRemoteDebuggingPort;
-                settings.CefCommandLineArgs.Add("remote-allow-origins", "*");
-
-                proxy = new TcpProxy();
-                proxy.Start("127.0.0.1", (ushort)RuntimeConfiguration.Instance.CefRemoteDebuggingPort, (ushort)RuntimeConfiguration.Instance.CefRemoteDebuggingPort, "0.0.0.0");
+                settings.CefCommandLineArgs.Add("remote-allow-origins", $"http://127.0.0.1:{RuntimeConfiguration.Instance.CefRemoteDebuggingPort}");
             }
 
             foreach (var flag in _config.ChromiumFlags ?? RuntimeConfiguration.DefaultChromiumFlags)

@@ -110,7 +110,7 @@ namespace IXRIVIA.Helpers
                     {
                         {"bytes_free", bytesFree.ToString()},
                         {"total_bytes", bytesTotal.ToString()},
-                        {"proportion_free", proportionFree.ToString()}
+                        {"proportion_free", proportionFree.ToString(System.Globalization.CultureInfo.InvariantCulture)}
                     });
 
                     var playerUuid = HttpUtility.HtmlEncode(NamedValueCache.Instance.GetValue("player_uuid"));

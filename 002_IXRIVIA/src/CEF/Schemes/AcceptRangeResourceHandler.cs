@@ -29,6 +29,7 @@ namespace IXRIVIA.CEF.Schemes
         bool _isRangeRequest;
         readonly string _mimeType;
         Stream _stream;
+        long _endPosition = long.MaxValue;
 
         public AcceptRangeResourceHandler(string fileName)
         {
@@ -125,8 +126,8 @@ namespace IXRIVIA.CEF.Schemes
 
         /// <summary>
         /// Parses a header of the form "bytes=start-end" and moves the stream to the start. A
-        /// missing start counts as 0, and a missing or zero end means the last byte. For example,
-        /// "bytes=100-" on a 1000-byte file gives "bytes 100-999/1000" with a length of 900.
+        /// missing start counts as 0, and a missing, zero or too large end means the last byte. For
+        /// example, "bytes=100-" on a 1000-byte file gives "bytes 100-999/1000" with a length of 900.
         /// </summary>
         private bool TryGetRangeHeader(out string contentRange, out int contentLength)
         {
@@ -141,16 +142,16 @@ namespace IXRIVIA.CEF.Schemes
             var fileSize = (int)_stream.Length;
             if (fileSize == 0)
                 return false;
-            if (rangeEnd == 0)
+            if (rangeEnd == 0 || rangeEnd >= fileSize)
                 rangeEnd = fileSize - 1;
             if (rangeStart > rangeEnd)
                 return false;
             if (rangeStart != _stream.Position)
                 _stream.Seek(rangeStart, SeekOrigin.Begin);
             contentRange = "bytes " + rangeStart + "-" + rangeEnd + "/" + fileSize;
-            // The length always runs to the end of the file, whatever end the header asks for,
-            // because Read keeps going until end of stream.
-            contentLength = fileSize - rangeStart;
+            // The length runs to the end the header asks for, where Read stops.
+            contentLength = rangeEnd - rangeStart + 1;
+            _endPosition = rangeEnd + 1;
             return true;
         }
 
@@ -199,7 +200,7 @@ namespace IXRIVIA.CEF.Schemes
             }
 
             // The buffer only ever grows; it is reused while it is at least as large as the output
-            // stream CEF offers.
+            // stream CEF offers, and a read never takes more than that output can hold.
             if (_tempBuffer == null || _tempBuffer.Length < dataOut.Length)
             {
                 if (_logger.IsEnabled(LogLevel.Debug))
@@ -207,7 +208,7 @@ namespace IXRIVIA.CEF.Schemes
                 _tempBuffer = new byte[dataOut.Length];
             }
 
-            bytesRead = _stream.Read(_tempBuffer, 0, _tempBuffer.Length);
+            bytesRead = _stream.Read(_tempBuffer, 0, (int)Math.Min(dataOut.Length, _endPosition - _stream.Position));
             if (_logger.IsEnabled(LogLevel.Debug))
                 _logger.LogTrace($"{nameof(AcceptRangeResourceHandler)}[{_requestId}]: read {bytesRead} byte(s) of requested {dataOut.Length} byte(s)");
             // Returning false with bytesRead set to 0 tells CEF the response is complete.

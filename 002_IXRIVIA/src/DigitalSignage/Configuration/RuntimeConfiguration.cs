@@ -152,8 +152,6 @@ namespace IXRIVIA.DigitalSignage.Configuration
         public static readonly IReadOnlyDictionary<string, string> DefaultChromiumFlags = new Dictionary<string, string>
         {
             { "allow-insecure-localhost", null },
-            { "disable-web-security", null },
-            { "allow-running-insecure-content", null },
             { "ignore-gpu-blocklist", null },
             { "disable-gpu-driver-bug-workarounds", null },
             { "enable-gpu-rasterization", null },

@@ -16,7 +16,7 @@ namespace IXRIVIA.DigitalSignage.Helpers
         public SingleInstance(string name = null, bool @global = false, int timeout = 0)
         {
             var guidName = name ?? ((GuidAttribute)Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(GuidAttribute), false).GetValue(0)).Value;
-            var formattedName = @global ? $"Global\\{{{guidName}}}" : name;
+            var formattedName = @global ? $"Global\\{{{guidName}}}" : guidName;
             var allowEveryoneRule = new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), MutexRights.FullControl, AccessControlType.Allow);
             var securitySettings = new MutexSecurity();
             securitySettings.AddAccessRule(allowEveryoneRule);
