@@ -7,6 +7,7 @@ using System.IO;
 using System.Net;
 using System.Reflection;
 using System.Text.RegularExpressions;
+using System.Web;
 
 namespace IXRIVIA
 {
@@ -63,7 +64,7 @@ namespace IXRIVIA
                 else
                 {
                     _logger.LogWarning($"invalid URL `{request.Url}` format");
-                    return ResourceHandler.ForErrorMessage($"invalid URL `{request.Url}`", HttpStatusCode.BadRequest);
+                    return ResourceHandler.ForErrorMessage($"invalid URL `{HttpUtility.HtmlEncode(request.Url)}`", HttpStatusCode.BadRequest);
                 }
             }
             catch (Exception ex)
