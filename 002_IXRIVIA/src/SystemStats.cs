@@ -90,8 +90,8 @@ namespace IXRIVIA
         {
             lock (this)
             {
-                // While the shutdown event is still set, a new start throws. The event is only
-                // reset after these checks pass.
+                // While the shutdown event is still set, a new start throws. CompleteShutdown
+                // resets it once the previous run has ended.
                 if (_Shutdown.WaitOne(0))
                 {
                     throw new InvalidOperationException("cannot start measurement task because a shutdown is in progress");
@@ -161,6 +161,7 @@ namespace IXRIVIA
             lock (this)
             {
                 _MeasurementTask = null;
+                _Shutdown.Reset();
                 // Resetting to 0 makes the first tick of the next run unrecorded again.
                 _Generation = 0;
                 // Every failure path in TakeMeasurement ends here, so the collector is disposed
@@ -175,11 +176,14 @@ namespace IXRIVIA
         {
             // Trimming is done after each Enqueue. With Count >= MaxSamples the trim is forced,
             // otherwise it only happens one time in ten.
-            if (queue.Count >= MaxSamples || (queue.Count >= TrimmedSamples && _Random.Next(0, 10) == 0))
+            lock (this)
             {
-                while (queue.Count > TrimmedSamples)
+                if (queue.Count >= MaxSamples || (queue.Count >= TrimmedSamples && _Random.Next(0, 10) == 0))
                 {
-                    queue.Dequeue();
+                    while (queue.Count > TrimmedSamples)
+                    {
+                        queue.Dequeue();
+                    }
                 }
             }
         }
@@ -211,11 +215,17 @@ namespace IXRIVIA
 
                 if (record)
                 {
-                    _CpuUtilization.Enqueue(cpuMeasurement);
+                    lock (this)
+                    {
+                        _CpuUtilization.Enqueue(cpuMeasurement);
+                    }
                     OnCpuUtilizationMeasurementTaken?.Invoke(this, cpuMeasurement);
                     TrimQueue(_CpuUtilization);
 
-                    _SystemMemoryUtilization.Enqueue(memoryMeasurement);
+                    lock (this)
+                    {
+                        _SystemMemoryUtilization.Enqueue(memoryMeasurement);
+                    }
                     OnSystemMemoryUtilizationMeasurementTaken?.Invoke(this, memoryMeasurement);
                     TrimQueue(_SystemMemoryUtilization);
                 }
@@ -237,7 +247,10 @@ namespace IXRIVIA
 
                         if (record)
                         {
-                            process.Value.Enqueue(measurement);
+                            lock (this)
+                            {
+                                process.Value.Enqueue(measurement);
+                            }
                             TrimQueue(process.Value);
                         }
                     }

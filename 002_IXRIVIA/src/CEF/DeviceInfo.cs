@@ -94,10 +94,15 @@ namespace IXRIVIA.CEF
 
         public async Task WaitForFirstUpdateComplete()
         {
-            if (_hasUpdated) { return; }
-
             var tcs = new TaskCompletionSource<object>();
-            _firstUpdateAwaiters.Add(tcs);
+            // Under the updater's lock, so the waiter is neither added while the updater completes
+            // the list nor after it did.
+            lock (this)
+            {
+                if (_hasUpdated) { return; }
+
+                _firstUpdateAwaiters.Add(tcs);
+            }
             await tcs.Task;
         }
 

@@ -56,10 +56,14 @@ namespace IXRIVIA.CEF
         /// </summary>
         private void EmitEventForPlayer(object @event)
         {
-            foreach (var callback in _eventListeners)
+            // The collection's own lock, which Add takes, so a listener registered meanwhile waits.
+            lock (_eventListeners.SyncRoot)
             {
-                if (callback != null && !callback.IsDisposed && callback.CanExecute)
-                    callback.ExecuteAsync(@event);
+                foreach (var callback in _eventListeners)
+                {
+                    if (callback != null && !callback.IsDisposed && callback.CanExecute)
+                        callback.ExecuteAsync(@event);
+                }
             }
         }
 
@@ -130,9 +134,12 @@ namespace IXRIVIA.CEF
                 // skips them through the IsDisposed check.
                 if (disposing)
                 {
-                    foreach (var callback in _eventListeners)
-                        callback.Dispose();
-                    _eventListeners.Clear();
+                    lock (_eventListeners.SyncRoot)
+                    {
+                        foreach (var callback in _eventListeners)
+                            callback.Dispose();
+                        _eventListeners.Clear();
+                    }
                     _player.Buffering -= MediaPlayer_Buffering;
                     _player.EncounteredError -= MediaPlayer_EncounteredError; ;
                     _player.EndReached -= MediaPlayer_EndReached;

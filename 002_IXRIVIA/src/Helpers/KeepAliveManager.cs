@@ -47,8 +47,9 @@ namespace IXRIVIA.Helpers
 
                     _shutdownCts = new CancellationTokenSource();
                     // LongRunning gives the loop a dedicated thread to start on, though work after
-                    // the first await continues wherever the awaited call completes.
-                    _managerTask = Task.Factory.StartNew(ManagerTask, TaskCreationOptions.LongRunning);
+                    // the first await continues wherever the awaited call completes. Unwrap gives
+                    // the loop's own task, which StopManager awaits.
+                    _managerTask = Task.Factory.StartNew(ManagerTask, TaskCreationOptions.LongRunning).Unwrap();
                 }
                 else
                 {
@@ -102,17 +103,13 @@ namespace IXRIVIA.Helpers
                         Source = KeepAliveSource.WebEngine,
                         ProcessId = _process.Id,
                         SessionId = _process.SessionId,
-                        DeferTimeout = DeferTimeout
+                        // Any override applies to one keep-alive only: it is taken and the value
+                        // falls back to 30 seconds at once, so a ping during the send keeps its own.
+                        DeferTimeout = Interlocked.Exchange(ref DeferTimeout, DEFAULT_TIMEOUT)
                     });
                 }
                 catch (Exception)
                 {
-                }
-                finally
-                {
-                    // Any override applies to one keep-alive only; after it, the value falls back
-                    // to 30 seconds.
-                    DeferTimeout = DEFAULT_TIMEOUT;
                 }
             }
 

@@ -83,17 +83,21 @@ namespace IXRIVIA.Helpers
                 // complete at the first await inside the loop rather than when the loop ends.
                 await managerTask;
                 _logger.LogDebug($"TopMostRoutine did complete; un-hiding {_hiddenWindows.Count} hidden windows");
-                foreach (var hwnd in _hiddenWindows)
+                // Taken like the hide pass takes it, which can still be running here.
+                lock (_hiddenWindows)
                 {
-                    try
+                    foreach (var hwnd in _hiddenWindows)
                     {
-                        // 4 is passed as the show command to restore each window without
-                        // activating it. Failures are swallowed so one bad handle does not stop
-                        // the others from being restored.
-                        Win32Native.ShowWindowAsync(hwnd, 4);
-                    }
-                    catch (Exception)
-                    {
+                        try
+                        {
+                            // 4 is passed as the show command to restore each window without
+                            // activating it. Failures are swallowed so one bad handle does not stop
+                            // the others from being restored.
+                            Win32Native.ShowWindowAsync(hwnd, 4);
+                        }
+                        catch (Exception)
+                        {
+                        }
                     }
                 }
             });

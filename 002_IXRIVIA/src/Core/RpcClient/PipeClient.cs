@@ -58,6 +58,9 @@ namespace IXRIVIA.Core.RpcClient
             _pipeClient = new NamedPipeClientStream(".", _ServerId, PipeDirection.InOut, PipeOptions.Asynchronous);
             // Throws TimeoutException if the server does not accept within 5 seconds.
             _pipeClient.Connect(5000);
+            // The server's pipe is in message mode; reading in message mode keeps its message
+            // boundaries, which IsMessageComplete reports.
+            _pipeClient.ReadMode = PipeTransmissionMode.Message;
             _Connected = true;
             BeginRead();
 
@@ -82,17 +85,21 @@ namespace IXRIVIA.Core.RpcClient
             // A new 1 MB buffer is used for each read, so the callback never shares a buffer with
             // the next read.
             byte[] _readBuffer = new byte[1024 * 1024 * 1]; // 1 MB
-            _pipeClient.BeginRead(_readBuffer, 0, _readBuffer.Length, (result) =>
+            // The callback keeps the pipe it read from, as Stop clears the field.
+            var pipeClient = _pipeClient;
+            pipeClient.BeginRead(_readBuffer, 0, _readBuffer.Length, (result) =>
             {
-                int readByCount = _pipeClient.EndRead(result);
+                int readByCount;
+                try { readByCount = pipeClient.EndRead(result); } catch (Exception) { readByCount = 0; }
 
-                // A read of zero bytes means the server closed the pipe, which is treated as a
+                // A read of zero bytes means the server closed the pipe, and a read that failed
+                // because the pipe broke or was closed reads as zero: both are treated as a
                 // disconnect.
                 if (readByCount > 0)
                 {
                     _memStream.Write(_readBuffer, 0, readByCount);
 
-                    if (result.IsCompleted)
+                    if (pipeClient.IsMessageComplete)
                     {
                         // Incoming text is decoded with the system ANSI code page, while
                         // SendMessage encodes with UTF-8, so non-ASCII text may not round-trip.
@@ -118,12 +125,12 @@ namespace IXRIVIA.Core.RpcClient
             {
                 // Close and Dispose run in finally even if draining throws because the pipe is
                 // already broken.
-                _pipeClient.WaitForPipeDrain();
+                _pipeClient?.WaitForPipeDrain();
             }
             finally
             {
-                _pipeClient.Close();
-                _pipeClient.Dispose();
+                _pipeClient?.Close();
+                _pipeClient?.Dispose();
                 _pipeClient = null;
                 _Connected = false;
             }

@@ -50,9 +50,9 @@ namespace IXRIVIA.Core.RpcClient
             // anyone is listening.
             _Client.MessageReceivedEvent += Client_MessageReceivedEvent;
             string json = JsonConvert.SerializeObject(_Request);
-            // The send task is not awaited, so a write failure is not seen here and only shows up
+            // Waits for the write, so a write failure is thrown to the caller instead of showing up
             // as a timeout.
-            _Client.SendMessage(json);
+            _Client.SendMessage(json).GetAwaiter().GetResult();
             _Sent = true;
         }
 
