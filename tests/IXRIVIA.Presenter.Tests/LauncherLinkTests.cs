@@ -37,6 +37,17 @@ namespace IXRIVIA.Presenter.Tests
     }
 
     [Fact]
+    public void APingWhileAKeepAliveIsSentKeepsItsTimeout()
+    {
+      CEF.Application.Instance.Ping("resource://post.html", 41000);
+      _fx.WaitFor<KeepAliveCommand>(c => c.DeferTimeout == 41000);
+
+      // the launcher has the keep-alive before its sender has the acknowledgement
+      CEF.Application.Instance.Ping("resource://post.html", 43000);
+      _fx.WaitFor<KeepAliveCommand>(c => c.DeferTimeout == 43000);
+    }
+
+    [Fact]
     public void WatchdogConfigurationReachesTheLauncher()
     {
       var done = new RecordingCallback();
