@@ -101,9 +101,8 @@ namespace IXRIVIA.Core.RpcClient
 
                     if (pipeClient.IsMessageComplete)
                     {
-                        // Incoming text is decoded with the system ANSI code page, while
-                        // SendMessage encodes with UTF-8, so non-ASCII text may not round-trip.
-                        OnMessageReceived(Encoding.Default.GetString(_memStream.ToArray()));
+                        // Incoming text is UTF-8, as SendMessage and the server encode it.
+                        OnMessageReceived(Encoding.UTF8.GetString(_memStream.ToArray()));
                         _memStream = new MemoryStream();
                     }
                     // Starts the next read at once so that the pipe is always being read.

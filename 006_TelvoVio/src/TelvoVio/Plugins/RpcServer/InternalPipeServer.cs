@@ -148,7 +148,7 @@ namespace TelvoVio.Plugins.RpcServer
 
         public void SendMessage(string clientId, string message)
         {
-            var messageBytes = Encoding.Default.GetBytes(message);
+            var messageBytes = Encoding.UTF8.GetBytes(message);
             _pipeServer.BeginWrite(
                 messageBytes,
                 0,
