@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using IXRIVIA.IPC.Contracts.Launcher;
@@ -62,6 +63,24 @@ public class LauncherCommandTests
         Assert.Null(launch.Intent);
         Assert.Null(launch.Version);
         Assert.Throws<ArgumentException>(() => LauncherCommandCache.Instance.Marshallers[LauncherIpcCommand.Launch].MarshalToEnvelope(new TerminateCommand()));
+    }
+
+    [Fact]
+    public void MinimumVarianceArrivesWhateverTheNumberFormatOfEitherEnd()
+    {
+        var marshaller = LauncherCommandCache.Instance.Marshallers[LauncherIpcCommand.ConfigureBlankScreenWatchdog];
+        var culture = CultureInfo.CurrentCulture;
+        try
+        {
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            var envelope = marshaller.MarshalToEnvelope(new ConfigureBlankScreenWatchdogCommand { MinimumVariance = 0.25 });
+            CultureInfo.CurrentCulture = new CultureInfo("en-US");
+            Assert.Equal(0.25, ((ConfigureBlankScreenWatchdogCommand)marshaller.MarshalFromEnvelope(envelope)).MinimumVariance);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]

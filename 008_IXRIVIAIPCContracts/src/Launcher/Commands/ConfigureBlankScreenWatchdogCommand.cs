@@ -23,7 +23,7 @@ namespace IXRIVIA.IPC.Contracts.Launcher.Commands
                 return new ConfigureBlankScreenWatchdogCommand
                 {
                     Enabled = message.Arguments.ContainsKey("Enabled") && (message.Arguments["Enabled"].ToLower() == "true"),
-                    MinimumVariance = message.Arguments.ContainsKey("MinimumVariance") && double.TryParse(message.Arguments["MinimumVariance"], out minimumVariance) ? minimumVariance : 100.0,
+                    MinimumVariance = message.Arguments.ContainsKey("MinimumVariance") && double.TryParse(message.Arguments["MinimumVariance"], System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out minimumVariance) ? minimumVariance : 100.0,
                     ConsecutiveMeasurements = message.Arguments.ContainsKey("ConsecutiveMeasurements") && int.TryParse(message.Arguments["ConsecutiveMeasurements"], out consecutiveMeasurements) ? consecutiveMeasurements : 5,
                     CaptureWindow = message.Arguments.ContainsKey("CaptureWindow") && message.Arguments["CaptureWindow"].ToLower() == "true",
                 };
@@ -39,7 +39,7 @@ namespace IXRIVIA.IPC.Contracts.Launcher.Commands
                 var args = new System.Collections.Generic.Dictionary<string, string>
                 {
                     { nameof(cmd.Enabled), cmd.Enabled.ToString() },
-                    { nameof(cmd.MinimumVariance), cmd.MinimumVariance.ToString() },
+                    { nameof(cmd.MinimumVariance), cmd.MinimumVariance.ToString(System.Globalization.CultureInfo.InvariantCulture) },
                     { nameof(cmd.ConsecutiveMeasurements), cmd.ConsecutiveMeasurements.ToString() },
                     { nameof(cmd.CaptureWindow), cmd.CaptureWindow.ToString() },
                 };

@@ -150,9 +150,9 @@ namespace IXRIVIA.IPC.Contracts.Signage.WmCopy
         }
 
         /// <summary>
-        /// dwData carries the message id and lpData an ANSI JSON string. Known ids are deserialized
-        /// into their mapped type. Any other id is handed to OnUnknownMessageTypeReceived along
-        /// with the raw JSON.
+        /// dwData carries the message id and lpData an ANSI JSON string of cbData bytes; a trailing
+        /// zero is not part of it. Known ids are deserialized into their mapped type. Any other id
+        /// is handed to OnUnknownMessageTypeReceived along with the raw JSON.
         /// </summary>
         protected override void WndProc(ref Message m)
         {
@@ -160,7 +160,7 @@ namespace IXRIVIA.IPC.Contracts.Signage.WmCopy
             {
                 var messageData = ReceiveData(m);
 
-                var messageJson = Marshal.PtrToStringAnsi(messageData.lpData);
+                var messageJson = Marshal.PtrToStringAnsi(messageData.lpData, messageData.cbData).TrimEnd('\0');
 
                 if (_messageTypes.TryGetValue((uint)(int)(IntPtr)messageData.dwData, out var messageType))
                 {

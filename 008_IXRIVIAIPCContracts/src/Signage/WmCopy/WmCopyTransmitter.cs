@@ -30,7 +30,7 @@ namespace IXRIVIA.IPC.Contracts.Signage.WmCopy
                 Win32Native.COPYDATASTRUCT send = new Win32Native.COPYDATASTRUCT()
                 {
                     dwData = new IntPtr(messageId),
-                    cbData = messageData.Length + 1,
+                    cbData = System.Text.Encoding.Default.GetByteCount(messageData) + 1,
                     lpData = dataPtr
                 };
 
