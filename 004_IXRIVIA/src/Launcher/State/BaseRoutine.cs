@@ -20,14 +20,22 @@ namespace IXRIVIA.Launcher.State
 
         /// <summary>
         /// Abort only completes after OnRun has finished, because it waits on the signal set in
-        /// Run's finally block. Calling it before Run leaves _shutdownCts null.
+        /// Run's finally block. Calling it before Run leaves _shutdownCts null; once that finally
+        /// block has disposed _shutdownCts there is nothing left to cancel.
         /// </summary>
         public async Task Abort(AbortIntent intent)
         {
             IsAborted = true;
             await OnAbort(intent);
 
-            _shutdownCts.Cancel();
+            try
+            {
+                _shutdownCts.Cancel();
+            }
+            catch (ObjectDisposedException)
+            {
+            }
+
             await _stopCompleteSignal.WaitHandle.WaitOneAsync();
         }
 

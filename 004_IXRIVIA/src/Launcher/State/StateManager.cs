@@ -73,8 +73,8 @@ namespace IXRIVIA.Launcher.State
                 task = routine.Run(new StateManagerController());
             }
 
-            // A faulted routine clears _activeRoutine but changes no state, so the state stays
-            // where the routine left it.
+            // A faulted routine clears _activeRoutine and returns to Idle, as a routine that
+            // returns null does, so no state is left waiting on a routine that is gone.
             task.ContinueWith(nextTask =>
             {
                 lock (this)
@@ -84,6 +84,7 @@ namespace IXRIVIA.Launcher.State
                     if (nextTask.IsFaulted)
                     {
                         _logger.LogError($"routine {routine.GetType().Name} threw an unhandled exception: [{nextTask.Exception.GetType().Name}]: {nextTask.Exception.Message}");
+                        ChangeState(RunState.Idle);
                     }
                     else if (nextTask.Result == null)
                     {
@@ -263,9 +264,9 @@ namespace IXRIVIA.Launcher.State
                 case RunState.LaunchingSignage:
                 case RunState.SupervisingSignage:
                 case RunState.TerminatingSignage:
-                    // Awaiting a null task throws, so this relies on a routine being active in
-                    // these states.
-                    await _activeRoutine?.Abort(AbortIntent.Idle);
+                    // The routine may have ended since the state was read; then there is nothing
+                    // to abort.
+                    await (_activeRoutine?.Abort(AbortIntent.Idle) ?? Task.CompletedTask);
 
                     if (RuntimeConfiguration.Instance.ShouldManageExplorer)
                     {
@@ -310,7 +311,7 @@ namespace IXRIVIA.Launcher.State
                     // The waiter is registered before aborting so the transition to Idle cannot be
                     // missed.
                     waitForIdleTask = WaitForState(RunState.Idle);
-                    await _activeRoutine?.Abort(AbortIntent.Shutdown);
+                    await (_activeRoutine?.Abort(AbortIntent.Shutdown) ?? Task.CompletedTask);
                     await waitForIdleTask;
                     ChangeState(RunState.Ended);
                     break;
@@ -318,7 +319,7 @@ namespace IXRIVIA.Launcher.State
                 case RunState.SupervisingSignage: // terminate signage then no further transition, ended.
                     ChangeState(RunState.ShuttingDown);
                     waitForIdleTask = WaitForState(RunState.Idle);
-                    await _activeRoutine?.Abort(AbortIntent.Shutdown);
+                    await (_activeRoutine?.Abort(AbortIntent.Shutdown) ?? Task.CompletedTask);
                     await waitForIdleTask;
                     ChangeState(RunState.Ended);
                     break;
@@ -340,23 +341,20 @@ namespace IXRIVIA.Launcher.State
         }
 
         /// <summary>
-        /// The state is checked and the waiter added under separate locks. A transition between the
-        /// two locks means this waits for the next entry into that state.
+        /// The state is checked and the waiter added under one lock, so no transition into that
+        /// state can fall between the two.
         /// </summary>
         public async Task WaitForState(RunState stateToWaitFor)
         {
+            var awaiter = new TaskCompletionSource<object>();
+
             lock (this)
             {
                 if (_state == stateToWaitFor)
                 {
                     return;
                 }
-            }
 
-            var awaiter = new TaskCompletionSource<object>();
-
-            lock (this)
-            {
                 if (!_stateAwaiter.ContainsKey(stateToWaitFor))
                 {
                     _stateAwaiter.Add(stateToWaitFor, new List<TaskCompletionSource<object>>());
