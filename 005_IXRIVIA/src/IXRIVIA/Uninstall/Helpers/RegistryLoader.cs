@@ -26,24 +26,24 @@ namespace IXRIVIA.Uninstall.Helpers
 
         public struct TOKEN_PRIVILEGES
         {
+            public int PrivilegeCount;
             public RegistryLoader.LUID Luid;
             public int Attributes;
-            public int PrivilegeCount;
         }
 
         private const uint HKEY_USERS = (uint)0x80000003;
 
         [DllImport("advapi32.dll", CharSet = CharSet.Auto)]
-        private static extern int OpenProcessToken(int ProcessHandle, int DesiredAccess, ref int tokenhandle);
+        private static extern int OpenProcessToken(IntPtr ProcessHandle, int DesiredAccess, ref IntPtr tokenhandle);
 
         [DllImport("kernel32.dll", CharSet = CharSet.Auto)]
-        private static extern int GetCurrentProcess();
+        private static extern IntPtr GetCurrentProcess();
 
         [DllImport("advapi32.dll", CharSet = CharSet.Auto)]
         private static extern int LookupPrivilegeValue(string? lpsystemname, string? lpname, [MarshalAs(UnmanagedType.Struct)] ref LUID lpLuid);
 
         [DllImport("advapi32.dll", CharSet = CharSet.Auto)]
-        private static extern int AdjustTokenPrivileges(int tokenhandle, int disableprivs, [MarshalAs(UnmanagedType.Struct)] ref RegistryLoader.TOKEN_PRIVILEGES Newstate, int bufferlength, int PreivousState, int Returnlength);
+        private static extern int AdjustTokenPrivileges(IntPtr tokenhandle, int disableprivs, [MarshalAs(UnmanagedType.Struct)] ref RegistryLoader.TOKEN_PRIVILEGES Newstate, int bufferlength, IntPtr PreivousState, IntPtr Returnlength);
 
         [DllImport("advapi32.dll", CharSet = CharSet.Auto, SetLastError = true)]
         private static extern int RegLoadKey(uint hKey, string lpSubKey, string lpFile);
@@ -55,7 +55,7 @@ namespace IXRIVIA.Uninstall.Helpers
         private static bool _gotPrivileges = false;
         private static void GetPrivileges()
         {
-            int token = 0;
+            IntPtr token = IntPtr.Zero;
             RegistryLoader.TOKEN_PRIVILEGES newPrivilegesState = new();
             RegistryLoader.TOKEN_PRIVILEGES newPrivilegesState2 = new();
             RegistryLoader.LUID luid = new();
@@ -74,8 +74,8 @@ namespace IXRIVIA.Uninstall.Helpers
             OpenProcessToken(GetCurrentProcess(), TOKEN_ADJUST_PRIVILEGES | TOKEN_QUERY, ref token);
             // Each privilege gets its own adjustment call with PrivilegeCount 1; return values are
             // not checked.
-            AdjustTokenPrivileges(token, 0, ref newPrivilegesState, 1024, 0, 0);
-            AdjustTokenPrivileges(token, 0, ref newPrivilegesState2, 1024, 0, 0);
+            AdjustTokenPrivileges(token, 0, ref newPrivilegesState, 1024, IntPtr.Zero, IntPtr.Zero);
+            AdjustTokenPrivileges(token, 0, ref newPrivilegesState2, 1024, IntPtr.Zero, IntPtr.Zero);
             _gotPrivileges = true;
         }
 
