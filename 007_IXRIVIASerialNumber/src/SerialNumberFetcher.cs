@@ -262,8 +262,17 @@ namespace IXRIVIA.SerialNumber
             // FirstOrDefault stops querying once one passes the heuristic.
             foreach (var extractor in SerialNumberExtractors)
             {
-                // A query that throws is not caught here and ends the whole enumeration.
-                yield return extractor.Value.Invoke();
+                string candidate;
+                try
+                {
+                    candidate = extractor.Value.Invoke();
+                }
+                catch
+                {
+                    // A query that throws yields no candidate, so the later sources are still tried.
+                    candidate = null;
+                }
+                yield return candidate;
             }
             // Always last, so a machine with no usable hardware serial still gets an identifier.
             yield return CreateUuid();
@@ -435,8 +444,16 @@ namespace IXRIVIA.SerialNumber
             foreach (var extractor in SerialNumberExtractors)
             {
                 // Queries every extractor, unlike the effective lookup, which stops at the first
-                // success.
-                string candidate = AugmentSerialNumberHeuristic(candidate: extractor.Value.Invoke());
+                // success; one whose query throws is left out.
+                string candidate = null;
+                try
+                {
+                    candidate = AugmentSerialNumberHeuristic(candidate: extractor.Value.Invoke());
+                }
+                catch
+                {
+                    // eat it...
+                }
                 if (candidate != null)
                 {
                     ret.Add(key: extractor.Key, value: candidate);

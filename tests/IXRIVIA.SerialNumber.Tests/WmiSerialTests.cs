@@ -78,6 +78,21 @@ public class WmiSerialTests
             var all = SerialNumberFetcher.GetAllViableSerialNumbers(new MemoryPermanentCache());
             Assert.False(all.ContainsKey("baseboard"));
             Assert.Equal("SYS0042", all["effective"]);
+
+            // a source whose query throws (access denied, class missing) is passed over as well
+            var extractors = (KeyValuePair<string, Func<string>>[]) typeof(SerialNumberFetcher)
+                .GetField("SerialNumberExtractors", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var baseboard = extractors[0];
+            extractors[0] = new KeyValuePair<string, Func<string>>("baseboard", () => throw new ManagementException("Access denied"));
+            try
+            {
+                Assert.Equal("SYS0042", SerialNumberFetcher.GetEffectiveSystemSerialNumber(new MemoryPermanentCache()));
+                Assert.Equal("SYS0042", SerialNumberFetcher.GetAllViableSerialNumbers(new MemoryPermanentCache())["effective"]);
+            }
+            finally
+            {
+                extractors[0] = baseboard;
+            }
         }
         finally
         {
