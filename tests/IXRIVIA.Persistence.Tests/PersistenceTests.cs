@@ -164,6 +164,88 @@ namespace IXRIVIA.Persistence.Tests
     }
 
     [Fact]
+    public void StackChunk_MoveTo_KeepsTheRestInOrder_InMemoryAndFile()
+    {
+      foreach (var inReverse in new[] { false, true })
+      {
+        var path = Path.Combine(_dir, $"m{inReverse}.chunk.head");
+        // inReverse moves the two oldest items, else the two newest; the top item comes first
+        var rest = inReverse ? new[] { "d", "c" } : new[] { "b", "a" };
+        using (var chunk = StackChunk<string>.Create(path))
+        using (var other = new StackChunk<string>(Path.Combine(_dir, $"m{inReverse}.chunk.1")))
+        {
+          ulong serial = 0;
+          foreach (var item in new[] { "a", "b", "c", "d" })
+          {
+            chunk.Push(item, serial++);
+          }
+          chunk.MoveTo(other, 2, inReverse);
+          Assert.Equal(rest, chunk.GetStackItems().Select(item => item.Item));
+        }
+        using (var reread = new StackChunk<string>(path))
+        {
+          Assert.Equal(rest, reread.GetStackItems().Select(item => item.Item));
+        }
+      }
+    }
+
+    [Fact]
+    public async Task Stack_InterruptedRoll_IsRedoneFromTheFullHead()
+    {
+      // the roll stopped after writing the whole temp, or within its first record
+      foreach (var cut in new[] { false, true })
+      {
+        var name = $"r{cut}";
+        using (var stack = new DiskStack<string>(name, _dir, 4))
+        {
+          foreach (var item in new[] { "a", "b", "c" })
+          {
+            await stack.Push(item);
+          }
+        }
+        var tempPath = Path.Combine(_dir, name + ".temp.1");
+        using (var temp = new StackChunk<string>(tempPath))
+        {
+          temp.Push("c", 2);
+          temp.Push("b", 1);
+          temp.Push("a", 0);
+        }
+        if (cut)
+        {
+          File.WriteAllBytes(tempPath, File.ReadAllBytes(tempPath).Take(40).ToArray());
+        }
+        using (var stack = new DiskStack<string>(name, _dir, 3))
+        {
+          Assert.Equal(3, await stack.Count());
+          Assert.Equal(new[] { "a", "b", "c" }, new[] { await stack.Pop(), await stack.Pop(), await stack.Pop() });
+        }
+      }
+    }
+
+    [Fact]
+    public async Task Stack_PeekOnFirstUse_WhileAPushRuns()
+    {
+      using (var stack = new DiskStack<string>("x", _dir, 1))
+      {
+        for (var i = 0; i < 100; i++)
+        {
+          await stack.Push("i" + i);
+        }
+      }
+      // each reopened stack loads its files on first use, once
+      for (var run = 0; run < 20; run++)
+      {
+        using (var stack = new DiskStack<string>("x", _dir, 1))
+        {
+          var push = stack.Push("n" + run);
+          Assert.Equal("i0", await stack.Peek());
+          await push;
+          Assert.Equal(101 + run, await stack.Count());
+        }
+      }
+    }
+
+    [Fact]
     public async Task Stack_CorruptRecord_GoesToHandlerOrThrows()
     {
       using (var stack = new DiskStack<string>("s", _dir, 8))

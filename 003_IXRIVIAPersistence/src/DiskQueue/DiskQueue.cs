@@ -317,7 +317,7 @@ namespace IXRIVIA.Persistence.DiskQueue
                         }
                     }
 
-                    if (i >= currentBlock?.Count())
+                    if (currentBlock == null || i >= currentBlock.Count())
                     {
                         // we've reached the end of the queue
                         Console.WriteLine("index >= currentBlock.Count()");

@@ -109,10 +109,10 @@ namespace IXRIVIA.Persistence.DiskStack
                         }
 
                         // A head that is still full means the roll has to be redone. The temp is
-                        // written again from the head, after being truncated if it could not be
-                        // read.
+                        // truncated and written again from the head.
                         if (!recovered && headCount == _chunkSize)
                         {
+                            temp.Truncate();
                             _head.MoveTo(temp, _chunkSize, true);
                             temp.Dispose();
                             File.Move(tempPath, chunkPath);
@@ -248,6 +248,7 @@ namespace IXRIVIA.Persistence.DiskStack
 
                         if (!recovered && headCount == _chunkSize)
                         {
+                            temp.Truncate();
                             _head.MoveTo(temp, _chunkSize, true);
                             temp.Dispose();
                             File.Move(tempPath, chunkPath);
@@ -384,7 +385,7 @@ namespace IXRIVIA.Persistence.DiskStack
         /// </summary>
         public async Task<T> Pop()
         {
-            await InitializeRepositoryAsync();
+            await _scheduler.Factory.StartNew(InitializeRepository);
             return await Task.Factory.StartNew(() =>
             {
                 InitializeRepository();
@@ -434,7 +435,7 @@ namespace IXRIVIA.Persistence.DiskStack
 
         public async Task<T> Peek()
         {
-            await InitializeRepositoryAsync();
+            await _scheduler.Factory.StartNew(InitializeRepository);
             return await Task.Factory.StartNew(() =>
             {
                 InitializeRepository();

@@ -145,7 +145,16 @@ namespace IXRIVIA.Persistence.DiskStack
             }
 
             var removeLength = removedItems.Sum(item => (item.Header.size + HEADER_SIZE));
-            _items = new Stack<StackItem>(inReverse ? _items.Reverse().Skip(count) : _items.Skip(count));
+            _items = new Stack<StackItem>(inReverse ? _items.Reverse().Skip(count) : _items.Skip(count).Reverse());
+            if (inReverse)
+            {
+                // The oldest items lead the file: the records after them move up to the start.
+                var rest = new byte[_fs.Length - removeLength];
+                _fs.Seek(removeLength, System.IO.SeekOrigin.Begin);
+                _fs.Read(rest, 0, rest.Length);
+                _fs.Seek(0, System.IO.SeekOrigin.Begin);
+                _fs.Write(rest, 0, rest.Length);
+            }
             _fs.SetLength(_fs.Length - removeLength);
             _fs.Flush();
             _fs.Seek(0, System.IO.SeekOrigin.End);
@@ -162,7 +171,16 @@ namespace IXRIVIA.Persistence.DiskStack
             }
 
             var removeLength = removedItems.Sum(item => (item.Header.size + HEADER_SIZE));
-            _items = new Stack<StackItem>(inReverse ? _items.Reverse().Skip(count) : _items.Skip(count));
+            _items = new Stack<StackItem>(inReverse ? _items.Reverse().Skip(count) : _items.Skip(count).Reverse());
+            if (inReverse)
+            {
+                // The oldest items lead the file: the records after them move up to the start.
+                var rest = new byte[_fs.Length - removeLength];
+                _fs.Seek(removeLength, System.IO.SeekOrigin.Begin);
+                await _fs.ReadAsync(rest, 0, rest.Length);
+                _fs.Seek(0, System.IO.SeekOrigin.Begin);
+                await _fs.WriteAsync(rest, 0, rest.Length);
+            }
             _fs.SetLength(_fs.Length - removeLength);
             await _fs.FlushAsync();
             _fs.Seek(0, System.IO.SeekOrigin.End);
@@ -351,7 +369,7 @@ namespace IXRIVIA.Persistence.DiskStack
 
             _fs.SetLength(0);
             _fs.Flush();
-            _items.Clear();
+            _items?.Clear();
         }
 
         public async Task TruncateAsync()
@@ -360,7 +378,7 @@ namespace IXRIVIA.Persistence.DiskStack
 
             _fs.SetLength(0);
             await _fs.FlushAsync();
-            _items.Clear();
+            _items?.Clear();
         }
 
         public async Task<long> CountAsync()
