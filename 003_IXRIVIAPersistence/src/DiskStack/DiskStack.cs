@@ -469,13 +469,18 @@ namespace IXRIVIA.Persistence.DiskStack
 
         protected virtual void Dispose(bool disposing = true)
         {
-            // The scheduler is disposed before the lock is released and the head is closed.
+            // The scheduler is disposed before the lock is released and the head and the chunks
+            // are closed.
             _scheduler.Dispose();
             _lock.Dispose();
             if (_head != null)
             {
                 _head.Dispose();
                 _head = null;
+            }
+            foreach (var chunk in _chunks?.Values ?? new List<StackChunk<T>>())
+            {
+                chunk.Dispose();
             }
         }
 
