@@ -96,6 +96,7 @@ namespace IXRIVIA.DownloadManager
           };
         });
 
+        Item = cacheItem;
 				Status = DownloadTaskStatus.Success;
       
         return cacheItem;

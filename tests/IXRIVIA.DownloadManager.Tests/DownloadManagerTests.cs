@@ -96,6 +96,7 @@ namespace IXRIVIA.DownloadManager.Tests
       var item = await Finish(task);
 
       Assert.Equal(DownloadTaskStatus.Success, task.Status);
+      Assert.Same(item, task.Item);
       Assert.Equal("asset.mp4", item.RealFilename);
       Assert.Equal("video/mp4", item.Mimetype);
       Assert.Equal(bytes.Length, item.ContentLength);
@@ -170,6 +171,30 @@ namespace IXRIVIA.DownloadManager.Tests
       var assetTask = DownloadManager.Instance.EnqueueDownload("5b0e4c1e-0d55-4c4e-9a43-1f6a3a6c0aff");
       await Assert.ThrowsAsync<HttpRequestException>(() => Finish(assetTask));
       Assert.Equal(DownloadTaskStatus.Failure, assetTask.Status);
+    }
+
+    [Fact]
+    public async Task HeadWithoutContentType_CachesWithoutMimetype()
+    {
+      var bytes = _fx.AddFile("files/notes.txt", 3000);
+      var downloader = new ChunkedFileDownloader(new Uri(_fx.Server.BaseUrl + "/files/files/notes.txt"));
+      var interceptor = new Interceptor
+      {
+        OnResponse = (request, response) =>
+        {
+          if (request.Method == HttpMethod.Head) response.Content.Headers.ContentType = null;
+          return response;
+        }
+      };
+      downloader.HttpClientFactory = async () => new HttpClient(interceptor, false);
+      var cache = new JsonLocalCache(Path.Combine(_fx.Folder, "cache-untyped"));
+      var task = new UriDownloadTask("untyped", downloader, cache, null, null);
+      task.Start();
+
+      var item = await Finish(task);
+      Assert.Null(item.Mimetype);
+      Assert.Equal("asset.txt", item.RealFilename);
+      Assert.Equal(bytes, File.ReadAllBytes(cache.GetItemRealPath(item)));
     }
 
     [Fact]

@@ -221,7 +221,7 @@ namespace IXRIVIA.DownloadManager.Downloaders
       return new DownloadMetadata
       {
         ContentLength = contentLength,
-        Mimetype = response.Content.Headers.GetValues("content-type").FirstOrDefault(),
+        Mimetype = response.Content.Headers.Contains("content-type") ? response.Content.Headers.GetValues("content-type").FirstOrDefault() : null,
         Filename = GetFilenameFromResponse(response),
         ResolvedUri = response.RequestMessage.RequestUri,
         AcceptRangesBytes = (contentLength > 0 && response.Headers.Contains("Accept-Ranges") && response.Headers.GetValues("Accept-Ranges").FirstOrDefault()?.ToLower() == "bytes")

@@ -105,7 +105,7 @@ namespace IXRIVIA.DownloadManager.Downloaders
         {
             if (result.Stream.Length != result.Metadata.ContentLength)
             {
-                throw new InvalidDataException($"received ${result.Stream.Length} byte(s) but expected {result.Metadata.ContentLength} byte(s)");
+                throw new InvalidDataException($"received {result.Stream.Length} byte(s) but expected {result.Metadata.ContentLength} byte(s)");
             }
             
             Debug?.Invoke("seeking file stream to 0:Begin");

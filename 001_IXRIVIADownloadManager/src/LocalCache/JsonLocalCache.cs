@@ -91,7 +91,7 @@ namespace IXRIVIA.DownloadManager.LocalCache
         {
           try
           {
-            string stalePath = Path.Combine(assetFolderPath, previousTempfile);
+            string stalePath = previousTempfile;
             _debug?.Invoke(LogLevel.notice, $"attempting to deleting previous temp file; path={stalePath}");
             File.Delete(stalePath);
           }
@@ -375,7 +375,7 @@ namespace IXRIVIA.DownloadManager.LocalCache
           {
             try
             {
-              File.Delete(Path.Combine(assetFolderPath, file));
+              File.Delete(file);
             }
             catch (Exception e)
             {
