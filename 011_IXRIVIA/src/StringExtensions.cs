@@ -41,14 +41,14 @@ internal static class StringExtensions
                 continue;
             }
 
-            // A quote of the other kind inside a quoted run still toggles its own flag, so
-            // `"it's"` leaves the single-quote flag set and later delimiters are not split on.
-            if (str[startIdx] == '"')
+            // A quote of the other kind inside a quoted run is plain text, so `"it's"` ends with
+            // its double quotes and later delimiters are split on.
+            if (str[startIdx] == '"' && !inQuoteSingle)
             {
                 inQuoteDouble = !inQuoteDouble;
             }
 
-            if (str[startIdx] == '\'')
+            if (str[startIdx] == '\'' && !inQuoteDouble)
             {
                 inQuoteSingle = !inQuoteSingle;
             }

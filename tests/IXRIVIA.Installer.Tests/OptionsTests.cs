@@ -129,6 +129,12 @@ public class OptionsTests
     }
 
     [Fact]
+    public void SplitQuoted_EndsAQuoteAtItsOwnKind()
+    {
+        Assert.Equal(new[] { "--set-named-value", "\"note:it's\"", "/q", "'a \"b'", "c" }, "--set-named-value \"note:it's\" /q 'a \"b' c".SplitQuoted());
+    }
+
+    [Fact]
     public void UnknownOptionsAlone_OrHelp_DoNotSettle()
     {
         Settle(new[] { "--no-such-option" }, out var settled);

@@ -180,15 +180,14 @@ namespace IXRIVIA
                         if (this._cache.ContainsKey(keyName))
                         {
                             var oldValue = this._cache[keyName];
-                            // ReloadKey already raises the watcher's own events, so per-key
-                            // watchers may see this change twice.
+                            // ReloadKey already raises the watcher's own events, so only the
+                            // instance event is raised here.
                             this.ReloadKey(keyName);
                             var newValue = this._cache[keyName];
                             if (oldValue != newValue)
                             {
                                 var args = new KeyChangedEventArgs() { Key = keyName, OldValue = oldValue, NewValue = newValue };
                                 this.OnKeyChanged?.Invoke(sender, args);
-                                if (_watchers.ContainsKey(keyName)) _watchers[keyName].RaiseChangedEvent(sender, args);
                             }
                         }
                         else
@@ -196,7 +195,6 @@ namespace IXRIVIA
                             this.ReloadKey(keyName);
                             var args = new KeyCreatedEventArgs() { Key = keyName, NewValue = this._cache[keyName] };
                             this.OnKeyCreated?.Invoke(sender, args);
-                            if (_watchers.ContainsKey(keyName)) _watchers[keyName].RaiseCreatedEvent(sender, args);
                         }
                     }
                 }
@@ -258,7 +256,6 @@ namespace IXRIVIA
                             {
                                 var args = new KeyChangedEventArgs() { Key = keyName, OldValue = oldValue, NewValue = newValue };
                                 this.OnKeyChanged?.Invoke(sender, args);
-                                if (_watchers.ContainsKey(keyName)) _watchers[keyName].RaiseChangedEvent(sender, args);
                             }
                         }
                         else
@@ -268,7 +265,6 @@ namespace IXRIVIA
                             this.ReloadKey(keyName);
                             var args = new KeyCreatedEventArgs() { Key = keyName, NewValue = this._cache[keyName] };
                             this.OnKeyCreated?.Invoke(sender, args);
-                            if (_watchers.ContainsKey(keyName)) _watchers[keyName].RaiseCreatedEvent(sender, args);
                         }
                     }
                 }
@@ -298,7 +294,6 @@ namespace IXRIVIA
                             {
                                 var args = new KeyChangedEventArgs() { Key = keyName, OldValue = oldValue, NewValue = newValue };
                                 this.OnKeyChanged?.Invoke(sender, args);
-                                if (_watchers.ContainsKey(keyName)) _watchers[keyName].RaiseChangedEvent(sender, args);
                             }
                         }
                         else
@@ -306,7 +301,6 @@ namespace IXRIVIA
                             this.ReloadKey(keyName);
                             var args = new KeyChangedEventArgs() { Key = keyName, OldValue = null, NewValue = this._cache[keyName] };
                             this.OnKeyChanged?.Invoke(sender, args);
-                            if (_watchers.ContainsKey(keyName)) _watchers[keyName].RaiseChangedEvent(sender, args);
                         }
                     }
                 }
@@ -361,14 +355,16 @@ namespace IXRIVIA
                 if (!this._cache.ContainsKey(name))
                 {
                     this._cache.Add(name, value);
+                    this.OnKeyCreated?.Invoke(this, new KeyCreatedEventArgs() { Key = name, NewValue = value });
                     watcher?.RaiseCreatedEvent(this, new KeyCreatedEventArgs() { Key = name, NewValue = value });
-                    // no need to raise the event here .. the filesystemwatcher will handle it
+                    // raised here: the file event that follows finds this value already cached
                 }
                 else
                 {
+                    this.OnKeyChanged?.Invoke(this, new KeyChangedEventArgs() { Key = name, OldValue = _cache[name], NewValue = value });
                     watcher?.RaiseChangedEvent(this, new KeyChangedEventArgs() { Key = name, OldValue = _cache[name], NewValue = value });
                     this._cache[name] = value;
-                    // no need to raise the event here .. the filesystem watcher will handle it
+                    // raised here: the file event that follows finds this value already cached
                 }
 
                 // do permanent storage
@@ -381,7 +377,7 @@ namespace IXRIVIA
                         // Write failures are swallowed, so the cache can hold a value the file
                         // does not.
                         File.WriteAllText(path, value);
-                        // no need to raise the event here .. the filesystem watcher will handle it
+                        // the events were raised above .. the file event finds no change
                     }
                     catch (Exception)
                     {

@@ -64,14 +64,17 @@ namespace IXRIVIA.Installer.Steps
                 progressCallback(25);
 
                 _logger.LogInformation($"extracting zip file '{tempFilePath}' to directory '{_prefetchPath}'");
+                var exePath = Path.Combine(_prefetchPath, "TeamViewer.Extractor.exe");
                 // ExtractToDirectory throws if any entry already exists in the target folder, so
-                // leftovers from an earlier run make this step fail.
+                // the extractor left by an earlier run is deleted first.
+                if (File.Exists(exePath))
+                {
+                    File.Delete(exePath);
+                }
                 ZipFile.ExtractToDirectory(tempFilePath, _prefetchPath);
                 File.Delete(tempFilePath);
 
                 progressCallback(50);
-
-                var exePath = Path.Combine(_prefetchPath, "TeamViewer.Extractor.exe");
 
                 // The flag is written before the extractor runs, so it is set even when the
                 // extractor later fails.
@@ -91,11 +94,13 @@ namespace IXRIVIA.Installer.Steps
                 };
 
                 extractorProc.Start();
+                extractorProc.BeginOutputReadLine();
+                extractorProc.BeginErrorReadLine();
 
                 progressCallback(75);
 
-                // Output and error are redirected but never read; a child that fills either pipe
-                // buffer would block and this wait would not return.
+                // Output and error are redirected and drained by the reads begun above, so a child
+                // that fills either pipe buffer does not block and this wait returns.
                 extractorProc.WaitForExit();
                 _logger.LogInformation($"TeamViewer.Extractor.exe exited with code {extractorProc.ExitCode}");
 

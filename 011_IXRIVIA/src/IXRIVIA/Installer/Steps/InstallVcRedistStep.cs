@@ -71,6 +71,10 @@ namespace IXRIVIA.Installer.Steps
                 };
 
                 vcRedistProc.Start();
+                // Output and error are redirected: both are drained, so a child that fills either
+                // pipe buffer does not block the wait below.
+                vcRedistProc.BeginOutputReadLine();
+                vcRedistProc.BeginErrorReadLine();
                 progressCallback(66);
                 vcRedistProc.WaitForExit();
                 
