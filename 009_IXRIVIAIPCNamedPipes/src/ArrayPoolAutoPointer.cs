@@ -44,6 +44,8 @@ namespace IXRIVIA.IPC.NamedPipes
 
         public static implicit operator T[](ArrayPoolAutoPointer<T> t)
         {
+            // the caller keeps the array itself, which then never goes back to the pool
+            GC.SuppressFinalize(t);
             return t.Buffer;
         }
     }

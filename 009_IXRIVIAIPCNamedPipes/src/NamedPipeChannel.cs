@@ -74,6 +74,8 @@ namespace IXRIVIA.IPC.NamedPipes
                     
                     if (abort != null && abort.Value == envelope.CorrelationId)
                     {
+                        // back in the queue for the next pass
+                        _messageQueue.Enqueue(envelope);
                         break;
                     }
 
@@ -146,6 +148,8 @@ namespace IXRIVIA.IPC.NamedPipes
 
         private void Handler_OnPeerConnected(object sender, Guid e)
         {
+            // messages queued while no peer could take them are sent now
+            _workAvailable.Set();
             OnPeerConnected?.Invoke(sender, e);
         }
 
@@ -159,7 +163,8 @@ namespace IXRIVIA.IPC.NamedPipes
             switch (envelope.Type)
             {
                 case PipeMessageEnvelopeType.Trm:
-                    _handler?.Trm();
+                    // the peer ends this connection only; a server goes on serving its other peers
+                    connection.Abort();
                     break;
                 case PipeMessageEnvelopeType.Ack:
                     if (_messageCompletions.TryRemove(envelope.CorrelationId, out var tcs))
@@ -195,13 +200,21 @@ namespace IXRIVIA.IPC.NamedPipes
                             }
                             else
                             {
-                                if (!(wrapped?.Property("E")?.Value.ToObject(typ2) is Exception xc))
+                                try
                                 {
-                                    throw new ArgumentException(
-                                        $"received exception of type `{type}` for correlation id `{envelope.CorrelationId}` but no exception data was present");
-                                }
+                                    if (!(wrapped?.Property("E")?.Value.ToObject(typ2) is Exception xc))
+                                    {
+                                        throw new ArgumentException(
+                                            $"received exception of type `{type}` for correlation id `{envelope.CorrelationId}` but no exception data was present");
+                                    }
 
-                                tcs2?.SetException(xc);
+                                    tcs2?.SetException(xc);
+                                }
+                                catch (Exception e)
+                                {
+                                    // the sender gets the decoding failure instead of waiting for its timeout
+                                    tcs2.TrySetException(e);
+                                }
                             }
                         }
                     }
@@ -362,8 +375,8 @@ namespace IXRIVIA.IPC.NamedPipes
             if ((await Task.WhenAny(taskCompletion.Task, Task.Delay(60000, cancellationToken ?? CancellationToken.None))) ==
                 taskCompletion.Task)
             {
-                var message = (await taskCompletion.Task).Data as JObject;
-                return message == null ? default : message.ToObject<TResponse>();
+                var message = (await taskCompletion.Task).Data;
+                return message == null ? default : JToken.FromObject(message).ToObject<TResponse>();
             }
             else
             {

@@ -239,6 +239,13 @@ namespace IXRIVIA.IPC.NamedPipes
       catch (Exception ex)
       {
         _logger?.LogError(ex, "an unhandled exception occurred while connecting to the named pipe server");
+        // No caller awaits this task: the client faults and a pending Open fails with the error.
+        ChangeState(PipeState.Faulted);
+        if (_openComplete != null)
+        {
+          _openComplete.SetException(ex);
+          _openComplete = null;
+        }
         throw;
       }
 
@@ -249,12 +256,17 @@ namespace IXRIVIA.IPC.NamedPipes
         {
           _pipeConnection = new PipeConnection(_pipeClient) {Logger = _loggerFactory == null ? _logger : _loggerFactory.CreateLogger<PipeConnection>()};
           _pipeConnection.OnFrameReceived += PipeConnection_OnFrameReceived;
-          // When the pump ends for any reason, including Close, the client moves to Reconnecting;
-          // Reconnect then faults or waits on the cancelled token.
+          // When the pump ends after Close, the client is Closed; for any other reason it moves to
+          // Reconnecting.
           _pipeConnection.RunMessagePump()
             .ContinueWith(
               state =>
               {
+                if (State == PipeState.Closing)
+                {
+                  ChangeState(PipeState.Closed);
+                  return;
+                }
                 ChangeState(PipeState.Reconnecting);
                 Reconnect();
               }

@@ -112,8 +112,8 @@ namespace IXRIVIA.IPC.NamedPipes
     {
       ChangeState(PipeState.Open);
       long iteration = 0;
-      // The loop ends when the server token is cancelled, or on the first unexpected error after a
-      // short pause.
+      // The loop ends when the server token is cancelled; an unexpected error only pauses it
+      // briefly.
       while (_serverCancellationTokenSource != null && (!_serverCancellationTokenSource.IsCancellationRequested))
       {
         iteration++;
@@ -141,7 +141,7 @@ namespace IXRIVIA.IPC.NamedPipes
             var tcs = new TaskCompletionSource<PipeConnection>();
             // A blocked wait for connection cannot be cancelled directly, so cancellation fails
             // this task instead, which breaks the await.
-            _serverCancellationTokenSource.Token.Register(() =>
+            using var registration = _serverCancellationTokenSource.Token.Register(() =>
             {
               // Once a client connected, a later cancellation leaves the task alone, and the
               // connection is still added and later shut down.
@@ -172,10 +172,18 @@ namespace IXRIVIA.IPC.NamedPipes
           catch (TaskCanceledException)
           {
             // this means we are shutting down
+            pipeServer.Dispose();
             break;
           }
+          catch (Exception)
+          {
+            // an instance that failed to take a client is released before the loop goes on
+            if (!pipeServer.IsConnected)
+              pipeServer.Dispose();
+            throw;
+          }
         }
-        // unhandled blowups, log the error and pause briefly before stopping the listener
+        // unhandled blowups, log the error and pause briefly before listening again
         catch (Exception ex)
         {
           _logger?.LogWarning(ex, $"an unhandled exception occured while listening for clients");
@@ -190,8 +198,6 @@ namespace IXRIVIA.IPC.NamedPipes
           catch (TaskCanceledException)
           {
           }
-          // Any unexpected error stops listening, not just cancellation.
-          break;
         }
       }
 

@@ -194,6 +194,12 @@ namespace IXRIVIA.IPC.NamedPipes
                         CancellationToken token = combiCts.Token;
                         bytesRead = await PipeStream.ReadAsync(buffer, 0, buffer.Length, token);
                     }
+
+                    // No bytes read is the end of the stream: the peer has closed its end.
+                    if (bytesRead == 0)
+                    {
+                        break;
+                    }
                     // there are two scenarios here:
                     // 1) we receive data larger than the buffer size, so we build up a partial frame to emit as soon as the full frame has been read
                     // 2) we receive multiple frames, so we need to emit all of them
@@ -347,8 +353,16 @@ namespace IXRIVIA.IPC.NamedPipes
             offset += terminator.Length;
             
             // The terminate message is queued before cancelling, so the dispatcher is still
-            // running and sends it first.
-            await WriteAsync(bytes, cancellationTokenSource.Token);
+            // running and sends it first; a peer that is gone or a write past the timeout does
+            // not stop the shutdown.
+            try
+            {
+                await WriteAsync(bytes, cancellationTokenSource.Token);
+            }
+            catch (Exception e)
+            {
+                _logger?.LogWarning(e, $"failed to send the terminate message on connection {Guid}");
+            }
 
             _shutdownCancellation.Cancel();
 
