@@ -193,7 +193,8 @@ public class NamedPipeTests
         await Task.Run(async () => { while (server.Peers.Count() < 2) await Task.Delay(10); }).WithTimeout();
         Assert.True(client.Peers.Single().IsConnected);
         await second.Close();
-        await Task.Run(async () => { while (server.Peers.Count() > 1) await Task.Delay(10); }).WithTimeout();
+        await Task.Delay(1000); // the server has handled the leaving peer's terminate message
+        Assert.Single(server.Peers);
         Assert.True(server.Is(PipeState.Open));
         Assert.Equal(PipeState.Open, pipeClient.State);
         await client.Close();
