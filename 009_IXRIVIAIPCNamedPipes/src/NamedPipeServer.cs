@@ -152,7 +152,10 @@ namespace IXRIVIA.IPC.NamedPipes
             var result = pipeServer.BeginWaitForConnection((state) =>
             {
               // Runs on the wait callback; the connection is only created here, and the wait is
-              // ended after the await resumes.
+              // ended after the await resumes. A wait that Close ended, by disposing the instance,
+              // creates none.
+              if (tcs.Task.IsCompleted)
+                return;
               var newConnection = new PipeConnection(pipeServer, _loggerFactory == null ? _logger : _loggerFactory.CreateLogger<PipeConnection>());
               tcs.TrySetResult(newConnection);
             }, null);
