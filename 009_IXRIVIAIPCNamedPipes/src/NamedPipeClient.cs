@@ -283,6 +283,8 @@ namespace IXRIVIA.IPC.NamedPipes
           }
         }
       );
+      // The server is the peer: a channel sends what it queued while there was none.
+      OnPeerConnected?.Invoke(_pipeConnection, _pipeConnection.Guid);
     }
 
     public Task Open(CancellationToken cancellationToken)

@@ -115,10 +115,20 @@ public class NamedPipeTests
     public async Task MessageQueuedBeforeAnyPeerIsSentWhenOneConnects()
     {
         var received = new TaskCompletionSource<string>();
+        var receivedByServer = new TaskCompletionSource<string>();
         var (server, client, _) = await Connect(
-            s => s.EnqueueMessage(null, new Request { Text = "early" }),
-            c => c.OnMessageReceived += (sender, message) => received.TrySetResult(message.Data.Text));
+            s =>
+            {
+                s.OnMessageReceived += (sender, message) => receivedByServer.TrySetResult(message.Data.Text);
+                s.EnqueueMessage(null, new Request { Text = "early" });
+            },
+            c =>
+            {
+                c.OnMessageReceived += (sender, message) => received.TrySetResult(message.Data.Text);
+                c.EnqueueMessage(null, new Request { Text = "before open" });
+            });
         Assert.Equal("early", await received.Task.WithTimeout());
+        Assert.Equal("before open", await receivedByServer.Task.WithTimeout());
         await client.Close();
         await server.Close();
     }
