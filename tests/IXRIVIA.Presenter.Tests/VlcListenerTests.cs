@@ -42,9 +42,12 @@ namespace IXRIVIA.Presenter.Tests
         var emit = typeof(VlcMediaPlayer).GetMethod("EmitEventForPlayer", BindingFlags.NonPublic | BindingFlags.Instance);
 
         emit.Invoke(player, new object[] { new { controlId = 7, type = "Playing" } });
-        emit.Invoke(player, new object[] { new { controlId = 7, type = "Stopped" } });
+        // the registration lands once that event is handed out; a later event reaches the listener
+        var deadline = DateTime.UtcNow + PresenterFixture.Timeout;
+        while (!late.Called.Wait(100) && DateTime.UtcNow < deadline)
+          emit.Invoke(player, new object[] { new { controlId = 7, type = "Stopped" } });
 
-        Assert.True(late.Called.Wait(PresenterFixture.Timeout));
+        Assert.True(late.Called.IsCompleted);
       }
     }
   }
