@@ -355,14 +355,16 @@ namespace IXRIVIA
                 if (!this._cache.ContainsKey(name))
                 {
                     this._cache.Add(name, value);
-                    this.OnKeyCreated?.Invoke(this, new KeyCreatedEventArgs() { Key = name, NewValue = value });
-                    watcher?.RaiseCreatedEvent(this, new KeyCreatedEventArgs() { Key = name, NewValue = value });
+                    var args = new KeyCreatedEventArgs() { Key = name, NewValue = value };
+                    this.OnKeyCreated?.Invoke(this, args);
+                    watcher?.RaiseCreatedEvent(this, args);
                     // raised here: the file event that follows finds this value already cached
                 }
                 else
                 {
-                    this.OnKeyChanged?.Invoke(this, new KeyChangedEventArgs() { Key = name, OldValue = _cache[name], NewValue = value });
-                    watcher?.RaiseChangedEvent(this, new KeyChangedEventArgs() { Key = name, OldValue = _cache[name], NewValue = value });
+                    var args = new KeyChangedEventArgs() { Key = name, OldValue = _cache[name], NewValue = value };
+                    this.OnKeyChanged?.Invoke(this, args);
+                    watcher?.RaiseChangedEvent(this, args);
                     this._cache[name] = value;
                     // raised here: the file event that follows finds this value already cached
                 }
