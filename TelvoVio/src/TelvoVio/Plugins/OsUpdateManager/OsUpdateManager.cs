@@ -337,27 +337,27 @@ namespace TelvoVio.Plugins.OsUpdateManager
 
         private Task CleanUpSoftwareDistributionDownloadFolder()
         {
-            var softwareDistirbutionDownloadFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "SoftwareDistribution", "Download");
+            var softwareDistributionDownloadFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "SoftwareDistribution", "Download");
 
             try
             {
                 // When the folder is missing, nothing is done and a completed task is returned.
-                if (Directory.Exists(softwareDistirbutionDownloadFolder))
+                if (Directory.Exists(softwareDistributionDownloadFolder))
                 {
                     // The folder is renamed first so the Download path is free at once, and the
                     // slow recursive delete then works on the renamed copy, for example
                     // "Download.<unix seconds>.old".
-                    var softwareDistirbutionDownloadFolderOld = $"{softwareDistirbutionDownloadFolder}.{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}.old";
+                    var softwareDistributionDownloadFolderOld = $"{softwareDistributionDownloadFolder}.{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}.old";
 
-                    _logger.LogInformation("deleting SoftwareDistribution/Download folder at " + softwareDistirbutionDownloadFolder);
+                    _logger.LogInformation("deleting SoftwareDistribution/Download folder at " + softwareDistributionDownloadFolder);
 
-                    _logger.LogInformation("renaming " + softwareDistirbutionDownloadFolder + " to " + softwareDistirbutionDownloadFolderOld);
-                    Directory.Move(softwareDistirbutionDownloadFolder, softwareDistirbutionDownloadFolderOld);
+                    _logger.LogInformation("renaming " + softwareDistributionDownloadFolder + " to " + softwareDistributionDownloadFolderOld);
+                    Directory.Move(softwareDistributionDownloadFolder, softwareDistributionDownloadFolderOld);
 
                     var programFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "cmd.exe");
                     // With /S, cmd strips the outer pair of quotes, so the inner quoted path
                     // survives even when it contains spaces.
-                    var args = $"/Q /S /C \"rmdir /s /q \"{softwareDistirbutionDownloadFolderOld}\"\"";
+                    var args = $"/Q /S /C \"rmdir /s /q \"{softwareDistributionDownloadFolderOld}\"\"";
 
                     _logger.LogInformation($"executing {programFilePath} {args}");
                     var process = Process.Start(new ProcessStartInfo
@@ -374,7 +374,7 @@ namespace TelvoVio.Plugins.OsUpdateManager
             }
             catch (Exception e)
             {
-                _logger.LogWarning($"failed to delete SoftwareDistribution/Download directory at {softwareDistirbutionDownloadFolder}; [{e.GetType().Name}]: {e.Message}");
+                _logger.LogWarning($"failed to delete SoftwareDistribution/Download directory at {softwareDistributionDownloadFolder}; [{e.GetType().Name}]: {e.Message}");
             }
 
             return Task.CompletedTask;

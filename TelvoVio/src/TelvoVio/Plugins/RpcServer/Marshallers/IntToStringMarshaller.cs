@@ -1,13 +1,12 @@
 namespace TelvoVio.Plugins.RpcServer.Marshallers
 {
-    [TypeMarshaller(typeof(string), typeof(int))]
-    public class IntToStringMarshaller : ITypeMarshaller
+    [TypeMarshaller(typeof(int), typeof(string))]
+    public class StringToIntMarshaller : ITypeMarshaller
     {
         public bool TryMarshalObject(object sourceObject, out object result)
         {
-            var success = int.TryParse(sourceObject as string, out int value);
-            result = value;
-            return success;
+            result = ((int)sourceObject).ToString();
+            return true;
         }
     }
 }

@@ -1,12 +1,13 @@
 namespace TelvoVio.Plugins.RpcServer.Marshallers
 {
-    [TypeMarshaller(typeof(int), typeof(string))]
-    public class StringToIntMarshaller : ITypeMarshaller
+    [TypeMarshaller(typeof(string), typeof(int))]
+    public class IntToStringMarshaller : ITypeMarshaller
     {
         public bool TryMarshalObject(object sourceObject, out object result)
         {
-            result = ((int)sourceObject).ToString();
-            return true;
+            var success = int.TryParse(sourceObject as string, out int value);
+            result = value;
+            return success;
         }
     }
 }
