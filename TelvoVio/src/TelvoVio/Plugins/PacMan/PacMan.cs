@@ -168,7 +168,7 @@ namespace TelvoVio.Plugins.PacMan
             _logger.LogInformation($"RedeployPackage: notificationChannel={notificationChannel}, playerUuid={playerUuid}, guid={guid}, version={version}, purgeDownloadedPackage={purgeDownloadedPackage}");
 
             // The agent runs in the background, so the caller returns before deployment finishes.
-            // Its errors, including "already running", stay on the discarded task and never ixrivia
+            // Its errors, including "already running", stay on the discarded task and never get to
             // the caller.
             Task.Factory.StartNew(() =>
             {

@@ -70,7 +70,7 @@ namespace TelvoVio.Plugins.UpdateAssistantAssassin
                 }
                 catch (Exception ex)
                 {
-                    // Only exceptions that escape the kill passes ixrivia here. The next pass still
+                    // Only exceptions that escape the kill passes end up here. The next pass still
                     // runs after the usual delay.
                     _logger.LogWarning($"failed to remove Windows Update Assistant; [{ex.GetType().Name}]: {ex.Message}");
                 }
@@ -83,7 +83,7 @@ namespace TelvoVio.Plugins.UpdateAssistantAssassin
         /// </summary>
         private bool FindAndTerminateWindows10UpgraderApp()
         {
-            bool success = false;
+            bool found = false;
             foreach (Process process in Process.GetProcesses())
             {
                 try
@@ -92,13 +92,13 @@ namespace TelvoVio.Plugins.UpdateAssistantAssassin
                     // The image file name counts only when the path query succeeded. A match on
                     // either the file name or ProcessName is enough, and both compare
                     // case-insensitively through ToLower.
-                    bool eitherWayItIsTheWinUpgradeProcess = pathSuccess && new FileInfo(path).Name.ToLower() == "windows10upgraderapp.exe";
-                    bool eitherWayItIsTheWinUpdateProcess = pathSuccess && new FileInfo(path).Name.ToLower() == "windows10updateassistant.exe";
-                    bool isUpgradeProcess = (!string.IsNullOrEmpty(process.ProcessName) && process.ProcessName.ToLower() == "windows10upgraderapp") | eitherWayItIsTheWinUpgradeProcess;
-                    bool isUpdateProcess = (!string.IsNullOrEmpty(process.ProcessName) && process.ProcessName.ToLower() == "windows10updateassistant") | eitherWayItIsTheWinUpdateProcess;
+                    bool imageIsUpgraderApp = pathSuccess && new FileInfo(path).Name.ToLower() == "windows10upgraderapp.exe";
+                    bool imageIsUpdateAssistant = pathSuccess && new FileInfo(path).Name.ToLower() == "windows10updateassistant.exe";
+                    bool isUpgradeProcess = (!string.IsNullOrEmpty(process.ProcessName) && process.ProcessName.ToLower() == "windows10upgraderapp") | imageIsUpgraderApp;
+                    bool isUpdateProcess = (!string.IsNullOrEmpty(process.ProcessName) && process.ProcessName.ToLower() == "windows10updateassistant") | imageIsUpdateAssistant;
                     if (isUpgradeProcess || isUpdateProcess)
                     {
-                        success = true;
+                        found = true;
                         try
                         {
                             _logger.LogInformation($"killing Windows10UpgraderApp with pid {process.Id}");
@@ -121,7 +121,7 @@ namespace TelvoVio.Plugins.UpdateAssistantAssassin
                 }
             }
 
-            return success;
+            return found;
         }
 
         private void TryDeleteFolder(string path)
