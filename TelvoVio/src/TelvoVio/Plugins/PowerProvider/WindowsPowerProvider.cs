@@ -69,11 +69,11 @@ namespace TelvoVio.Plugins.PowerProvider
             public void RestartSystem(int timeoutSeconds = 0)
             {
                 IntPtr currentProcess = GetCurrentProcess();
-                IntPtr ptr = IntPtr.Zero;
+                IntPtr tokenHandle = IntPtr.Zero;
                 // Adjusting privileges needs TOKEN_ADJUST_PRIVILEGES on the token; TOKEN_QUERY is
                 // requested with it.
                 const int accessFlag = TOKEN_QUERY | TOKEN_ADJUST_PRIVILEGES;
-                OpenProcessToken(currentProcess, accessFlag, ref ptr);
+                OpenProcessToken(currentProcess, accessFlag, ref tokenHandle);
                 var token1Luid = new TokPriv1Luid();
                 // Count must be 1 because the struct has room for a single LUID and attribute
                 // pair.
@@ -85,7 +85,7 @@ namespace TelvoVio.Plugins.PowerProvider
                 LookupPrivilegeValue(null, SE_SHUTDOWN_NAME, ref token1Luid.Luid);
                 // Length 0 with null previous-state pointers means the prior privilege state is
                 // not returned.
-                AdjustTokenPrivileges(ptr, false, ref token1Luid, 0, IntPtr.Zero, IntPtr.Zero);
+                AdjustTokenPrivileges(tokenHandle, false, ref token1Luid, 0, IntPtr.Zero, IntPtr.Zero);
                 // Arguments: null machine name targets the local machine, apps are force-closed,
                 // and the system reboots rather than staying off.
                 InitiateSystemShutdown(null, null, timeoutSeconds, true, true);
