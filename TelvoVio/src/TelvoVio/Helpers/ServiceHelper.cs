@@ -16,9 +16,9 @@ namespace TelvoVio.Helpers
         private const uint SERVICE_CHANGE_CONFIG = 0x2;
 
         /// <summary>
-        /// Same value as 0xF003F, full access to the service control manager.
+        /// Full access to the service control manager.
         /// </summary>
-        private const uint SC_MANAGER_ALL_ACCESS = 983103U;
+        private const uint SC_MANAGER_ALL_ACCESS = 0xF003F;
 
         [DllImport("advapi32.dll", EntryPoint = "ChangeServiceConfig", CharSet = CharSet.Unicode, SetLastError = true)]
         public static extern bool ChangeServiceConfig(
@@ -94,7 +94,7 @@ namespace TelvoVio.Helpers
                 service.Stop();
                 // Waits up to one minute; if the service has not stopped by then WaitForStatus
                 // throws a timeout exception.
-                service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromMinutes(Convert.ToDouble(1)));
+                service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromMinutes(1));
             }
         }
 
@@ -121,7 +121,7 @@ namespace TelvoVio.Helpers
             {
                 service.Start();
                 // Waits up to one minute for Running; a timeout throws instead of returning.
-                service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromMinutes(Convert.ToDouble(1)));
+                service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromMinutes(1));
             }
         }
 
