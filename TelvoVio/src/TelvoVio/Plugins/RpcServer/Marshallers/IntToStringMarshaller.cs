@@ -1,7 +1,7 @@
 namespace TelvoVio.Plugins.RpcServer.Marshallers
 {
     [TypeMarshaller(typeof(int), typeof(string))]
-    public class StringToIntMarshaller : ITypeMarshaller
+    public class IntToStringMarshaller : ITypeMarshaller
     {
         public bool TryMarshalObject(object sourceObject, out object result)
         {

@@ -1,7 +1,7 @@
 namespace TelvoVio.Plugins.RpcServer.Marshallers
 {
     [TypeMarshaller(typeof(string), typeof(int))]
-    public class IntToStringMarshaller : ITypeMarshaller
+    public class StringToIntMarshaller : ITypeMarshaller
     {
         public bool TryMarshalObject(object sourceObject, out object result)
         {
