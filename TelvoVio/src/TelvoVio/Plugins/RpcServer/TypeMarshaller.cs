@@ -61,21 +61,19 @@ namespace TelvoVio.Plugins.RpcServer
 
         public bool TryMarshalObject(Type fromType, object sourceObject, Type toType, out object destObject)
         {
-            ITypeMarshaller marshaler = null;
+            ITypeMarshaller marshaller = null;
 
             lock (this)
             {
                 if (_marshallers.ContainsKey(fromType) && _marshallers[fromType].ContainsKey(toType))
                 {
-                    marshaler = _marshallers[fromType][toType];
+                    marshaller = _marshallers[fromType][toType];
                 }
             }
 
-            if (marshaler != null)
+            if (marshaller != null)
             {
-                var success = marshaler.TryMarshalObject(sourceObject, out object dest);
-                destObject = dest;
-                return success;
+                return marshaller.TryMarshalObject(sourceObject, out destObject);
             }
 
             try
