@@ -58,21 +58,21 @@ namespace IXRIVIA.Core
         {
             lock (this)
             {
-                PackageManifestItem PackageItem = Packages.FirstOrDefault(package => { return (package.Guid == p.Guid); });
+                PackageManifestItem packageItem = Packages.FirstOrDefault(package => { return (package.Guid == p.Guid); });
 
-                if (PackageItem != null)
+                if (packageItem != null)
                 {
-                    PackageItem.Description = p.Description;
-                    PackageItem.Name = p.Name;
-                    PackageItem.Path = p.Path;
-                    PackageItem.Version = p.Version;
+                    packageItem.Description = p.Description;
+                    packageItem.Name = p.Name;
+                    packageItem.Path = p.Path;
+                    packageItem.Version = p.Version;
                     return this;
                 }
                 else
                 {
-                    PackageItem = new PackageManifestItem() { Name = p.Name, Guid = p.Guid, Description = p.Description, Version = p.Version, Path = p.Path };
-                    PackageItem.MarkDirty();
-                    Packages.Add(PackageItem);
+                    packageItem = new PackageManifestItem() { Name = p.Name, Guid = p.Guid, Description = p.Description, Version = p.Version, Path = p.Path };
+                    packageItem.MarkDirty();
+                    Packages.Add(packageItem);
                 }
 
                 return this;
@@ -119,8 +119,8 @@ namespace IXRIVIA.Core
                     // leave a partial manifest.
                     using (var fs = new FileStream(ManifestPath, FileMode.Create, FileAccess.Write))
                     {
-                        var xsm = new XmlSerializer(typeof(PackageManifest));
-                        xsm.Serialize(fs, this);
+                        var serializer = new XmlSerializer(typeof(PackageManifest));
+                        serializer.Serialize(fs, this);
                     }
                 }
             }
@@ -142,11 +142,11 @@ namespace IXRIVIA.Core
             {
                 if (!File.Exists(path))
                 {
-                    PackageManifest c = new PackageManifest() { ManifestPath = path };
+                    PackageManifest manifest = new PackageManifest() { ManifestPath = path };
                     // A fresh manifest is not dirty, so this Save writes nothing; the file appears
                     // on the first dirty Save.
-                    c.Save();
-                    return c;
+                    manifest.Save();
+                    return manifest;
                 }
             }
             catch (Exception) { }
@@ -165,11 +165,11 @@ namespace IXRIVIA.Core
             {
                 using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read))
                 {
-                    var xsm = new XmlSerializer(typeof(PackageManifest));
-                    PackageManifest c = (PackageManifest)xsm.Deserialize(fs);
-                    c.ManifestPath = path;
+                    var serializer = new XmlSerializer(typeof(PackageManifest));
+                    PackageManifest manifest = (PackageManifest)serializer.Deserialize(fs);
+                    manifest.ManifestPath = path;
 
-                    return c;
+                    return manifest;
                 }
             }
             catch (InvalidOperationException)
