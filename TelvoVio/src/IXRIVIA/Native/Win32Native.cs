@@ -81,19 +81,19 @@ namespace IXRIVIA.Native
                 return false;
             }
 
-            var fHandle = OpenService(scHandle, serviceName, SERVICE_ALL_ACCESS);
-            if (fHandle == IntPtr.Zero)
+            var serviceHandle = OpenService(scHandle, serviceName, SERVICE_ALL_ACCESS);
+            if (serviceHandle == IntPtr.Zero)
             {
                 return false;
             }
 
             try
             {
-                return ChangeServiceRecoveryOption(fHandle, actions);
+                return ChangeServiceRecoveryOption(serviceHandle, actions);
             }
             finally
             {
-                CloseServiceHandle(fHandle);
+                CloseServiceHandle(serviceHandle);
                 CloseServiceHandle(scHandle);
             }
         }
@@ -118,24 +118,24 @@ namespace IXRIVIA.Native
             }
             // Unmanaged copy so the native call reads a stable pointer; it is freed in the finally
             // block below.
-            IntPtr tmp = Marshal.AllocHGlobal((actionCount) * 8);
-            Marshal.Copy(vals, 0, tmp, actionCount * 2);
+            IntPtr actionsBuffer = Marshal.AllocHGlobal(actionCount * 8);
+            Marshal.Copy(vals, 0, actionsBuffer, actionCount * 2);
 
 
             // Reset period 0 and null strings leave no reboot message or command set.
-            var tmpBuf = new ServiceFailureActions
+            var serviceFailureActions = new ServiceFailureActions
             {
                 cActions = 0x3,
                 dwResetPeriod = 0x0,
                 lpCommand = null,
                 lpRebootMsg = null,
-                lpsaActions = tmp
+                lpsaActions = actionsBuffer
             };
 
             try
             {
                 // Only access denied throws; any other failure of the call still returns true.
-                if (!ChangeServiceFailureActions(serviceHandle, SERVICE_CONFIG_FAILURE_ACTIONS, ref tmpBuf))
+                if (!ChangeServiceFailureActions(serviceHandle, SERVICE_CONFIG_FAILURE_ACTIONS, ref serviceFailureActions))
                 {
                     if (GetLastError() == ERROR_ACCESS_DENIED)
                     {
@@ -145,7 +145,7 @@ namespace IXRIVIA.Native
             }
             finally
             {
-                Marshal.FreeHGlobal(tmp);
+                Marshal.FreeHGlobal(actionsBuffer);
             }
             return true;
         }
