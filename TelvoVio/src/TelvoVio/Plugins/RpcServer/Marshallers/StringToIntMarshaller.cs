@@ -1,12 +1,13 @@
 namespace TelvoVio.Plugins.RpcServer.Marshallers
 {
-    [TypeMarshaller(typeof(int), typeof(string))]
+    [TypeMarshaller(typeof(string), typeof(int))]
     public class StringToIntMarshaller : ITypeMarshaller
     {
         public bool TryMarshalObject(object sourceObject, out object result)
         {
-            result = ((int)sourceObject).ToString();
-            return true;
+            var success = int.TryParse(sourceObject as string, out int value);
+            result = value;
+            return success;
         }
     }
 }
