@@ -30,17 +30,17 @@ namespace IXRIVIA.Persistence.DiskStack
         {
             EnsureLoaded();
 
-            return QueueItems;
+            return StackItems;
         }
 
         public async Task<IReadOnlyList<StackItem>> GetStackItemsAsync()
         {
             await EnsureLoadedAsync();
 
-            return QueueItems;
+            return StackItems;
         }
 
-        public IReadOnlyList<StackItem> QueueItems => _items.ToArray();
+        public IReadOnlyList<StackItem> StackItems => _items.ToArray();
 
         public bool IsLoaded => _items != null;
 
@@ -194,7 +194,7 @@ namespace IXRIVIA.Persistence.DiskStack
 
                 _fs.Seek(0, System.IO.SeekOrigin.Begin);
 
-                var queue = new Stack<StackItem>(32);
+                var stack = new Stack<StackItem>(32);
                 var headerBuffer = new byte[HEADER_SIZE];
                 while (_fs.Read(headerBuffer, 0, HEADER_SIZE) == HEADER_SIZE)
                 {
@@ -227,14 +227,14 @@ namespace IXRIVIA.Persistence.DiskStack
                         }
                     }
 
-                    queue.Push(new StackItem()
+                    stack.Push(new StackItem()
                     {
                         Header = header,
                         Item = item
                     });
                 }
 
-                _items = queue;
+                _items = stack;
             }
         }
 
@@ -246,7 +246,7 @@ namespace IXRIVIA.Persistence.DiskStack
 
                 _fs.Seek(0, System.IO.SeekOrigin.Begin);
 
-                var queue = new Stack<StackItem>(32);
+                var stack = new Stack<StackItem>(32);
                 var headerBuffer = new byte[HEADER_SIZE];
                 while (await _fs.ReadAsync(headerBuffer, 0, HEADER_SIZE) == HEADER_SIZE)
                 {
@@ -279,14 +279,14 @@ namespace IXRIVIA.Persistence.DiskStack
                         }
                     }
 
-                    queue.Push(new StackItem()
+                    stack.Push(new StackItem()
                     {
                         Header = header,
                         Item = item
                     });
                 }
 
-                _items = queue;
+                _items = stack;
             }
         }
 
@@ -407,17 +407,17 @@ namespace IXRIVIA.Persistence.DiskStack
 
         private static StackChunkItemHeader ByteArrayToHeader(byte[] bytes)
         {
-            StackChunkItemHeader stuff;
-            var bytes_pinned = GCHandle.Alloc(bytes, GCHandleType.Pinned);
+            StackChunkItemHeader header;
+            var handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
             try
             {
-                stuff = (StackChunkItemHeader)Marshal.PtrToStructure(bytes_pinned.AddrOfPinnedObject(), typeof(StackChunkItemHeader));
+                header = (StackChunkItemHeader)Marshal.PtrToStructure(handle.AddrOfPinnedObject(), typeof(StackChunkItemHeader));
             }
             finally
             {
-                bytes_pinned.Free();
+                handle.Free();
             }
-            return stuff;
+            return header;
         }
 
         private static string ByteArrayToString(byte[] ba)
