@@ -102,7 +102,7 @@ namespace IXRIVIA.Persistence.DiskStack
                                 recovered = true;
                             }
                         }
-                        catch (Exception e)
+                        catch (Exception)
                         {
                             // problem with initializing chunk, likely a corrupt file
                             temp.Truncate();
@@ -166,11 +166,11 @@ namespace IXRIVIA.Persistence.DiskStack
                 File.Delete(file);
             }
 
-            var lockf = Path.Combine(_path, _name + ".lock");
-            if (force && File.Exists(lockf))
+            var lockFile = Path.Combine(_path, _name + ".lock");
+            if (force && File.Exists(lockFile))
             {
-                File.Delete(lockf);
-                File.Delete(lockf + ".pid");
+                File.Delete(lockFile);
+                File.Delete(lockFile + ".pid");
             }
             // Clearing _head makes the next operation rebuild its state from disk.
             _head = null;
@@ -240,7 +240,7 @@ namespace IXRIVIA.Persistence.DiskStack
                                 recovered = true;
                             }
                         }
-                        catch (Exception e)
+                        catch (Exception)
                         {
                             // problem with initializing chunk, likely a corrupt file
                             temp.Truncate();
@@ -294,7 +294,7 @@ namespace IXRIVIA.Persistence.DiskStack
         
         public async Task ForEach(Action<StackChunk<T>.StackItem> iterator)
         {
-            await ForEach((item, serial) =>
+            await ForEach((item, order) =>
             {
                 iterator(item);
             });
@@ -341,11 +341,11 @@ namespace IXRIVIA.Persistence.DiskStack
             OnItemAdded?.Invoke(this, new EventArgs());
             // The waiter list is swapped out before the waiters are completed. Any waiter added by
             // a continuation goes into the new list and is not completed by this notification.
-            var temp = _itemAddedTasks;
+            var waiters = _itemAddedTasks;
             _itemAddedTasks = new List<TaskCompletionSource<Object>>();
-            foreach (var t in temp)
+            foreach (var waiter in waiters)
             {
-                t.TrySetResult(null);
+                waiter.TrySetResult(null);
             }
         }
         
@@ -365,15 +365,15 @@ namespace IXRIVIA.Persistence.DiskStack
                 if (_head.Count() >= _chunkSize)
                 {
                     var chunkOrder = _chunks.Count > 0 ? _chunks.Keys.Max() + 1 : 1;
-                    var chunkPath = Path.Combine(_path, _name + $".temp.{chunkOrder}");
-                    var newPath = Path.Combine(_path, _name + $".chunk.{chunkOrder}");
-                    using (var newChunk = new StackChunk<T>(chunkPath) {CorruptRecordHandler = CorruptRecordHandler})
+                    var tempPath = Path.Combine(_path, _name + $".temp.{chunkOrder}");
+                    var chunkPath = Path.Combine(_path, _name + $".chunk.{chunkOrder}");
+                    using (var newChunk = new StackChunk<T>(tempPath) {CorruptRecordHandler = CorruptRecordHandler})
                     {
                         _head.MoveTo(newChunk, _chunkSize, true);
                     }
 
-                    File.Move(chunkPath, newPath);
-                    _chunks.Add(chunkOrder, new StackChunk<T>(newPath) {CorruptRecordHandler = CorruptRecordHandler});
+                    File.Move(tempPath, chunkPath);
+                    _chunks.Add(chunkOrder, new StackChunk<T>(chunkPath) {CorruptRecordHandler = CorruptRecordHandler});
                 }
                 NotifyItemsAdded();
                 return;
@@ -419,18 +419,18 @@ namespace IXRIVIA.Persistence.DiskStack
             }
 
             var chunkOrder = _chunks.Count > 0 ? _chunks.Keys.Max() + 1 : 1;
-            var chunkPath = Path.Combine(_path, _name + $".temp.{chunkOrder}");
-            var newPath = Path.Combine(_path, _name + $".chunk.{chunkOrder}");
+            var tempPath = Path.Combine(_path, _name + $".temp.{chunkOrder}");
+            var chunkPath = Path.Combine(_path, _name + $".chunk.{chunkOrder}");
             using (var newChunk =
-                new StackChunk<T>(chunkPath, File.Create(chunkPath)) {CorruptRecordHandler = CorruptRecordHandler})
+                new StackChunk<T>(tempPath, File.Create(tempPath)) {CorruptRecordHandler = CorruptRecordHandler})
             {
                 // Every item in the head is moved, not just _chunkSize of them, so this chunk may
                 // be only partly full.
                 _head.MoveTo(newChunk, (int) _head.Count(), true);
             }
 
-            File.Move(chunkPath, newPath);
-            _chunks.Add(chunkOrder, new StackChunk<T>(newPath) {CorruptRecordHandler = CorruptRecordHandler});
+            File.Move(tempPath, chunkPath);
+            _chunks.Add(chunkOrder, new StackChunk<T>(chunkPath) {CorruptRecordHandler = CorruptRecordHandler});
         }
 
         public async Task<T> Peek()
