@@ -13,7 +13,7 @@ namespace IXRIVIA.SerialNumber
     {
         #region IPermanentCache Members
         private readonly string _cacheDirectory;
-        private readonly IFileWrapper _filewrapper;
+        private readonly IFileWrapper _fileWrapper;
 
         #region Internals
         #region Constructors
@@ -31,7 +31,7 @@ namespace IXRIVIA.SerialNumber
                 Environment.GetFolderPath(folder: Environment.SpecialFolder.CommonDocuments), ".ixrivia");
             // Only the existence check goes through the wrapper; reads, writes and deletes still
             // hit the real file system.
-            _filewrapper = fileWrapper ?? new FileWrapper();
+            _fileWrapper = fileWrapper ?? new FileWrapper();
         }
         #endregion
         #endregion
@@ -68,7 +68,7 @@ namespace IXRIVIA.SerialNumber
             // Each key maps to "<name>.key" in the cache folder, e.g. "serial_number" becomes
             // "serial_number.key".
             string path = Path.Combine(path1: _cacheDirectory, path2: $"{name}.key");
-            if (_filewrapper.Exists(path: path))
+            if (_fileWrapper.Exists(path: path))
             {
                 // Starts empty so a file that exists but cannot be read returns an empty string
                 // rather than null.

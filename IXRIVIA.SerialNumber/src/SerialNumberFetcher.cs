@@ -102,15 +102,15 @@ namespace IXRIVIA.SerialNumber
             {
                 using (ManagementObjectCollection searcherResults = searcher.Get())
                 {
-                    foreach (System.Management.ManagementObject o in searcherResults.Cast<ManagementObject>())
+                    foreach (ManagementObject managementObject in searcherResults.Cast<ManagementObject>())
                     {
-                        using (o)
+                        using (managementObject)
                         {
-                            foreach (PropertyData o1 in o.Properties)
+                            foreach (PropertyData property in managementObject.Properties)
                             {
                                 // Returns from inside the loops, so the using blocks still dispose
                                 // the object, collection and searcher on the way out.
-                                return o1.Value as string;
+                                return property.Value as string;
                             }
                         }
                     }
@@ -134,13 +134,13 @@ namespace IXRIVIA.SerialNumber
             {
                 using (ManagementObjectCollection searcherResults = searcher.Get())
                 {
-                    foreach (System.Management.ManagementObject o in searcherResults.Cast<ManagementObject>())
+                    foreach (ManagementObject managementObject in searcherResults.Cast<ManagementObject>())
                     {
-                        using (o)
+                        using (managementObject)
                         {
-                            foreach (PropertyData o1 in o.Properties)
+                            foreach (PropertyData property in managementObject.Properties)
                             {
-                                return o1.Value as string;
+                                return property.Value as string;
                             }
                         }
                     }
@@ -162,13 +162,13 @@ namespace IXRIVIA.SerialNumber
             {
                 using (ManagementObjectCollection searcherResults = searcher.Get())
                 {
-                    foreach (System.Management.ManagementObject o in searcherResults.Cast<ManagementObject>())
+                    foreach (ManagementObject managementObject in searcherResults.Cast<ManagementObject>())
                     {
-                        using (o)
+                        using (managementObject)
                         {
-                            foreach (PropertyData o1 in o.Properties)
+                            foreach (PropertyData property in managementObject.Properties)
                             {
-                                return o1.Value as string;
+                                return property.Value as string;
                             }
                         }
                     }
@@ -193,13 +193,13 @@ namespace IXRIVIA.SerialNumber
             {
                 using (ManagementObjectCollection searcherResults = searcher.Get())
                 {
-                    foreach (System.Management.ManagementObject o in searcherResults.Cast<ManagementObject>())
+                    foreach (ManagementObject managementObject in searcherResults.Cast<ManagementObject>())
                     {
-                        using (o)
+                        using (managementObject)
                         {
-                            foreach (PropertyData o1 in o.Properties)
+                            foreach (PropertyData property in managementObject.Properties)
                             {
-                                return o1.Value as string;
+                                return property.Value as string;
                             }
                         }
                     }
@@ -224,13 +224,13 @@ namespace IXRIVIA.SerialNumber
             {
                 using (ManagementObjectCollection searcherResults = searcher.Get())
                 {
-                    foreach (System.Management.ManagementObject o in searcherResults.Cast<ManagementObject>())
+                    foreach (ManagementObject managementObject in searcherResults.Cast<ManagementObject>())
                     {
-                        using (o)
+                        using (managementObject)
                         {
-                            foreach (PropertyData o1 in o.Properties)
+                            foreach (PropertyData property in managementObject.Properties)
                             {
-                                return o1.Value as string;
+                                return property.Value as string;
                             }
                         }
                     }
