@@ -45,7 +45,7 @@ namespace IXRIVIA.Core
         {
             lock (this)
             {
-                var package = Packages.FirstOrDefault(package1 => package1.Guid == p.Guid);
+                var package = Packages.FirstOrDefault(item => item.Guid == p.Guid);
                 if (package != null)
                 {
                     package.Description = p.Description;

@@ -46,9 +46,9 @@ namespace IXRIVIA.Core
 
             try
             {
-                var driveInfo = DriveInfo.GetDrives();
+                var drives = DriveInfo.GetDrives();
                 List<DirectoryInfo> removableDrives = new List<DirectoryInfo>();
-                foreach (var info in driveInfo)
+                foreach (var info in drives)
                 {
                     if (info.IsReady)
                         if (info.DriveType == DriveType.Removable || info.DriveType == DriveType.Fixed)
