@@ -2,7 +2,7 @@ using CommandLine;
 
 using IXRIVIA.Installer.CLI;
 
-internal static class ConfigureAutLogonOptionsExtensions
+internal static class ConfigureAutoLogonOptionsExtensions
 {
     /// <summary>
     /// returns whether or not we should configure a user to automatically login on behalf of the installed software.
