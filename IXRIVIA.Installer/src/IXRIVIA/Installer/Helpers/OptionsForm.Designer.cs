@@ -38,7 +38,7 @@ namespace IXRIVIA.Installer.Helpers
             InstallButton = new System.Windows.Forms.Button();
             tableLayoutPanel1 = new System.Windows.Forms.TableLayoutPanel();
             OptionTeamviewer = new System.Windows.Forms.CheckBox();
-            OptionSkip = new System.Windows.Forms.CheckBox();
+            OptionVcRedist = new System.Windows.Forms.CheckBox();
             panel1 = new System.Windows.Forms.Panel();
             SubOptionNone = new System.Windows.Forms.RadioButton();
             UserLaunchBox = new System.Windows.Forms.TextBox();
@@ -47,11 +47,11 @@ namespace IXRIVIA.Installer.Helpers
             UserOptionsLabel = new System.Windows.Forms.Label();
             QuitButton = new System.Windows.Forms.Button();
             VersionLabel = new System.Windows.Forms.Label();
-            WrapperPannel = new System.Windows.Forms.Panel();
+            WrapperPanel = new System.Windows.Forms.Panel();
             TopPanel.SuspendLayout();
             tableLayoutPanel1.SuspendLayout();
             panel1.SuspendLayout();
-            WrapperPannel.SuspendLayout();
+            WrapperPanel.SuspendLayout();
             SuspendLayout();
             // 
             // TopPanel
@@ -136,7 +136,7 @@ namespace IXRIVIA.Installer.Helpers
             tableLayoutPanel1.ColumnCount = 1;
             tableLayoutPanel1.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100F));
             tableLayoutPanel1.Controls.Add(OptionTeamviewer, 0, 0);
-            tableLayoutPanel1.Controls.Add(OptionSkip, 0, 3);
+            tableLayoutPanel1.Controls.Add(OptionVcRedist, 0, 3);
             tableLayoutPanel1.Controls.Add(panel1, 0, 2);
             tableLayoutPanel1.Controls.Add(UserOptionsLabel, 0, 1);
             tableLayoutPanel1.Location = new System.Drawing.Point(69, 232);
@@ -165,20 +165,20 @@ namespace IXRIVIA.Installer.Helpers
             OptionTeamviewer.Text = "Teamviewer";
             OptionTeamviewer.UseVisualStyleBackColor = true;
             // 
-            // OptionSkip
+            // OptionVcRedist
             // 
-            OptionSkip.AutoSize = true;
-            OptionSkip.Checked = true;
-            OptionSkip.CheckState = System.Windows.Forms.CheckState.Checked;
-            OptionSkip.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
-            OptionSkip.Font = new System.Drawing.Font("Microsoft Sans Serif", 14F);
-            OptionSkip.Location = new System.Drawing.Point(2, 166);
-            OptionSkip.Margin = new System.Windows.Forms.Padding(2);
-            OptionSkip.Name = "OptionSkip";
-            OptionSkip.Size = new System.Drawing.Size(271, 28);
-            OptionSkip.TabIndex = 3;
-            OptionSkip.Text = "Install Required C++ Libraries";
-            OptionSkip.UseVisualStyleBackColor = true;
+            OptionVcRedist.AutoSize = true;
+            OptionVcRedist.Checked = true;
+            OptionVcRedist.CheckState = System.Windows.Forms.CheckState.Checked;
+            OptionVcRedist.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
+            OptionVcRedist.Font = new System.Drawing.Font("Microsoft Sans Serif", 14F);
+            OptionVcRedist.Location = new System.Drawing.Point(2, 166);
+            OptionVcRedist.Margin = new System.Windows.Forms.Padding(2);
+            OptionVcRedist.Name = "OptionVcRedist";
+            OptionVcRedist.Size = new System.Drawing.Size(271, 28);
+            OptionVcRedist.TabIndex = 3;
+            OptionVcRedist.Text = "Install Required C++ Libraries";
+            OptionVcRedist.UseVisualStyleBackColor = true;
             // 
             // panel1
             // 
@@ -279,23 +279,23 @@ namespace IXRIVIA.Installer.Helpers
             VersionLabel.TabIndex = 9;
             VersionLabel.Text = "v {0}";
             // 
-            // WrapperPannel
+            // WrapperPanel
             // 
-            WrapperPannel.BackColor = System.Drawing.Color.White;
-            WrapperPannel.Controls.Add(VersionLabel);
-            WrapperPannel.Controls.Add(QuitButton);
-            WrapperPannel.Controls.Add(tableLayoutPanel1);
-            WrapperPannel.Controls.Add(InstallButton);
-            WrapperPannel.Controls.Add(label1);
-            WrapperPannel.Controls.Add(TopDivider);
-            WrapperPannel.Controls.Add(InstructionsLabel);
-            WrapperPannel.Controls.Add(WelcomeLabel);
-            WrapperPannel.Controls.Add(TopPanel);
-            WrapperPannel.Dock = System.Windows.Forms.DockStyle.Fill;
-            WrapperPannel.Location = new System.Drawing.Point(1, 1);
-            WrapperPannel.Name = "WrapperPannel";
-            WrapperPannel.Size = new System.Drawing.Size(998, 513);
-            WrapperPannel.TabIndex = 0;
+            WrapperPanel.BackColor = System.Drawing.Color.White;
+            WrapperPanel.Controls.Add(VersionLabel);
+            WrapperPanel.Controls.Add(QuitButton);
+            WrapperPanel.Controls.Add(tableLayoutPanel1);
+            WrapperPanel.Controls.Add(InstallButton);
+            WrapperPanel.Controls.Add(label1);
+            WrapperPanel.Controls.Add(TopDivider);
+            WrapperPanel.Controls.Add(InstructionsLabel);
+            WrapperPanel.Controls.Add(WelcomeLabel);
+            WrapperPanel.Controls.Add(TopPanel);
+            WrapperPanel.Dock = System.Windows.Forms.DockStyle.Fill;
+            WrapperPanel.Location = new System.Drawing.Point(1, 1);
+            WrapperPanel.Name = "WrapperPanel";
+            WrapperPanel.Size = new System.Drawing.Size(998, 513);
+            WrapperPanel.TabIndex = 0;
             // 
             // OptionsForm
             // 
@@ -303,7 +303,7 @@ namespace IXRIVIA.Installer.Helpers
             AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             BackColor = System.Drawing.Color.DarkGray;
             ClientSize = new System.Drawing.Size(1000, 515);
-            Controls.Add(WrapperPannel);
+            Controls.Add(WrapperPanel);
             FormBorderStyle = System.Windows.Forms.FormBorderStyle.None;
             Name = "OptionsForm";
             Padding = new System.Windows.Forms.Padding(1);
@@ -318,8 +318,8 @@ namespace IXRIVIA.Installer.Helpers
             tableLayoutPanel1.PerformLayout();
             panel1.ResumeLayout(false);
             panel1.PerformLayout();
-            WrapperPannel.ResumeLayout(false);
-            WrapperPannel.PerformLayout();
+            WrapperPanel.ResumeLayout(false);
+            WrapperPanel.PerformLayout();
             ResumeLayout(false);
         }
 
@@ -333,7 +333,7 @@ namespace IXRIVIA.Installer.Helpers
         private System.Windows.Forms.Button InstallButton;
         private System.Windows.Forms.TableLayoutPanel tableLayoutPanel1;
         private System.Windows.Forms.CheckBox OptionTeamviewer;
-        private System.Windows.Forms.CheckBox OptionSkip;
+        private System.Windows.Forms.CheckBox OptionVcRedist;
         private System.Windows.Forms.Button QuitButton;
         private System.Windows.Forms.Panel panel1;
         private System.Windows.Forms.TextBox UserLaunchBox;
@@ -342,6 +342,6 @@ namespace IXRIVIA.Installer.Helpers
         private System.Windows.Forms.Label UserOptionsLabel;
         private System.Windows.Forms.RadioButton SubOptionNone;
         private System.Windows.Forms.Label VersionLabel;
-        private System.Windows.Forms.Panel WrapperPannel;
+        private System.Windows.Forms.Panel WrapperPanel;
     }
 }

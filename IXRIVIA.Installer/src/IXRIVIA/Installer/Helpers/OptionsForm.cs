@@ -78,7 +78,7 @@ namespace IXRIVIA.Installer.Helpers
             // The checkboxes are opt-in, but the option flags are opt-out, so their values are
             // negated.
             _options.NoTeamviewer = !OptionTeamviewer.Checked;
-            _options.SkipVcredist = !OptionSkip.Checked;
+            _options.SkipVcredist = !OptionVcRedist.Checked;
 
             string targetSignageUser;
             if (SubOptionSingle.Checked)
