@@ -39,7 +39,7 @@ namespace IXRIVIA.Installer.Helpers
                 bool noRestart = args.Any(arg => arg == "/norestart");
                 // If any "--" option is present, the defaults are not applied on a quiet run, so
                 // explicit settings decide.
-                bool noModifiers = args.Any(arg => arg.StartsWith("--"));
+                bool hasModifiers = args.Any(arg => arg.StartsWith("--"));
 
                 // The file is looked up in the current working directory. When it exists, the CLI
                 // options are not parsed at all, though /q and /norestart are still honoured.
@@ -148,12 +148,12 @@ namespace IXRIVIA.Installer.Helpers
 
                     _logger.LogDebug($"presenting UI to solicit end-user option selection");
 
-                    OptionsForm options = new OptionsForm(Options);
+                    OptionsForm optionsForm = new OptionsForm(Options);
                     // This blocks until the form closes. The form writes the user's choices
                     // straight into the same Options instance.
-                    Application.Run(options);
+                    Application.Run(optionsForm);
 
-                    if (options.IsCancelled())
+                    if (optionsForm.IsCancelled())
                     {
 
                         _logger.LogDebug($"user cancelled the installation");
@@ -174,7 +174,7 @@ namespace IXRIVIA.Installer.Helpers
 
                 // Defaults fill only empty fields, so explicit values from the config file or CLI
                 // always win.
-                if (Options.UseDefaults || (quietRequested && !noModifiers))
+                if (Options.UseDefaults || (quietRequested && !hasModifiers))
                 {
                     // apply defaults
 
