@@ -17,15 +17,15 @@ internal static class StringExtensions
             return result.ToArray(); // empty, but not funky
         }
 
-        var startIdx = 0;
+        var index = 0;
         var currentToken = "";
         var inQuoteDouble = false;
         var inQuoteSingle = false;
 
-        for (; startIdx < str.Length; ++startIdx)
+        for (; index < str.Length; ++index)
         {
             // [ ignore ] any delimiters encountered while inside single/double quotation marks
-            if (str[startIdx] == delimiter && !(inQuoteDouble || inQuoteSingle))
+            if (str[index] == delimiter && !(inQuoteDouble || inQuoteSingle))
             {
                 // [ finish ]
                 // act A: collection current token
@@ -43,18 +43,18 @@ internal static class StringExtensions
 
             // A quote of the other kind inside a quoted run is plain text, so `"it's"` ends with
             // its double quotes and later delimiters are split on.
-            if (str[startIdx] == '"' && !inQuoteSingle)
+            if (str[index] == '"' && !inQuoteSingle)
             {
                 inQuoteDouble = !inQuoteDouble;
             }
 
-            if (str[startIdx] == '\'' && !inQuoteDouble)
+            if (str[index] == '\'' && !inQuoteDouble)
             {
                 inQuoteSingle = !inQuoteSingle;
             }
 
             // append the next character to the current token
-            currentToken += $"{str[startIdx]}";
+            currentToken += $"{str[index]}";
         }
 
         // collection what ever bit/bobs remain since the guard rail

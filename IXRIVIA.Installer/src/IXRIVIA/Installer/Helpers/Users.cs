@@ -89,7 +89,7 @@ namespace IXRIVIA.Installer.Helpers
             if (GetUser(sUserName) == null)
             {
                 // create new user
-                UserPrincipal insp;
+                UserPrincipal newUser;
 
                 try
                 {
@@ -117,14 +117,14 @@ namespace IXRIVIA.Installer.Helpers
                 }
 
                 _logger.LogInformation($"creating local machine principal context and user principal for '{sUserName}'");
-                insp = new UserPrincipal(GetPrincipalContext());
-                insp.Name = sUserName;
+                newUser = new UserPrincipal(GetPrincipalContext());
+                newUser.Name = sUserName;
                 // The password is set before Save, so a password the local policy rejects throws
                 // here and no account is created; such exceptions ixrivia the caller.
-                insp.SetPassword(sPassword);
-                insp.PasswordNeverExpires = true;
+                newUser.SetPassword(sPassword);
+                newUser.PasswordNeverExpires = true;
                 _logger.LogInformation("saving new user principal");
-                insp.Save();
+                newUser.Save();
                 _logger.LogInformation($"adding new user principal to {initialGroups.Length} group(s)");
                 // A failed group add does not remove the new account; AddUserToLocalGroup reports
                 // failure by returning false, and that result is not checked.
@@ -141,7 +141,7 @@ namespace IXRIVIA.Installer.Helpers
                 }
                 _logger.LogInformation($"finished creating user '{sUserName}'");
 
-                return insp;
+                return newUser;
             }
             else
             {

@@ -134,11 +134,11 @@ public class InstallProgressForm : Form
     if (!_fakeUntil.HasValue)
       return;
 
-    var now = InstallProgressBar.Value;
+    var currentValue = InstallProgressBar.Value;
     // Faking stops at the deadline or once the bar reaches the target, so the bar never runs past
     // the estimate for the current step.
     if (DateTime.Now >= _fakeUntil ||
-        now          >= _fakeTargetStep ||
+        currentValue >= _fakeTargetStep ||
         _progressValueAsDouble == null ||
         _fakeTickStepIncrease  == null)
     {
@@ -150,7 +150,7 @@ public class InstallProgressForm : Form
     _progressValueAsDouble += _fakeTickStepIncrease;
     // The bar only moves forward; a real update that set a higher value is never pulled back by
     // the faked value.
-    if ((int)_progressValueAsDouble.Value > now)
+    if ((int)_progressValueAsDouble.Value > currentValue)
       // And now, if we need to do so, set the InstallProgressBar.Value value to an integer value
       InstallProgressBar.Value = (int)_progressValueAsDouble.Value;
   }

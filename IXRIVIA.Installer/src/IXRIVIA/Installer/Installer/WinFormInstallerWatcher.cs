@@ -74,14 +74,14 @@ internal class WinFormInstallerWatcher : IInstallWatcher
           : (int)Math.Floor((double)(_sumStepSeconds - _sumStepSecondsRemaining + _currentStep.EstimatedSecondsRequired) / _sumStepSeconds * 100.0);
         // Seconds left in this step at the reported percentage; e.g. 50% of a 20 s step leaves 10
         // s to animate toward the end-of-step percentage.
-        var secondRemainingInStep = _currentStep == null
+        var secondsRemainingInStep = _currentStep == null
           ? 0
           : (int)Math.Floor((100 - percentComplete)/100.0*_currentStep.EstimatedSecondsRequired);
 
-        _logger.LogInformation($"overall installation progress is {overallPercentComplete}%; will fake increment to {uponStepComplete  }% over {secondRemainingInStep} second(s)");
+        _logger.LogInformation($"overall installation progress is {overallPercentComplete}%; will fake increment to {uponStepComplete  }% over {secondsRemainingInStep} second(s)");
         // The window may not exist yet while its thread starts, so updates before then are
         // dropped.
-        _wnd?.SetProgress(overallPercentComplete, uponStepComplete - overallPercentComplete, secondRemainingInStep);
+        _wnd?.SetProgress(overallPercentComplete, uponStepComplete - overallPercentComplete, secondsRemainingInStep);
       }
     });
   }
