@@ -12,7 +12,7 @@ namespace IXRIVIA.Installer.Steps
     /// </summary>
     internal class ConfigureAutoLaunchStep : Installer.IInstallStep
     {
-        private static readonly ILogger _logger = (IXRIVIA.Installer.Helpers.LogManager.Factory).CreateLogger<ConfigureAutoLaunchStep>();
+        private static readonly ILogger _logger = IXRIVIA.Installer.Helpers.LogManager.Factory.CreateLogger<ConfigureAutoLaunchStep>();
 
         public string Title { get { return "configuring Windows auto-launch settings"; } }
 
