@@ -48,10 +48,9 @@ namespace IXRIVIA.Uninstall
 			var processHandle = Native.GetCurrentProcess();
 
 			var tp = new TokPriv1Luid();
-			IntPtr hproc = IntPtr.Zero;
+			IntPtr tokenHandle = IntPtr.Zero;
 
-			// 40 is TOKEN_ADJUST_PRIVILEGES | TOKEN_QUERY (0x20 + 0x08).
-			OpenProcessToken(processHandle, 40, ref hproc);
+			OpenProcessToken(processHandle, TOKEN_ADJUST_PRIVILEGES | TOKEN_QUERY, ref tokenHandle);
 			tp.Count = 1;
 			tp.Luid = 0;
 			tp.Attr = Native.SE_PRIVILEGE_ENABLED;
@@ -59,7 +58,7 @@ namespace IXRIVIA.Uninstall
 			LookupPrivilegeValue(null, Native.SE_SHUTDOWN_NAME, ref tp.Luid);
 			// The shutdown privilege must be enabled on the process token first, or
 			// InitiateSystemShutdown is refused.
-			AdjustTokenPrivileges(hproc, false, ref tp, 0, IntPtr.Zero, IntPtr.Zero);
+			AdjustTokenPrivileges(tokenHandle, false, ref tp, 0, IntPtr.Zero, IntPtr.Zero);
 
 			// Zero timeout, forced application close and reboot after shutdown.
 			InitiateSystemShutdown(null, null, 0, true, true);
