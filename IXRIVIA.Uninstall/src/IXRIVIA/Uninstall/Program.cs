@@ -108,16 +108,16 @@ namespace IXRIVIA.Uninstall
 			{
 				// If the prompt times out after 30 seconds, Yes is assumed and the machine
 				// reboots.
-				var result2 = TimedMessageBox.Show(
+				var rebootAnswer = TimedMessageBox.Show(
 					owner: null,
 					title: "Uninstallation Complete",
 					message: "The computer must be rebooted to complete uninstallation of IXRIVIA Digital Signage. Would you like to reboot now?",
 					defaultResult: DialogResult.Yes,
 					timeoutInSec: 30);
 
-				logger.LogInformation($"user response to reboot prompt was {result2}");
+				logger.LogInformation($"user response to reboot prompt was {rebootAnswer}");
 
-				if (result2 == DialogResult.Yes)
+				if (rebootAnswer == DialogResult.Yes)
 				{
 					Native.Reboot();
 				}
