@@ -73,8 +73,7 @@ namespace IXRIVIA.Uninstall
 				if (stepSelection.DialogResult == DialogResult.Cancel)
 				{
 					logger.LogInformation("user cancelled uninstallation");
-					// 1602 is the Windows Installer exit code for a user-cancelled install.
-					return 1602;
+					return (int)Win32ErrorCode.ERROR_INSTALL_USEREXIT;
 				}
 			}
 
