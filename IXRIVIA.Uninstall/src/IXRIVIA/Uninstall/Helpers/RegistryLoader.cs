@@ -31,7 +31,7 @@ namespace IXRIVIA.Uninstall.Helpers
             public int Attributes;
         }
 
-        private const uint HKEY_USERS = (uint)0x80000003;
+        private const uint HKEY_USERS = 0x80000003;
 
         [DllImport("advapi32.dll", CharSet = CharSet.Auto)]
         private static extern int OpenProcessToken(IntPtr ProcessHandle, int DesiredAccess, ref IntPtr tokenhandle);
@@ -43,7 +43,7 @@ namespace IXRIVIA.Uninstall.Helpers
         private static extern int LookupPrivilegeValue(string? lpsystemname, string? lpname, [MarshalAs(UnmanagedType.Struct)] ref LUID lpLuid);
 
         [DllImport("advapi32.dll", CharSet = CharSet.Auto)]
-        private static extern int AdjustTokenPrivileges(IntPtr tokenhandle, int disableprivs, [MarshalAs(UnmanagedType.Struct)] ref RegistryLoader.TOKEN_PRIVILEGES Newstate, int bufferlength, IntPtr PreivousState, IntPtr Returnlength);
+        private static extern int AdjustTokenPrivileges(IntPtr tokenhandle, int disableprivs, [MarshalAs(UnmanagedType.Struct)] ref RegistryLoader.TOKEN_PRIVILEGES Newstate, int bufferlength, IntPtr PreviousState, IntPtr Returnlength);
 
         [DllImport("advapi32.dll", CharSet = CharSet.Auto, SetLastError = true)]
         private static extern int RegLoadKey(uint hKey, string lpSubKey, string lpFile);
@@ -56,26 +56,26 @@ namespace IXRIVIA.Uninstall.Helpers
         private static void GetPrivileges()
         {
             IntPtr token = IntPtr.Zero;
-            RegistryLoader.TOKEN_PRIVILEGES newPrivilegesState = new();
-            RegistryLoader.TOKEN_PRIVILEGES newPrivilegesState2 = new();
-            RegistryLoader.LUID luid = new();
-            RegistryLoader.LUID luid2 = new();
+            RegistryLoader.TOKEN_PRIVILEGES restorePrivilegeState = new();
+            RegistryLoader.TOKEN_PRIVILEGES backupPrivilegeState = new();
+            RegistryLoader.LUID restoreLuid = new();
+            RegistryLoader.LUID backupLuid = new();
 
-            LookupPrivilegeValue(null, RegistryLoader.SE_RESTORE_NAME, ref luid);
-            newPrivilegesState.PrivilegeCount = 1;
-            newPrivilegesState.Attributes = RegistryLoader.SE_PRIVILEGE_ENABLED;
-            newPrivilegesState.Luid = luid;
+            LookupPrivilegeValue(null, RegistryLoader.SE_RESTORE_NAME, ref restoreLuid);
+            restorePrivilegeState.PrivilegeCount = 1;
+            restorePrivilegeState.Attributes = RegistryLoader.SE_PRIVILEGE_ENABLED;
+            restorePrivilegeState.Luid = restoreLuid;
 
-            LookupPrivilegeValue(null, RegistryLoader.SE_BACKUP_NAME, ref luid2);
-            newPrivilegesState2.PrivilegeCount = 1;
-            newPrivilegesState2.Attributes = RegistryLoader.SE_PRIVILEGE_ENABLED;
-            newPrivilegesState2.Luid = luid2;
+            LookupPrivilegeValue(null, RegistryLoader.SE_BACKUP_NAME, ref backupLuid);
+            backupPrivilegeState.PrivilegeCount = 1;
+            backupPrivilegeState.Attributes = RegistryLoader.SE_PRIVILEGE_ENABLED;
+            backupPrivilegeState.Luid = backupLuid;
 
             OpenProcessToken(GetCurrentProcess(), TOKEN_ADJUST_PRIVILEGES | TOKEN_QUERY, ref token);
             // Each privilege gets its own adjustment call with PrivilegeCount 1; return values are
             // not checked.
-            AdjustTokenPrivileges(token, 0, ref newPrivilegesState, 1024, IntPtr.Zero, IntPtr.Zero);
-            AdjustTokenPrivileges(token, 0, ref newPrivilegesState2, 1024, IntPtr.Zero, IntPtr.Zero);
+            AdjustTokenPrivileges(token, 0, ref restorePrivilegeState, 1024, IntPtr.Zero, IntPtr.Zero);
+            AdjustTokenPrivileges(token, 0, ref backupPrivilegeState, 1024, IntPtr.Zero, IntPtr.Zero);
             _gotPrivileges = true;
         }
 
@@ -109,10 +109,10 @@ namespace IXRIVIA.Uninstall.Helpers
 
             // Mounts the hive under HKEY_USERS using the SID as subkey name, matching where
             // Windows mounts a logged-on user's hive.
-            int num = RegLoadKey(HKEY_USERS, hiveSubKey, file);
-            if (num != 0)
+            int error = RegLoadKey(HKEY_USERS, hiveSubKey, file);
+            if (error != 0)
             {
-                throw new Win32Exception(num);
+                throw new Win32Exception(error);
             }
         }
 
