@@ -177,24 +177,24 @@ namespace IXRIVIA.Uninstall.Uninstaller
                 return;
             }
             _logger.LogInformation($"Attempting un-install of RegistryInstalledProgram; {program}");
-            const string invokationRegex = @"^msiexec\.exe \/I{([a-zA-Z0-9-]+)}$";
-            string uninstallString = null;
+            const string invocationRegex = @"^msiexec\.exe \/I{([a-zA-Z0-9-]+)}$";
+            string productCode = null;
             // Only the exact form "msiexec.exe /I{GUID}" is recognised. Group 1 is the product
             // code without braces, which is re-wrapped below for a silent /x removal.
-            var matches = Regex.Matches(program.UninstallString, invokationRegex, RegexOptions.IgnoreCase);
+            var matches = Regex.Matches(program.UninstallString, invocationRegex, RegexOptions.IgnoreCase);
             if (matches.Count > 0 && matches[0].Groups.Count == 2)
             {
-                uninstallString = matches[0].Groups[1].Value;
+                productCode = matches[0].Groups[1].Value;
             }
 
             // msiexec.exe /I{A8F39EA8-1DED-493C-AFED-5736491E3ED0}
-            if (!string.IsNullOrEmpty(uninstallString))
+            if (!string.IsNullOrEmpty(productCode))
             {
                 try
                 {
                     // The doubled braces in the interpolated string emit literal braces, so "/qn
                     // /x{A8F3...}" is passed to msiexec.
-                    var invocation = $"/qn /x{{{uninstallString}}}";
+                    var invocation = $"/qn /x{{{productCode}}}";
                     var startInfo = new ProcessStartInfo("msiexec", invocation)
                     {
                         UseShellExecute = false,
@@ -263,9 +263,9 @@ namespace IXRIVIA.Uninstall.Uninstaller
         private void TryTerminateTeamViewer()
         {
             var currentProcessId = Process.GetCurrentProcess().Id;
-            var refreshedProcesses = Process.GetProcesses()
+            var teamViewerProcesses = Process.GetProcesses()
                 .Where(p => p.ProcessName.StartsWith("TeamViewer") || p.ProcessName.StartsWith("tv"));
-            foreach (var proc in refreshedProcesses)
+            foreach (var proc in teamViewerProcesses)
             {
                 if (proc.Id != currentProcessId)
                 {
@@ -282,14 +282,14 @@ namespace IXRIVIA.Uninstall.Uninstaller
             }
         }
 
-        internal static int GetSortIndex(string v)
+        internal static int GetSortIndex(string name)
         {
             // Returns 2 for names like "TeamViewer 15 Host" or "TeamViewer Host" (the digits are
             // required, so "TeamViewer Host" gives 1). Returns 1 for any other name starting with
             // "TeamViewer", and 0 otherwise. Matching is case-sensitive.
-            if (Regex.IsMatch(v, @"^TeamViewer\s*[0-9]+\s*Host$"))
+            if (Regex.IsMatch(name, @"^TeamViewer\s*[0-9]+\s*Host$"))
                 return 2;
-            else if (Regex.IsMatch(v, "^TeamViewer"))
+            else if (Regex.IsMatch(name, "^TeamViewer"))
                 return 1;
             else
                 return 0;
@@ -306,14 +306,14 @@ namespace IXRIVIA.Uninstall.Uninstaller
             using (var searcher = new ManagementObjectSearcher(query))
             {
                 var results = searcher.Get();
-                foreach (ManagementObject obj in results)
+                foreach (ManagementObject managementObject in results)
                 {
                     win32ProductList.Add(
                         new Win32Product
                         {
-                            Name = (string)obj.GetPropertyValue("Name") ?? "",
-                            LocalPackage = (string)obj.GetPropertyValue("LocalPackage") ?? "",
-                            Version = (string)obj.GetPropertyValue("Version") ?? "",
+                            Name = (string)managementObject.GetPropertyValue("Name") ?? "",
+                            LocalPackage = (string)managementObject.GetPropertyValue("LocalPackage") ?? "",
+                            Version = (string)managementObject.GetPropertyValue("Version") ?? "",
                         });
                 }
             }
@@ -328,9 +328,9 @@ namespace IXRIVIA.Uninstall.Uninstaller
                 // Products sort by GetSortIndex descending, so names like "TeamViewer 15 Host" (2)
                 // are uninstalled before other "TeamViewer..." names (1), which come before
                 // anything else (0).
-                var v = GetSortIndex(b.Name) - GetSortIndex(a.Name);
-                if (v != 0)
-                    return v;
+                var order = GetSortIndex(b.Name) - GetSortIndex(a.Name);
+                if (order != 0)
+                    return order;
                 else
                     return b.Name.GetHashCode() - a.Name.GetHashCode();
             });
