@@ -102,7 +102,7 @@ namespace IXRIVIA.Uninstall.Uninstaller
             {
                 _logger.LogWarning($"could not fully remove '{path}'; [{ex.GetType().Name}]: {ex.Message}; scheduling for reboot delete");
 
-                ScheduleDirectoryDeleteOnReboot(path);
+                ScheduleDeleteOnReboot(path);
             }
         }
 
@@ -116,13 +116,11 @@ namespace IXRIVIA.Uninstall.Uninstaller
             {
                 _logger.LogWarning($"could not delete '{path}'; [{ex.GetType().Name}]: {ex.Message}; scheduling for reboot delete");
 
-                // Despite the name, the same MoveFileEx call queues a single file just as it does
-                // a directory.
-                ScheduleDirectoryDeleteOnReboot(path);
+                ScheduleDeleteOnReboot(path);
             }
         }
 
-        private void ScheduleDirectoryDeleteOnReboot(string path)
+        private void ScheduleDeleteOnReboot(string path)
         {
             // this works for directories and files
             // but you'll need elevated permissions
