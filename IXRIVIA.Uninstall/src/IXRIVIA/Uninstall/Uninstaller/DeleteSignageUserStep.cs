@@ -73,17 +73,17 @@ namespace IXRIVIA.Uninstall.Uninstaller
                 {
                     try
                     {
-                        var directoryName = "WinNT://" + Environment.MachineName.ToString();
+                        var directoryName = "WinNT://" + Environment.MachineName;
                         var machineDirectoryEntry = new DirectoryEntry(directoryName);
                         var machineDirectoryList = machineDirectoryEntry.Children;
 
                         // Find throws when no such account exists, and the catch below turns that
                         // into a log entry.
-                        var userEntryStore = machineDirectoryList.Find(installerCreatedUserName);
+                        var userEntry = machineDirectoryList.Find(installerCreatedUserName);
 
                         _logger.LogInformation($"attempting to delete user {installerCreatedUserName} from directory '{directoryName}'");
 
-                        machineDirectoryList.Remove(userEntryStore);
+                        machineDirectoryList.Remove(userEntry);
                     }
                     catch (Exception e)
                     {

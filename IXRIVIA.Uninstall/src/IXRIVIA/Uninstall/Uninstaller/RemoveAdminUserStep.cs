@@ -72,16 +72,16 @@ namespace IXRIVIA.Uninstall.Uninstaller
                 {
                     try
                     {
-                        var directoryName = "WinNT://" + Environment.MachineName.ToString();
+                        var directoryName = "WinNT://" + Environment.MachineName;
                         var machineDirectoryEntry = new DirectoryEntry(directoryName);
                         var machineDirectoryList = machineDirectoryEntry.Children;
 
                         // A missing account makes Find throw, which is caught and logged below.
-                        var userEntryStore = machineDirectoryList.Find(installerCreatedUserName);
+                        var userEntry = machineDirectoryList.Find(installerCreatedUserName);
 
                         _logger.LogInformation($"attempting to delete user {installerCreatedUserName} from directory '{directoryName}'");
 
-                        machineDirectoryList.Remove(userEntryStore);
+                        machineDirectoryList.Remove(userEntry);
                     }
                     catch (Exception e)
                     {
