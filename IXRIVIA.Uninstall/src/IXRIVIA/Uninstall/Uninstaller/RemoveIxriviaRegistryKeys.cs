@@ -30,13 +30,13 @@ namespace IXRIVIA.Uninstall.Uninstaller
                 // HKLM
                 try
                 {
-                    _logger.LogInformation($"removing IXRIVIA registry keys");
+                    _logger.LogInformation("removing IXRIVIA registry keys");
 
                     // Opens the view matching the OS bitness, so a 32-bit process on 64-bit
                     // Windows reaches the native key instead of the WOW6432Node copy.
                     using (var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32))
                     {
-                        baseKey.DeleteSubKeyTree(@$"SOFTWARE\IXRIVIA");
+                        baseKey.DeleteSubKeyTree(@"SOFTWARE\IXRIVIA");
                     }
                 }
                 catch (Exception ex)

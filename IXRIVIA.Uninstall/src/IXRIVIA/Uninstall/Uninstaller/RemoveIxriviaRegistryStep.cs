@@ -47,7 +47,7 @@ namespace IXRIVIA.Uninstall.Uninstaller
                                         // Passing false means a key that is already missing does
                                         // not throw, so the step can be repeated safely.
                                         Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE\\IXRIVIA", false);
-                                        _logger.LogInformation($"deleted HKLM\\SOFTWARE\\IXRIVIA");
+                                        _logger.LogInformation("deleted HKLM\\SOFTWARE\\IXRIVIA");
                                     }
                                     catch (Exception ex)
                                     {

@@ -38,7 +38,7 @@ namespace IXRIVIA.Uninstall.Uninstaller
             {
                 try
                 {
-                    _logger.LogInformation($"deleting ARP registry key '{UninstallKeyPath.Replace("\\", "\\")}'");
+                    _logger.LogInformation($"deleting ARP registry key '{UninstallKeyPath}'");
                     // Passing false means a key already gone by execution time is not an error.
                     Registry.LocalMachine.DeleteSubKeyTree(UninstallKeyPath, false);
                 }
