@@ -73,8 +73,7 @@ namespace IXRIVIA.Uninstall
 				if (stepSelection.DialogResult == DialogResult.Cancel)
 				{
 					logger.LogInformation("user cancelled uninstallation");
-					// 1602 is the Windows Installer exit code for a user-cancelled install.
-					return 1602;
+					return (int)Win32ErrorCode.ERROR_INSTALL_USEREXIT;
 				}
 			}
 
@@ -108,16 +107,16 @@ namespace IXRIVIA.Uninstall
 			{
 				// If the prompt times out after 30 seconds, Yes is assumed and the machine
 				// reboots.
-				var result2 = TimedMessageBox.Show(
+				var rebootAnswer = TimedMessageBox.Show(
 					owner: null,
 					title: "Uninstallation Complete",
 					message: "The computer must be rebooted to complete uninstallation of IXRIVIA Digital Signage. Would you like to reboot now?",
 					defaultResult: DialogResult.Yes,
 					timeoutInSec: 30);
 
-				logger.LogInformation($"user response to reboot prompt was {result2}");
+				logger.LogInformation($"user response to reboot prompt was {rebootAnswer}");
 
-				if (result2 == DialogResult.Yes)
+				if (rebootAnswer == DialogResult.Yes)
 				{
 					Native.Reboot();
 				}
