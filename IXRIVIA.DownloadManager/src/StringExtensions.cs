@@ -9,11 +9,10 @@ public static class StringExtensions
   public static string Sha256Hash(this string value)
   {
     StringBuilder stringBuilder = new StringBuilder();
-    using (SHA256 shA256 = SHA256.Create())
+    using (SHA256 sha256 = SHA256.Create())
     {
-      Encoding utF8 = Encoding.UTF8;
-      foreach (byte num in shA256.ComputeHash(utF8.GetBytes(value)))
-        stringBuilder.Append(num.ToString("x2"));
+      foreach (byte b in sha256.ComputeHash(Encoding.UTF8.GetBytes(value)))
+        stringBuilder.Append(b.ToString("x2"));
     }
     return stringBuilder.ToString();
   }
