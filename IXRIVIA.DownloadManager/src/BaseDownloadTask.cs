@@ -105,7 +105,7 @@ namespace IXRIVIA.DownloadManager
       {
         // The failure is recorded before rethrowing, so Errors and Status are set even for callers
         // that never await the task.
-        this.Errors = (IEnumerable<Exception>) new Exception[1]
+        this.Errors = new Exception[1]
         {
           ex
         };
@@ -123,7 +123,7 @@ namespace IXRIVIA.DownloadManager
       lock (this)
       {
         if (this.Task == null)
-          this.Task = System.Threading.Tasks.Task.Factory.StartNew<System.Threading.Tasks.Task<CacheItem>>(new Func<System.Threading.Tasks.Task<CacheItem>>(this.DownloadRoutine), this._cancellationToken ?? CancellationToken.None, TaskCreationOptions.LongRunning, scheduler ?? TaskScheduler.Default).Unwrap<CacheItem>();
+          this.Task = System.Threading.Tasks.Task.Factory.StartNew(this.DownloadRoutine, this._cancellationToken ?? CancellationToken.None, TaskCreationOptions.LongRunning, scheduler ?? TaskScheduler.Default).Unwrap();
         return this.Task;
       }
     }

@@ -7,12 +7,12 @@ public static class ILocalCacheExtensions
   /// Opens the cached file in place with FileMode.Open, so a missing file throws rather than being
   /// created; defaults allow both reading and writing.
   /// </summary>
-  public static System.IO.Stream GetFileStream(
-    this IXRIVIA.DownloadManager.LocalCache.ILocalCache cache,
-    IXRIVIA.DownloadManager.LocalCache.CacheItem item,
+  public static Stream GetFileStream(
+    this ILocalCache cache,
+    CacheItem item,
     FileAccess fileAccess = FileAccess.ReadWrite,
     FileShare fileShare = FileShare.ReadWrite)
   {
-    return (Stream) File.Open(cache.GetItemRealPath(item), FileMode.Open, fileAccess, fileShare);
+    return File.Open(cache.GetItemRealPath(item), FileMode.Open, fileAccess, fileShare);
   }
 }
