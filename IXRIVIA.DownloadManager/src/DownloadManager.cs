@@ -69,7 +69,7 @@ namespace IXRIVIA.DownloadManager
 			return null;
     }
 
-    private IDownloadTask GetAlreadyCacheDownloadTask(string taskId)
+    private IDownloadTask GetAlreadyCachedDownloadTask(string taskId)
     {
       // wrap the file in an AlreadyCachedDownloadTask, so we always have a consistent interface
 			// for callers
@@ -152,7 +152,7 @@ namespace IXRIVIA.DownloadManager
         }
         // wrap the file in an AlreadyCachedDownloadTask, so we always have a consistent interface
         // for callers
-        var alreadyCachedDownloadTask = GetAlreadyCacheDownloadTask(taskId);
+        var alreadyCachedDownloadTask = GetAlreadyCachedDownloadTask(taskId);
         if (alreadyCachedDownloadTask != null)
 				{
           return alreadyCachedDownloadTask;
@@ -186,7 +186,7 @@ namespace IXRIVIA.DownloadManager
         }
         // wrap the file in an AlreadyCachedDownloadTask, so we always have a consistent interface
         // for callers
-        var alreadyCachedDownloadTask = GetAlreadyCacheDownloadTask(taskId);
+        var alreadyCachedDownloadTask = GetAlreadyCachedDownloadTask(taskId);
         if (alreadyCachedDownloadTask != null)
 				{
           return alreadyCachedDownloadTask;

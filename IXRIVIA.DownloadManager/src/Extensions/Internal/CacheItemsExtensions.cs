@@ -14,7 +14,7 @@ namespace IXRIVIA.DownloadManager.Extensions.Internal
     internal static void AssertValid(this CacheItem item, string rootStoragePath)
     {
       item.AssertValidId();
-      item.AssertValiUri();
+      item.AssertValidUri();
       item.AssertValidMimetype();
       item.AssertValidFilename();
       item.AssertValidRealFilename(rootStoragePath);
@@ -29,7 +29,7 @@ namespace IXRIVIA.DownloadManager.Extensions.Internal
       }
     }
 
-    internal static void AssertValiUri(this CacheItem item)
+    internal static void AssertValidUri(this CacheItem item)
     {
       if (string.IsNullOrEmpty(item.SourceUri))
       {
