@@ -91,9 +91,8 @@ namespace IXRIVIA.DownloadManager.LocalCache
         {
           try
           {
-            string stalePath = previousTempfile;
-            _debug?.Invoke(LogLevel.notice, $"attempting to deleting previous temp file; path={stalePath}");
-            File.Delete(stalePath);
+            _debug?.Invoke(LogLevel.notice, $"attempting to deleting previous temp file; path={previousTempfile}");
+            File.Delete(previousTempfile);
           }
           catch (Exception e)
           {
@@ -217,8 +216,7 @@ namespace IXRIVIA.DownloadManager.LocalCache
           {
             try
             {
-              CacheItem item;
-              item = JsonConvert.DeserializeObject<CacheItem>(File.ReadAllText(Path.Combine(cacheItemDirectoryPath, "manifest.json")));
+              CacheItem item = JsonConvert.DeserializeObject<CacheItem>(File.ReadAllText(Path.Combine(cacheItemDirectoryPath, "manifest.json")));
               item.AssertValid(_storageRootPath);
 
               foreach (var tempFilePath in Directory.GetFiles(cacheItemDirectoryPath, "*.rdsdownload"))
