@@ -64,11 +64,11 @@ namespace IXRIVIA.DownloadManager.Downloaders
     {
       HttpClient client = new HttpClient();
 
-      ProductInfoHeaderValue userAgent1 = new ProductInfoHeaderValue("IXRIVIAChunkedFileDownloader", "1.0");
-      ProductInfoHeaderValue userAgent2 = new ProductInfoHeaderValue("(+https://downloads.example)");
+      ProductInfoHeaderValue productUserAgent = new ProductInfoHeaderValue("IXRIVIAChunkedFileDownloader", "1.0");
+      ProductInfoHeaderValue commentUserAgent = new ProductInfoHeaderValue("(+https://downloads.example)");
 
-      client.DefaultRequestHeaders.UserAgent.Add(userAgent1);
-      client.DefaultRequestHeaders.UserAgent.Add(userAgent2);
+      client.DefaultRequestHeaders.UserAgent.Add(productUserAgent);
+      client.DefaultRequestHeaders.UserAgent.Add(commentUserAgent);
 
       return client;
     };
@@ -264,7 +264,7 @@ namespace IXRIVIA.DownloadManager.Downloaders
           ? CancellationTokenSource.CreateLinkedTokenSource(new CancellationToken[] { cancellationToken.Value })
           : new CancellationTokenSource();
         Debug?.Invoke("calling OnBeforeDownload");
-        object onBeforePerformState = await this.OnBeforeDownload();
+        object onBeforeDownloadState = await this.OnBeforeDownload();
 
         Debug?.Invoke("acquiring download metadata");
         this._metadata = await GetDownloadMetadata();
@@ -347,7 +347,7 @@ namespace IXRIVIA.DownloadManager.Downloaders
         }
 
         Debug?.Invoke($"download is complete, calling OnAfterDownload lifecycle hook");
-        await this.OnAfterDownload(new FileDownloadResult(this._destination, totalBytesReceived, this._metadata), onBeforePerformState);
+        await this.OnAfterDownload(new FileDownloadResult(this._destination, totalBytesReceived, this._metadata), onBeforeDownloadState);
         Debug?.Invoke($"download was successful");
 
         return new FileMetadata
