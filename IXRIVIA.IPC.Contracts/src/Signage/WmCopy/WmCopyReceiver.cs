@@ -113,7 +113,7 @@ namespace IXRIVIA.IPC.Contracts.Signage.WmCopy
 
             // Lets WM_COPYDATA through the message filter for this window, so senders running at a
             // lower integrity level can still ixrivia it.
-            if (!Win32Native.ChangeWindowMessageFilterEx(this.Handle, (uint)Win32Native.WM_COPYDATA, Win32Native.ChangeWindowMessageFilterExAction.Allow, ref changeFilter))
+            if (!Win32Native.ChangeWindowMessageFilterEx(this.Handle, Win32Native.WM_COPYDATA, Win32Native.ChangeWindowMessageFilterExAction.Allow, ref changeFilter))
             {
                 var error = Marshal.GetLastWin32Error();
                 MessageBox.Show($"The error {error} occurred.");
@@ -162,13 +162,13 @@ namespace IXRIVIA.IPC.Contracts.Signage.WmCopy
 
                 var messageJson = Marshal.PtrToStringAnsi(messageData.lpData, messageData.cbData).TrimEnd('\0');
 
-                if (_messageTypes.TryGetValue((uint)(int)(IntPtr)messageData.dwData, out var messageType))
+                if (_messageTypes.TryGetValue((uint)(int)messageData.dwData, out var messageType))
                 {
                     OnMessageReceived?.Invoke((IWmCopyMessage)JsonConvert.DeserializeObject(messageJson, messageType));
                 }
                 else
                 {
-                    OnUnknownMessageTypeReceived?.Invoke((uint)(int)(IntPtr)messageData.dwData, messageJson);
+                    OnUnknownMessageTypeReceived?.Invoke((uint)(int)messageData.dwData, messageJson);
                 }                
             }
 
@@ -190,9 +190,7 @@ namespace IXRIVIA.IPC.Contracts.Signage.WmCopy
 
             m.Result = new IntPtr(1);
 
-            var incomingData = m.GetLParam(typeof(Win32Native.COPYDATASTRUCT));
-
-            Win32Native.COPYDATASTRUCT returnData = (Win32Native.COPYDATASTRUCT) incomingData;
+            Win32Native.COPYDATASTRUCT returnData = (Win32Native.COPYDATASTRUCT) m.GetLParam(typeof(Win32Native.COPYDATASTRUCT));
 
             m.Result = new IntPtr(0);
 
