@@ -20,7 +20,7 @@ namespace IXRIVIA.IPC.Contracts.Launcher
         private LauncherCommandCache()
         {
             var iLauncherCommandType = typeof(ILauncherCommand);
-            var iLauncherCommandMarshaller = typeof(ILauncherCommandMarshaller);
+            var iLauncherCommandMarshallerType = typeof(ILauncherCommandMarshaller);
 
             foreach (var type in AppDomain.CurrentDomain.GetAssemblies().SelectMany(asm => asm.GetTypes()).Where(type => type.IsClass && iLauncherCommandType.IsAssignableFrom(type)))
             {
@@ -28,7 +28,7 @@ namespace IXRIVIA.IPC.Contracts.Launcher
 
                 // A class without the attribute, or whose marshaller type does not implement
                 // ILauncherCommandMarshaller, is skipped without any error.
-                if (cmdAttr != null && iLauncherCommandMarshaller.IsAssignableFrom(cmdAttr.Marshaller))
+                if (cmdAttr != null && iLauncherCommandMarshallerType.IsAssignableFrom(cmdAttr.Marshaller))
                 {
                     if (_marshallers.ContainsKey(cmdAttr.ForCommand))
                     {

@@ -4,9 +4,9 @@ namespace IXRIVIA.IPC.Contracts.Launcher.Commands
     public class KeepAliveCommand : ILauncherCommand
     {
         public KeepAliveSource Source { get; set; }
-        public System.Int32 ProcessId { get; set; }
-        public System.Int32 SessionId { get; set; }
-        public System.Int32 DeferTimeout { get; set; }
+        public int ProcessId { get; set; }
+        public int SessionId { get; set; }
+        public int DeferTimeout { get; set; }
 
         public LauncherIpcCommand Command => LauncherIpcCommand.KeepAlive;
 
