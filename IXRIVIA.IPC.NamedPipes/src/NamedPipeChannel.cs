@@ -179,22 +179,22 @@ namespace IXRIVIA.IPC.NamedPipes
 
                     break;
                 case PipeMessageEnvelopeType.Exc:
-                    if (_messageCompletions.TryRemove(envelope.CorrelationId, out var tcs2))
+                    if (_messageCompletions.TryRemove(envelope.CorrelationId, out var excTcs))
                     {
                         var wrapped = envelope.Data as JObject;
                         var type = wrapped?.Property("Type")?.Value.ToString();
                         if (type == null)
                         {
-                            tcs2.SetException(
+                            excTcs.SetException(
                                 new ArgumentException(
                                     $"received unknown exception type for correlation id `{envelope.CorrelationId}`"));
                         }
                         else
                         {
-                            var typ2 = Type.GetType(type);
-                            if (null == typ2 || !typeof(Exception).IsAssignableFrom(typ2))
+                            var exceptionType = Type.GetType(type);
+                            if (null == exceptionType || !typeof(Exception).IsAssignableFrom(exceptionType))
                             {
-                                tcs2.SetException(
+                                excTcs.SetException(
                                     new ArgumentException(
                                         $"received unknown exception type `{type}` for correlation id `{envelope.CorrelationId}`"));
                             }
@@ -202,18 +202,18 @@ namespace IXRIVIA.IPC.NamedPipes
                             {
                                 try
                                 {
-                                    if (!(wrapped?.Property("E")?.Value.ToObject(typ2) is Exception xc))
+                                    if (!(wrapped?.Property("E")?.Value.ToObject(exceptionType) is Exception exception))
                                     {
                                         throw new ArgumentException(
                                             $"received exception of type `{type}` for correlation id `{envelope.CorrelationId}` but no exception data was present");
                                     }
 
-                                    tcs2?.SetException(xc);
+                                    excTcs?.SetException(exception);
                                 }
                                 catch (Exception e)
                                 {
                                     // the sender gets the decoding failure instead of waiting for its timeout
-                                    tcs2.TrySetException(e);
+                                    excTcs.TrySetException(e);
                                 }
                             }
                         }
