@@ -189,10 +189,9 @@ namespace IXRIVIA.IPC.NamedPipes
                     // Each read is abandoned after 500 ms, so the loop checks the shutdown flag at
                     // least that often even when the pipe is idle.
                     using (CancellationTokenSource timeoutCts = new CancellationTokenSource(500))
-                    using (CancellationTokenSource combiCts = CancellationTokenSource.CreateLinkedTokenSource(timeoutCts.Token, _shutdownCancellation.Token))
+                    using (CancellationTokenSource linkedCts = CancellationTokenSource.CreateLinkedTokenSource(timeoutCts.Token, _shutdownCancellation.Token))
                     {
-                        CancellationToken token = combiCts.Token;
-                        bytesRead = await PipeStream.ReadAsync(buffer, 0, buffer.Length, token);
+                        bytesRead = await PipeStream.ReadAsync(buffer, 0, buffer.Length, linkedCts.Token);
                     }
 
                     // No bytes read is the end of the stream: the peer has closed its end.
