@@ -605,6 +605,25 @@ intptr_t SendMessage(void *hWnd, uint32_t msg, intptr_t wParam, intptr_t lParam)
 
 struct ix_receiver { int fd; Window window; };
 
+/* A block below 2^31, since the 32-bit message data carry its address (and are read back signed). Where
+   mmap has no MAP_32BIT (aarch64), low addresses are asked for one after another until one is given. */
+static void *ix_map_low(size_t size)
+{
+#ifdef MAP_32BIT
+    return mmap(0, size, PROT_READ | PROT_WRITE, MAP_PRIVATE | MAP_ANONYMOUS | MAP_32BIT, -1, 0);
+#else
+    uintptr_t hint;
+    void *block;
+    for (hint = 0x10000000; hint + size <= 0x80000000u; hint += 0x100000)
+    {
+        if ((block = mmap((void *)hint, size, PROT_READ | PROT_WRITE, MAP_PRIVATE | MAP_ANONYMOUS, -1, 0)) == MAP_FAILED) break;
+        if ((uintptr_t)block + size <= 0x80000000u) return block;
+        munmap(block, size);
+    }
+    return MAP_FAILED;
+#endif
+}
+
 static void *ix_receive_copydata(void *arg)
 {
     struct ix_receiver *receiver = arg;
@@ -621,13 +640,8 @@ static void *ix_receive_copydata(void *arg)
         }
         if (ix_read_all(client, &header, sizeof header) && header.cbData >= 0)
         {
-            /* Below 2^31, since the 32-bit message data carry the pointer; the window reads it whenever
-               its message loop gets to the message, so the block stays. */
-            copy = mmap(0, sizeof *copy + (size_t)header.cbData, PROT_READ | PROT_WRITE, MAP_PRIVATE | MAP_ANONYMOUS
-#ifdef MAP_32BIT
-                        | MAP_32BIT
-#endif
-                        , -1, 0);
+            /* The window reads the block whenever its message loop gets to the message, so it stays. */
+            copy = ix_map_low(sizeof *copy + (size_t)header.cbData);
             if (copy != MAP_FAILED && ix_read_all(client, copy + 1, (size_t)header.cbData))
             {
                 copy->dwData = (intptr_t)header.dwData;
