@@ -83,7 +83,7 @@ namespace IXRIVIA
         }
         #endregion
 
-        #region Split UI Logic to Partial :: StatisticsGraph.UI.cs
+        #region Comparers
         private class ProcessComparer : IEqualityComparer<Process>
         {
             /// <summary>
