@@ -133,7 +133,7 @@ namespace IXRIVIA
         /// </summary>
         /// <param name="diskName"></param>
         /// <returns></returns>
-        private Series AddDiskUtlizationSeries(string diskName)
+        private Series AddDiskUtilizationSeries(string diskName)
         {
             var diskUtilSeries = new Series()
             {
@@ -200,7 +200,7 @@ namespace IXRIVIA
                         var diskSeries = this.diskUtilizationChart.Series.FirstOrDefault(s => (string)s.Tag == diskName);
                         if (diskSeries == null)
                         {
-                            diskSeries = AddDiskUtlizationSeries(diskName);
+                            diskSeries = AddDiskUtilizationSeries(diskName);
                         }
 
                         var ordered = disk.Value.OrderBy(d => d.Timestamp);

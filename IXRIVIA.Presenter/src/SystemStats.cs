@@ -126,11 +126,11 @@ namespace IXRIVIA
             _Shutdown.Set();
         }
 
-        public CpuUtiliztionStatistics ComputeCpuUtilizationStatistics()
+        public CpuUtilizationStatistics ComputeCpuUtilizationStatistics()
         {
             lock (this)
             {
-                return new CpuUtiliztionStatistics(_CpuUtilization);
+                return new CpuUtilizationStatistics(_CpuUtilization);
             }
         }
 

@@ -6,9 +6,9 @@ namespace IXRIVIA
     /// <summary>
     /// Minimum, maximum and mean of the processor time in the recorded CPU measurements.
     /// </summary>
-    public class CpuUtiliztionStatistics
+    public class CpuUtilizationStatistics
     {
-        public CpuUtiliztionStatistics(IEnumerable<ICpuUsageMeasurement> measurements)
+        public CpuUtilizationStatistics(IEnumerable<ICpuUsageMeasurement> measurements)
         {
             var values = measurements.Select(m => m.PercentProcessorTime).ToList();
             SampleCount = values.Count;
