@@ -146,7 +146,7 @@ namespace IXRIVIA
                  }
              });
 
-            this.SizeChanged += (b, d) =>
+            this.SizeChanged += (_, _) =>
             {
                 // The browser may already be disposed while the form is closing, and a resize
                 // arriving then must not touch it.

@@ -183,12 +183,12 @@ namespace IXRIVIA.CEF
          return outval;
       }
 
-      public string GetRootStorageFile(string fiName)
+      public string GetRootStorageFile(string fileName)
       {
-         _logger.LogInformation("GetRootStorage file for " + fiName);
+         _logger.LogInformation("GetRootStorage file for " + fileName);
          // The name is joined to the storage root as given; the greenlist check below runs on the
          // joined path before any read.
-         string fullpath = PathResolver.RootStoragePath + "\\" + fiName;
+         string fullpath = PathResolver.RootStoragePath + "\\" + fileName;
 
          if (!FilesystemAccess.IsFilesystemAccessAllowed(fullpath))
          {
@@ -207,12 +207,12 @@ namespace IXRIVIA.CEF
          }
          catch (Exception e)
          {
-            _logger.LogError("failed to acquire root storage file " + fiName + "; [" + e.GetType().Name + "]: " + e.Message);
+            _logger.LogError("failed to acquire root storage file " + fileName + "; [" + e.GetType().Name + "]: " + e.Message);
             // The exception is logged and rethrown so the calling page still sees the failure.
             throw e;
          }
          
-         _logger.LogDebug("returning root storage file " + fiName + " with " + size + " byte(s)");
+         _logger.LogDebug("returning root storage file " + fileName + " with " + size + " byte(s)");
          return JsonConvert.SerializeObject(new
          {
             base64 = base64

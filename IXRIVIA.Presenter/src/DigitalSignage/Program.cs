@@ -61,14 +61,12 @@ namespace IXRIVIA.DigitalSignage
                 _logger.LogDebug("  <none>");
             }
 
-            var result = Parser.Default
+            return Parser.Default
                 .ParseArguments<LaunchVerbOptions>(args)
                 .MapResult(
                     HandleLaunchCommand,
                     _ => 1
                     );
-
-            return result;
         }
 
         static void WireDeviceInfoUpdateHandler()

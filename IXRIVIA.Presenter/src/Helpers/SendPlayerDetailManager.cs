@@ -169,7 +169,7 @@ namespace IXRIVIA.Helpers
         /// <summary>
         /// Handles both Created and Changed; the task is discarded and errors are logged inside it.
         /// </summary>
-        private void PlayerUuidWatcher_Changed(object sender, object b)
+        private void PlayerUuidWatcher_Changed(object sender, object e)
         {
             SendPlayerDetail();
         }

@@ -84,10 +84,10 @@ namespace IXRIVIA.Core.RpcClient
         {
             // A new 1 MB buffer is used for each read, so the callback never shares a buffer with
             // the next read.
-            byte[] _readBuffer = new byte[1024 * 1024 * 1]; // 1 MB
+            byte[] readBuffer = new byte[1024 * 1024 * 1]; // 1 MB
             // The callback keeps the pipe it read from, as Stop clears the field.
             var pipeClient = _pipeClient;
-            pipeClient.BeginRead(_readBuffer, 0, _readBuffer.Length, (result) =>
+            pipeClient.BeginRead(readBuffer, 0, readBuffer.Length, (result) =>
             {
                 int readByCount;
                 try { readByCount = pipeClient.EndRead(result); } catch (Exception) { readByCount = 0; }
@@ -97,7 +97,7 @@ namespace IXRIVIA.Core.RpcClient
                 // disconnect.
                 if (readByCount > 0)
                 {
-                    _memStream.Write(_readBuffer, 0, readByCount);
+                    _memStream.Write(readBuffer, 0, readByCount);
 
                     if (pipeClient.IsMessageComplete)
                     {

@@ -111,11 +111,11 @@ namespace IXRIVIA.Core.RpcClient
                 // JSON or do not match are ignored by the empty catch.
                 var response = JsonConvert.DeserializeObject<ResponseType>(e.Message);
 
-                var typeof_response = (response as RpcResponse);
-                var typeof_request = (_Request as RpcMessage);
+                var rpcResponse = (response as RpcResponse);
+                var rpcRequest = (_Request as RpcMessage);
                 // If ResponseType is not an RpcResponse, the cast gives null and the null
                 // reference is swallowed, so no response ever matches.
-                if (typeof_response.CorrelationId == typeof_request.CorrelationId)
+                if (rpcResponse.CorrelationId == rpcRequest.CorrelationId)
                 {
                     Response = response;
                     // Unsubscribes once the reply matches, so later messages are no longer looked
