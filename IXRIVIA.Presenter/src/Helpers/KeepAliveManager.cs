@@ -25,7 +25,7 @@ namespace IXRIVIA.Helpers
         private readonly Process _process = Process.GetCurrentProcess();
         private readonly AutoResetEvent _pingReceived = new AutoResetEvent(false);
         private readonly ILogger _logger = LogManager.Factory.CreateLogger<KeepAliveManager>();
-        private int DeferTimeout = DEFAULT_TIMEOUT;
+        private int _deferTimeout = DEFAULT_TIMEOUT;
 
 
         private CancellationTokenSource _shutdownCts;
@@ -105,7 +105,7 @@ namespace IXRIVIA.Helpers
                         SessionId = _process.SessionId,
                         // Any override applies to one keep-alive only: it is taken and the value
                         // falls back to 30 seconds at once, so a ping during the send keeps its own.
-                        DeferTimeout = Interlocked.Exchange(ref DeferTimeout, DEFAULT_TIMEOUT)
+                        DeferTimeout = Interlocked.Exchange(ref _deferTimeout, DEFAULT_TIMEOUT)
                     });
                 }
                 catch (Exception)
@@ -128,7 +128,7 @@ namespace IXRIVIA.Helpers
             // Pings that carry no timeout keep whatever value is already pending.
             if (e.deferTimeout is int timeout)
             {
-                DeferTimeout = timeout;
+                _deferTimeout = timeout;
             }
             _pingReceived.Set();
         }
