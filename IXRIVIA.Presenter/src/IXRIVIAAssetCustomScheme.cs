@@ -68,7 +68,7 @@ namespace IXRIVIA
                             {
                                 case "embed":
                                     {
-                                        Assembly asmb = Assembly.GetExecutingAssembly();
+                                        Assembly assembly = Assembly.GetExecutingAssembly();
                                         // Manifest resource names use dots, so "web/app.js"
                                         // becomes "IXRIVIA.web.app.js". The name is
                                         // case-sensitive.
@@ -78,11 +78,11 @@ namespace IXRIVIA
                                         // than src; both end the same way unless the trailing
                                         // slash was trimmed. An unknown or missing extension is
                                         // served as text/html.
-                                        string mime = Path.GetExtension(resource);
+                                        string extension = Path.GetExtension(resource);
                                         string mimeType;
-                                        if (!string.IsNullOrEmpty(mime))
+                                        if (!string.IsNullOrEmpty(extension))
                                         {
-                                            mimeType = Mimetypes.GetMimeType(mime) ?? "text/html";
+                                            mimeType = Mimetypes.GetMimeType(extension) ?? "text/html";
                                         }
                                         else
                                         {
@@ -96,7 +96,7 @@ namespace IXRIVIA
                                             // GetManifestResourceStream returns null for a missing
                                             // name. The 404 depends on FromStream throwing on that
                                             // null.
-                                            return ResourceHandler.FromStream(asmb.GetManifestResourceStream(path), mimeType);
+                                            return ResourceHandler.FromStream(assembly.GetManifestResourceStream(path), mimeType);
                                         }
                                         catch (Exception)
                                         {

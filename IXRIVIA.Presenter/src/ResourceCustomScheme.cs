@@ -28,11 +28,11 @@ namespace IXRIVIA
                 if (match.Success && match.Groups.Count > 1 && match.Groups[1].Captures.Count > 0)
                 {
                     string path = match.Groups[1].Captures[0].Value;
-                    Assembly asmb = Assembly.GetExecutingAssembly();
+                    Assembly assembly = Assembly.GetExecutingAssembly();
 
                     // Slashes map to dots, so "css/site.css" becomes
                     // "IXRIVIA.Resources.css.site.css". Resource names are case-sensitive.
-                    string _path = $"IXRIVIA.Resources.{path.Replace('/', '.')}";
+                    string resourceName = $"IXRIVIA.Resources.{path.Replace('/', '.')}";
 
                     var ext = Path.GetExtension(path);
                     string mimeType;
@@ -47,17 +47,17 @@ namespace IXRIVIA
                         mimeType = "text/html";
                     }
 
-                    _logger.LogDebug($"request URL {request.Url} resolves to embedded resource {_path} with mimetype {mimeType}");
+                    _logger.LogDebug($"request URL {request.Url} resolves to embedded resource {resourceName} with mimetype {mimeType}");
 
                     try
                     {
                         // A missing resource yields a null stream; the 404 relies on FromStream
                         // throwing on it.
-                        return ResourceHandler.FromStream(asmb.GetManifestResourceStream(_path), mimeType);
+                        return ResourceHandler.FromStream(assembly.GetManifestResourceStream(resourceName), mimeType);
                     }
                     catch (Exception)
                     {
-                        _logger.LogDebug($"resource path {_path} does not exist");
+                        _logger.LogDebug($"resource path {resourceName} does not exist");
                         return ResourceHandler.ForErrorMessage("Not Found", HttpStatusCode.NotFound);
                     }
                 }
