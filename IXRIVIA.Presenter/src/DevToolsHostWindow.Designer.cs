@@ -1,66 +1,55 @@
 using CefSharp;
-using IXRIVIA.Helpers;
 using System;
 using System.Drawing;
 using System.Windows.Forms;
 
 namespace IXRIVIA
 {
-    partial class DevToolsHostWindow
+    public partial class DevToolsHostWindow : Form
     {
-        /// <summary> 
-        /// Required designer variable.
+        /// <summary>
+        /// Disposes designer components only on explicit disposal, not from the finalizer.
         /// </summary>
-        private System.ComponentModel.IContainer components;
-
-        #region Windows Form Designer generated code
-
-        private Panel devToolsControl;
-        private readonly IWebBrowser _browser;
-
-        public DevToolsHostWindow(IWebBrowser browser)
+        protected override void Dispose(bool disposing)
         {
-            _browser = browser;
-            InitializeComponent();
-
-            // we need to determine where we want to show the dev tools control
-            // we should show it within the same monitor as the main application
-            Screen currentScreen = Screen.FromControl(this);
-
-            // take 80% of the width and height of the screen, and that will be the size of our form
-            int width = (int)Math.Round(currentScreen.Bounds.Width * 0.8);
-            int height = (int)Math.Round(currentScreen.Bounds.Height * 0.8);
-
-            this.Width = width;
-            this.Height = height;
-
-            // determine position based on width/height
-            int left = (int)Math.Round((currentScreen.Bounds.Width - width) / 2.0);
-            int top = (int)Math.Round((currentScreen.Bounds.Height - height) / 2.0);
-
-            this.Left = left;
-            this.Top = top;
-            Cursor.Position = new Point(currentScreen.Bounds.Width / 2, currentScreen.Bounds.Height / 2);
-        }
-
-        private void DevToolsHostWindow_Load(object sender, EventArgs e)
-        {
-            if (!devToolsControl.IsHandleCreated)
+            if (disposing && (components != null))
             {
-                devToolsControl.CreateControl();
+                components.Dispose();
             }
-
-            Rectangle clientRect = devToolsControl.ClientRectangle;
-
-            var info = new WindowInfo();
-            info.SetAsChild(devToolsControl.Handle, clientRect.Left, clientRect.Top, clientRect.Right, clientRect.Bottom);
-            _browser.GetBrowserHost().ShowDevTools(info);
+            base.Dispose(disposing);
         }
-        #endregion
 
-        private void DevToolsHostWindow_Resize(object sender, EventArgs e)
+        private void InitializeComponent()
         {
-            devToolsControl.Refresh();
+            this.devToolsControl = new System.Windows.Forms.Panel();
+            this.SuspendLayout();
+            // 
+            // devToolsControl
+            // 
+            this.devToolsControl.Dock = System.Windows.Forms.DockStyle.Fill;
+            this.devToolsControl.Location = new System.Drawing.Point(0, 0);
+            this.devToolsControl.Name = "devToolsControl";
+            this.devToolsControl.Size = new System.Drawing.Size(800, 450);
+            this.devToolsControl.TabIndex = 0;
+            // 
+            // DevToolsHostWindow
+            // 
+            this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
+            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
+            this.ClientSize = new System.Drawing.Size(800, 450);
+            this.Controls.Add(this.devToolsControl);
+            this.MaximizeBox = false;
+            this.MinimizeBox = false;
+            this.Name = "DevToolsHostWindow";
+            this.ShowIcon = false;
+            this.ShowInTaskbar = false;
+            this.SizeGripStyle = System.Windows.Forms.SizeGripStyle.Hide;
+            this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
+            this.Text = "IXRIVIA Digital Signage: Chromium DevTools";
+            this.TopMost = true;
+            this.Load += new System.EventHandler(this.DevToolsHostWindow_Load);
+            this.Resize += new System.EventHandler(this.DevToolsHostWindow_Resize);
+            this.ResumeLayout(false);
         }
     }
 }
