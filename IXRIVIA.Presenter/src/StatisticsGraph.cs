@@ -268,13 +268,13 @@ namespace IXRIVIA
                         // Average returns a double, so this division keeps fractions; for example
                         // a mean of 524,288,000 bytes gives 500 MB.
                         var mean = this._MemoryUtilizationMeasurements.Average(m => (double) m.SystemAvailableMemory) / (1024 * 1024 /* bytes per MB */);
-                        var average = this._MemoryUtilizationMeasurements.Last().Timestamp;
+                        var timestamp = this._MemoryUtilizationMeasurements.Last().Timestamp;
                         
                         this._MemoryUtilizationMeasurements.Clear();
                         
                         var shouldReset = false;
                         var sysAvailMemorySeries = this.systemAvailableMemoryChart.Series[0];
-                        sysAvailMemorySeries.Points.Add(new DataPoint(average.ToOADate(), mean));
+                        sysAvailMemorySeries.Points.Add(new DataPoint(timestamp.ToOADate(), mean));
 
                         // Memory and CPU series are capped by point count, 60 plotted batches, not
                         // by age as the process and disk charts are.
@@ -360,7 +360,7 @@ namespace IXRIVIA
                             // dropped once all its points fall out of the five-minute window.
                             var p = (s.Tag as ProcessDto);
                             var means = new List<double>(5);
-                            var average = DateTime.Now;
+                            var timestamp = DateTime.Now;
                             
                             // find our five sample points for the process (if any)
                             foreach (var measurement in forGraph)
@@ -378,7 +378,7 @@ namespace IXRIVIA
                                     // The loop keeps overwriting this timestamp, so the point is
                                     // stamped with the time of the latest sample found for the
                                     // process.
-                                    average = measurementForProcess.Timestamp;
+                                    timestamp = measurementForProcess.Timestamp;
                                 }
                             }
                             
@@ -386,7 +386,7 @@ namespace IXRIVIA
                             
                             if (means.Count > 0)
                             {
-                                s.Points.Add(new DataPoint(average.ToOADate(), means.Average()));
+                                s.Points.Add(new DataPoint(timestamp.ToOADate(), means.Average()));
                             }
 
                             var removeEverythingBefore = DateTime.Now.AddMinutes(-5).ToOADate();
@@ -432,7 +432,7 @@ namespace IXRIVIA
                     {
                         
                         var mean = _CpuUtilizationMeasurements.Average(m => m.PercentProcessorTime);
-                        var average = _CpuUtilizationMeasurements.Last().Timestamp;
+                        var timestamp = _CpuUtilizationMeasurements.Last().Timestamp;
                         
                         // processor queue length as a percentage of the processor count, plotted as a second series
                         var queueMeanProportional = (_CpuUtilizationMeasurements.Average(m => m.ProcessorQueueLength) / Environment.ProcessorCount) * 100.0;
@@ -441,7 +441,7 @@ namespace IXRIVIA
 
                         var shouldDoGraphReset = false;
                         var cpuSeries = this.CpuUtilizationChart.Series[0];
-                        cpuSeries.Points.Add(new DataPoint(average.ToOADate(), mean));
+                        cpuSeries.Points.Add(new DataPoint(timestamp.ToOADate(), mean));
 
                         while (cpuSeries.Points.Count > 60)
                         {
@@ -450,7 +450,7 @@ namespace IXRIVIA
                         }
 
                         var queueLengthSeries = this.CpuUtilizationChart.Series[1];
-                        queueLengthSeries.Points.Add(new DataPoint(average.ToOADate(), queueMeanProportional));
+                        queueLengthSeries.Points.Add(new DataPoint(timestamp.ToOADate(), queueMeanProportional));
                         
                         while (queueLengthSeries.Points.Count > 60)
                         {
@@ -474,9 +474,6 @@ namespace IXRIVIA
         [SecurityPermission(SecurityAction.LinkDemand, Flags = SecurityPermissionFlag.UnmanagedCode)]
         protected override void WndProc(ref System.Windows.Forms.Message m)
         {
-            const int WM_SYSCOMMAND = 0x0112;
-            const int SC_MINIMIZE = 0xF020;
-
             if (m.Msg == WM_SYSCOMMAND)
             {
                 // this command may contain also other information in the low order 4 bits (not part of this)
