@@ -118,8 +118,8 @@ namespace IXRIVIA.CEF
             // Ids are unique for the life of the process and are never reused, even after the
             // control is destroyed; Interlocked keeps them unique when several pages call this at
             // once.
-            var VlcControlId = Interlocked.Increment(ref _controlIdCounter);
-            _logger.LogInformation($"{nameof(CreateVlcControl)}[{VlcControlId}]; {nameof(url)}={url}, {nameof(xLocation)}={xLocation}, {nameof(yLocation)}={yLocation}, {nameof(width)}={width}, {nameof(height)}={height}, {nameof(aspectRatio)}={aspectRatio}, {nameof(dshowDevice)}={dshowDevice}, {nameof(autoPlay)}={autoPlay}");
+            var vlcControlId = Interlocked.Increment(ref _controlIdCounter);
+            _logger.LogInformation($"{nameof(CreateVlcControl)}[{vlcControlId}]; {nameof(url)}={url}, {nameof(xLocation)}={xLocation}, {nameof(yLocation)}={yLocation}, {nameof(width)}={width}, {nameof(height)}={height}, {nameof(aspectRatio)}={aspectRatio}, {nameof(dshowDevice)}={dshowDevice}, {nameof(autoPlay)}={autoPlay}");
 
             // Options come from the page as plain objects; any entry that is not a string,
             // including null, throws here, before any control is created or any id is taken by a
@@ -152,16 +152,16 @@ namespace IXRIVIA.CEF
                     aspectRatio = $"{width}:{height}";
                 }
 
-                _logger.LogDebug($"{nameof(CreateVlcControl)}[{VlcControlId}] aspectRatio is {aspectRatio}");
+                _logger.LogDebug($"{nameof(CreateVlcControl)}[{vlcControlId}] aspectRatio is {aspectRatio}");
                 var videoView = new VideoView();
                 
                 // The control is recorded under its id before it is configured. If a later step
                 // throws, the id stays in the dictionary, so DestroyVlcControl can still remove
                 // it.
-                if (!_controls.TryAdd(VlcControlId, videoView))
+                if (!_controls.TryAdd(vlcControlId, videoView))
                 {
-                    _logger.LogError($"{nameof(CreateVlcControl)}[{VlcControlId}] impossible error: VLC control ID {VlcControlId} already exists in collection");
-                    throw new IndexOutOfRangeException($"VLC control ID {VlcControlId} already exists");
+                    _logger.LogError($"{nameof(CreateVlcControl)}[{vlcControlId}] impossible error: VLC control ID {vlcControlId} already exists in collection");
+                    throw new IndexOutOfRangeException($"VLC control ID {vlcControlId} already exists");
                 }
 
                 // BeginInit and SuspendLayout batch the property changes below so the form lays
@@ -171,11 +171,11 @@ namespace IXRIVIA.CEF
 
                 try
                 {
-                    _logger.LogDebug($"{nameof(CreateVlcControl)}[{VlcControlId}] configuring VideoView control");
+                    _logger.LogDebug($"{nameof(CreateVlcControl)}[{vlcControlId}] configuring VideoView control");
                     videoView.BackColor = System.Drawing.Color.Black;
                     videoView.Location = new System.Drawing.Point(xLocation, yLocation);
                     videoView.MediaPlayer = null;
-                    videoView.Name = $"{nameof(videoView)}{VlcControlId}";
+                    videoView.Name = $"{nameof(videoView)}{vlcControlId}";
                     videoView.Size = new System.Drawing.Size(width, height);
                     // Minimum and maximum equal the requested size, so the form's layout cannot
                     // stretch or shrink the view; only a new control can give a new size.
@@ -186,15 +186,15 @@ namespace IXRIVIA.CEF
                     // changed, the stream is null and creating the view fails.
                     videoView.Cursor = new System.Windows.Forms.Cursor(Assembly.GetExecutingAssembly().GetManifestResourceStream("IXRIVIA.Resources.transparent.cur"));
 
-                    _logger.LogDebug($"{nameof(CreateVlcControl)}[{VlcControlId}] adding VideoView control to main form");
+                    _logger.LogDebug($"{nameof(CreateVlcControl)}[{vlcControlId}] adding VideoView control to main form");
                     MainForm.Controls.Add(videoView);
 
-                    _logger.LogDebug($"{nameof(CreateVlcControl)}[{VlcControlId}] bringing VideoView control to front");
+                    _logger.LogDebug($"{nameof(CreateVlcControl)}[{vlcControlId}] bringing VideoView control to front");
                     // The view is brought to the front so it draws over the browser control, which
                     // also covers the form.
                     videoView.BringToFront();
 
-                    _logger.LogDebug($"{nameof(CreateVlcControl)}[{VlcControlId}] creating VLC MediaPlayer with aspect ratio {aspectRatio}");
+                    _logger.LogDebug($"{nameof(CreateVlcControl)}[{vlcControlId}] creating VLC MediaPlayer with aspect ratio {aspectRatio}");
                     var mediaPlayer = new MediaPlayer(_vlc)
                     {
                         AspectRatio = aspectRatio
@@ -202,18 +202,18 @@ namespace IXRIVIA.CEF
 
                     // The listener shares this id and this MediaPlayer, so it is the place where
                     // the page's event callbacks for this control are registered.
-                    _eventListeners.TryAdd(VlcControlId, new VlcMediaPlayer(VlcControlId, mediaPlayer, _vlc));
+                    _eventListeners.TryAdd(vlcControlId, new VlcMediaPlayer(vlcControlId, mediaPlayer, _vlc));
 
                     videoView.MediaPlayer = mediaPlayer;
 
-                    _logger.LogDebug($"{nameof(CreateVlcControl)}[{VlcControlId}] creating VLC Media with url {url}");
+                    _logger.LogDebug($"{nameof(CreateVlcControl)}[{vlcControlId}] creating VLC Media with url {url}");
                     // The url must be an absolute URI, or the Uri constructor throws. A capture
                     // device still needs a url, with the device chosen by the option below.
                     var media = new Media(_vlc, new Uri(url));
 
                     if (!string.IsNullOrEmpty(dshowDevice))
                     {
-                        _logger.LogDebug($"{nameof(CreateVlcControl)}[{VlcControlId}] adding VLC Media option :dshow-vdev={dshowDevice}");
+                        _logger.LogDebug($"{nameof(CreateVlcControl)}[{vlcControlId}] adding VLC Media option :dshow-vdev={dshowDevice}");
                         media.AddOption(":dshow-vdev=" + dshowDevice);
                     }
                     
@@ -222,13 +222,13 @@ namespace IXRIVIA.CEF
                     foreach (var option in vlcOptionsAsStrings ?? Array.Empty<string>())
                     {
                         var trimmedOption = option.Trim();
-                        _logger.LogDebug($"{nameof(CreateVlcControl)}[{VlcControlId}] adding VLC Media option {trimmedOption}");
+                        _logger.LogDebug($"{nameof(CreateVlcControl)}[{vlcControlId}] adding VLC Media option {trimmedOption}");
                         media.AddOption(trimmedOption);
                     }
 
                     if (autoPlay)
                     {
-                        _logger.LogInformation($"{nameof(CreateVlcControl)}[{VlcControlId}] auto playing media (autoPlay=true)");
+                        _logger.LogInformation($"{nameof(CreateVlcControl)}[{vlcControlId}] auto playing media (autoPlay=true)");
                         mediaPlayer.Play(media);
                     }
                     else
@@ -248,7 +248,7 @@ namespace IXRIVIA.CEF
                 }
             }));
 
-            return VlcControlId;
+            return vlcControlId;
         }
 
         /// <summary>
