@@ -35,7 +35,7 @@ namespace IXRIVIA.CEF
             _vlcControlId = vlcControlId;
             _vlc = vlc;
             _player.Buffering += MediaPlayer_Buffering;
-            _player.EncounteredError += MediaPlayer_EncounteredError; ;
+            _player.EncounteredError += MediaPlayer_EncounteredError;
             _player.EndReached += MediaPlayer_EndReached;
             _player.LengthChanged += MediaPlayer_LengthChanged;
             _player.Opening += MediaPlayer_Opening;
@@ -141,7 +141,7 @@ namespace IXRIVIA.CEF
                         _eventListeners.Clear();
                     }
                     _player.Buffering -= MediaPlayer_Buffering;
-                    _player.EncounteredError -= MediaPlayer_EncounteredError; ;
+                    _player.EncounteredError -= MediaPlayer_EncounteredError;
                     _player.EndReached -= MediaPlayer_EndReached;
                     _player.LengthChanged -= MediaPlayer_LengthChanged;
                     _player.Opening -= MediaPlayer_Opening;
