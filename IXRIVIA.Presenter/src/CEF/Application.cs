@@ -108,22 +108,22 @@ namespace IXRIVIA.CEF
             bmp.Save(stream, codec, ep);
             // Save leaves the stream positioned at its end, so Position is the encoded length; it
             // is read before the Seek below resets it.
-            long astreamlen = stream.Position;
-            byte[] streambytes = new byte[astreamlen];
-            size = astreamlen;
+            long streamLength = stream.Position;
+            byte[] streamBytes = new byte[streamLength];
+            size = streamLength;
 
             stream.Seek(0, SeekOrigin.Begin);
             // The target stream wraps the exact-length array, so the copy fills it with the whole
             // JPEG and nothing more.
-            stream.CopyTo(new MemoryStream(streambytes), (int)astreamlen);
+            stream.CopyTo(new MemoryStream(streamBytes), (int)streamLength);
 
             return JsonConvert.SerializeObject(
                new
                {
                   width = bmp.Width,
                   height = bmp.Height,
-                  base64 = Convert.ToBase64String(streambytes),
-                  size = astreamlen
+                  base64 = Convert.ToBase64String(streamBytes),
+                  size = streamLength
                }
             );
          }
@@ -146,14 +146,14 @@ namespace IXRIVIA.CEF
          using Graphics g = Graphics.FromImage(bm);
          g.CopyFromScreen(fx, fy, 0, 0, new Size(fw, fh), CopyPixelOperation.SourceCopy);
 
-         string outval = SerializeBitmap(bm, out var size);
+         string json = SerializeBitmap(bm, out var size);
 
          double msecs = (DateTime.Now - start).TotalMilliseconds;
 
          _logger.LogInformation("screenshot with dimensions " + bm.Width + "x" +
                                 bm.Height + " consisting of " + size +
                                 " byte(s) acquired in " + msecs + " msec(s)");
-         return outval;
+         return json;
       }
 
       public string CaptureScreenSegment(int left, int top, int width, int height)
@@ -173,14 +173,14 @@ namespace IXRIVIA.CEF
          using Graphics g = Graphics.FromImage(bm);
          g.CopyFromScreen(rc.left + left, rc.top + top, 0, 0, new Size(width, height), CopyPixelOperation.SourceCopy);
 
-         string outval = SerializeBitmap(bm, out var size);
+         string json = SerializeBitmap(bm, out var size);
 
          double msecs = (DateTime.Now - start).TotalMilliseconds;
 
          _logger.LogInformation("screenshot segment with dimensions " + bm.Width + "x" +
                                 bm.Height + " consisting of " + size +
                                 " byte(s) acquired in " + msecs + " msec(s)");
-         return outval;
+         return json;
       }
 
       public string GetRootStorageFile(string fileName)

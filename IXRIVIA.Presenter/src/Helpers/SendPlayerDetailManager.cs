@@ -155,9 +155,9 @@ namespace IXRIVIA.Helpers
                     var uri = new Uri(new Uri(DigitalSignage.Configuration.RuntimeConfiguration.Instance.ApiBaseUrl), $"player/detail/{playerUuidString}");
 
                     var response = await _httpClient.PostAsync(uri, body);
-                    var list = await response.Content.ReadAsStringAsync();
+                    var responseString = await response.Content.ReadAsStringAsync();
 
-                    _logger.LogDebug($"API response; status={response.StatusCode}, body={list}");
+                    _logger.LogDebug($"API response; status={response.StatusCode}, body={responseString}");
                 }
                 catch (Exception e)
                 {
