@@ -121,11 +121,11 @@ internal class DiskInfoEntry : AbstractDeviceInfoEntry {
                            new EnumerationOptions {
                                ReturnImmediately = true, Rewindable = false, DirectRead = true, EnumerateDeep = false
                            })) {
-                    using (ManagementObjectCollection disk = diskSearcher.Get()) {
+                    using (ManagementObjectCollection disks = diskSearcher.Get()) {
                         // Only the first match is used, since a DeviceID equality query is
                         // expected to return at most one disk.
-                        using (ManagementObject system = disk.Cast<ManagementObject>().FirstOrDefault()) {
-                            if (system == null) {
+                        using (ManagementObject disk = disks.Cast<ManagementObject>().FirstOrDefault()) {
+                            if (disk == null) {
                                 // When no disk matches, the earlier values and Partitions are
                                 // kept. Returning here also skips the partition update below.
                                 return;
@@ -134,19 +134,19 @@ internal class DiskInfoEntry : AbstractDeviceInfoEntry {
                             // CapabilityDescriptions is a string array and is flattened into one
                             // comma-separated value, which is empty when the property is missing.
                             Capabilities = string.Join(",",
-                                system.GetManagementObjectEntryOrDefault("CapabilityDescriptions", Array.Empty<string>()));
-                            Model = system.GetManagementObjectEntryOrDefault<string>("Model");
-                            InterfaceType = system.GetManagementObjectEntryOrDefault<string>("InterfaceType");
-                            Manufacturer = system.GetManagementObjectEntryOrDefault<string>("Manufacturer");
-                            MediaLoaded = system.GetManagementObjectEntryOrDefault("MediaLoaded", false);
-                            MediaType = system.GetManagementObjectEntryOrDefault<string>("MediaType");
-                            SerialNumber = system.GetManagementObjectEntryOrDefault<string>("SerialNumber");
-                            Size = system.GetManagementObjectEntryOrDefault("Size", 0UL);
+                                disk.GetManagementObjectEntryOrDefault("CapabilityDescriptions", Array.Empty<string>()));
+                            Model = disk.GetManagementObjectEntryOrDefault<string>("Model");
+                            InterfaceType = disk.GetManagementObjectEntryOrDefault<string>("InterfaceType");
+                            Manufacturer = disk.GetManagementObjectEntryOrDefault<string>("Manufacturer");
+                            MediaLoaded = disk.GetManagementObjectEntryOrDefault("MediaLoaded", false);
+                            MediaType = disk.GetManagementObjectEntryOrDefault<string>("MediaType");
+                            SerialNumber = disk.GetManagementObjectEntryOrDefault<string>("SerialNumber");
+                            Size = disk.GetManagementObjectEntryOrDefault("Size", 0UL);
 
                             // The association is walked from the disk (Antecedent) to its
                             // partitions (Dependent). BlockSize 20 sets how many results are
                             // fetched per batch.
-                            using (ManagementObjectCollection partitions = system.GetRelated("Win32_DiskPartition",
+                            using (ManagementObjectCollection partitions = disk.GetRelated("Win32_DiskPartition",
                                        "Win32_DiskDriveToDiskPartition", "", "", "Dependent", "Antecedent", false,
                                        new EnumerationOptions {BlockSize = 20})) {
                                 // The partition list is rebuilt on every refresh, so partitions

@@ -113,9 +113,9 @@ internal class DiskPartitionInfoEntry : AbstractDeviceInfoEntry {
                                     // been read.
                                     LogicalDisks = new LogicalDiskCollectionInfoEntry(logicalDisks
                                         .Cast<ManagementObject>()
-                                        .Select(partition => {
-                                            using (partition) {
-                                                return partition.GetManagementObjectEntryOrDefault<string>(
+                                        .Select(logicalDisk => {
+                                            using (logicalDisk) {
+                                                return logicalDisk.GetManagementObjectEntryOrDefault<string>(
                                                     "DeviceID");
                                             }
                                         })

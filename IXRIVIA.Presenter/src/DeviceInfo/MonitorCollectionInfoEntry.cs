@@ -70,14 +70,14 @@ internal class MonitorCollectionInfoEntry : AbstractDeviceInfoEntry, IEnumerable
                     // receives the same mode list and current mode.
                     var devModes = Win32Native.DEVMODE.GetEnumerator(adapter.DeviceName).ToArray();
                     // The current mode stays null when the current settings cannot be read.
-                    string currentdevMode = null;
+                    string currentDisplayMode = null;
 
                     if (Win32Native.DEVMODE.GetAdapterCurrentSettings(adapter.DeviceName, out var devMode)) {
-                        currentdevMode = $"{devMode.dmPelsWidth}x{devMode.dmPelsHeight}";
+                        currentDisplayMode = $"{devMode.dmPelsWidth}x{devMode.dmPelsHeight}";
                     }
 
                     return Win32Native.GetAdapterMonitorEnumerator(adapter.DeviceName)
-                        .Select(monitor => new MonitorInfoEntry(currentdevMode, monitor, devModes));
+                        .Select(monitor => new MonitorInfoEntry(currentDisplayMode, monitor, devModes));
                 }).ToArray();
             }
 
@@ -96,6 +96,6 @@ internal class MonitorCollectionInfoEntry : AbstractDeviceInfoEntry, IEnumerable
     public override object Serialize() {
         // Returns a lazy sequence, and throws when Update has not run.
         return _monitors
-            .Select(memory => memory.Serialize());
+            .Select(monitor => monitor.Serialize());
     }
 }
