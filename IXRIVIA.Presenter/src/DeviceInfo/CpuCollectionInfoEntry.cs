@@ -19,15 +19,15 @@ namespace IXRIVIA.DeviceInfo
                 {
                     // A forward-only, read-once enumeration is enough here because the results are
                     // materialized immediately by ToList.
-                    var cpuList = new ManagementObjectSearcher("root\\CIMV2", "SELECT DeviceId, Architecture, Caption, Manufacturer, Name, NumberOfCores, NumberOfLogicalProcessors, SerialNumber FROM Win32_Processor", new EnumerationOptions()
+                    var cpuSearcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT DeviceId, Architecture, Caption, Manufacturer, Name, NumberOfCores, NumberOfLogicalProcessors, SerialNumber FROM Win32_Processor", new EnumerationOptions()
                     {
                         ReturnImmediately = true,
                         Rewindable = false,
                         DirectRead = true,
                         EnumerateDeep = false,
                     });
-                    using (cpuList)
-                    using (var cpus = cpuList.Get())
+                    using (cpuSearcher)
+                    using (var cpus = cpuSearcher.Get())
                     {
                         // Each CpuInfoEntry copies its values in its constructor, so the WMI
                         // object can be disposed right after construction. ToList forces this to

@@ -21,7 +21,7 @@ namespace IXRIVIA.DeviceInfo
                 ushort arch = cpu.GetManagementObjectEntryOrDefault<ushort>("Architecture", 0);
                 // Codes not defined in CpuArchitecture become ushort.MaxValue, so an unknown value
                 // is turned into a name through that fallback instead of printing the raw number.
-                CpuArchitecture cpuArch = (CpuArchitecture)(ushort)(System.Enum.IsDefined(typeof(CpuArchitecture), arch) ? arch : ushort.MaxValue);
+                CpuArchitecture cpuArch = (CpuArchitecture)(System.Enum.IsDefined(typeof(CpuArchitecture), arch) ? arch : ushort.MaxValue);
                 Architecture = cpuArch.ToString();
             }
             Manufacturer = cpu.GetManagementObjectEntryOrDefault<string>("Manufacturer", null);
