@@ -1,6 +1,5 @@
 using CefSharp;
 using CefSharp.WinForms;
-using Helpers;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 using IXRIVIA.CEF;

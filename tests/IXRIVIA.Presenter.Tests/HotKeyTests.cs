@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using IXRIVIA.Helpers;
-using Helpers;
 using Xunit;
 
 namespace IXRIVIA.Presenter.Tests

@@ -1,7 +1,6 @@
 using CefSharp;
 using CefSharp.WinForms;
 using CommandLine;
-using Helpers;
 using Microsoft.Extensions.Logging;
 using IXRIVIA.IPC.Contracts.Signage.WmCopy;
 using IXRIVIA.CEF;

@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Extensions.Logging;
-using Helpers;
 using IXRIVIA.Helpers;
 using IXRIVIA.Native;
 

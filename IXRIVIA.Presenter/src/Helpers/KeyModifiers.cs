@@ -1,7 +1,7 @@
 using System;
 
 
-namespace Helpers
+namespace IXRIVIA.Helpers
 {
     /// <summary>
     /// Each member is its own bit, so modifiers combine with OR; NoRepeat sits far above the four

@@ -5,7 +5,7 @@ using Serilog.Core;
 using Serilog.Events;
 using System;
 
-namespace IXRIVIA.IXRIVIA.Core.Models
+namespace IXRIVIA.Core.Models
 {
     /// <summary>
     /// Serialised by integer key, so the order of the keys is the wire format. Changing an existing
