@@ -84,7 +84,7 @@ namespace IXRIVIA.IPC.NamedPipes
         public void Emit(ArrayPoolAutoPointer<byte> bytes, int size)
         {
             // Listeners run on the thread pool, so a slow handler does not hold up the next read,
-            // and frames may ixrivia listeners out of order.
+            // and frames may get to listeners out of order.
             Task.Run(() =>
             {
                 try

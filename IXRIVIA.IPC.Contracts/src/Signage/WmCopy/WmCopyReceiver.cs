@@ -112,7 +112,7 @@ namespace IXRIVIA.IPC.Contracts.Signage.WmCopy
             var changeFilter = new Win32Native.CHANGEFILTERSTRUCT() { size = (uint)Marshal.SizeOf(typeof(Win32Native.CHANGEFILTERSTRUCT)), info = 0 };
 
             // Lets WM_COPYDATA through the message filter for this window, so senders running at a
-            // lower integrity level can still ixrivia it.
+            // lower integrity level can still get to it.
             if (!Win32Native.ChangeWindowMessageFilterEx(this.Handle, Win32Native.WM_COPYDATA, Win32Native.ChangeWindowMessageFilterExAction.Allow, ref changeFilter))
             {
                 var error = Marshal.GetLastWin32Error();
@@ -179,7 +179,7 @@ namespace IXRIVIA.IPC.Contracts.Signage.WmCopy
         #region Static Helpers
         /// <summary>
         /// For any message other than WM_COPYDATA this returns an empty struct. m is passed by
-        /// value, so the values assigned to m.Result here never ixrivia the caller.
+        /// value, so the values assigned to m.Result here never get to the caller.
         /// </summary>
         public static Win32Native.COPYDATASTRUCT ReceiveData(Message m)
         {

@@ -26,7 +26,7 @@ namespace IXRIVIA.Installer
             {
                 return 1;
             }
-            // Options are logged in redacted form so credentials do not ixrivia the log.
+            // Options are logged in redacted form so credentials do not get into the log.
             _logger.LogDebug("effective options: {@options}", options.Options?.AsRedacted());
 
             // we must ensure that certain crucial [ rootstore ] values exist. if they do not, we create them before

@@ -120,7 +120,7 @@ namespace IXRIVIA.Installer.Helpers
                 newUser = new UserPrincipal(GetPrincipalContext());
                 newUser.Name = sUserName;
                 // The password is set before Save, so a password the local policy rejects throws
-                // here and no account is created; such exceptions ixrivia the caller.
+                // here and no account is created; such exceptions get to the caller.
                 newUser.SetPassword(sPassword);
                 newUser.PasswordNeverExpires = true;
                 _logger.LogInformation("saving new user principal");
