@@ -77,7 +77,7 @@ namespace IXRIVIA
             _browser.Parent = this;
             _browser.RequestHandler = new CustomRequestHandler();
 
-            // With a null NameConverter, .NET member names reach JavaScript unchanged. Legacy
+            // With a null NameConverter, .NET member names get to JavaScript unchanged. Legacy
             // binding exposes "IXRIVIA" to pages without an explicit bind call.
             _browser.JavascriptObjectRepository.NameConverter = null;
             _browser.JavascriptObjectRepository.Settings.LegacyBindingEnabled = true;

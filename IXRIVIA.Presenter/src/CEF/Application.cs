@@ -63,7 +63,7 @@ namespace IXRIVIA.CEF
       }
 
       /// <summary>
-      /// deferTimeout defaults to 30000 and may be null; both values reach the subscribers
+      /// deferTimeout defaults to 30000 and may be null; both values get to the subscribers
       /// unchanged.
       /// </summary>
       public void Ping(string frameLocation, int? deferTimeout = 30000)

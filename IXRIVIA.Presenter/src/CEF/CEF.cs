@@ -16,7 +16,7 @@ namespace IXRIVIA.CEF
 	{
 		/// <summary>
 		/// Lazy&lt;T&gt; with the default mode builds the instance once even if several threads
-		/// reach Instance together.
+		/// get to Instance together.
 		/// </summary>
 		private static readonly Lazy<CEF> _instance = new Lazy<CEF>( () => new CEF() );
 

@@ -13,7 +13,7 @@ namespace IXRIVIA.DeviceInfo
 
         /// <summary>
         /// new hides a member of the same name on the base type; code holding the base type does
-        /// not reach this one.
+        /// not get to this one.
         /// </summary>
         public new IDictionary<string, string> SerialNumbers => _serialNumbers;
 

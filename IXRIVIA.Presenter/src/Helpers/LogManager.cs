@@ -60,7 +60,7 @@ namespace IXRIVIA.Helpers
 
         public static void Shutdown()
         {
-            // Must run at exit, or events still buffered may never reach the file.
+            // Must run at exit, or events still buffered may never get to the file.
             Serilog.Log.CloseAndFlush();
         }
     }

@@ -105,7 +105,7 @@ namespace IXRIVIA.Helpers
 
         private bool IsAggressiveTopMostEnabled => !RuntimeConfiguration.Instance.AggressiveTopMostDisabled;
         /// <summary>
-        /// async void means no exception can reach Start or Stop, so every failure is logged inside
+        /// async void means no exception can get to Start or Stop, so every failure is logged inside
         /// the loop instead.
         /// </summary>
         private async void TopMostRoutine()
