@@ -75,31 +75,31 @@ namespace IXRIVIA.Launcher.State
 
             // A faulted routine clears _activeRoutine and returns to Idle, as a routine that
             // returns null does, so no state is left waiting on a routine that is gone.
-            task.ContinueWith(nextTask =>
+            task.ContinueWith(finishedTask =>
             {
                 lock (this)
                 {
                     _activeRoutine = null;
 
-                    if (nextTask.IsFaulted)
+                    if (finishedTask.IsFaulted)
                     {
-                        _logger.LogError($"routine {routine.GetType().Name} threw an unhandled exception: [{nextTask.Exception.GetType().Name}]: {nextTask.Exception.Message}");
+                        _logger.LogError($"routine {routine.GetType().Name} threw an unhandled exception: [{finishedTask.Exception.GetType().Name}]: {finishedTask.Exception.Message}");
                         ChangeState(RunState.Idle);
                     }
-                    else if (nextTask.Result == null)
+                    else if (finishedTask.Result == null)
                     {
                         ChangeState(RunState.Idle);
                     }
                     else if (routine.IsAborted)
                     {
-                        _logger.LogWarning($"routine {routine.GetType().Name} was aborted but is attempting to spawn a sub-routine of type {nextTask.Result.GetType().Name}; the sub-routine will not be run");
+                        _logger.LogWarning($"routine {routine.GetType().Name} was aborted but is attempting to spawn a sub-routine of type {finishedTask.Result.GetType().Name}; the sub-routine will not be run");
                         ChangeState(RunState.Idle);
                     }
                     else
                     {
                         // This nested call re-enters the lock on the same thread. C# locks are
                         // reentrant, so this does not deadlock.
-                        RunRoutine(nextTask.Result);
+                        RunRoutine(finishedTask.Result);
                     }
                 }
             });
