@@ -18,13 +18,13 @@ namespace IXRIVIA.Launcher.Extensions
                 greenChannel = new WelfordCollector(),
                 blueChannel = new WelfordCollector();
 
-            BitmapData bd = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), ImageLockMode.ReadOnly, bmp.PixelFormat);
-            int lineDelta = bd.Stride;
-            byte* pixelPointer = (byte*)(void*)bd.Scan0;
+            BitmapData bitmapData = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), ImageLockMode.ReadOnly, bmp.PixelFormat);
+            int lineDelta = bitmapData.Stride;
+            byte* pixelPointer = (byte*)(void*)bitmapData.Scan0;
 
             // Padding at the end of each row. For example, a width of 5 gives 15 bytes of pixels,
             // the stride is 16, and 1 byte is skipped per row.
-            int nOffset = lineDelta - bmp.Width * 3;
+            int rowPadding = lineDelta - bmp.Width * 3;
 
             for (int y = 0; y < bmp.Height; ++y)
             {
@@ -43,12 +43,12 @@ namespace IXRIVIA.Launcher.Extensions
                     pixelPointer += 3;
                 }
 
-                pixelPointer += nOffset;
+                pixelPointer += rowPadding;
             }
 
             // The bits are unlocked only after the loops finish, so an exception inside them
             // leaves the bitmap locked.
-            bmp.UnlockBits(bd);
+            bmp.UnlockBits(bitmapData);
 
             return redChannel.Variance + greenChannel.Variance + blueChannel.Variance;
         }
