@@ -19,9 +19,7 @@ internal class VersionManager
         var versionFilePaths = Directory.GetFiles(PathResolver.VerPath)
             .Where((path) => !path.EndsWith("current.ver"));
 
-        var versions = versionFilePaths.Select((path) => ReadVersionFile(path)).Where((version) => version != null);
-
-        return versions;
+        return versionFilePaths.Select((path) => ReadVersionFile(path)).Where((version) => version != null);
     }
 
     public static SignageVersion AddVersion(string path)

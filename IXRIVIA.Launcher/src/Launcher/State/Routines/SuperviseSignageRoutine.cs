@@ -112,8 +112,7 @@ namespace IXRIVIA.Launcher.State.Routines
 
                         if (_lastKeepAliveReceived.HasValue)
                         {
-                            var now = DateTime.Now;
-                            var timeSinceLastKeepAlive = now - _lastKeepAliveReceived;
+                            var timeSinceLastKeepAlive = DateTime.Now - _lastKeepAliveReceived;
 
                             // _timeout and _lastKeepAliveReceived are written from the IPC handler
                             // thread without a lock.
@@ -134,13 +133,11 @@ namespace IXRIVIA.Launcher.State.Routines
                             {
                                 lastScreenshotTaken = DateTime.Now;
 
-                                var now = lastScreenshotTaken;
-
                                 using (var capture = _watchdogConfig.CaptureWindow ? _processToSupervise.ScreenshotMainWindow() : _displayHelper.ScreenshotPrimaryScreen())
                                 {
                                     var variance = capture.GetVariance();
 
-                                    _logger.LogDebug($"blank screen watchdog measurement taken in {(DateTime.Now - now).TotalMilliseconds} msec(s); CaptureWindow={_watchdogConfig.CaptureWindow}, variance={variance}");
+                                    _logger.LogDebug($"blank screen watchdog measurement taken in {(DateTime.Now - lastScreenshotTaken).TotalMilliseconds} msec(s); CaptureWindow={_watchdogConfig.CaptureWindow}, variance={variance}");
 
                                     _watchdogVariances.Enqueue(variance);
 
