@@ -95,7 +95,7 @@ internal class Program
         }
         finally
         {
-            // Runs on every exit path so buffered log events reach the file before the process
+            // Runs on every exit path so buffered log events get to the file before the process
             // ends.
             Log.CloseAndFlush();
         }

@@ -325,7 +325,7 @@ namespace IXRIVIA.Launcher.State
                     break;
 
                 // The routine already in flight is left to finish on its own; this only waits for
-                // it to reach Idle.
+                // it to get to Idle.
                 case RunState.TerminatingSignage: // wait for signage termination complete, ended.
                     ChangeState(RunState.ShuttingDown);
                     await WaitForState(RunState.Idle);

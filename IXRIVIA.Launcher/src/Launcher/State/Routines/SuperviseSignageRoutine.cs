@@ -66,7 +66,7 @@ namespace IXRIVIA.Launcher.State.Routines
             try
             {
                 _logger.LogDebug("starting SuperviseSignageRoutine");
-                // The handler is removed in the outer finally, so no commands reach this routine
+                // The handler is removed in the outer finally, so no commands get to this routine
                 // after it ends.
                 LauncherIpcServer.OnCommandReceived += LauncherIpcServer_OnCommandReceived;
 
