@@ -73,14 +73,14 @@ namespace TelvoVio.Plugins.DiskCleanupCoordinator
                                               Environment.Is64BitOperatingSystem
                                                       ? RegistryView.Registry64
                                                       : RegistryView.Registry32 ) )
-            using ( var vcKey =
+            using ( var volumeCachesKey =
                    registry.OpenSubKey(
                            @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\VolumeCaches" ) )
             {
                 
                 // Only categories named in the runtime configuration are flagged; others keep
                 // whatever state flags they already have, so they are not part of sageset 6440.
-                foreach ( var subKeyName in vcKey.GetSubKeyNames()
+                foreach ( var subKeyName in volumeCachesKey.GetSubKeyNames()
                          .Where(
                                  key => !string.IsNullOrEmpty( key ) &&
                                          RuntimeConfiguration.Instance.SagesetCategoryList.Contains(
@@ -93,7 +93,7 @@ namespace TelvoVio.Plugins.DiskCleanupCoordinator
                         // marks the category as selected for that run. OpenSubKey with write
                         // access returns null when the key is missing, so that case is skipped
                         // without logging.
-                        vcKey.OpenSubKey( subKeyName, true )
+                        volumeCachesKey.OpenSubKey( subKeyName, true )
                            ?.SetValue( "StateFlags6440", 2, RegistryValueKind.DWord );
                     }
                     catch ( Exception e )
@@ -179,7 +179,7 @@ namespace TelvoVio.Plugins.DiskCleanupCoordinator
 
             _logger.LogInformation(
                     $"deleting {fileList.Length} file(s) from {path}" );
-            foreach ( var f in fileList )
+            foreach ( var file in fileList )
             {
                 if ( cancellationToken.IsCancellationRequested )
                 {
@@ -187,12 +187,12 @@ namespace TelvoVio.Plugins.DiskCleanupCoordinator
                 }
                 try
                 {
-                    File.Delete( f );
+                    File.Delete( file );
                 }
                 catch ( Exception e )
                 {
                     success = false;
-                    _logger.LogWarning( $"failed to delete file {f}; [{e.GetType().Name}]: {e.Message}" );
+                    _logger.LogWarning( $"failed to delete file {file}; [{e.GetType().Name}]: {e.Message}" );
                 }
             }
 
@@ -229,7 +229,7 @@ namespace TelvoVio.Plugins.DiskCleanupCoordinator
                 // begin by deleting the folders "SoftwareDistribution\Download.*.old"
                 var softwareDistributionOldFolders = Directory
                         .GetDirectories( softwareDistributionPath, "Download.*.old" );
-                foreach ( var sfPath in softwareDistributionOldFolders )
+                foreach ( var oldFolder in softwareDistributionOldFolders )
                 {
                     if ( cancellationToken.IsCancellationRequested )
                     {
@@ -238,7 +238,7 @@ namespace TelvoVio.Plugins.DiskCleanupCoordinator
                     }
                     // The result is ignored; a folder that is only partly deleted is retried on
                     // the next cycle.
-                    await RecursiveDeleteFolder( sfPath, cancellationToken );
+                    await RecursiveDeleteFolder( oldFolder, cancellationToken );
                 }
 
                 // next, purge the Download.bak folder
@@ -265,7 +265,7 @@ namespace TelvoVio.Plugins.DiskCleanupCoordinator
         {
             // Runs component-store cleanup first, then the superseded service pack cleanup, each
             // with its own 2-hour limit.
-            var upgradeCleanupProcess = new Process()
+            var componentCleanupProcess = new Process()
                     {
                             StartInfo = new ProcessStartInfo(
                                                 Environment.ExpandEnvironmentVariables(
@@ -278,16 +278,16 @@ namespace TelvoVio.Plugins.DiskCleanupCoordinator
                             }
                     };
             _logger.LogInformation( "starting dism.exe /online /Cleanup-Image /StartComponentCleanup" );
-            upgradeCleanupProcess.Start();
+            componentCleanupProcess.Start();
             // WaitForExitAsync gets no token here, so a stop request does not cut this wait short;
             // only the 2-hour timeout does.
-            var upgradeCleanupWaitTask =
-                    await Task.WhenAny( upgradeCleanupProcess.WaitForExitAsync(), Task.Delay( TimeSpan.FromHours( 2 ) ) );
-            await upgradeCleanupWaitTask;
-            if ( upgradeCleanupProcess.HasExited )
+            var componentCleanupWaitTask =
+                    await Task.WhenAny( componentCleanupProcess.WaitForExitAsync(), Task.Delay( TimeSpan.FromHours( 2 ) ) );
+            await componentCleanupWaitTask;
+            if ( componentCleanupProcess.HasExited )
             {
                 _logger.LogInformation(
-                        $"dism.exe /online /Cleanup-Image /StartComponentCleanup exited with code {upgradeCleanupProcess.ExitCode}" );
+                        $"dism.exe /online /Cleanup-Image /StartComponentCleanup exited with code {componentCleanupProcess.ExitCode}" );
             }
             else
             {
@@ -295,7 +295,7 @@ namespace TelvoVio.Plugins.DiskCleanupCoordinator
                         $"dism.exe /online /Cleanup-Image /StartComponentCleanup did not complete after 2 hours; terminating the process" );
                 try
                 {
-                    upgradeCleanupProcess.Kill();
+                    componentCleanupProcess.Kill();
                 }
                 catch ( Exception e )
                 {
@@ -303,9 +303,9 @@ namespace TelvoVio.Plugins.DiskCleanupCoordinator
                 }
             }
 
-            upgradeCleanupProcess.Dispose();
+            componentCleanupProcess.Dispose();
 
-            var superSededCleanupProcess = new Process()
+            var supersededCleanupProcess = new Process()
                     {
                             StartInfo = new ProcessStartInfo(
                                                 Environment.ExpandEnvironmentVariables(
@@ -318,16 +318,16 @@ namespace TelvoVio.Plugins.DiskCleanupCoordinator
                             }
                     };
             _logger.LogInformation( "starting dism.exe /online /Cleanup-Image /SPSuperseded" );
-            superSededCleanupProcess.Start();
-            var superSededWaitTask =
-                    await Task.WhenAny( superSededCleanupProcess.WaitForExitAsync( stoppingToken ),
+            supersededCleanupProcess.Start();
+            var supersededWaitTask =
+                    await Task.WhenAny( supersededCleanupProcess.WaitForExitAsync( stoppingToken ),
                                         Task.Delay( TimeSpan.FromHours( 2 ) ) );
             // On cancellation this await throws, which skips the Kill and Dispose calls below.
-            await superSededWaitTask;
-            if ( superSededCleanupProcess.HasExited )
+            await supersededWaitTask;
+            if ( supersededCleanupProcess.HasExited )
             {
                 _logger.LogInformation(
-                        $"dism.exe /online /Cleanup-Image /SPSuperseded exited with code {superSededCleanupProcess.ExitCode}" );
+                        $"dism.exe /online /Cleanup-Image /SPSuperseded exited with code {supersededCleanupProcess.ExitCode}" );
             }
             else
             {
@@ -335,7 +335,7 @@ namespace TelvoVio.Plugins.DiskCleanupCoordinator
                         $"dism.exe /online /Cleanup-Image /SPSuperseded did not complete after 2 hours; terminating the process" );
                 try
                 {
-                    superSededCleanupProcess.Kill();
+                    supersededCleanupProcess.Kill();
                 }
                 catch ( Exception e )
                 {
@@ -343,7 +343,7 @@ namespace TelvoVio.Plugins.DiskCleanupCoordinator
                 }
             }
 
-            superSededCleanupProcess.Dispose();
+            supersededCleanupProcess.Dispose();
         }
     }
 }
