@@ -102,7 +102,7 @@ namespace TelvoVio.Plugins.SystemTime
             // case, so a Windows mapping that lists only an alias still matches.
             var mapZoneIds = tzSource.CanonicalIdMap.Where(map=>map.Value.Equals(ianaTimezone,StringComparison.OrdinalIgnoreCase)).Select(x=>x.Key).ToList();
             // When several map entries carry a matching id, the first in MapZones order wins.
-            var zoneMap = zoneMaps.FirstOrDefault(zoneMap => zoneMap.TzdbIds.Any(mapZoneIds.Contains));
+            var zoneMap = zoneMaps.FirstOrDefault(mapZone => mapZone.TzdbIds.Any(mapZoneIds.Contains));
             if (zoneMap != null)
             {
                 return zoneMap.WindowsId;

@@ -85,7 +85,7 @@ namespace TelvoVio.Plugins.SystemTime
                 // systems take the static structure, which has no key name.
                 if (Environment.OSVersion.Version.Major < 6) // Older than vista
                 {
-                    var tZInfo = new TimeZoneInformation
+                    var tzInfo = new TimeZoneInformation
                     {
                         Bias = timeZoneInformation.Bias,
                         DaylightBias = timeZoneInformation.DaylightBias,
@@ -96,13 +96,13 @@ namespace TelvoVio.Plugins.SystemTime
                         StandardName = std
                     };
 
-                    success = SetTimeZoneInformation(ref tZInfo);
+                    success = SetTimeZoneInformation(ref tzInfo);
                 }
                 else
                 {
                     // The key name lets Windows apply that zone's per-year daylight rules from the
                     // registry.
-                    var tZInfo = new DynamicTimeZoneInformation
+                    var tzInfo = new DynamicTimeZoneInformation
                     {
                         Bias = timeZoneInformation.Bias,
                         DaylightBias = timeZoneInformation.DaylightBias,
@@ -114,7 +114,7 @@ namespace TelvoVio.Plugins.SystemTime
                         TimeZoneKeyName = tzName,
                         DynamicDaylightTimeDisabled = false // Setting this to true will not work on win8, reason: daylight light saving bias won't be adjusted
                     };
-                    success = SetDynamicTimeZoneInformation(ref tZInfo);
+                    success = SetDynamicTimeZoneInformation(ref tzInfo);
                 }
 
                 // Read straight after the native call and before DisablePrivilege, whose own calls
