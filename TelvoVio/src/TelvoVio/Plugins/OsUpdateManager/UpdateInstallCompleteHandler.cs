@@ -60,6 +60,6 @@ namespace TelvoVio.Plugins.OsUpdateManager
         ///         A delegate that is used to propagate the <see cref="IInstallationCompletedCallback" /> interface event
         ///     </para>
         /// </summary>
-        public delegate void OnUpdateInstallCompleteDelegate( IInstallationJob iInstallationJob );
+        public delegate void OnUpdateInstallCompleteDelegate( IInstallationJob installationJob );
     }
 }

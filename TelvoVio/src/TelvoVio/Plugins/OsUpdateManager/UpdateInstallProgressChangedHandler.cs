@@ -23,7 +23,7 @@ namespace TelvoVio.Plugins.OsUpdateManager
         }
 
         public delegate void OnUpdateInstallProgressChangedDelegate(
-                IInstallationJob iInstallationJob,
+                IInstallationJob installationJob,
                 IInstallationProgressChangedCallbackArgs e );
     }
 }
