@@ -49,10 +49,10 @@ namespace TelvoVio
                 .UseSerilog()
                 .ConfigureServices((context, services) =>
                 {
-                     var bgType = typeof(BackgroundService);
+                     var backgroundServiceType = typeof(BackgroundService);
                     foreach(var pluginType in PluginLoader.LoadAndEnumeratePluginTypes())
                     {
-                        if(bgType.IsAssignableFrom(pluginType))
+                        if(backgroundServiceType.IsAssignableFrom(pluginType))
                         {
                             // AddHostedService<T> needs a type known only at runtime, so it is
                             // found by reflection and closed with MakeGenericMethod. The exact

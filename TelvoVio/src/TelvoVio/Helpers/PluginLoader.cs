@@ -13,7 +13,7 @@ namespace TelvoVio.Helpers
         /// <summary>
         /// Cached once so every candidate type is tested against the same IRasPlugin type object.
         /// </summary>
-        static private readonly Type IRasType = typeof(IRasPlugin);
+        static private readonly Type RasPluginType = typeof(IRasPlugin);
 
         /// <summary>
         /// Sources are read in order: the plugins folder beside the entry assembly, then
@@ -70,7 +70,7 @@ namespace TelvoVio.Helpers
 
                 // Only concrete classes implementing IRasPlugin are returned; interfaces and abstract
                 // bases such as RasPluginBase are skipped.
-                return pluginAssembly.GetTypes().Where(type => !type.IsAbstract && type.IsClass && IRasType.IsAssignableFrom(type)).ToList();
+                return pluginAssembly.GetTypes().Where(type => !type.IsAbstract && type.IsClass && RasPluginType.IsAssignableFrom(type)).ToList();
             }
             catch (Exception)
             {
@@ -83,6 +83,6 @@ namespace TelvoVio.Helpers
         /// same-named external plugin takes precedence.
         /// </summary>
         public static IEnumerable<Type> LoadInternalPluginTypes() => 
-            Assembly.GetEntryAssembly().GetTypes().Where(type => !type.IsAbstract && type.IsClass && IRasType.IsAssignableFrom(type));
+            Assembly.GetEntryAssembly().GetTypes().Where(type => !type.IsAbstract && type.IsClass && RasPluginType.IsAssignableFrom(type));
     }
 }
