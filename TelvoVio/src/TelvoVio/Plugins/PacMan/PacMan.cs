@@ -153,12 +153,12 @@ namespace TelvoVio.Plugins.PacMan
         public PackageManifestItem[] GetInstalledPackages()
         {
             PackageManifestItem[] packages = null;
-            var mgr = PackageManager.Instance;
+            var packageManager = PackageManager.Instance;
             // The manifest is read under the package manager's protected section, waiting up to
             // 60000 ms.
-            mgr.DoProtectedWork(60000, () =>
+            packageManager.DoProtectedWork(60000, () =>
             {
-                packages = mgr.GetInstalledPackages().ToArray();
+                packages = packageManager.GetInstalledPackages().ToArray();
             });
             return packages;
         }

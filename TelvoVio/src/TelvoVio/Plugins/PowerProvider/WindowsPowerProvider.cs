@@ -74,18 +74,18 @@ namespace TelvoVio.Plugins.PowerProvider
                 // requested with it.
                 const int accessFlag = TOKEN_QUERY | TOKEN_ADJUST_PRIVILEGES;
                 OpenProcessToken(currentProcess, accessFlag, ref tokenHandle);
-                var token1Luid = new TokPriv1Luid();
+                var tokenPrivileges = new TokPriv1Luid();
                 // Count must be 1 because the struct has room for a single LUID and attribute
                 // pair.
-                token1Luid.Count = 1;
-                token1Luid.Luid = 0;
-                token1Luid.Attr = SE_PRIVILEGE_ENABLED;
+                tokenPrivileges.Count = 1;
+                tokenPrivileges.Luid = 0;
+                tokenPrivileges.Attr = SE_PRIVILEGE_ENABLED;
                 // The shutdown privilege exists on the token but is disabled by default; it must
                 // be looked up and enabled before InitiateSystemShutdown is allowed.
-                LookupPrivilegeValue(null, SE_SHUTDOWN_NAME, ref token1Luid.Luid);
+                LookupPrivilegeValue(null, SE_SHUTDOWN_NAME, ref tokenPrivileges.Luid);
                 // Length 0 with null previous-state pointers means the prior privilege state is
                 // not returned.
-                AdjustTokenPrivileges(tokenHandle, false, ref token1Luid, 0, IntPtr.Zero, IntPtr.Zero);
+                AdjustTokenPrivileges(tokenHandle, false, ref tokenPrivileges, 0, IntPtr.Zero, IntPtr.Zero);
                 // Arguments: null machine name targets the local machine, apps are force-closed,
                 // and the system reboots rather than staying off.
                 InitiateSystemShutdown(null, null, timeoutSeconds, true, true);

@@ -125,8 +125,8 @@ namespace TelvoVio.Plugins.RpcServer
                     return;
                 }
 
-                var str = info.StringBuilder.ToString().TrimEnd('\0');
-                OnMessageReceived(str);
+                var message = info.StringBuilder.ToString().TrimEnd('\0');
+                OnMessageReceived(message);
 
                 BeginRead(new Info());
             }

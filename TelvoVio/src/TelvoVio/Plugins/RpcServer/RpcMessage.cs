@@ -28,9 +28,9 @@ namespace TelvoVio.Plugins.RpcServer
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
-            var jo = JToken.ReadFrom(reader);
+            var token = JToken.ReadFrom(reader);
 
-            var msgType = jo["MessageType"].ToObject<RpcMessageType>();
+            var msgType = token["MessageType"].ToObject<RpcMessageType>();
             RpcMessage msg;
 
             switch (msgType)
@@ -45,7 +45,7 @@ namespace TelvoVio.Plugins.RpcServer
                     throw new ArgumentOutOfRangeException();
             }
 
-            serializer.Populate(jo.CreateReader(), msg);
+            serializer.Populate(token.CreateReader(), msg);
 
             return msg;
         }
