@@ -109,17 +109,17 @@ namespace IXRIVIA.Native
             
             // Flattened as type, delay, type, delay, type, delay; six ints, 24 bytes, matching
             // three SC_ACTION entries.
-            int[] vals = new int[actionCount * 2];
-            int k = 0;
+            int[] actionValues = new int[actionCount * 2];
+            int valueIndex = 0;
             foreach (var action in failureActions)
             {
-                vals[k++] = (int)action.Type;
-                vals[k++] = action.Delay;
+                actionValues[valueIndex++] = (int)action.Type;
+                actionValues[valueIndex++] = action.Delay;
             }
             // Unmanaged copy so the native call reads a stable pointer; it is freed in the finally
             // block below.
             IntPtr actionsBuffer = Marshal.AllocHGlobal(actionCount * 8);
-            Marshal.Copy(vals, 0, actionsBuffer, actionCount * 2);
+            Marshal.Copy(actionValues, 0, actionsBuffer, actionCount * 2);
 
 
             // Reset period 0 and null strings leave no reboot message or command set.
