@@ -47,7 +47,7 @@ namespace IXRIVIA.Core
             try
             {
                 var drives = DriveInfo.GetDrives();
-                List<DirectoryInfo> removableDrives = new List<DirectoryInfo>();
+                List<DirectoryInfo> storeDrives = new List<DirectoryInfo>();
                 foreach (var info in drives)
                 {
                     if (info.IsReady)
@@ -55,15 +55,15 @@ namespace IXRIVIA.Core
                         {
                             if (Directory.Exists(Path.Combine(info.RootDirectory.FullName, "ixrivia.store")))
                             {
-                                removableDrives.Add(info.RootDirectory);
+                                storeDrives.Add(info.RootDirectory);
                             }
                         }
                 }
 
-                if (removableDrives.Count > 0)
+                if (storeDrives.Count > 0)
                 {
-                    removableDrives.Sort((a, b) => a.FullName.CompareTo(b.FullName));
-                    RootStoragePath = Path.Combine(removableDrives[0].FullName, "ixrivia.store");
+                    storeDrives.Sort((a, b) => a.FullName.CompareTo(b.FullName));
+                    RootStoragePath = Path.Combine(storeDrives[0].FullName, "ixrivia.store");
                 }
             }
             catch (Exception e)
