@@ -62,7 +62,7 @@ namespace IXRIVIA.IPC.NamedPipes
                     continue;
                 }
 
-                Guid? abort = null;
+                Guid? failedCorrelationId = null;
                 while (!_messageQueue.IsEmpty)
                 {
                     PipeMessageEnvelope envelope = null;
@@ -72,7 +72,7 @@ namespace IXRIVIA.IPC.NamedPipes
                         throw new NullReferenceException("impossible condition: envelope is null");
                     }
                     
-                    if (abort != null && abort.Value == envelope.CorrelationId)
+                    if (failedCorrelationId != null && failedCorrelationId.Value == envelope.CorrelationId)
                     {
                         // back in the queue for the next pass
                         _messageQueue.Enqueue(envelope);
@@ -124,7 +124,7 @@ namespace IXRIVIA.IPC.NamedPipes
 
                             if (!succeeded)
                             {
-                                abort = envelope.CorrelationId;
+                                failedCorrelationId = envelope.CorrelationId;
                                 _messageQueue.Enqueue(envelope);
                             }
 

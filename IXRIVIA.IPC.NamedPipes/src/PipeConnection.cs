@@ -333,21 +333,21 @@ namespace IXRIVIA.IPC.NamedPipes
                                }
                            });
             
-            // import to send this so both message pump and dispatcher are there to respond to the message first 
+            // important to send this so both message pump and dispatcher are there to respond to the message first 
             var trm = new PipeMessageEnvelope
                       {
                           Type = PipeMessageEnvelopeType.Trm, 
                           Mode = MessageMode.FireAndForget
                       };
             
-            var array = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(trm));
+            var messageBytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(trm));
             // A trailing newline marks the end of the terminate message for the receiver.
             var terminator = "\n"u8.ToArray();
 
-            var bytes = new byte[array.Length + terminator.Length];
+            var bytes = new byte[messageBytes.Length + terminator.Length];
             int offset = 0;
-            new Span<byte>(array).CopyTo(new Span<byte>(bytes).Slice(offset, array.Length));
-            offset += array.Length;
+            new Span<byte>(messageBytes).CopyTo(new Span<byte>(bytes).Slice(offset, messageBytes.Length));
+            offset += messageBytes.Length;
             new Span<byte>(terminator).CopyTo(new Span<byte>(bytes).Slice(offset, terminator.Length));
             offset += terminator.Length;
             
