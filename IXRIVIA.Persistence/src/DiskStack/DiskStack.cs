@@ -315,13 +315,13 @@ namespace IXRIVIA.Persistence.DiskStack
                     var chunk = kvp.Value;
                     // True when this loop is what loads the chunk. The chunk is then unloaded
                     // afterwards, so iterating does not keep every chunk in memory.
-                    var loaded = !chunk.IsLoaded;
+                    var loadedHere = !chunk.IsLoaded;
                     foreach (var item in chunk.GetStackItems())
                     {
                         iterator(item, order);
                     }
 
-                    if (loaded)
+                    if (loadedHere)
                     {
                         chunk.Unload();
                     }

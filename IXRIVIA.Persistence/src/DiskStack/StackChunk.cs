@@ -388,16 +388,16 @@ namespace IXRIVIA.Persistence.DiskStack
             return _items.Count;
         }
 
-        private static bool AreByteArraysEqual(byte[] a1, byte[] b1)
+        private static bool AreByteArraysEqual(byte[] first, byte[] second)
         {
-            if (a1.Length == b1.Length)
+            if (first.Length == second.Length)
             {
                 int i = 0;
-                while (i < a1.Length && a1[i] == b1[i])
+                while (i < first.Length && first[i] == second[i])
                 {
                     i++;
                 }
-                if (i == a1.Length)
+                if (i == first.Length)
                 {
                     return true;
                 }
@@ -420,9 +420,9 @@ namespace IXRIVIA.Persistence.DiskStack
             return header;
         }
 
-        private static string ByteArrayToString(byte[] ba)
+        private static string ByteArrayToString(byte[] bytes)
         {
-            return BitConverter.ToString(ba).Replace("-", "");
+            return BitConverter.ToString(bytes).Replace("-", "");
         }
 
         public void Dispose()
