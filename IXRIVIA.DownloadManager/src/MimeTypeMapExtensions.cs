@@ -12,10 +12,10 @@ namespace MimeTypes
 
     extension(MimeTypeMap)
     {
-      public static bool TryGetMimeType(string str, out string mimeType)
+      public static bool TryGetMimeType(string fileName, out string mimeType)
       {
         mimeType = null;
-        string extension = Path.GetExtension(str ?? string.Empty);
+        string extension = Path.GetExtension(fileName ?? string.Empty);
         if (string.IsNullOrEmpty(extension))
         {
           return false;

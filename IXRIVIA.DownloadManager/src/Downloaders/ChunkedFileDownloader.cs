@@ -273,7 +273,7 @@ namespace IXRIVIA.DownloadManager.Downloaders
         // range check in OnAfterDownloadChunk then is skipped.
         long chunkSize = this._metadata.AcceptRangesBytes ? this.ChunkSize : this._metadata.ContentLength;
         // Example: 2,500,000 bytes at 1 MiB gives ceil(2.38) = 3 chunks, the last 402,848 bytes.
-        int numChunks = this._metadata.AcceptRangesBytes ? (int)Math.Ceiling((double)this._metadata.ContentLength / (double)chunkSize) : 1;
+        int numChunks = this._metadata.AcceptRangesBytes ? (int)Math.Ceiling((double)this._metadata.ContentLength / chunkSize) : 1;
 
         Debug?.Invoke($"metadata acquired; ContentLength={this._metadata.ContentLength}, NumChunks={numChunks}, AcceptRangesBytes={this._metadata.AcceptRangesBytes}");
 
@@ -325,11 +325,11 @@ namespace IXRIVIA.DownloadManager.Downloaders
                         retryState.RetryCount++;
                         await Task.Delay(retryDelay, this._abortCts.Token);
                       }
-                      catch (Exception e2)
+                      catch (Exception retryFailure)
                       {
                         Debug?.Invoke($"permanently failed to download chunk #{chunkNumber}; will not retry");
                         this._abortCts.Cancel();
-                        abend = e2;
+                        abend = retryFailure;
                       }
                     }
                   }

@@ -87,12 +87,12 @@ namespace IXRIVIA.DownloadManager.LocalCache
 
         // Runs before the new temp file is created, so only earlier attempts' leftovers match the
         // pattern; a file still open elsewhere fails to delete and is only logged.
-        foreach (var previousTempfile in Directory.GetFiles(assetFolderPath, "*.rdsdownload"))
+        foreach (var previousTempFile in Directory.GetFiles(assetFolderPath, "*.rdsdownload"))
         {
           try
           {
-            _debug?.Invoke(LogLevel.notice, $"attempting to deleting previous temp file; path={previousTempfile}");
-            File.Delete(previousTempfile);
+            _debug?.Invoke(LogLevel.notice, $"attempting to deleting previous temp file; path={previousTempFile}");
+            File.Delete(previousTempFile);
           }
           catch (Exception e)
           {
@@ -124,7 +124,7 @@ namespace IXRIVIA.DownloadManager.LocalCache
             File.Delete(manifestPath);
           }
 
-          var extension = System.IO.Path.GetExtension(result.Filename);
+          var extension = Path.GetExtension(result.Filename);
 
           // The name's own extension is kept only when the MIME map recognizes it; otherwise one
           // is taken from the reported MIME type.
@@ -162,9 +162,9 @@ namespace IXRIVIA.DownloadManager.LocalCache
         {
           File.Delete(assetTempPath);
         }
-        catch (Exception e2)
+        catch (Exception deleteException)
         {
-          _debug?.Invoke(LogLevel.warning, $"failed to delete temporary asset file {assetTempPath}; reason={e2.Message}");
+          _debug?.Invoke(LogLevel.warning, $"failed to delete temporary asset file {assetTempPath}; reason={deleteException.Message}");
         }
 
         // Rethrows after cleanup so the caller still sees the original failure.
@@ -239,9 +239,9 @@ namespace IXRIVIA.DownloadManager.LocalCache
               {
                 Directory.Delete(cacheItemDirectoryPath, true);
               }
-              catch (Exception e2)
+              catch (Exception deleteException)
               {
-                _debug?.Invoke(LogLevel.error, $"failed to delete asset directory {cacheItemDirectoryPath}; {e2.GetType().Name}: {e2.Message}");
+                _debug?.Invoke(LogLevel.error, $"failed to delete asset directory {cacheItemDirectoryPath}; {deleteException.GetType().Name}: {deleteException.Message}");
               }
             }
           }
@@ -324,7 +324,7 @@ namespace IXRIVIA.DownloadManager.LocalCache
         File.WriteAllText(manifestPathTemp, content);
 
         _debug?.Invoke(LogLevel.debug, $"copying temporary manifest file from {manifestPathTemp} to {manifestPath}");
-        System.IO.File.Copy(manifestPathTemp, manifestPath, true);
+        File.Copy(manifestPathTemp, manifestPath, true);
 
         _debug?.Invoke(LogLevel.debug, $"deleting temporary manifest file {manifestPathTemp}");
         File.Delete(manifestPathTemp);
