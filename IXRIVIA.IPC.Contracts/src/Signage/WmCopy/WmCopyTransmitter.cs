@@ -27,15 +27,15 @@ namespace IXRIVIA.IPC.Contracts.Signage.WmCopy
             {
                 dataPtr = Marshal.StringToHGlobalAnsi(messageData);
 
-                Win32Native.COPYDATASTRUCT send = new Win32Native.COPYDATASTRUCT()
+                Win32Native.COPYDATASTRUCT copyData = new Win32Native.COPYDATASTRUCT()
                 {
                     dwData = new IntPtr(messageId),
                     cbData = System.Text.Encoding.Default.GetByteCount(messageData) + 1,
                     lpData = dataPtr
                 };
 
-                sendMessagePtr = Marshal.AllocCoTaskMem(Marshal.SizeOf(send));
-                Marshal.StructureToPtr(send, sendMessagePtr, false);
+                sendMessagePtr = Marshal.AllocCoTaskMem(Marshal.SizeOf(copyData));
+                Marshal.StructureToPtr(copyData, sendMessagePtr, false);
 
                 var result = Win32Native.SendMessage(winHandle, Win32Native.WM_COPYDATA, IntPtr.Zero, sendMessagePtr);
 
