@@ -173,12 +173,12 @@ internal class Program
             {
                 switch (message)
                 {
-                    case IXRIVIA.IPC.Contracts.Launcher.Commands.KeepAliveCommand:
+                    case KeepAliveCommand:
                     {
                         keepAliveReceived.Set();
                         break;
                     }
-                    case IXRIVIA.IPC.Contracts.Launcher.Commands.TerminateCommand:
+                    case TerminateCommand:
                     {
                         terminateCommandReceived.Set();
                         break;
@@ -302,7 +302,7 @@ internal class Program
     {
         _logger.LogInformation("IXRIVIA.Launcher executed with verb 'terminate'; will forward to running launcher instance");
 
-        var success = ForwardMessage(new IXRIVIA.IPC.Contracts.Launcher.Commands.TerminateCommand()
+        var success = ForwardMessage(new TerminateCommand()
         {
             Intent = opts.Intent,
             Source = "CLI",
@@ -330,7 +330,7 @@ internal class Program
             {
                 _logger.LogInformation("IXRIVIA.Launcher is already running in this sessions, attempting to forward launch details");
                 // The launch verb returns 0 whether or not forwarding succeeded.
-                ForwardMessage(new IXRIVIA.IPC.Contracts.Launcher.Commands.LaunchCommand()
+                ForwardMessage(new LaunchCommand()
                 {
                     Intent = opts.Intent,
                     Version = opts.Version,
@@ -437,7 +437,7 @@ internal class Program
 
             SplashScreenManager.Instance.OnLaunchSignage += (object? sender, EventArgs args) =>
             {
-                StateManager.Instance.DoLaunch(IXRIVIA.IPC.Contracts.Launcher.Commands.LaunchIntent.SupervisedLaunch, version);
+                StateManager.Instance.DoLaunch(LaunchIntent.SupervisedLaunch, version);
             };
 
             SplashScreenManager.Instance.OnExitLauncher += (object? sender, EventArgs args) =>
@@ -447,7 +447,7 @@ internal class Program
 
             LauncherIpcServer.OnCommandReceived += (sender, command) =>
             {
-                if (command is IXRIVIA.IPC.Contracts.Launcher.Commands.LaunchCommand launchCommand)
+                if (command is LaunchCommand launchCommand)
                 {
                     if (!launchCommand.Intent.HasValue)
                     {
@@ -457,14 +457,14 @@ internal class Program
 
                     StateManager.Instance.DoLaunch(launchCommand.Intent.Value, launchCommand.Version);
                 }
-                else if (command is IXRIVIA.IPC.Contracts.Launcher.Commands.TerminateCommand terminateCommand)
+                else if (command is TerminateCommand terminateCommand)
                 {
                     // A terminate from the CLI is passed to the player as a window message;
                     // whether the launcher itself ends afterwards depends on the Launcher flag in
                     // the intent.
                     if (terminateCommand.Source.ToLower() == "cli")
                     {
-                        StateManager.Instance.EndOnTerminate = terminateCommand.Intent.HasValue && terminateCommand.Intent.Value.HasFlag(IXRIVIA.IPC.Contracts.Launcher.Commands.TerminateIntent.Launcher);
+                        StateManager.Instance.EndOnTerminate = terminateCommand.Intent.HasValue && terminateCommand.Intent.Value.HasFlag(TerminateIntent.Launcher);
                         
                         try
                         {
@@ -491,7 +491,7 @@ internal class Program
                         }
 
                         _logger.LogInformation($"recevied terminate (source={terminateCommand.Source}) command over RPC with intent {terminateCommand.Intent}");
-                        StateManager.Instance.DoTerminate(terminateCommand.Intent.GetValueOrDefault(IXRIVIA.IPC.Contracts.Launcher.Commands.TerminateIntent.Signage));
+                        StateManager.Instance.DoTerminate(terminateCommand.Intent.GetValueOrDefault(TerminateIntent.Signage));
                     }
                 }
             };

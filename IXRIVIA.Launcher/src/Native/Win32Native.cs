@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
-using IXRIVIA.Native;
 
 namespace IXRIVIA.Native
 {
@@ -27,7 +26,7 @@ namespace IXRIVIA.Native
         const int PW_CLIENTONLY = 0b0001, PW_RENDERFULLCONTENT = 0b0010;
 
         [DllImport("user32.dll")]
-        public static extern bool GetWindowRect(IntPtr hWnd, out IXRIVIA.Native.RECT lpRect);
+        public static extern bool GetWindowRect(IntPtr hWnd, out RECT lpRect);
 
         [DllImport("user32.dll")]
         public static extern bool PrintWindow(IntPtr hWnd, IntPtr hdcBlt, int nFlags);
@@ -41,8 +40,8 @@ namespace IXRIVIA.Native
         /// </summary>
         public static Bitmap PrintWindow(IntPtr hwnd)
         {
-            GetWindowRect(hwnd, out IXRIVIA.Native.RECT r);
-            var bmp = new Bitmap(r.Width, r.Height, PixelFormat.Format32bppArgb);
+            GetWindowRect(hwnd, out RECT rect);
+            var bmp = new Bitmap(rect.Width, rect.Height, PixelFormat.Format32bppArgb);
             var gfxBmp = Graphics.FromImage(bmp);
             var hdcBitmap = gfxBmp.GetHdc();
             PrintWindow(hwnd, hdcBitmap, PW_RENDERFULLCONTENT);

@@ -51,8 +51,8 @@ namespace IXRIVIA.DigitalSignage.Configuration
 
             // Only the text "true", in any letter case, turns the setting on. Anything else,
             // including a missing key, leaves explorer management enabled.
-            var terminateExplorerString = NamedValueCache.Instance.GetValueOrDefault("dont_terminate_explorer", "false");
-            bool dontTerminateExplorer = terminateExplorerString.ToLower() == "true";
+            var dontTerminateExplorerString = NamedValueCache.Instance.GetValueOrDefault("dont_terminate_explorer", "false");
+            bool dontTerminateExplorer = dontTerminateExplorerString.ToLower() == "true";
             this.ShouldManageExplorer = !dontTerminateExplorer;
 
             var doNotManagePowerString = NamedValueCache.Instance.GetValueOrDefault("dont_manage_power", "false");
