@@ -363,13 +363,13 @@ internal class Program
             pidFileQuery = PidFile.LoadPidFiles("IXRIVIA.Launcher");
         }
 
-        foreach (var pid in pidFileQuery)
+        foreach (var pidFile in pidFileQuery)
         {
-            if (pid.Exists && pid.Metadata.ContainsKey("PipeName"))
+            if (pidFile.Exists && pidFile.Metadata.ContainsKey("PipeName"))
             {
-                _logger.LogInformation($"located existing IXRIVIA.Launcher; ProcessId={pid.ProcessId}, PipeName={pid.Metadata["PipeName"]}");
+                _logger.LogInformation($"located existing IXRIVIA.Launcher; ProcessId={pidFile.ProcessId}, PipeName={pidFile.Metadata["PipeName"]}");
 
-                var pipeClient = new NamedPipeClient(pid.Metadata["PipeName"], _loggerFactory);
+                var pipeClient = new NamedPipeClient(pidFile.Metadata["PipeName"], _loggerFactory);
 
                 // Opening the pipe is bounded to 5 s so an instance that does not answer cannot
                 // hang the caller.
