@@ -3,7 +3,7 @@ namespace IXRIVIA
     /// <summary>
     /// One sample per disk, told apart by DiskName; collectors return a sequence of them.
     /// </summary>
-    public interface IDiskUsageMeasurement : IDiscreetMeasurement
+    public interface IDiskUsageMeasurement : IDiscreteMeasurement
     {
         string DiskName { get; }
         double AverageDiskQueueLength { get; }

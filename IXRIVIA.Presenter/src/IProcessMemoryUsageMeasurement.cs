@@ -4,7 +4,7 @@ namespace IXRIVIA
     /// Measurement of how much memory a Process is using.
     /// </summary>
     /// <remarks>Represents the Private Working Set of the process.</remarks>
-    public interface IProcessMemoryUsageMeasurement : IDiscreetMeasurement
+    public interface IProcessMemoryUsageMeasurement : IDiscreteMeasurement
     {
         /// <summary>
         /// Held as long; it describes only the pid passed to the collector.

@@ -4,7 +4,7 @@ namespace IXRIVIA
     /// Both values are unsigned: compute used memory as total minus available, never the reverse,
     /// or it wraps.
     /// </summary>
-    public interface ISystemMemoryUsageMeasurement : IDiscreetMeasurement
+    public interface ISystemMemoryUsageMeasurement : IDiscreteMeasurement
     {
         ulong SystemTotalMemory { get; }
         ulong SystemAvailableMemory { get; }

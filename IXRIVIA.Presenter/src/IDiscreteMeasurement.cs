@@ -6,7 +6,7 @@ namespace IXRIVIA
     /// <summary>
     /// Base for every sample here: each holds values taken at one Timestamp.
     /// </summary>
-    public interface IDiscreetMeasurement
+    public interface IDiscreteMeasurement
     {
         DateTime Timestamp { get; }
     }
