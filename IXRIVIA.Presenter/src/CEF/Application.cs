@@ -34,7 +34,7 @@ namespace IXRIVIA.CEF
          Assembly.GetEntryAssembly().GetName().Version.ToString());
       private static readonly Dictionary<int, ChromiumWebBrowser> chromeWindows = new Dictionary<int, ChromiumWebBrowser>();
       private static int _browserHandleCounter = 0;
-      private readonly ILogger _logger = LoggerFactoryExtensions.CreateLogger<Application>(LogManager.Factory);
+      private readonly ILogger _logger = LogManager.Factory.CreateLogger<Application>();
 
       private Application () {}
 

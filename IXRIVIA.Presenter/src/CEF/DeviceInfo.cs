@@ -108,12 +108,12 @@ namespace IXRIVIA.CEF
 
         public async Task UseDeviceInfoRootUnderLockAsyncInternal(Action<DeviceRootInfoEntry> action)
         {
-            Task t = null;
+            Task updateTask = null;
 
             lock (this)
             {
-                t = _updateTask;
-                if (t == null)
+                updateTask = _updateTask;
+                if (updateTask == null)
                 {
                     action(_root);
                     return;
@@ -121,7 +121,7 @@ namespace IXRIVIA.CEF
             }
 
             // If the update failed, its exception is rethrown here to the caller.
-            await t;
+            await updateTask;
 
             lock (this)
             {
@@ -133,11 +133,11 @@ namespace IXRIVIA.CEF
         {
             _logger.LogDebug("GetDeviceInfoAsync called");
 
-            Task t = null;
+            Task updateTask = null;
             lock (this)
             {
-                t = _updateTask;
-                if (t == null)
+                updateTask = _updateTask;
+                if (updateTask == null)
                 {
                     _logger.LogDebug("DeviceInfo tree is not being updated currently; serializing data now");
                     return _root.Serialize();
@@ -146,7 +146,7 @@ namespace IXRIVIA.CEF
 
             _logger.LogDebug("DeviceInfo tree is being updated; waiting for update to complete");
             
-            await t;
+            await updateTask;
 
             lock (this)
             {
