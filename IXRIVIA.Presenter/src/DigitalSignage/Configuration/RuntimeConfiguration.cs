@@ -208,7 +208,7 @@ namespace IXRIVIA.DigitalSignage.Configuration
         }
 
         /// <summary>
-        /// Rules for which windows to exclude from all-hide operations (see: <see cref="AggressiveTopMostFlags.HideWindows"/>)
+        /// Rules for which windows to exclude from all-hide operations (see: <see cref="AggressiveTopMostFlags.HideNonSignageWindows"/>)
         /// </summary>
         /// <remarks>
         /// This is configurable because we cannot account for all possibilities and there may be some business case
