@@ -89,15 +89,15 @@ namespace IXRIVIA.Core.RpcClient
             var pipeClient = _pipeClient;
             pipeClient.BeginRead(readBuffer, 0, readBuffer.Length, (result) =>
             {
-                int readByCount;
-                try { readByCount = pipeClient.EndRead(result); } catch (Exception) { readByCount = 0; }
+                int bytesRead;
+                try { bytesRead = pipeClient.EndRead(result); } catch (Exception) { bytesRead = 0; }
 
                 // A read of zero bytes means the server closed the pipe, and a read that failed
                 // because the pipe broke or was closed reads as zero: both are treated as a
                 // disconnect.
-                if (readByCount > 0)
+                if (bytesRead > 0)
                 {
-                    _memStream.Write(readBuffer, 0, readByCount);
+                    _memStream.Write(readBuffer, 0, bytesRead);
 
                     if (pipeClient.IsMessageComplete)
                     {
