@@ -47,12 +47,12 @@ namespace IXRIVIA
                     Match resourceMatch = _UriExtractor.Match(resource);
                     if (resourceMatch.Success && resourceMatch.Groups.Count > 2)
                     {
-                        string source = null;
+                        string sourceType = null;
                         string src = null;
 
                         if (resourceMatch.Groups[1].Captures.Count > 0)
                         {
-                            source = resourceMatch.Groups[1].Captures[0].Value;
+                            sourceType = resourceMatch.Groups[1].Captures[0].Value;
                         }
 
                         if (resourceMatch.Groups[2].Captures.Count > 0)
@@ -60,11 +60,11 @@ namespace IXRIVIA
                             src = resourceMatch.Groups[2].Captures[0].Value;
                         }
 
-                        if (!string.IsNullOrEmpty(source) && !string.IsNullOrEmpty(src))
+                        if (!string.IsNullOrEmpty(sourceType) && !string.IsNullOrEmpty(src))
                         {
                             // Source types are matched case-insensitively. Any unknown source
                             // falls out of the switch into the 400 below.
-                            switch (source.ToLower())
+                            switch (sourceType.ToLower())
                             {
                                 case "embed":
                                     {
@@ -133,8 +133,8 @@ namespace IXRIVIA
                             }
                         }
 
-                        _logger.LogWarning($"invalid source type `{source}`");
-                        return ResourceHandler.ForErrorMessage($"invalid source type `{HttpUtility.HtmlEncode(source)}`", HttpStatusCode.BadRequest);
+                        _logger.LogWarning($"invalid source type `{sourceType}`");
+                        return ResourceHandler.ForErrorMessage($"invalid source type `{HttpUtility.HtmlEncode(sourceType)}`", HttpStatusCode.BadRequest);
                     }
                     _logger.LogWarning($"invalid URL `{request.Url}` format");
                     return ResourceHandler.ForErrorMessage($"invalid URL `{HttpUtility.HtmlEncode(request.Url)}`", HttpStatusCode.BadRequest);
