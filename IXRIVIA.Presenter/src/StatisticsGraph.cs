@@ -338,7 +338,7 @@ namespace IXRIVIA
                             // tagged with a ProcessDto.
                             if (!this.processMemoryUtilizationChart.Series.Any(s => (s.Tag as ProcessDto).Id == p.Id))
                             {
-                                var m = new Series()
+                                var processMemorySeries = new Series()
                                 {
                                     ChartArea = "ChartArea1",
                                     ChartType = SeriesChartType.Spline,
@@ -347,7 +347,7 @@ namespace IXRIVIA
                                     XValueType = ChartValueType.Time,
                                     Tag = p
                                 };
-                                this.processMemoryUtilizationChart.Series.Add(m);
+                                this.processMemoryUtilizationChart.Series.Add(processMemorySeries);
                             }
                         }
                         
@@ -405,10 +405,10 @@ namespace IXRIVIA
                             }
                         }
                         
-                        foreach (var p in toRemove)
+                        foreach (var s in toRemove)
                         {
                             shouldResetAutoValues = true;
-                            this.processMemoryUtilizationChart.Series.Remove(p);
+                            this.processMemoryUtilizationChart.Series.Remove(s);
                         }
 
                         if (shouldResetAutoValues)
