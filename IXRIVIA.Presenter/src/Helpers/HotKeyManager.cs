@@ -56,7 +56,7 @@ namespace IXRIVIA.Helpers
         public void UnregisterHotKey(int id)
         {
             _logger.LogInformation($"UnregisterHotKey[{id}]");
-            _wnd.Invoke(new UnRegisterHotKeyDelegate(UnRegisterHotKeyInternal), _hwnd, id);
+            _wnd.Invoke(new UnregisterHotKeyDelegate(UnregisterHotKeyInternal), _hwnd, id);
         }
 
         private class MessageWindow : Form
@@ -107,9 +107,9 @@ namespace IXRIVIA.Helpers
             Win32Native.RegisterHotKey(hwnd, id, modifiers, key);
         }
 
-        private delegate void UnRegisterHotKeyDelegate(IntPtr hwnd, int id);
+        private delegate void UnregisterHotKeyDelegate(IntPtr hwnd, int id);
 
-        private void UnRegisterHotKeyInternal(IntPtr hwnd, int id)
+        private void UnregisterHotKeyInternal(IntPtr hwnd, int id)
         {
             Win32Native.UnregisterHotKey(_hwnd, id);
         }
