@@ -48,14 +48,14 @@ namespace IXRIVIA.Helpers
             try
             {
                 // grab all cache items
-                var dtNow = DateTime.UtcNow;
+                var now = DateTime.UtcNow;
                 // Items whose LastAccessed is earlier than this cutoff are deleted; an item
                 // accessed exactly thirty days ago is kept.
-                var dtMax = dtNow.AddDays(-30);
+                var cutoff = now.AddDays(-30);
 
                 foreach (var item in DownloadManager.DownloadManager.Instance.LocalCache.GetItems())
                 {
-                    if (item.LastAccessed < dtMax)
+                    if (item.LastAccessed < cutoff)
                     {
                         // Each deletion has its own try, so one failed delete is logged and the
                         // loop moves on to the remaining items.

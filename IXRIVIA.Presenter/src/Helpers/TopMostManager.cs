@@ -192,20 +192,20 @@ namespace IXRIVIA.Helpers
                             break;
                         }
                         IntPtr hwnd = openWindow.Key;
-                        var name = openWindow.Value;
+                        var windowTitle = openWindow.Value;
                         uint pid;
                         Win32Native.GetWindowThreadProcessId(hwnd, out pid);
                         // A window whose process has exited between the enumeration and this
                         // lookup makes this throw, which ends the pass. The next tick runs again.
                         var process = Process.GetProcessById((int)pid);
                         if (!_pidExceptions.Contains(pid)
-                            && !RuntimeConfiguration.Instance.AggressiveTopMostHideWindowExclusions.Any(rule => rule.IsMatch(process, name)))
+                            && !RuntimeConfiguration.Instance.AggressiveTopMostHideWindowExclusions.Any(rule => rule.IsMatch(process, windowTitle)))
                         {
                             // Hiding is reissued every tick so windows that reappear are hidden
                             // again; only the first hide of each handle is logged.
                             if (!_hiddenWindows.Contains(hwnd))
                             {
-                                _logger.LogDebug($"hiding window \"{name}\" (hwnd={hwnd}, pid={pid}, process name={process.ProcessName})");
+                                _logger.LogDebug($"hiding window \"{windowTitle}\" (hwnd={hwnd}, pid={pid}, process name={process.ProcessName})");
                             }
                             Win32Native.ShowWindowAsync(hwnd, Win32Native.SW_HIDE);
                             _hiddenWindows.Add(hwnd);
