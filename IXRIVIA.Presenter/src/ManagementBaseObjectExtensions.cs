@@ -4,11 +4,11 @@ namespace IXRIVIA
 {
     internal static class ManagementBaseObjectExtensions
     {
-        public static T GetManagementObjectEntryOrDefault<T>(this ManagementBaseObject obj, string key, T defaultValue = default)
+        public static T GetManagementObjectEntryOrDefault<T>(this ManagementBaseObject managementObject, string key, T defaultValue = default)
         {
             try
             {
-                var outcome = (T)obj[key];
+                var outcome = (T)managementObject[key];
                 if (outcome == null)
                 {
                     return defaultValue;

@@ -42,9 +42,9 @@ namespace IXRIVIA
             // * Append up to N characters, where N is ending length
             for (int i = 0; i <= ending.Length; i++)
             {
-                string tmp = result + Right(ending, i);
-                if (tmp.EndsWith(ending))
-                    return tmp;
+                string candidate = result + Right(ending, i);
+                if (candidate.EndsWith(ending))
+                    return candidate;
             }
 
             return result;
