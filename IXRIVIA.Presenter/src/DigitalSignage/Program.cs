@@ -232,9 +232,9 @@ namespace IXRIVIA.DigitalSignage
             wmcopyListener.Start().Wait();
             wmcopyListener.OnMessageReceived += message =>
             {
-                if (message is SignageTerminateWmCopyMessage apptermination)
+                if (message is SignageTerminateWmCopyMessage terminationMessage)
                 {
-                    _logger.LogInformation($"received signage termination message from source {apptermination.Source}");
+                    _logger.LogInformation($"received signage termination message from source {terminationMessage.Source}");
 
                     // have to do this in another thread; must return from message handler
                     new Thread(() =>
@@ -242,7 +242,7 @@ namespace IXRIVIA.DigitalSignage
                         // wait a moment for the handler to release any pending process handles,
                         // to allow the supervisor to restart us
                         Task.Delay(1000).Wait();
-                        IxriviaJavaScriptFacade.MainForm?.Shutdown(apptermination.Source);
+                        IxriviaJavaScriptFacade.MainForm?.Shutdown(terminationMessage.Source);
                     })
                     .Start();
                 }
