@@ -71,9 +71,9 @@ namespace IXRIVIA.CEF
 
                     // Every waiter is completed and the list is cleared, so each one is released
                     // once.
-                    foreach (var s in _firstUpdateAwaiters)
+                    foreach (var awaiter in _firstUpdateAwaiters)
                     {
-                        s.TrySetResult(null);
+                        awaiter.TrySetResult(null);
                     }
                     _firstUpdateAwaiters.Clear();
                 }
