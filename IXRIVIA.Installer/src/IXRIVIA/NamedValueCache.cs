@@ -435,11 +435,11 @@ namespace IXRIVIA
 
         public string GetValueOrDefault(string name, string defaultValue)
         {
-            var tmp = this.GetValue(name);
+            var value = this.GetValue(name);
             // An empty stored value also falls back to the default.
-            if (!string.IsNullOrEmpty(tmp))
+            if (!string.IsNullOrEmpty(value))
             {
-                return tmp;
+                return value;
             }
             return defaultValue;
         }
@@ -463,13 +463,13 @@ namespace IXRIVIA
                 lock (this)
                 {
                     var path = Path.Combine(NamedValueCacheBasePath, $"{name}.key");
-                    KeyWatcher watch = _watchers.ContainsKey(name) ? _watchers[name] : null;
+                    KeyWatcher watcher = _watchers.ContainsKey(name) ? _watchers[name] : null;
                     if (File.Exists(path))
                     {
                         var newValue = File.ReadAllText(path);
                         if (!this._cache.ContainsKey(name))
                         {
-                            watch?.RaiseCreatedEvent(this, new KeyCreatedEventArgs() { Key = name, NewValue = newValue });
+                            watcher?.RaiseCreatedEvent(this, new KeyCreatedEventArgs() { Key = name, NewValue = newValue });
                             this._cache.Add(name, newValue);
                         }
                         else
@@ -477,7 +477,7 @@ namespace IXRIVIA
                             var oldValue = this._cache[name];
                             if (newValue != oldValue)
                             {
-                                watch?.RaiseChangedEvent(this, new KeyChangedEventArgs() { Key = name, OldValue = oldValue, NewValue = newValue });
+                                watcher?.RaiseChangedEvent(this, new KeyChangedEventArgs() { Key = name, OldValue = oldValue, NewValue = newValue });
                                 this._cache[name] = newValue;
                             }
                         }
@@ -487,7 +487,7 @@ namespace IXRIVIA
                     {
                         // If the key is not cached either, this indexer throws, the exception is
                         // swallowed and false is returned.
-                        watch?.RaiseDeletedEvent(this, new KeyDeletedEventArgs() { Key = name, OldValue = this._cache[name] });
+                        watcher?.RaiseDeletedEvent(this, new KeyDeletedEventArgs() { Key = name, OldValue = this._cache[name] });
                         this._cache.Remove(name);
                     }
                 }
