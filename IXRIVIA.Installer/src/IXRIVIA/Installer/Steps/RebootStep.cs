@@ -16,11 +16,11 @@ namespace IXRIVIA.Installer.Steps
     {
         private static readonly ILogger _logger = Helpers.LogManager.Factory.CreateLogger<RebootStep>();
 
-        private readonly Options opts;
+        private readonly Options _options;
 
-		public RebootStep(Options opts)
+		public RebootStep(Options options)
 		{
-		  this.opts = opts;
+		  this._options = options;
 		}
 
 		public string Title => "rebooting";
@@ -34,7 +34,7 @@ namespace IXRIVIA.Installer.Steps
                 // Defaults to true so headless installs reboot without asking.
                 bool shouldReboot = true;
 
-                if (!opts.NoUI && WinFormInstallerWatcher.Form != null)
+                if (!_options.NoUI && WinFormInstallerWatcher.Form != null)
                 {
                     _logger.LogInformation("prompting user for reboot");
 

@@ -25,7 +25,7 @@ namespace IXRIVIA.Installer.Steps
             return Task.Run(() =>
             {
                 var appVersion = _entryAssembly.GetCustomAttribute<AssemblyFileVersionAttribute>().Version;
-                var payloadPath = System.IO.Path.GetFullPath(System.IO.Path.Combine(Core.PathResolver.IxriviaProgramFiles, appVersion, "IXRIVIA.Presenter.exe"));
+                var presenterPath = System.IO.Path.GetFullPath(System.IO.Path.Combine(Core.PathResolver.IxriviaProgramFiles, appVersion, "IXRIVIA.Presenter.exe"));
                 var launcherPath = System.IO.Path.GetFullPath(System.IO.Path.Combine(Core.PathResolver.IxriviaProgramFiles, "IXRIVIA.Launcher.exe"));
 
                 var launcherProc = new Process
@@ -37,7 +37,7 @@ namespace IXRIVIA.Installer.Steps
                         RedirectStandardOutput = true,
                         CreateNoWindow = true,
                         FileName = launcherPath,
-                        Arguments = $"versions add \"{payloadPath}\""
+                        Arguments = $"versions add \"{presenterPath}\""
                     }
                 };
 
