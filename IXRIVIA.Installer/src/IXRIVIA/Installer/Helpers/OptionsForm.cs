@@ -101,7 +101,7 @@ namespace IXRIVIA.Installer.Helpers
             {
                 _options.NoAutoLaunch = SubOptionNone.Checked;
 
-                // all users for singage operation(s)
+                // all users for signage operation(s)
                 targetSignageUser = "*";
             }
 

@@ -17,7 +17,7 @@ public class InstallProgressForm : Form
   private readonly System.Threading.ManualResetEvent _formReady = new(false);
   private volatile bool _allowClose;
   private DateTime?     _fakeUntil;
-  private int?          _fakeTargetStep;
+  private int?          _fakeTargetPercent;
   private double?       _fakeTickStepIncrease;
   private double?       _progressValueAsDouble;
   private IContainer    components;
@@ -49,7 +49,7 @@ public class InstallProgressForm : Form
       if (percentToFake > 0 && fakeOverSeconds > 0)
       {
         _fakeUntil            = DateTime.Now.AddSeconds(fakeOverSeconds);
-        _fakeTargetStep       = progress + percentToFake;
+        _fakeTargetPercent    = progress + percentToFake;
         // The timer ticks every 250 ms, so four ticks per second; e.g. 12% over 6 seconds gives 12
         // / 24 = 0.5% added per tick.
         _fakeTickStepIncrease = percentToFake / (fakeOverSeconds * 4.0);
@@ -68,7 +68,7 @@ public class InstallProgressForm : Form
   private void ClearFaking()
   {
     _fakeUntil            = null;
-    _fakeTargetStep       = null;
+    _fakeTargetPercent    = null;
     _fakeTickStepIncrease = null;
     _progressValueAsDouble= null;
   }
@@ -138,7 +138,7 @@ public class InstallProgressForm : Form
     // Faking stops at the deadline or once the bar reaches the target, so the bar never runs past
     // the estimate for the current step.
     if (DateTime.Now >= _fakeUntil ||
-        currentValue >= _fakeTargetStep ||
+        currentValue >= _fakeTargetPercent ||
         _progressValueAsDouble == null ||
         _fakeTickStepIncrease  == null)
     {
