@@ -112,11 +112,11 @@ namespace IXRIVIA.Uninstall.Uninstaller
         {
             try
             {
-                // If the key is missing, tvRegKey is null and the dereference throws. The catch
+                // If the key is missing, teamViewerKey is null and the dereference throws. The catch
                 // then turns this into a null result, meaning "not installed".
-                using (RegistryKey tvRegKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\TeamViewer", false))
+                using (RegistryKey teamViewerKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\TeamViewer", false))
                 {
-                    return tvRegKey.GetValue("ClientID")?.ToString();
+                    return teamViewerKey.GetValue("ClientID")?.ToString();
                 }
             }
             catch (Exception)
@@ -284,8 +284,8 @@ namespace IXRIVIA.Uninstall.Uninstaller
 
         internal static int GetSortIndex(string name)
         {
-            // Returns 2 for names like "TeamViewer 15 Host" or "TeamViewer Host" (the digits are
-            // required, so "TeamViewer Host" gives 1). Returns 1 for any other name starting with
+            // Returns 2 for names like "TeamViewer 15 Host" (the digits are required, so
+            // "TeamViewer Host" gives 1). Returns 1 for any other name starting with
             // "TeamViewer", and 0 otherwise. Matching is case-sensitive.
             if (Regex.IsMatch(name, @"^TeamViewer\s*[0-9]+\s*Host$"))
                 return 2;
@@ -305,8 +305,7 @@ namespace IXRIVIA.Uninstall.Uninstaller
             _logger.LogInformation("executing WMI query: " + query);
             using (var searcher = new ManagementObjectSearcher(query))
             {
-                var results = searcher.Get();
-                foreach (ManagementObject managementObject in results)
+                foreach (ManagementObject managementObject in searcher.Get())
                 {
                     win32ProductList.Add(
                         new Win32Product
