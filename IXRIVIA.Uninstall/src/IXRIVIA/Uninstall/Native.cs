@@ -47,18 +47,18 @@ namespace IXRIVIA.Uninstall
 		{
 			var processHandle = Native.GetCurrentProcess();
 
-			var tp = new TokPriv1Luid();
+			var tokenPrivileges = new TokPriv1Luid();
 			IntPtr tokenHandle = IntPtr.Zero;
 
 			OpenProcessToken(processHandle, TOKEN_ADJUST_PRIVILEGES | TOKEN_QUERY, ref tokenHandle);
-			tp.Count = 1;
-			tp.Luid = 0;
-			tp.Attr = Native.SE_PRIVILEGE_ENABLED;
+			tokenPrivileges.Count = 1;
+			tokenPrivileges.Luid = 0;
+			tokenPrivileges.Attr = Native.SE_PRIVILEGE_ENABLED;
 			
-			LookupPrivilegeValue(null, Native.SE_SHUTDOWN_NAME, ref tp.Luid);
+			LookupPrivilegeValue(null, Native.SE_SHUTDOWN_NAME, ref tokenPrivileges.Luid);
 			// The shutdown privilege must be enabled on the process token first, or
 			// InitiateSystemShutdown is refused.
-			AdjustTokenPrivileges(tokenHandle, false, ref tp, 0, IntPtr.Zero, IntPtr.Zero);
+			AdjustTokenPrivileges(tokenHandle, false, ref tokenPrivileges, 0, IntPtr.Zero, IntPtr.Zero);
 
 			// Zero timeout, forced application close and reboot after shutdown.
 			InitiateSystemShutdown(null, null, 0, true, true);

@@ -61,10 +61,10 @@ namespace IXRIVIA.Uninstall.Helpers
             IntPtr result;
             // The NTSTATUS is converted to a Win32 error so a nonzero result can be reported in
             // the exception text.
-            uint ret = LsaNtStatusToWinError(LsaOpenPolicy(ref this._localSystem, ref this._objectAttributes, (uint)(LSA_AccessPolicy.POLICY_CREATE_SECRET), out result));
-            if (ret != 0)
+            uint winError = LsaNtStatusToWinError(LsaOpenPolicy(ref this._localSystem, ref this._objectAttributes, (uint)(LSA_AccessPolicy.POLICY_CREATE_SECRET), out result));
+            if (winError != 0)
             {
-                throw new Exception($"LsaOpenPolicy failed: {ret}");
+                throw new Exception($"LsaOpenPolicy failed: {winError}");
             }
             return result;
         }
@@ -90,10 +90,10 @@ namespace IXRIVIA.Uninstall.Helpers
             IntPtr handle = this.OpenPolicy();
             try
             {
-                uint ret = LsaNtStatusToWinError(LsaStorePrivateData(handle, ref this._secretName, ref data));
-                if (ret != 0)
+                uint winError = LsaNtStatusToWinError(LsaStorePrivateData(handle, ref this._secretName, ref data));
+                if (winError != 0)
                 {
-                    throw new Exception($"LsaStorePrivateData failed: {ret}");
+                    throw new Exception($"LsaStorePrivateData failed: {winError}");
                 }
             }
             finally

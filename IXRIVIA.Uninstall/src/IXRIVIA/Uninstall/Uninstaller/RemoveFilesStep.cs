@@ -161,9 +161,9 @@ namespace IXRIVIA.Uninstall.Uninstaller
                 // current-user desktops.
                 var title = BrandingManager.Instance.GetTitle();
 
-                var fileName = $"{title}*.lnk";
+                var searchPattern = $"{title}*.lnk";
 
-                foreach (var file in Directory.GetFiles(desktop, fileName))
+                foreach (var file in Directory.GetFiles(desktop, searchPattern))
                 {
                     _logger.LogInformation($"deleting desktop shortcut '{file}'");
                     TryDeleteFile(file);

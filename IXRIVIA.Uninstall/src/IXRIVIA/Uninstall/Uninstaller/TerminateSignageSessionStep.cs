@@ -38,14 +38,14 @@ namespace IXRIVIA.Uninstall.Uninstaller
                     try
                     {
                         _logger.LogInformation("running 'IXRIVIA.Launcher terminate both'");
-                        ProcessStartInfo psi = new(launcherPath, "terminate both")
+                        ProcessStartInfo startInfo = new(launcherPath, "terminate both")
                         {
                             UseShellExecute = false,
                             CreateNoWindow = true
                         };
                         // Waits at most 10 seconds and ignores the exit code; a hung launcher is
                         // left running while cleanup proceeds.
-                        Process.Start(psi)?.WaitForExit(10000);
+                        Process.Start(startInfo)?.WaitForExit(10000);
                     }
                     catch (Exception exception)
                     {
