@@ -16,8 +16,8 @@ internal class LoggerInstallerWatcher : IInstallWatcher
   /// <summary>
   /// Starts at -1 so the first SetStep call makes it 0.
   /// </summary>
-  private int CurrentStepNumber = -1;
-  private int SumStepSeconds    = -1;
+  private int _currentStepNumber = -1;
+  private int _sumStepSeconds    = -1;
   private string CurrentStepName
     => _currentStep?.GetType().Name ?? "<NONE>";
 
@@ -29,7 +29,7 @@ internal class LoggerInstallerWatcher : IInstallWatcher
 
   public Task SetTotalSteps(int steps, int sumStepSeconds)
   {
-    SumStepSeconds = sumStepSeconds;
+    _sumStepSeconds = sumStepSeconds;
     _logger.LogInformation(
       $"installation beginning with {steps} total step(s) requiring approximately {sumStepSeconds} second(s)");
     return Task.CompletedTask;
@@ -44,17 +44,17 @@ internal class LoggerInstallerWatcher : IInstallWatcher
       var stepEndAt     = DateTime.Now;
       var stepCompletedIn = stepEndAt - _currentStepStartedAt;
       _logger.LogInformation(
-        $"step '{CurrentStepName}' ({CurrentStepNumber}) took {stepCompletedIn.Value.TotalMilliseconds} msec(s) to complete (of {_currentStep.EstimatedSecondsRequired} estimated second(s))");
+        $"step '{CurrentStepName}' ({_currentStepNumber}) took {stepCompletedIn.Value.TotalMilliseconds} msec(s) to complete (of {_currentStep.EstimatedSecondsRequired} estimated second(s))");
       // Remaining seconds drop by the estimate, not the measured time, so the figure tracks the
       // plan rather than reality.
-      SumStepSeconds -= _currentStep.EstimatedSecondsRequired;
+      _sumStepSeconds -= _currentStep.EstimatedSecondsRequired;
       _logger.LogInformation(
-        $"installation has an estimated {SumStepSeconds} second(s) remaining");
+        $"installation has an estimated {_sumStepSeconds} second(s) remaining");
     }
 
     _logger.LogInformation($"installation moving to step {step}");
     _currentStep           =  step;
-    CurrentStepNumber++;
+    _currentStepNumber++;
     _currentStepStartedAt  =  DateTime.Now;
     return Task.CompletedTask;
   }
