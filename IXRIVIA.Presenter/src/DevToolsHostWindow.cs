@@ -13,8 +13,6 @@ namespace IXRIVIA
         /// </summary>
         private System.ComponentModel.IContainer components;
 
-        #region Windows Form Designer generated code
-
         private Panel devToolsControl;
         private readonly IWebBrowser _browser;
 
@@ -56,7 +54,6 @@ namespace IXRIVIA
             info.SetAsChild(devToolsControl.Handle, clientRect.Left, clientRect.Top, clientRect.Right, clientRect.Bottom);
             _browser.GetBrowserHost().ShowDevTools(info);
         }
-        #endregion
 
         private void DevToolsHostWindow_Resize(object sender, EventArgs e)
         {
